@@ -1,0 +1,6 @@
+using Avalonia.Controls;
+
+namespace ElneRel.Remote;
+
+public partial class PanneauAide : UserControl {
+}
