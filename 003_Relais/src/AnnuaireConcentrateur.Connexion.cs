@@ -1,5 +1,5 @@
 using ElneRel.Protocole;
-using Comptes;
+using static ElneRel.Relais.Comptes;
 
 namespace ElneRel.Relais;
 

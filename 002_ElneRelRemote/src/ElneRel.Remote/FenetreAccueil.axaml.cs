@@ -16,7 +16,7 @@ using ElneRel.Protocole;
 using ElneRel.Relais;
 using ElneRel.Remote.Modeles;
 using Avalonia.Threading;
-using ElneRel.Relais.Comptes;
+using static ElneRel.Relais.Comptes;
 
 namespace ElneRel.Remote
 {

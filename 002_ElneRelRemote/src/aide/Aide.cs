@@ -186,7 +186,7 @@ public static class Aide
 
     private sealed class Affichage : IAffichage
     {
-        public void Demarrage(string titre, IReadOnlyList<string> explication, IReadOnlyList<(string Groupe, string Cle, string Valeur)> lignes, string consigne)
+        public void Demarrage(string titre, IReadOnlyList<string> explication, IReadOnlyList<(string Role, string Adresse, string Detail)> lignes, string consigne)
         {
             // Pas de message d'accueil ni d'étapes numérotées : l'ID et le code.
         }

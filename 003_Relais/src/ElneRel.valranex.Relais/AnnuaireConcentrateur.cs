@@ -22,7 +22,6 @@ public sealed partial class AnnuaireConcentrateur
     public sealed record Presentation(string Fiche, string? Refus = null, bool Inscrit = false, string? Soupcon = null, string? Appartenance = null);
 
     public sealed record CompteAuPc(string Login, string Nom, string? Entreprise, bool Controler, string Raison, IReadOnlyList<Comptes.Acces> Acces, string? Avatar = null);
-    public sealed partial record SeancePc(string Technicien, DateTime Quand, int? Duree, bool ParCode = false);
     public sealed record PcEnAttente(string Fiche, string Id, string? Machine, DateTime Premier, DateTime Dernier,
         bool Connecte, AnnuaireConcentrateur.DemandePc? Demande = null, bool ARanger = true, bool Externe = false, string? Nom = null);
     private sealed class LectureCarnet(AnnuaireConcentrateur a) : MigrationsCles.ICarnet

@@ -10,7 +10,7 @@ namespace ElneRel.Relais;
 /// cadran lu plusieurs fois par seconde n'inscrit pas plusieurs lignes par seconde. L'heure
 /// servant de repère est l'heure du relevé, passée par l'appelant, pas celle de l'inscription.
 /// </remarks>
-public sealed class JournalMesures(string fichier, long tailleMax = TailleParDefaut, TimeSpan? intervalle = null)
+public sealed class JournalMesures(string fichier, long tailleMax = JournalMesures.TailleParDefaut, TimeSpan? intervalle = null)
 {
     /// <summary>
     /// Taille au-delà de laquelle le fichier est tourné : l'ancien devient le journal

@@ -124,7 +124,7 @@ public sealed class ModeConcentrateur
                 new[] { $"Il attend les agents des sites sur le port {_portAgents}{(_tls ? ", liaison chiffree" : ", liaison en clair")}{(_cle == null ? "." : ", avec mot de passe.")}",
                     "Chaque equipement distant apparait alors sur une adresse locale,", "comme s'il etait pose sur le bureau :" },
                 annonces,
-                footnote: "En attente d'un agent. Tant qu'aucun site n'appelle, ces adresses acceptent "
+                consigne: "En attente d'un agent. Tant qu'aucun site n'appelle, ces adresses acceptent "
                     + "la connexion puis la ferment aussitot.");
             try { await Task.WhenAll(taches); }
             finally { ecouteWebSocket?.Dispose(); }

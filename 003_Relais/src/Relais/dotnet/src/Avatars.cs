@@ -1,4 +1,4 @@
-using ElneRel.Relais.Comptes;
+using static ElneRel.Relais.Comptes;
 using System.Security.Cryptography;
 
 namespace ElneRel.Relais;
