@@ -5,7 +5,7 @@ namespace ElneRel.Relais;
 
 public sealed partial class AnnuaireConcentrateur
 {
-    private async Task EnregistrerAsync(Stream flux, Identite? qui, Requete r, CancellationToken jeton)
+    public async Task TraiterAsync(Stream flux, Requete r, CancellationToken jeton, Comptes.Identite? qui = null)
     {
         var nom = qui?.Nom ?? "tunnel SSH";
         var nomEntreprise = "valtavio";
@@ -52,12 +52,12 @@ public sealed partial class AnnuaireConcentrateur
             {
                 if (codeUsager != null)
                 {
-                    var trouve = _vus.Where(v => AssistancePonctuelle.Libre(v.Value.Code) == codeUsager).Select(v => (c: v.Key, v: v.Value)).FirstOrDefault();
+                    var trouve = _vus.Where(v => v.Value.Id == codeUsager).Select(v => (c: v.Key, v: v.Value)).FirstOrDefault();
                     (pcCode, vuCode) = trouve;
                 }
                 else if (!_vus.TryGetValue(r.Texte, out vuCode))
                 {
-                    var trouve = _vus.Where(v => v.Value.Code == r.Texte && v.Value.Actif(qui)).Select(v => (c: v.Key, v: v.Value)).FirstOrDefault();
+                    var trouve = _vus.Where(v => string.Equals(v.Value.Machine, r.Texte, StringComparison.OrdinalIgnoreCase) && Visible(v.Key, v.Value, qui)).Select(v => (c: v.Key, v: v.Value)).FirstOrDefault();
                     (pcCode, vuCode) = trouve;
                 }
                 else pcCode = r.Texte;
@@ -70,7 +70,7 @@ public sealed partial class AnnuaireConcentrateur
                 }
             }
             if (qui?.Limite != null && codeUsager == null) { await ConsoleProtocole.EcrireReponseAsync(flux, Reponse.Echec("session limitée au support par ID et code : cette opération demande une connexion avec le code d'authentification"), jeton); return; }
-            if (cleAncien == null || !EtatPcs!.Reclamer(cleAncien, out var disponible, out _))
+            if (cleAncien == null || !_reserve.Reclamer(cleAncien, out var disponible, out _))
             {
                 await ConsoleProtocole.EcrireReponseAsync(flux, Reponse.Echec(SansLiaison(r.Texte, codeActif)), jeton);
                 return;
@@ -87,7 +87,7 @@ public sealed partial class AnnuaireConcentrateur
                 else cause = "Ce PC doit être mis à jour pour le support sans code d'authentification";
                 if (cause != null)
                 {
-                    EtatPcs.Deposer(cleAncien, disponible);
+                    _reserve.Deposer(cleAncien, disponible);
                     if (!disponible.ReglesLimite) Historiser($"{nom} (session sans code) : PC {pc} (ID {codeUsager}) trop ancien pour le support sans code", nomEntreprise);
                     await ConsoleProtocole.EcrireReponseAsync(flux, Reponse.Echec(cause), jeton);
                     return;
@@ -141,12 +141,18 @@ public sealed partial class AnnuaireConcentrateur
             using var surLimitee = qui?.Limite is { } limitee ? Limitees.Inscrire(limitee, arret) : null;
             using var surArret = arret.Token.Register(session.CoupTunnel);
             long derniereNote = 0;
-            await PompeTcp.RelayerAsync(flux, session.Tunnel, erreur, arret.Token,
+            await PompeTcp.RelayerAsync(flux, session.Tunnel, _tracer, arret.Token,
                 p => Interlocked.Add(ref recus, p),
                 p => Interlocked.Exchange(ref derniereNote, Environment.TickCount64));
+            // Assistance par ID et code réussie : elle ouvre les demandes par code et les PC récents du compte.
+            if (cleCode != null && Interlocked.Read(ref recus) >= OctetsAssistanceReussie)
+            {
+                NoterAssistance(qui!.Login, pc);
+                _recentsCode[CleRecent(qui.Login, pc)] = (codeUsager!, nomPc, DateTime.UtcNow + ParIdRecent);
+            }
         }
         catch (Exception ex) when (PompeTcp.EstFinNormale(ex) || ex is OperationCanceledException) { }
-        catch (Exception ex) { erreur($"annuaire : {ex.Message}"); }
+        catch (Exception ex) { _tracer($"annuaire : {ex.Message}"); }
         finally
         {
             if (session != null)

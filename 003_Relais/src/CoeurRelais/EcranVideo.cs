@@ -3,12 +3,6 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
-using ElneRel.Relais.Animateur;
-using ElneRel.Relais.Ecran;
-using ElneRel.Relais.Forme;
-using ElneRel.Relais.Securite.UAC;
-using ElneRel.Relais.Video;
-using ElneRel.Relais.Video.DesktopDuplication;
 
 namespace ElneRel.Relais;
 

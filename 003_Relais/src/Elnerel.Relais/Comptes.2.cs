@@ -10,13 +10,13 @@ public sealed partial class Comptes
     /// <summary>Groupe d'accès d'un compte : entrée racine obligatoire, puis dossier/PC.</summary>
     public sealed partial record Acces
     {
-        public string Entreprise { get => ceg; init => ceg = value; }
+        public string Entreprise { get; init; } = Entreprise;
 
-        public string? Dossier { get => ceh; init => ceh = value; }
+        public string? Dossier { get; init; } = Dossier;
 
-        public string? Pc { get => cei; init => cei = value; }
+        public string? Pc { get; init; } = Pc;
 
-        public bool Voir { get => cej; init => cej = value; }
+        public bool Voir { get; init; } = Voir;
 
         public override string ToString()
             => (Pc != null ? Entreprise + ":" + Pc : Dossier != null ? Entreprise + "/" + Dossier : Entreprise) + (Voir ? " (voir seulement)" : "");

@@ -11,6 +11,141 @@ namespace ElneRel.Relais;
 public sealed partial class Comptes
 {
     /// <summary>
+    /// Les opérations de la console d'administration web, pour le compte de la session <paramref name="jeton"/> :
+    /// comptes, invitations, demandes de compte, entreprises et leurs réglages, agents IA. Réservées aux
+    /// administrateurs ; créer, activer, désactiver ou supprimer une entreprise, à VALTAVIO. L'entreprise
+    /// visée est celle du compte, ou pour VALTAVIO celle que nomme <see cref="Requete.Dossier"/>.
+    /// </summary>
+    public Reponse Administrer(Requete r, string jeton)
+    {
+        if (Session(jeton) is not { } qui || !(qui.Admin || qui.Super))
+            return Reponse.Echec("reserve aux administrateurs");
+        var cible = qui.Super && !string.IsNullOrWhiteSpace(r.Dossier) ? r.Dossier.Trim().ToLowerInvariant() : qui.Entreprise;
+        var login = (r.Texte ?? "").Trim();
+        var json = r.Format == "json";
+        Reponse Resultat(string? erreur, string fait) => erreur is null ? ReponseTexte(fait) : Reponse.Echec(erreur);
+        // Un compte que ce compte gère, ou null.
+        Compte? Gerable(string identifiant) => Lire().GetValueOrDefault(identifiant) is { } c && Gere(qui, c.Entreprise) && (qui.Super || !c.Super) ? c : null;
+        string Inconnu() => $"compte {login} inconnu";
+
+        switch (r.Op)
+        {
+            case "comptes":
+                var comptes = Lire().Values.Where(c => Gere(qui, c.Entreprise) && (string.IsNullOrWhiteSpace(r.Dossier) || Meme(c.Entreprise, cible)))
+                    .OrderBy(c => c.Entreprise).ThenBy(c => c.Login).ToList();
+                return ReponseTexte(json ? Json(comptes.Select(Vue).ToList()) : string.Join('\n', comptes.Select(Ligne)));
+            case "entreprises":
+                var entreprises = Entreprises().Values.Where(e => qui.Super || Meme(e.Code, qui.Entreprise)).OrderBy(e => e.Code).ToList();
+                return ReponseTexte(json ? Json(entreprises) : string.Join('\n', entreprises.Select(e => $"{e.Code,-16} {e.Nom,-32} {(e.Active ? "active" : "desactivee")}")));
+            case "demandes":
+                var demandes = DemandesVisibles(qui).ToList();
+                return ReponseTexte(json ? Json(demandes.Select(d => new DemandeVue(d.Email, d.Nom, d.Entreprise, d.Message, d.Date)).ToList()) : string.Join('\n', demandes.Select(LigneDemande)));
+            case "demande-accepter" or "demande-refuser":
+                var demande = DemandesVisibles(qui).FirstOrDefault(d => Meme(d.Email, login));
+                if (demande is null) return Reponse.Echec($"demande inconnue : {login}");
+                if (r.Op == "demande-refuser")
+                {
+                    RetirerDemande(demande.Email);
+                    return ReponseTexte($"demande de {demande.Email} refusee");
+                }
+                if (!Entreprises().TryGetValue(cible, out var accueil) || !accueil.Active) return Reponse.Echec($"entreprise inconnue ou desactivee : {cible}");
+                return Resultat(Accepter(demande, accueil.Code, r.Action == "admin"), $"compte {demande.Email} cree dans l'entreprise {accueil.Code}");
+            case "compte-ajouter" or "compte-inviter":
+                return Inviter(r, qui, cible);
+            case "agent-creer" or "agent-jeton" or "agent-suspendre" or "agent-reglages" or "agent-revoquer":
+                return AdministrerAgents(r, qui, cible);
+            case "ia-autoriser":
+                return qui.Super ? AdministrerAgents(r, qui, cible) : Reponse.Echec("reserve a VALTAVIO");
+            case "compte-supprimer":
+                using (VerrouillerComptes())
+                {
+                    var tous = Lire();
+                    if (Gerable(login) is not { } supprime) return Reponse.Echec(Inconnu());
+                    if (Meme(supprime.Login, qui.Login)) return Reponse.Echec("impossible de supprimer son propre compte");
+                    if (supprime.Admin && !AutreAdministrateur(tous, supprime))
+                        return Reponse.Echec($"{supprime.Login} est le dernier administrateur de l'entreprise {supprime.Entreprise} : nommer d'abord un autre administrateur");
+                    Supprimer(supprime.Login);
+                    FermerSessions(supprime.Login);
+                    return ReponseTexte($"compte {supprime.Login} supprime");
+                }
+            case "compte-suspendre":
+                return Resultat(Suspendre(qui, login, r.Action == "oui"), $"compte {login} {(r.Action == "oui" ? "suspendu" : "reactive")}");
+            case "compte-type":
+                return Resultat(ChangerType(qui, login, r.Action == "admin", r.Dossier ?? ""), $"compte {login} : {(r.Action == "admin" ? "administrateur" : "utilisateur")}");
+            case "sans-code-compte":
+                return Resultat(ReglerSansCodeCompte(qui, login, r.Action == "oui"), $"compte {login} : support sans code {(r.Action == "oui" ? "permis" : "refuse")}");
+            case "compte-appareils":
+                if (Gerable(login) is null) return Reponse.Echec(Inconnu());
+                var (erreurAppareils, details) = Appareils(login, r.Action == "retirer");
+                return Resultat(erreurAppareils, details);
+            case "compte-email":
+                if (Gerable(login) is null) return Reponse.Echec(Inconnu());
+                return Email(r.Commande) is { } email ? Resultat(ChangerEmail(login, email), $"compte {login} : identifiant {email}") : Reponse.Echec("adresse e-mail invalide");
+            case "compte-nom":
+                if (Gerable(login) is null) return Reponse.Echec(Inconnu());
+                return (r.Commande ?? "").Trim().Length > 64 ? Reponse.Echec("nom de 64 caracteres au plus") : Resultat(Renommer(login, r.Commande ?? ""), $"{login} : nom {r.Commande?.Trim()}");
+            case "compte-deconnecter":
+                if (Gerable(login) is null) return Reponse.Echec(Inconnu());
+                return Resultat(Deconnecter(login), $"{login} : machines de confiance, cles d'appareil et sessions fermees");
+            case "acces-donner" or "acces-retirer":
+                if (Gerable(login) is null) return Reponse.Echec(Inconnu());
+                if (!string.IsNullOrWhiteSpace(r.Chemin) && !string.IsNullOrWhiteSpace(r.Vers)) return Reponse.Echec("un acces vise un dossier ou un PC, pas les deux");
+                var acces = new Acces(cible, string.IsNullOrWhiteSpace(r.Chemin) ? null : r.Chemin.Trim(), string.IsNullOrWhiteSpace(r.Vers) ? null : r.Vers.Trim(), r.Action == "voir");
+                return Resultat(ChangerAcces(login, acces, r.Op == "acces-donner"), $"{login} : acces {acces} {(r.Op == "acces-donner" ? "donne" : "retire")}");
+            case "logo-changer":
+                return Resultat(ChangerLogo(cible, r.Texte), string.IsNullOrEmpty(r.Texte) ? "logo retire" : "logo depose");
+            case "telegram-lire":
+                return Entreprises().TryGetValue(cible, out var lue) ? ReponseTexte(lue.Telegram ?? "") : Reponse.Echec($"entreprise inconnue : {cible}");
+            case "telegram-changer":
+                var discussion = string.IsNullOrWhiteSpace(r.Texte) ? null : r.Texte.Trim();
+                if (discussion is not null && !Telegram.DiscussionValide(discussion)) return Reponse.Echec("discussion Telegram invalide : un identifiant numerique ou un @nom");
+                return Resultat(ChangerEntreprise(cible, e => e with { Telegram = discussion }), discussion is null ? "discussion Telegram retiree" : "discussion Telegram enregistree");
+            case "externes-regle":
+                return Resultat(ChangerEntreprise(cible, e => e with { ValiderExternes = r.Action == "oui" }), r.Action == "oui" ? "connexions externes a valider" : "connexions externes sans validation");
+            case "sans-code-entreprise":
+                return Resultat(ChangerEntreprise(cible, e => e with { SansCodeRefuse = r.Action != "oui" }), $"support sans code {(r.Action == "oui" ? "permis" : "refuse")} pour l'entreprise {cible}");
+            case "hors-carnet-regle":
+                return Resultat(ChangerEntreprise(cible, e => e with { HorsCarnet = r.Action == "oui" }), $"demandes d'aide hors carnet {(r.Action == "oui" ? "acceptees" : "refusees")} pour l'entreprise {cible}");
+            case "entreprise-renommer":
+                var renommee = string.IsNullOrWhiteSpace(r.Texte) ? qui.Entreprise : r.Texte.Trim().ToLowerInvariant();
+                return Gere(qui, renommee) ? Resultat(RenommerEntreprise(renommee, r.Commande ?? ""), $"entreprise {renommee} : {r.Commande?.Trim()}") : Reponse.Echec($"entreprise inconnue : {renommee}");
+        }
+        if (!qui.Super) return Reponse.Echec("reserve a VALTAVIO");
+        switch (r.Op)
+        {
+            case "entreprise-ajouter":
+                return Resultat(AjouterEntreprise(login, r.Commande ?? ""), $"entreprise {login.ToLowerInvariant()} creee");
+            case "entreprise-activer" or "entreprise-desactiver":
+                return Resultat(ActiverEntreprise(login, r.Op == "entreprise-activer"), $"entreprise {login} {(r.Op == "entreprise-activer" ? "activee" : "desactivee")}");
+            case "entreprise-supprimer":
+                return Resultat(SupprimerEntreprise(login, int.TryParse(r.Arguments, out var pcs) ? pcs : 0), $"entreprise {login} supprimee");
+            default:
+                return Reponse.Echec("operation inconnue : " + r.Op);
+        }
+    }
+
+    /// <summary>Applique un réglage à la fiche d'une entreprise ; l'erreur, ou null.</summary>
+    private string? ChangerEntreprise(string code, Func<Entreprise, Entreprise> changer)
+    {
+        lock (_verrouEntreprises)
+        {
+            var entreprises = Entreprises();
+            if (!entreprises.TryGetValue(code, out var entreprise)) return "entreprise inconnue : " + code;
+            entreprises[entreprise.Code] = changer(entreprise);
+            EcrireEntreprises(entreprises);
+            return null;
+        }
+    }
+
+    /// <summary>Un compte tel que le voient les écrans d'administration.</summary>
+    private CompteVu Vue(Compte c)
+        => new(c.Login, c.Nom, c.Entreprise, c.Actif, c.Admin, c.Super, c.Acces ?? [],
+            (c.Appareils ?? []).Count(a => a.Expire > DateTime.UtcNow), c.Cles?.Count ?? 0, Avatars.Empreinte(c.Login),
+            c.Invitation?.Par, c.Invitation?.Expire,
+            c.Agent is { } a ? new AgentVu(a.Cree, a.Par, a.Expire, a.Adresses ?? [], a.Suspendu, a.Utilise) : null,
+            c.SansCode != false);
+
+    /// <summary>
     /// Les agents IA d'une entreprise : les autoriser, en créer, leur donner un nouveau jeton,
     /// les suspendre, régler leur date de fin et leurs adresses, les révoquer.
     /// </summary>
@@ -81,6 +216,81 @@ public sealed partial class Comptes
                 Telegram.Avertir($"🤖 {qui.Nom} : agent IA « {agent.Nom} » ({agent.Entreprise}) révoqué", "general");
                 return Fait($"agent {agent.Nom} revoque");
         }
+    }
+
+    /// <summary>Un jeton d'agent IA neuf : <see cref="PrefixeAgent"/> puis 32 octets aléatoires (base64 pour adresse).</summary>
+    private static string NouveauJetonAgent()
+        => PrefixeAgent + Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)).Replace('+', '-').Replace('/', '_').TrimEnd('=');
+
+    /// <summary>Le nom d'un agent pour son identifiant : lettres et chiffres sans accents, en minuscules, tirets entre les mots.</summary>
+    private static string Lettres(string nom)
+    {
+        var lettres = new StringBuilder();
+        foreach (var c in nom.Normalize(NormalizationForm.FormD).ToLowerInvariant())
+        {
+            if (char.IsAsciiLetterOrDigit(c)) lettres.Append(c);
+            else if (char.GetUnicodeCategory(c) != System.Globalization.UnicodeCategory.NonSpacingMark && lettres.Length > 0 && lettres[^1] != '-') lettres.Append('-');
+        }
+        var texte = lettres.ToString().Trim('-');
+        return texte.Length == 0 ? "agent" : texte;
+    }
+
+    /// <summary>La date de fin d'un agent (aaaa-mm-jj, comprise) ; vide : sans fin. Une date passée est refusée.</summary>
+    private static (DateTime? Expire, string? Erreur) Fin(string? texte)
+    {
+        if (string.IsNullOrWhiteSpace(texte)) return (null, null);
+        if (!DateTime.TryParseExact(texte.Trim(), "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture,
+                System.Globalization.DateTimeStyles.AssumeUniversal | System.Globalization.DateTimeStyles.AdjustToUniversal, out var jour))
+            return (null, "date de fin : aaaa-mm-jj");
+        var fin = jour.Date.AddDays(1).AddSeconds(-1);
+        return fin <= DateTime.UtcNow ? (null, "date de fin deja passee") : (DateTime.SpecifyKind(fin, DateTimeKind.Utc), null);
+    }
+
+    /// <summary>Les adresses d'où un agent peut se connecter (IP ou réseau CIDR, séparés par virgules ou espaces) ; vide : toutes.</summary>
+    private static (List<string>? Adresses, string? Erreur) Adresses(string? texte)
+    {
+        var morceaux = (texte ?? "").Split([',', ' ', ';', '\n'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        if (morceaux.Length == 0) return (null, null);
+        if (morceaux.Length > 20) return (null, "20 adresses au plus");
+        var adresses = new List<string>();
+        foreach (var m in morceaux)
+        {
+            if (System.Net.IPAddress.TryParse(m, out var ip)) adresses.Add(ip.ToString());
+            else if (System.Net.IPNetwork.TryParse(m, out var reseau)) adresses.Add(reseau.ToString());
+            else return (null, "adresse invalide : " + m);
+        }
+        return (adresses, null);
+    }
+
+    /// <summary>
+    /// La session d'un agent IA, par son jeton : agent connu, ni suspendu ni échu, connecté depuis une de
+    /// ses adresses, entreprise active qui autorise les agents. Sinon, le motif du refus. L'usage est noté.
+    /// </summary>
+    private (Identite? Qui, string? Recu) SessionAgent(string jeton, string? adresse, string? cleMachine)
+    {
+        var condense = Encoding.ASCII.GetBytes(Condense(jeton));
+        var compte = Lire().Values.FirstOrDefault(c => c.Agent is { } a && CryptographicOperations.FixedTimeEquals(Encoding.ASCII.GetBytes(a.Condense), condense));
+        if (compte?.Agent is not { } agent) return (null, "jeton inconnu ou remplace");
+        var maintenant = DateTime.UtcNow;
+        var refus = !compte.Actif || !Entreprises().TryGetValue(compte.Entreprise, out var entreprise) || !entreprise.Active ? $"entreprise {compte.Entreprise} desactivee"
+            : !entreprise.Ia ? $"agents IA non autorises pour l'entreprise {entreprise.Code}"
+            : agent.Suspendu ? $"agent {compte.Nom} suspendu"
+            : agent.Expire <= maintenant ? $"agent {compte.Nom} arrive a sa date de fin"
+            : agent.Adresses is { } permises && !permises.Any(p => AdresseCouverte(p, adresse)) ? $"agent {compte.Nom} hors de ses adresses ({adresse})"
+            : null;
+        if (refus is not null) return (null, refus);
+        // L'usage se note de temps en temps, pas à chaque appel.
+        if (agent.Utilise is not { } vu || maintenant - vu > TimeSpan.FromMinutes(5))
+            ChangerCompte(compte.Login, c => c.Agent is null ? c : c with { Agent = c.Agent with { Utilise = maintenant } });
+        return (new Identite(compte.Login, compte.Nom, compte.Entreprise, false, false, compte.Acces, cleMachine, false, true, null), null);
+    }
+
+    /// <summary>Vrai si l'adresse est celle notée, ou dans le réseau noté.</summary>
+    private static bool AdresseCouverte(string permise, string? adresse)
+    {
+        if (!System.Net.IPAddress.TryParse(adresse, out var ip)) return false;
+        if (ip.IsIPv4MappedToIPv6) ip = ip.MapToIPv4();
+        return System.Net.IPNetwork.TryParse(permise, out var reseau) ? reseau.Contains(ip) : System.Net.IPAddress.TryParse(permise, out var seule) && seule.Equals(ip);
     }
 
     /// <summary>
@@ -341,7 +551,7 @@ public sealed partial class Comptes
         return null;
     }
 
-    private string FichierDemandes => Path.Combine(Path.GetDirectoryName(Path.GetFullPath(ahj))!, "demandes.json");
+    private string FichierDemandes => Path.Combine(Path.GetDirectoryName(Path.GetFullPath(_fichier))!, "demandes.json");
 
     /// <summary>Les demandes de compte en attente, rangées à côté du fichier des comptes.</summary>
     public Dictionary<string, DemandeCompte> Demandes()

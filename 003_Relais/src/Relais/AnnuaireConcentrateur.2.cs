@@ -69,7 +69,7 @@ public sealed partial class AnnuaireConcentrateur
 
     private PcEnAttente VueEnAttente(string fiche, Vu v) =>
         new(fiche, v.Id, v.Machine, v.Premier, v.Dernier,
-            _cle.TryGetValue(fiche, out var cle) && afz.Nombre(cle) > 0, v.Demande, v.ARanger, false, v.Nom);
+            _cle.TryGetValue(fiche, out var cle) && _reserve.Nombre(cle) > 0, v.Demande, v.ARanger, false, v.Nom);
 
     /// <summary>
     /// La demande a traiter que voit qui, ou null s'il n'y en a pas ou si elle
@@ -166,9 +166,9 @@ public sealed partial class AnnuaireConcentrateur
         lock (_verrou)
         {
             var aux_admins = _vus.Where(v => v.Value.Demande is { Avise: false })
-                .Select(v => new DemandeAAviser(TypeAvis(v.Value.Demande), v.Value.Entreprise, true, v.Key, v.Value.Id, v.Value.Demande.Par, v.Value.Demande.Machine, v.Value.Nom));
+                .Select(v => new DemandeAAviser(v.Key, v.Value.Nom ?? v.Value.Machine ?? v.Key, v.Value.Demande, tous.Where(c => c.Super || c.Admin && Meme(c.Entreprise, v.Value.Demande.Entreprise)).Select(c => c.Login).ToList(), v.Value.Entreprise));
             var aux_comptes = _vus.Where(v => v.Value.Entreprise is not null)
-                .SelectMany(v => tous.Where(c => Meme(c.Entreprise, v.Value.Entreprise)).Select(c => new DemandeAAviser(c.Login, null, false, v.Key, v.Value.Id, null, null, null)));
+                .SelectMany(v => (v.Value.Externes ?? []).Where(e => !e.Avise).Select(e => new DemandeAAviser(v.Key, v.Value.Nom ?? v.Value.Machine ?? v.Key, e, tous.Where(c => Meme(c.Entreprise, v.Value.Entreprise)).Select(c => c.Login).ToList(), v.Value.Entreprise)));
             var avis = new List<DemandeAAviser>();
             avis.AddRange(aux_admins);
             avis.AddRange(aux_comptes);

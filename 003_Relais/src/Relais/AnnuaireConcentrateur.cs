@@ -26,7 +26,7 @@ public sealed partial class AnnuaireConcentrateur
     public const int ARangerMax = 2000;
     public const int SeancesMax = 50;
     public const long OctetsAssistanceReussie = 262144L;
-    readonly ConcurrentDictionary<(string, string), (string, string, DateTime)> _recentsCode;
+    readonly ConcurrentDictionary<(string login, string fiche), (string id, string nom, DateTime fin)> _recentsCode;
     readonly ConcurrentDictionary<string, DateTime> _assistances;
     public const string DossierParId = "Assistance par ID";
     readonly ConcurrentDictionary<string, DateTime> _parId;

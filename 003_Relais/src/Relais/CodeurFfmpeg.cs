@@ -28,8 +28,22 @@ public sealed partial class CodeurFfmpeg : ICodeurVideo, IDisposable
     public static IEnumerable<string> NomsMateriels =>
         Codeurs.Where(c => c.Materiel).Select(c => c.Nom);
 
-    private sealed class Ffmpeg
+    private sealed unsafe class Ffmpeg
     {
+        public required delegate* unmanaged<byte*, nint> TrouverCodeur;
+        public required delegate* unmanaged<nint, nint> AllouerContexte;
+        public required delegate* unmanaged<nint, nint, nint, int> OuvrirContexte;
+        public required delegate* unmanaged<nint*, void> LibererContexte;
+        public required delegate* unmanaged<nint> AllouerImage;
+        public required delegate* unmanaged<nint, int, int> TamponImage;
+        public required delegate* unmanaged<nint, int> RendreModifiable;
+        public required delegate* unmanaged<nint*, void> LibererImage;
+        public required delegate* unmanaged<nint> AllouerPaquet;
+        public required delegate* unmanaged<nint, void> ViderPaquet;
+        public required delegate* unmanaged<nint*, void> LibererPaquet;
+        public required delegate* unmanaged<nint, nint, int> EnvoyerImage;
+        public required delegate* unmanaged<nint, nint, int> RecevoirPaquet;
+        public required delegate* unmanaged<nint, byte*, byte*, int, int> Regler;
     }
 
     // Le premier des noms que le système sait charger, null sinon.
@@ -59,6 +73,7 @@ public sealed partial class CodeurFfmpeg : ICodeurVideo, IDisposable
         [FieldOffset(104)] public int Largeur;
         [FieldOffset(108)] public int Hauteur;
         [FieldOffset(116)] public int Format;
+        [FieldOffset(124)] public int TypeImage;
         [FieldOffset(136)] public long Pts;
     }
 
@@ -69,6 +84,8 @@ public sealed partial class CodeurFfmpeg : ICodeurVideo, IDisposable
         public long Dts;
         public nint Donnees;
         public int Taille;
+        public int Flux;
+        public int Drapeaux;
     }
 
     private nint _contexte;
@@ -243,9 +260,9 @@ public sealed unsafe partial class CodeurOpenH264 : ICodeurVideo, IDisposable
         public long Heure;
     }
 
-    private const int TailleCouche = 56;
-    private const int DebutType = 7176;
-    private const int TailleInfo = 7192;
+    private const int TailleCouche = 40;
+    private const int DebutType = 5128;
+    private const int TailleInfo = 5144;
 
     static CodeurOpenH264()
     {

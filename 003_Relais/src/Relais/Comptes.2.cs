@@ -46,7 +46,7 @@ public sealed partial class Comptes
     }
 
     private string FichierEntreprises =>
-        Path.Combine(Path.GetDirectoryName(Path.GetFullPath(ahj)), "entreprises.json");
+        Path.Combine(Path.GetDirectoryName(Path.GetFullPath(_fichier)), "entreprises.json");
 
     public Dictionary<string, Entreprise> Entreprises()
     {
@@ -286,6 +286,15 @@ public sealed partial class Comptes
         }
     }
 
+    /// <summary>Une ligne de la liste des comptes : identifiant, nom, entreprise, rôle, état et accès (jamais le mot de passe).</summary>
+    public static string Ligne(Compte c)
+    {
+        string role = c.Agent != null ? "agent IA" : c.Super ? "super-administrateur" : c.Admin ? "administrateur" : "utilisateur";
+        string etat = !c.Actif ? "suspendu" : c.Invitation != null ? "invite" : "actif";
+        string acces = c.Admin || c.Super || c.Acces == null ? "tout" : c.Acces.Count == 0 ? "aucun" : string.Join(", ", c.Acces);
+        return $"{c.Login,-32} {c.Nom,-24} {c.Entreprise,-16} {role,-20} {etat,-9} acces : {acces}";
+    }
+
     public static string NomAffiche(string[] args, string login)
     {
         string nom = Option(args, "--nom");
@@ -504,7 +513,7 @@ public sealed partial class Comptes
         _sessionsEcrites = DateTime.UtcNow;
         try
         {
-            Stockage.Courant.EcrireDictionnaire<SessionOuverte>("sessions", FichierSessions(ahj),
+            Stockage.Courant.EcrireDictionnaire<SessionOuverte>("sessions", FichierSessions(_fichier),
                 new Dictionary<string, SessionOuverte>(_sessions));
         }
         catch (Exception e) when (e is IOException or DbUpdateException)

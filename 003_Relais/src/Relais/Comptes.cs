@@ -89,6 +89,21 @@ public sealed partial class Comptes(string fichier)
     public static bool Range(Identite? qui, string entreprise) =>
         qui == null || AdministreLesPc(qui, entreprise) || qui.Acces == null && Meme(qui.Entreprise, entreprise);
 
+    /// <summary>Vrai si la ligne d'historique (<c>… UTC  [entreprise]  événement</c>) est dans le périmètre d'un compte
+    /// qui n'en voit pas tout : d'une entreprise de ses accès, elle le nomme, ou nomme un PC ou un dossier de ses accès
+    /// (toute l'entreprise pour un accès sans dossier ni PC).</summary>
+    public static bool DansPérimètre(string ligne, Identite qui)
+    {
+        int debut = ligne.IndexOf("  [", StringComparison.Ordinal), fin = debut < 0 ? -1 : ligne.IndexOf("]  ", debut, StringComparison.Ordinal);
+        if (fin < 0) return false;
+        string entreprise = ligne[(debut + 3)..fin], evenement = ligne[(fin + 3)..];
+        bool nomme = evenement.Contains(qui.Login, StringComparison.OrdinalIgnoreCase) || evenement.StartsWith(qui.Nom + " ", StringComparison.Ordinal) || evenement.Contains(" de " + qui.Nom, StringComparison.Ordinal);
+        if (nomme && Meme(entreprise, qui.Entreprise)) return true;
+        bool Couvre(Acces a) => a.Pc is { } pc ? evenement.Contains(pc, StringComparison.OrdinalIgnoreCase)
+            : a.Dossier is not { } dossier || evenement.Contains(dossier, StringComparison.OrdinalIgnoreCase);
+        return qui.Acces?.Any(a => Meme(a.Entreprise, entreprise) && (nomme || Couvre(a))) == true;
+    }
+
     private static bool Meme(string? a, string? b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
 
     /// <summary>Maintenant = UtcNow, ou l'heure que donne un test.</summary>

@@ -62,7 +62,7 @@ public static class PhotoTechnicien
     /// <remarks>
     /// Le cache local est supprimé une fois la photo acceptée.
     /// </remarks>
-    public static async Task<string> ChangerAsync(byte[]? png, CancellationToken jeton)
+    public static async Task<string> ChangerAsync(byte[]? png, CancellationToken jeton = default)
     {
         var (socket, flux) = await ConnexionTechnicien.OuvrirAsync(jeton).ConfigureAwait(false);
         using (socket)

@@ -7,7 +7,7 @@ public sealed partial class Comptes
 {
     public sealed partial record Agent
     {
-        public DateTime? Utilise { get => chi; init => chi = value; }
+        public DateTime? Utilise { get; init; } = Utilise;
     }
 
     public sealed record AgentVu(DateTime Cree, string Par, DateTime? Expire,

@@ -50,19 +50,19 @@ public sealed partial class GardienLimite
     public GardienLimite(
         Func<string, CancellationToken, Task<DateTime?>> renouveler,
         Func<DateTime>? horloge = null,
-        string? memoire = null,
+        string? consommes = null,
         Func<string, bool>? fichierSur = null,
-        bool fermeTout = false,
-        Action<string>? noter = null
+        bool precieux = false,
+        Action<string>? echec = null
     )
     {
         _renouveler = renouveler;
         _maintenant = horloge ?? (() => DateTime.UtcNow);
-        _memoire = memoire;
+        _memoire = consommes;
         _fichierSur = fichierSur;
-        _noter = noter;
+        _noter = echec;
         // Mode fermé : aucun octroi administrateur n'est accepté.
-        _refuserJusqua = fermeTout ? DateTime.MaxValue : null;
+        _refuserJusqua = precieux ? DateTime.MaxValue : null;
     }
 
     private static DateTime? Max(DateTime? a, DateTime? b) =>
@@ -70,6 +70,42 @@ public sealed partial class GardienLimite
         : b is null ? a
         : a.Value > b.Value ? a.Value
         : b.Value;
+
+    /// <summary>Relit une fois les octrois et le retrait local gardés en mémoire, quand un chemin est
+    /// fourni : un octroi déjà reçu avant un redémarrage ne rouvre rien.</summary>
+    private void Charger()
+    {
+        lock (_verrouMemoire)
+        {
+            if (_charge)
+            {
+                return;
+            }
+            _charge = true;
+            if (_memoire is null || !File.Exists(_memoire) || _fichierSur?.Invoke(_memoire) == false)
+            {
+                return;
+            }
+            try
+            {
+                Contenu? contenu = JsonSerializer.Deserialize<Contenu>(File.ReadAllBytes(_memoire));
+                foreach ((string identifiant, Garde garde) in contenu?.Octrois ?? [])
+                {
+                    _admin.TryAdd(identifiant, new Admin
+                    {
+                        OctroiServeur = garde.OctroiServeur,
+                        RevoqueJusqua = garde.RevoqueJusqua,
+                        RecuA = garde.RecuA,
+                    });
+                }
+                _retraitLocal = Max(_retraitLocal, contenu?.RetraitLocal);
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
+            {
+                _noter?.Invoke($"outils d'administration consommes illisibles ({ex.Message}) : on repart de rien");
+            }
+        }
+    }
 
     /// <summary>Écrit les octrois et le retrait local dans la mémoire, quand un chemin est fourni.</summary>
     private void Enregistrer()

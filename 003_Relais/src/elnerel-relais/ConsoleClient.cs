@@ -3,6 +3,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using ElneRel.Protocole;
+using ElneRel.Remote;
 
 namespace ElneRel.Relais;
 
@@ -15,6 +16,8 @@ public static class ConsoleClient
         var a = new Arguments(args);
         var op = args[0].ToLowerInvariant();
         var json = a.Drapeau("json");
+        TraceSupport.Activer("cli");
+        TraceSupport.Site(a.Texte("client") ?? a.Texte("hote") ?? "127.0.0.1");
 
         Socket? socket = null;
         try

@@ -194,7 +194,8 @@ public static class ServiceWindows
     internal static int Executer(string programme, string arguments, Action<string> tracer, TimeSpan? delai = null)
     {
         var infos = new ProcessStartInfo(programme, arguments) { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
-        using var p = Process.Start(infos);
+        // Un outil Windows (sc.exe) : ailleurs, il ne se lance pas.
+        using var p = OperatingSystem.IsWindows() ? Process.Start(infos) : null;
         if (p == null)
         {
             tracer("impossible de lancer " + programme);

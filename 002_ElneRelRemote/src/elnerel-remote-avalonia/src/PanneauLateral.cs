@@ -493,7 +493,7 @@ public sealed class PanneauLateral : Window
         _compactPhoto.Content = Photos.Rond(premier.Nom, premier.Photo, 26);
         _compactNom.Text = _vue.CompactNom;
         _compactNature.Text = _vue.CompactNature;
-        _compactNature.Foreground = Couleur(_vue.CompactVoir ? 0xE0DED6 : 0x8CE6B0);
+        _compactNature.Foreground = Couleur(_vue.CompactVoir ? 0xE0DED6u : 0x8CE6B0u);
 
         foreach (var ligne in _vue.Lignes)
         {

@@ -317,7 +317,7 @@ public sealed class AideTelegram
         if (horsCarnet)
         {
             var global = _horsCarnet.Juger(adresse, maintenant);
-            if (global != DemandeTelegram.LimitesHorsCarnet.Verdict.Passe)
+            if (global != DemandeTelegram.LimitesHorsCarnet.Verdict.Envoyer)
             {
                 // La demande refusee ne compte pas dans les limites du PC.
                 _limites.Annuler(d.Id, groupe, maintenant);

@@ -27,13 +27,13 @@ public sealed class ModeConcentrateur
     readonly Comptes? _comptes;
     AideTelegram? _aideTelegram;
     readonly Lock _verrouMigrations = new();
-    readonly PlacesAccueil _places = new(maximumParAdresse: 32, maximumGlobal: 1024, simultanes: 4);
+    readonly PlacesAccueil _places = new(parAdresse: 32, total: 1024, garanties: 4);
     readonly int _portAnnuaire;
     readonly RelaisUdp? _relais;
     readonly ReserveSessions _reserve = new();
     readonly Inscriptions? _inscriptions;
     readonly Statistiques? _stats;
-    readonly LimitesAdresse _limites = new(echecsMax: 20, sessionsMax: 30, fenetreMinutes: 400);
+    readonly LimitesAdresse _limites = new(echecsMax: 20, nouveauxMax: 30, sessionsMax: 400);
     // Un site peut se presenter une reconnexion apres l'autre. On note, par site et equipement, si
     // c'est sa premiere annonce, pour l'annoncer une fois sur la console.
     readonly System.Collections.Concurrent.ConcurrentDictionary<string, byte> _sitesAnnonces = new();
@@ -161,7 +161,7 @@ public sealed class ModeConcentrateur
         var (erreur, demande) = _annuaire!.AccepterDemande(pc, qui, r.Chemin);
         if (demande == null) return Reponse.Echec(erreur!);
         var fait = "PC " + pc + " ajoute au carnet de l'entreprise " + demande.Entreprise + (string.IsNullOrWhiteSpace(r.Chemin) ? "" : ", dossier " + r.Chemin.Trim());
-        if (r.Action is "voir" or "controler" && _comptes!.ChangerAcces(demande.Par, new Comptes.Acces(demande.Entreprise, null, pc, r.Action == "voir")) == null)
+        if (r.Action is "voir" or "controler" && _comptes!.ChangerAcces(demande.Par, new Comptes.Acces(demande.Entreprise, null, pc, r.Action == "voir"), true) == null)
             fait += ", acces " + (r.Action == "voir" ? "voir" : "controler") + " pour " + demande.ParNom;
         _annuaire.Historiser($"{qui.Nom} : {fait} (demande de {demande.ParNom})", demande.Entreprise);
         Telegram.Avertir($"🖥️ {qui.Nom} : {fait} (demande de {demande.ParNom}, depuis {adresse})");
@@ -193,7 +193,7 @@ public sealed class ModeConcentrateur
 
     Reponse SuiteDemande(AnnuaireConcentrateur.ResultatDemande resultat, Comptes.Identite qui, string id, string? message, string adresse)
     {
-        var (erreur, titre) = resultat;
+        var (erreur, titre, _, _, _) = resultat;
         if (erreur != null) return Reponse.Echec(erreur);
         if (resultat.Proprietaire != null) return DemanderAcces(resultat, qui, id, message, adresse);
         _annuaire!.Historiser($"{qui.Nom} demande le PC {titre} (ID {id}) pour le carnet" + (string.IsNullOrWhiteSpace(message) ? "" : " : " + message.Trim()), qui.Entreprise);
@@ -210,7 +210,7 @@ public sealed class ModeConcentrateur
         var entete = $"{qui.Nom} <{qui.Login}> ({qui.Entreprise}) demande l'acces au PC {resultat.Titre} (ID {id})" + (string.IsNullOrWhiteSpace(message) ? "" : " : " + message.Trim());
         if (resultat.Acceptee)
         {
-            var erreurAcces = _comptes.ChangerAcces(qui.Login, new Comptes.Acces(proprietaire, null, resultat.Fiche, false)); // voir
+            var erreurAcces = _comptes.ChangerAcces(qui.Login, new Comptes.Acces(proprietaire, null, resultat.Fiche, false), true); // voir
             if (erreurAcces != null) return Reponse.Echec(erreurAcces);
             _annuaire!.Historiser(entete + " : accepte automatiquement", proprietaire);
             _annuaire.Historiser(entete + " : accepte automatiquement par " + nomProprietaire, qui.Entreprise);
@@ -232,7 +232,7 @@ public sealed class ModeConcentrateur
         string fait;
         if (r.Op == "pc-accepter")
         {
-            var erreurAcces = _comptes!.ChangerAcces(demande.Par, new Comptes.Acces(proprietaire, null, pc, r.Action == "voir"));
+            var erreurAcces = _comptes!.ChangerAcces(demande.Par, new Comptes.Acces(proprietaire, null, pc, r.Action == "voir"), true);
             if (erreurAcces != null) return Reponse.Echec(erreurAcces);
             fait = $"acces {(r.Action == "voir" ? "voir" : "controler")} au PC {pc} pour {demande.ParNom} ({demande.Entreprise})";
         }
@@ -540,7 +540,14 @@ public sealed class ModeConcentrateur
                 flux = new FluxRejoue(premier[0], flux);
             }
             else if (transport != null) throw new IOException("canal interieur obligatoire par le WebSocket");
+            // L'etat "ETAT" et l'annonce "ELNEREL" commencent par le meme octet : le second les departage.
+            var deux = new byte[2];
             if (premier[0] == (byte)'E' && _annuaire != null)
+            {
+                if (!await PompeTcp.LireExactementAsync(flux, deux, delai.Token)) throw new IOException("liaison fermee avant l'annonce");
+                flux = new FluxRejoue(deux[0], new FluxRejoue(deux[1], flux));
+            }
+            if (premier[0] == (byte)'E' && deux[1] == (byte)'T' && _annuaire != null)
             {
                 await _annuaire.RepondreEtatAsync(flux, delai.Token);
                 await flux.DisposeAsync();
@@ -811,8 +818,8 @@ public sealed class ModeConcentrateur
             {
                 await PompeTcp.RelayerAsync(fluxOutil, session.Tunnel,
                     m => _contexte.TracerService(service.Nom, m), jeton,
-                    aller: n => _contexte.Compteurs?.Aller(service.Nom, n),
-                    retour: n => _contexte.Compteurs?.Retour(service.Nom, n));
+                    compteurAller: n => _contexte.Compteurs?.Aller(service.Nom, n),
+                    compteurRetour: n => _contexte.Compteurs?.Retour(service.Nom, n));
             }
             finally { await fluxOutil.DisposeAsync(); }
         }

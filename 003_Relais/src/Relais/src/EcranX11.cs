@@ -78,6 +78,57 @@ internal sealed partial class EcranX11 : IDisposable
 
     public static EcranX11? Instance => Partage.Value;
 
+    /// Ouvre l'affichage de DISPLAY ; null avec la raison quand il n'y en a pas.
+    private static unsafe EcranX11? Ouvrir(out string raison)
+    {
+        var nom = Environment.GetEnvironmentVariable("DISPLAY");
+        try
+        {
+            XInitThreads();
+            XSetErrorHandler(&ErreurX);
+            DerniereErreur = 0;
+            // DISPLAY lu côté .NET : une valeur posée par le processus lui-même n'atteint pas getenv.
+            var chaine = string.IsNullOrEmpty(nom) ? 0 : Marshal.StringToCoTaskMemUTF8(nom);
+            var affichage = XOpenDisplay(chaine);
+            Marshal.FreeCoTaskMem(chaine);
+            if (affichage == 0)
+            {
+                raison = string.IsNullOrEmpty(nom)
+                    ? "aucun affichage X11 (DISPLAY vide)"
+                    : $"affichage X11 {nom} injoignable" + (DerniereErreur != 0 ? $" (erreur X {DerniereErreur})" : "");
+                return null;
+            }
+            raison = "";
+            return new EcranX11(affichage);
+        }
+        catch (Exception e) when (e is DllNotFoundException or EntryPointNotFoundException)
+        {
+            raison = "libX11 absente : " + e.Message;
+            return null;
+        }
+    }
+
+    /// Détache et libère l'image XShm en cours (sans effet s'il n'y en a pas).
+    private unsafe void LibererXShm()
+    {
+        if (_image == 0)
+            return;
+        if (_segment->Adresse != 0)
+        {
+            XShmDetach(_affichage, _segment);
+            XSync(_affichage, 0);
+            shmdt(_segment->Adresse);
+            _segment->Adresse = 0;
+        }
+        DetruireImage(_image);
+        _image = 0;
+        _tailleImage = default;
+    }
+
+    /// XDestroyImage est une macro : on appelle la fonction de destruction de l'image.
+    private static unsafe void DetruireImage(nint image)
+        => ((delegate* unmanaged<nint, int>)((XImage*)image)->Detruire)(image);
+
     public ZoneEcran Zone(int numero)
     {
         var moniteurs = Moniteurs();
@@ -359,6 +410,9 @@ internal sealed partial class EcranX11 : IDisposable
 
     [LibraryImport(X11)]
     private static partial nint XOpenDisplay(nint nom);
+
+    [LibraryImport(X11)]
+    private static unsafe partial nint XSetErrorHandler(delegate* unmanaged<nint, nint, int> gestionnaire);
 
     [LibraryImport(X11)]
     private static partial int XCloseDisplay(nint affichage);

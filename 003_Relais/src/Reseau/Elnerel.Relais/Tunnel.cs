@@ -465,6 +465,57 @@ public static partial class Tunnel
         return Encoding.UTF8.GetString(tampon, 0, lus).Trim();
     }
 
+    /// <summary>Suite d'une annonce signee : envoie le defi, lit la signature et la verifie avec la cle
+    /// publique annoncee. <c>null</c> si la cle ou la signature ne tient pas.</summary>
+    private static async Task<Annonce?> LireAnnonceSigneeAsync(Stream flux, string ligne, string[] champs, CancellationToken jeton)
+    {
+        // Site, service, udp, cle, inscription et ponctuel obligatoires ; capacites et marque facultatives.
+        if (champs.Length < 7)
+        {
+            return null;
+        }
+        byte[] spki;
+        using var cle = ECDsa.Create();
+        try
+        {
+            spki = Convert.FromBase64String(champs[4]);
+            ClePc.ImporterCanonique(cle, spki);
+        }
+        catch (Exception e) when (e is FormatException or CryptographicException)
+        {
+            return null;
+        }
+        var nonce = RandomNumberGenerator.GetBytes(32);
+        await flux.WriteAsync(Encoding.ASCII.GetBytes("DEFI " + Convert.ToBase64String(nonce) + "\n"), jeton).ConfigureAwait(false);
+        await flux.FlushAsync(jeton).ConfigureAwait(false);
+        var signature = await LireLigneAsync(flux, jeton).ConfigureAwait(false);
+        if (signature is null)
+        {
+            return null;
+        }
+        byte[] donnees = [.. EtiquetteAnnonce, .. nonce, .. Encoding.UTF8.GetBytes(ligne)];
+        try
+        {
+            if (!cle.VerifyData(donnees, Convert.FromBase64String(signature), HashAlgorithmName.SHA256))
+            {
+                return null;
+            }
+        }
+        catch (FormatException)
+        {
+            return null;
+        }
+        var capacites = champs.Length > 7 ? champs[7].Split(',') : [];
+        return new Annonce(
+            champs[1], champs[2], champs[3] == "udp",
+            AssistancePonctuelle.IdDe(spki),
+            Inscriptions.Normaliser(champs[5]),
+            champs[6] == "ponctuel",
+            champs[4],
+            capacites.Contains(SessionLimitee.Capacite),
+            champs.Length > 8 ? champs[8] : null);
+    }
+
     /// <summary>Lit l'annonce et vérifie son scellement. Sans cle attendue, le scellement
     /// n'est pas vérifié.</summary>
     public static async Task<Annonce?> LireAnnonceAsync(Stream flux, string? cle, CancellationToken jeton)

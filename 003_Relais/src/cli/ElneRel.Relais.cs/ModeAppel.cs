@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.Net.Security;
 using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
-using ElneRel.Relais.Interface;
 
 namespace ElneRel.Relais;
 
@@ -61,7 +60,7 @@ public sealed partial class ModeAppel
             _inscription = Inscriptions.CodePoste(config.TexteOuNull("inscription"));
             _ponctuel = config.Drapeau("ponctuel") && _inscription == null;
             if (Environment.GetEnvironmentVariable("ELNEREL_AGENT_SYSTEME") is null)
-                AssistancePonctuelle.NouveauCode(forcer: false);
+                AssistancePonctuelle.NouveauCode(revoquer: false);
         }
     }
 
@@ -320,6 +319,183 @@ public sealed partial class ModeAppel
     private static string Duree(TimeSpan t) => t.TotalSeconds < 90
         ? $"{Math.Ceiling(t.TotalSeconds)} s"
         : $"{Math.Ceiling(t.TotalMinutes)} min";
+
+    /// <summary>Tient une session prete pour ce service : appelle le poste, s'annonce, attend le signal
+    /// d'ouverture, confie la session a l'equipement (ou a la console) et rappelle aussitot, pour que la
+    /// reserve du poste reste pleine. Une ligne tombee est rappelee apres une pause.</summary>
+    private async Task TenirUneSessionAsync(Service service, CancellationToken jeton)
+    {
+        var pause = 0;
+        while (!jeton.IsCancellationRequested)
+        {
+            var debut = Environment.TickCount64;
+            var voie = _tls && !string.IsNullOrWhiteSpace(_empreinte) ? Tunnel.Voie : default(Tunnel.Voies);
+            Socket? canal = null;
+            Stream? flux = null;
+            try
+            {
+                (canal, flux, _) = await Tunnel.OuvrirVoieAsync(voie, _hoteVers, _portVers, _tls, _empreinte,
+                    m => _contexte.TracerService(service.Nom, m), jeton);
+                await AnnoncerSessionAsync(service, flux, jeton);
+                Tunnel.VoieReussie();
+                if (voie != default(Tunnel.Voies)) MemoireVoie.Noter(voie);
+                AnnoncerPret();
+                var (limite, admin) = await AttendreSignalAsync(flux, jeton);
+                _contexte.TracerService(service.Nom, "session ouverte par le poste de maintenance");
+                // La session part vers l'equipement ; la boucle rappelle pour en tenir une autre prete.
+                var (canalSession, fluxSession) = (canal, flux);
+                (canal, flux) = (null, null);
+                _ = Task.Run(() => ServirSessionAsync(service, canalSession, fluxSession, limite, admin, jeton), CancellationToken.None);
+                pause = 0;
+            }
+            catch (OperationCanceledException) when (jeton.IsCancellationRequested)
+            {
+                break;
+            }
+            catch (Exception e)
+            {
+                if (flux != null) await flux.DisposeAsync();
+                PompeTcp.Fermer(canal);
+                var attente = TimeSpan.Zero;
+                if (e is Tunnel.EmpreinteRefuseeException refus)
+                    (attente, _) = Tunnel.PauseApresRefus(refus.Empreinte, Environment.TickCount64);
+                else if (!PompeTcp.EstFinNormale(e) && Tunnel.VoieEchouee())
+                    _contexte.TracerService(service.Nom, $"voie suivante : {Tunnel.Voie}");
+                AnnoncerEchec(service, e);
+                pause = PauseApresFermeture(pause, Environment.TickCount64 - debut);
+                var delai = attente > TimeSpan.Zero ? attente : TimeSpan.FromMilliseconds(pause);
+                _contexte.TracerService(service.Nom, $"nouvel appel dans {Duree(delai)}");
+                try
+                {
+                    await Task.Delay(delai, jeton);
+                }
+                catch (OperationCanceledException)
+                {
+                    break;
+                }
+            }
+        }
+    }
+
+    /// <summary>Annonce la session : signee par la cle du PC pour sa console, sinon l'annonce simple,
+    /// scellee par le mot de passe quand il y en a un.</summary>
+    private async Task AnnoncerSessionAsync(Service service, Stream flux, CancellationToken jeton)
+    {
+        if (service.EstConsole && _id is not null)
+        {
+            using var cle = ChiffrementBout.CleClient();
+            var marque = ChiffrementBout.MarqueAnnonce();
+            var verdict = await Tunnel.AnnoncerSigneAsync(flux, _site, service.Nom, service.Udp, cle, _inscription,
+                _ponctuel, jeton, SessionLimitee.Capacite, marque);
+            var (statut, appartenance) = Tunnel.LireVerdict(verdict);
+            Appartenance = appartenance;
+            if (marque is not null && statut == "acceptee") ChiffrementBout.MigrationTranchee(marque, true);
+            return;
+        }
+        await Tunnel.AnnoncerAsync(flux, _site, service.Nom, service.Udp, _cle, jeton);
+    }
+
+    /// <summary>Attend le signal d'ouverture du poste : 0 pour une session, 3 precede des reglages
+    /// d'accord imposes, 2 suivi de l'en-tete d'une session limitee.</summary>
+    private static async Task<((string Id, DateTime FinBillet)? Limite, DateTime? Admin)> AttendreSignalAsync(Stream flux, CancellationToken jeton)
+    {
+        var signal = new byte[1];
+        while (true)
+        {
+            if (!await PompeTcp.LireExactementAsync(flux, signal, jeton))
+                throw new IOException("liaison fermee par le poste avant l'ouverture de la session");
+            switch (signal[0])
+            {
+                case 0:
+                    return (null, null);
+                case 3:
+                    var reglages = await SessionLimitee.LireLigneAsync(flux, jeton);
+                    if (reglages is not null && EtatPc.LireEnTeteReglages(reglages) is { } accord && RegleAccord.Pc.Appliquer(accord))
+                        EtatPc.Annoncer();
+                    break;
+                case SessionLimitee.ReveilLimite:
+                    var entete = await SessionLimitee.LireLigneAsync(flux, jeton);
+                    return (SessionLimitee.LireEnTete(entete)
+                            ?? throw new IOException("en-tete de session limitee illisible"),
+                        SessionLimitee.LireAdminEnTete(entete));
+                default:
+                    throw new IOException($"signal d'ouverture inconnu ({signal[0]})");
+            }
+        }
+    }
+
+    /// <summary>Sert une session ouverte : la console du PC, ou l'equipement en TCP ou en UDP.</summary>
+    private async Task ServirSessionAsync(Service service, Socket? canal, Stream flux, (string Id, DateTime FinBillet)? limite,
+        DateTime? admin, CancellationToken jeton)
+    {
+        try
+        {
+            if (service.EstConsole && _console is not null && limite is { } l && GardienLimite.Courant is { } gardien)
+            {
+                // Session limitee : l'octroi d'administration atteste par le poste est pose, et la
+                // session tombe avec son billet.
+                gardien.PoserAdmin(l.Id, admin);
+                var (coupure, liaison) = gardien.Entrer(l.Id, l.FinBillet);
+                using (liaison)
+                using (var fin = CancellationTokenSource.CreateLinkedTokenSource(jeton, coupure))
+                    await new ConsoleServeur(_console, _contexte.Affichage).ServirAsync(flux, fin.Token, limite: true);
+            }
+            else if (service.EstConsole && _console is not null)
+                await new ConsoleServeur(_console, _contexte.Affichage).ServirAsync(flux, jeton, limite is not null);
+            else if (service.Udp)
+                await RelayerUdpAsync(service, flux, jeton);
+            else
+            {
+                var (hoteCible, portCible) = service.SeparerCible();
+                using var versCible = Contexte.ConnexionTcp();
+                await RelayerTcpAsync(service, flux, versCible, hoteCible, portCible, jeton);
+            }
+        }
+        catch (Exception e) when (e is not OutOfMemoryException)
+        {
+            _contexte.TracerService(service.Nom, $"session interrompue, {e.Message}");
+        }
+        finally
+        {
+            await flux.DisposeAsync();
+            PompeTcp.Fermer(canal);
+        }
+    }
+
+    /// <summary>Relaie les datagrammes du tunnel vers l'equipement UDP, et ses reponses en retour.</summary>
+    private async Task RelayerUdpAsync(Service service, Stream tunnel, CancellationToken jeton)
+    {
+        var (hoteCible, portCible) = service.SeparerCible();
+        using var versCible = new UdpClient();
+        versCible.Connect(hoteCible, portCible);
+        using var fin = CancellationTokenSource.CreateLinkedTokenSource(jeton);
+        var retour = Task.Run(async () =>
+        {
+            try
+            {
+                while (!fin.IsCancellationRequested)
+                {
+                    var recu = await versCible.ReceiveAsync(fin.Token);
+                    await PompeUdp.EcrireDatagrammeAsync(tunnel, recu.Buffer, fin.Token);
+                    _contexte.Compteurs?.Retour(service.Nom, recu.Buffer.Length);
+                }
+            }
+            catch (Exception e) when (e is OperationCanceledException or SocketException || PompeTcp.EstFinNormale(e)) { }
+        }, CancellationToken.None);
+        try
+        {
+            while (await PompeUdp.LireDatagrammeAsync(tunnel, jeton) is { } datagramme)
+            {
+                await versCible.SendAsync(datagramme, jeton);
+                _contexte.Compteurs?.Aller(service.Nom, datagramme.Length);
+            }
+        }
+        finally
+        {
+            await fin.CancelAsync();
+            await retour;
+        }
+    }
 
     private async Task RelayerTcpAsync(Service service, Stream tunnel, Socket versCible, string hoteCible, int portCible, CancellationToken jeton)
     {

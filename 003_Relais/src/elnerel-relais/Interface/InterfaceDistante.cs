@@ -42,7 +42,7 @@ public sealed class InterfaceDistante
     public bool ArreterEcranNoir() => Envoyer(new() { T = "ecran-noir-arreter" });
     public bool LeverRefus() => Envoyer(new() { T = "lever-refus" });
     private bool Envoyer(CanalInterface.Ligne ligne) =>
-        CanalInterface.Refus(ligne, client: true) is null && (_sortie?.Writer.TryWrite(CanalInterface.Ecrire(ligne)) ?? false);
+        CanalInterface.Refus(ligne, versAgent: true) is null && (_sortie?.Writer.TryWrite(CanalInterface.Ecrire(ligne)) ?? false);
 
     /// <summary>Reste écouté sur l'agent : une coupure n'est pas une fin (l'agent peut revenir), un refus si.</summary>
     public async Task TournerAsync(CancellationToken jeton)
@@ -75,7 +75,7 @@ public sealed class InterfaceDistante
         var sortie = Channel.CreateBounded<string>(new BoundedChannelOptions(256)
         { SingleReader = true, FullMode = BoundedChannelFullMode.DropWrite });
         _sortie = sortie;                               // mis en ligne : ligne JSON par ligne JSON, vers l'agent
-        sortie.Writer.TryWrite(CanalInterface.Ecrire(new() { T = "bonjour", V = 1 }));
+        sortie.Writer.TryWrite(CanalInterface.Ecrire(new CanalInterface.Ligne { T = "bonjour", V = 1 }));
         var ecrire = Task.Run(async () =>
         {
             try
@@ -95,7 +95,7 @@ public sealed class InterfaceDistante
         {
             var bruts = await TubeService.LireLigneAsync(tube, 1 << 20, fin.Token).ConfigureAwait(false);
             if (bruts is null) return null;              // l'agent s'en va : on laissera reconnecter
-            var l = CanalInterface.Lire(bruts, ligneDuClient: false);
+            var l = CanalInterface.Lire(bruts, versAgent: false);
             if (l is null) continue;
             if (l.T == "refus") return l.Texte ?? "refuse par l'agent";
             if (l.T == "bonjour" && !Connectee) { Connectee = true; ConnexionChange?.Invoke(true); }

@@ -216,7 +216,7 @@ public static class SessionLimitee
     {
         bool permis = r.Op switch
         {
-            "ls" or "stat" => Decider(r.Chemin ?? ".") != PerimetreSupport.Acces.Refuse,
+            "ls" or "stat" => Decider(r.Chemin ?? ".") != PerimetreSupport.Acces.Interdit,
             "get" => Decider(r.Chemin) == PerimetreSupport.Acces.Permis,
             "rm" or "put" or "mkdir" => PerimetreSupport.Modifiable(r.Chemin ?? "", racines, estLien),
             "mv" => PerimetreSupport.Modifiable(r.Chemin ?? "", racines, estLien)

@@ -141,11 +141,11 @@ public sealed partial class AnnuaireConcentrateur
         var liste = _vus
             .Where(v => qui == null || Visible(v.Key, v.Value, qui))
             .Select(v => new FicheClient(v.Key, null, v.Value.Dossier, null, // carnet : jamais de nom du PC
-                _cle.TryGetValue(v.Key, out var cle) && afz.Nombre(cle) > 0,
+                _cle.TryGetValue(v.Key, out var cle) && _reserve.Nombre(cle) > 0,
                 v.Value.Dernier.ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture),
                 EntrepriseDe(v.Value), v.Value.Id, v.Value.Machine, null, null,
-                EstBloquee: false, v.Value.Demande is not {} dp ? null : ObjectiveJson(new { demande_formulee = dp.Par }), null, null,
-                v.Value.Demande is not {} d0 ? null : ObjectiveJson(new { demande_formulee = d0.Par }))
+                EstBloquee: false, v.Value.Demande is not {} dp ? null : Comptes.Json(new { demande_formulee = dp.Par }), null, null,
+                v.Value.Demande is not {} d0 ? null : Comptes.Json(new { demande_formulee = d0.Par }))
                 { Occupe = OccupeDe(v.Value), Libere = v.Value.Libere })
             .OrderBy(f => f.Entreprise)
             .ThenBy(f => f.Dossier, StringComparer.OrdinalIgnoreCase)
@@ -162,7 +162,7 @@ public sealed partial class AnnuaireConcentrateur
                     && DateTime.UtcNow - t <= ParIdRecent
                     && !nomsDuCarnet.Contains(fich)
                     && _vus.TryGetValue(fich, out var vu))
-                    liste.Add(new FicheClient(fich, null, DossierParId, null, _cle.TryGetValue(fich, out var cle) && afz.Nombre(cle) > 0,
+                    liste.Add(new FicheClient(fich, null, DossierParId, null, _cle.TryGetValue(fich, out var cle) && _reserve.Nombre(cle) > 0,
                         vu.Dernier.ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture),
                         EntrepriseDe(vu), vu.Id, vu.Machine, null, null) { Occupe = OccupeDe(vu), Libere = vu.Libere });
             }

@@ -54,7 +54,7 @@ public sealed class Avatars(string fichierComptes)
 
     // L'avatar d'un compte est visible de son titulaire, d'un super utilisateur, de la maison,
     // de sa propre entreprise et des entreprises liees par un acces.
-    public static bool Visible(Identite qui, Compte compte)
+    public static bool Visible(Comptes.Identite qui, Compte compte)
         => Meme(qui.Login, compte.Login)
         || qui.Super
         || Meme(qui.Entreprise, "valtavio")
@@ -110,7 +110,7 @@ public sealed class Avatars(string fichierComptes)
     }
 
     public static byte[]? Normaliser(byte[] png)
-        => ImagePng.Lire(png, CoteMax) is { } image ? ImagePng.Ecrire(image.Largeur, image.Hauteur, image.Pixels) : null;
+        => ImagePng.Lire(png, CoteMax) is { } image ? ImagePng.Ecrire(image.largeur, image.hauteur, image.rgba) : null;
 
     // SHA-256 de l'image en hexadecimal, utilise comme jeton et comme nom de fichier.
     public static string EmpreinteDe(byte[] png) => Convert.ToHexString(SHA256.HashData(png));

@@ -158,10 +158,10 @@ public sealed partial class AnnuaireConcentrateur
     private void Enregistrer()
     {
         _ecrit = DateTime.UtcNow;
-        try { Stockage.Courant.EcrireDictionnaire("annuaire", aga, _vus); }
+        try { Stockage.Courant.EcrireDictionnaire("annuaire", _fichier, _vus); }
         catch (Exception e) when (e is IOException or Microsoft.EntityFrameworkCore.DbUpdateException or InvalidOperationException)
         {
-            agb("annuaire non enregistre : " + e.Message);
+            _tracer("annuaire non enregistre : " + e.Message);
         }
     }
 
@@ -202,7 +202,7 @@ public sealed partial class AnnuaireConcentrateur
             {
                 int coupees = Limitees.Couper(pc);
                 finis++;
-                agb($"session limitee {pc[..8]}... finie : {coupees} liaison(s) coupee(s)");
+                _tracer($"session limitee {pc[..8]}... finie : {coupees} liaison(s) coupee(s)");
                 Historiser($"session sans code d'authentification terminee (8 h sans activite, ou fermee) : {coupees} liaison(s) coupee(s)", "valtavio");
             }
         }
@@ -246,7 +246,7 @@ public sealed partial class AnnuaireConcentrateur
     public int Connectes()
     {
         lock (_verrou)
-            return _cle.Count(c => afz.Nombre(c.Value) > 0);
+            return _cle.Count(c => _reserve.Nombre(c.Value) > 0);
     }
 
     /// <summary>PC en attente d'être rangés, un par ligne, plus anciens
@@ -272,7 +272,7 @@ public sealed partial class AnnuaireConcentrateur
                     v.Value.Machine,
                     v.Value.Premier,
                     v.Value.Dernier,
-                    _cle.TryGetValue(v.Key, out string? c) && afz.Nombre(c) > 0,
+                    _cle.TryGetValue(v.Key, out string? c) && _reserve.Nombre(c) > 0,
                     null,
                     true,
                     false,
@@ -450,7 +450,7 @@ public sealed partial class AnnuaireConcentrateur
             }
             else
             {
-                Vu modifie = vu with { Nom = age(r.Commande), Dossier = age(r.Dossier), Notes = age(r.Arguments) };
+                Vu modifie = vu with { Nom = Nettoyer(r.Commande), Dossier = Nettoyer(r.Dossier), Notes = Nettoyer(r.Arguments) };
                 _vus[r.Texte] = modifie;
                 var changements = new List<string>();
                 

@@ -39,8 +39,20 @@ public sealed partial class DecodeurFfmpeg : IDecodeurVideo, IDisposable
         public int Taille;
     }
 
-    private sealed class Ffmpeg
+    private sealed unsafe class Ffmpeg
     {
+        public required delegate* unmanaged<int, nint> TrouverDecodeur;
+        public required delegate* unmanaged<nint*, nint> Parcourir;
+        public required delegate* unmanaged<nint, int> EstDecodeur;
+        public required delegate* unmanaged<nint, nint> AllouerContexte;
+        public required delegate* unmanaged<nint, nint, nint, int> OuvrirContexte;
+        public required delegate* unmanaged<nint*, void> LibererContexte;
+        public required delegate* unmanaged<nint> AllouerImage;
+        public required delegate* unmanaged<nint*, void> LibererImage;
+        public required delegate* unmanaged<nint> AllouerPaquet;
+        public required delegate* unmanaged<nint*, void> LibererPaquet;
+        public required delegate* unmanaged<nint, nint, int> EnvoyerPaquet;
+        public required delegate* unmanaged<nint, nint, int> RecevoirImage;
     }
 
     private nint _contexte;
