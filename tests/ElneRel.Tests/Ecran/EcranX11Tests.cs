@@ -5,8 +5,8 @@ using ElneRel.Relais;
 
 namespace ElneRel.Tests.Ecran;
 
-/// <summary>Un serveur Xvfb (320×200, 24 bits) lancé pour la classe ; DISPLAY pointe dessus avant
-/// le premier accès à <see cref="EcranX11.Instance"/>.</summary>
+/// <summary>Un serveur Xvfb (320×200, 24 bits) lancé pour la collection <see cref="AffichageX"/> ; DISPLAY
+/// pointe dessus avant le premier accès à <see cref="EcranX11.Instance"/>.</summary>
 public sealed class ServeurXvfb : IDisposable
 {
     public const int Largeur = 320, Hauteur = 200;
@@ -108,7 +108,8 @@ public sealed class AvecXAttribute : FactAttribute
 
 /// <summary>La capture de l'écran X11 en tuiles PNG à travers EcranLinux, la vue partielle, le flux
 /// vidéo (H.264 quand un codeur est là, les tuiles sinon) et la saisie XTest.</summary>
-public sealed class EcranX11Tests(ServeurXvfb x) : IClassFixture<ServeurXvfb>
+[Collection(AffichageX.Nom)]
+public sealed class EcranX11Tests(ServeurXvfb x)
 {
     private const int Cote = 128;
 

@@ -26,7 +26,7 @@ public sealed partial class ConsoleServeur
             var ecran = _linux ??= new EcranLinux();
             if (r.ImageCle) ecran.DemanderCle();
             return ecran.CapturerAsync(_vueDonnee ? r with { Vue = _vue } : r,
-                r.ModeImage is { } mode && mode.StartsWith("tuiles-", StringComparison.Ordinal));
+                r.ModeImage is { } mode && mode.StartsWith("tuiles-h264", StringComparison.Ordinal));
         }
 
         public void Dispose()
