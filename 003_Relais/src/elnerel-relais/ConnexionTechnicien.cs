@@ -14,15 +14,22 @@ public static class ConnexionTechnicien
     /// <summary>Port du concentrateur quand l'adresse des réglages n'en donne pas.</summary>
     private const int PortParDefaut = 7010;
 
-    /// <summary>La session retenue sur ce poste : le login du technicien, son jeton, et si c'est
-    /// une session limitée au support par ID et code (connexion sans code d'authentification).</summary>
-    private sealed record Session(string Technicien, string Jeton, bool Limitee = false);
+    /// <summary>La session retenue sur ce poste : le nom du technicien, son jeton, si c'est
+    /// une session limitée au support par ID et code (connexion sans code d'authentification),
+    /// l'e-mail du compte et si c'est une session courte (ni retenue ni machine de confiance).</summary>
+    private sealed record Session(string Technicien, string Jeton, bool Limitee = false, string? Compte = null, bool Courte = false);
 
     /// <summary>Le fichier de la session retenue, à côté des réglages.</summary>
     private static string FichierSession => Path.Combine(DossierDonnees, "session-technicien.json");
 
     /// <summary>La clé de la machine du technicien, déposée à la connexion.</summary>
     private static string FichierCleMachine => Path.Combine(DossierDonnees, "cle-machine.pem");
+
+    /// <summary>Les secrets de machine de confiance reçus du serveur, par e-mail de compte.</summary>
+    private static string FichierConfiance => Path.Combine(DossierDonnees, "machines-confiance.json");
+
+    /// <summary>Le dernier e-mail qui s'est connecté sur ce poste.</summary>
+    private static string FichierDernierEmail => Path.Combine(DossierDonnees, "dernier-email.txt");
 
     /// <summary>Vrai quand ce poste a des réglages de serveur.</summary>
     public static bool Configuree => ReglagesSupport.Lire() is { Adresse.Length: > 0 };
@@ -31,8 +38,24 @@ public static class ConnexionTechnicien
     public static int Port => ReglagesSupport.Lire() is { Adresse.Length: > 0 } r
         ? Contexte.SeparerHotePort(r.Adresse, PortParDefaut).Port : PortParDefaut;
 
-    /// <summary>Le login du technicien de la session retenue ; null sans session.</summary>
+    /// <summary>Le nom du technicien de la session retenue (celui que rend le serveur) ; null sans session.</summary>
     public static string? Technicien => LireSession()?.Technicien;
+
+    /// <summary>L'e-mail du compte de la session retenue ; null sans session.</summary>
+    public static string? Compte => LireSession()?.Compte;
+
+    /// <summary>Le dernier e-mail connecté sur ce poste (gardé après la déconnexion) ; null sans lui.</summary>
+    public static string? DernierEmail
+    {
+        get
+        {
+            try { return File.ReadAllText(FichierDernierEmail).Trim() is { Length: > 0 } email ? email : null; }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return null; }
+        }
+    }
+
+    /// <summary>Vrai quand la session retenue est courte : ni « retenir », ni machine de confiance.</summary>
+    public static bool SessionCourte => LireSession()?.Courte == true;
 
     /// <summary>Vrai quand la session retenue est limitée au support par ID et code.</summary>
     public static bool SessionLimiteeActive => LireSession()?.Limitee == true;
@@ -48,6 +71,180 @@ public static class ConnexionTechnicien
     {
         try { return JsonSerializer.Deserialize<Session>(File.ReadAllText(FichierSession)); }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or JsonException) { return null; }
+    }
+
+    /// <summary>Vrai quand ce poste est machine de confiance pour <paramref name="email"/> :
+    /// la connexion se passe alors du code de l'application d'authentification.</summary>
+    public static bool MachineDeConfiance(string email) => LireConfiance().ContainsKey(email.Trim().ToLowerInvariant());
+
+    private static Dictionary<string, string> LireConfiance()
+    {
+        try { return JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(FichierConfiance)) ?? []; }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException or JsonException) { return []; }
+    }
+
+    /// <summary>Connexion par e-mail, mot de passe et code de l'application d'authentification
+    /// (vide depuis une machine de confiance). Avec <paramref name="retenir"/>, ce poste devient
+    /// machine de confiance. Rend le nom du technicien ; un code manquant donne
+    /// <see cref="CodeDemandeException"/>, un refus une exception avec le message du serveur.</summary>
+    public static async Task<string> ConnecterAsync(string email, string motDePasse, string code, bool retenir, CancellationToken jeton = default)
+    {
+        email = email.Trim();
+        var confiance = LireConfiance();
+        confiance.TryGetValue(email.ToLowerInvariant(), out var secret);
+        var reponse = await DemanderAsync(new Requete
+        {
+            Op = "connexion", Texte = email, Arguments = motDePasse, Commande = code,
+            Session = secret, Vers = Environment.MachineName, Action = retenir ? "retenir" : null,
+            Chemin = ClePubliqueMachine(),
+        }, jeton).ConfigureAwait(false);
+        if (!reponse.Ok)
+        {
+            if (code.Length == 0 && reponse.Erreur?.StartsWith("code de l'application d'authentification demande", StringComparison.Ordinal) == true)
+                throw new CodeDemandeException();
+            throw new InvalidOperationException(reponse.Erreur ?? "connexion refusee par le serveur");
+        }
+        if (reponse.Contenu is { } machine)
+        {
+            confiance[email.ToLowerInvariant()] = machine;
+            Ecrire(FichierConfiance, JsonSerializer.Serialize(confiance));
+        }
+        Retenir(new Session(reponse.Executable ?? email, reponse.SortieStandard ?? "", false, email, !(code.Length == 0 && secret is not null) && !retenir));
+        return reponse.Executable ?? email;
+    }
+
+    /// <summary>Connexion sans code d'authentification : une session limitée au support par ID
+    /// et code. Rend le nom du technicien ; un refus donne une exception avec le message du serveur.</summary>
+    public static async Task<string> ConnecterSansCodeAsync(string email, string motDePasse, CancellationToken jeton)
+    {
+        email = email.Trim();
+        var reponse = await DemanderAsync(new Requete
+        {
+            Op = "connexion", Action = "limite", Texte = email, Arguments = motDePasse,
+            Vers = Environment.MachineName, Chemin = ClePubliqueMachine(),
+        }, jeton).ConfigureAwait(false);
+        if (!reponse.Ok) throw new InvalidOperationException(reponse.Erreur ?? "connexion refusee par le serveur");
+        Retenir(new Session(reponse.Executable ?? email, reponse.SortieStandard ?? "", true, email, true));
+        return reponse.Executable ?? email;
+    }
+
+    /// <summary>Oublie la session de ce poste ; sans <paramref name="conserverIdentite"/>,
+    /// oublie aussi le dernier e-mail connecté.</summary>
+    public static void Deconnecter(bool conserverIdentite = true)
+    {
+        File.Delete(FichierSession);
+        if (!conserverIdentite) File.Delete(FichierDernierEmail);
+        FinSession = RegleReprise.FinSession.Deconnexion;
+    }
+
+    /// <summary>Déconnexion demandée par le technicien : le serveur ferme la session et révoque
+    /// les reconnexions par ID sans code, puis ce poste l'oublie. Rend un avertissement quand
+    /// le serveur n'a pas pu être prévenu, null sinon.</summary>
+    public static async Task<string?> DeconnecterExpliciteAsync()
+    {
+        string? avertissement = null;
+        if (LireSession() is not null && Configuree)
+        {
+            try
+            {
+                var reponse = await CommanderAsync(new Requete { Op = "deconnexion", Action = "explicite" }, CancellationToken.None).ConfigureAwait(false);
+                if (!reponse.Ok) avertissement = "Déconnecté sur ce poste ; le serveur a répondu : " + reponse.Erreur;
+            }
+            catch (Exception e) when (e is IOException or SocketException or InvalidOperationException or System.Security.Authentication.AuthenticationException)
+            {
+                avertissement = "Déconnecté sur ce poste, mais le serveur n'a pas pu être prévenu (" + e.Message + ") : les reconnexions par ID sans code restent permises jusqu'à leur fin.";
+            }
+        }
+        Deconnecter();
+        return avertissement;
+    }
+
+    /// <summary>Une nouvelle clé pour l'application d'authentification (base32), à donner avec une demande de compte.</summary>
+    public static string NouveauSecret() => Comptes.Base32(RandomNumberGenerator.GetBytes(20));
+
+    /// <summary>Demande un compte au serveur : l'administrateur l'accepte ou la refuse. Rend la réponse
+    /// du serveur ; un refus donne une exception avec son message.</summary>
+    public static async Task<string> DemanderCompteAsync(string email, string nom, string entreprise, string motDePasse,
+        string code, string message, string secret, CancellationToken jeton)
+    {
+        var reponse = await DemanderAsync(new Requete
+        {
+            Op = "compte-demander", Texte = email, Commande = nom, Chemin = entreprise, Dossier = message,
+            Arguments = motDePasse, Session = secret, Vers = code,
+        }, jeton).ConfigureAwait(false);
+        return reponse.Ok ? reponse.SortieStandard ?? "" : throw new InvalidOperationException(reponse.Erreur ?? "demande refusee par le serveur");
+    }
+
+    /// <summary>Un PC rejoint récemment par son ID et son code, que le technicien peut rouvrir sans
+    /// redemander le code jusqu'à <see cref="Fin"/>.</summary>
+    public sealed record RecentCode(string Id, string Nom, DateTime Fin, DateTime? Occupe = null, DateTime? Libere = null);
+
+    /// <summary>Les PC rejoints récemment par ID et code ; aucun sans session ou quand le serveur refuse.</summary>
+    public static async Task<IReadOnlyList<RecentCode>> RecentsCodeAsync(CancellationToken jeton)
+    {
+        if (LireSession() is null || !Configuree) return [];
+        var reponse = await CommanderAsync(new Requete { Op = "recents-code" }, jeton).ConfigureAwait(false);
+        return reponse.Ok && reponse.SortieStandard is { } json ? JsonSerializer.Deserialize<List<RecentCode>>(json) ?? [] : [];
+    }
+
+    /// <summary>Change le nom affiché du technicien ; rend le nom retenu par le serveur, un refus
+    /// donne une exception avec son message.</summary>
+    public static async Task<string> RenommerAsync(string nom, CancellationToken jeton)
+    {
+        var reponse = await CommanderAsync(new Requete { Op = "mon-nom", Commande = nom }, jeton).ConfigureAwait(false);
+        if (!reponse.Ok) throw new InvalidOperationException(reponse.Erreur ?? "nom refuse par le serveur");
+        var nouveau = reponse.Executable ?? nom.Trim();
+        if (LireSession() is { } session) Ecrire(FichierSession, JsonSerializer.Serialize(session with { Technicien = nouveau }));
+        return nouveau;
+    }
+
+    /// <summary>Une commande sur la session retenue, sa réponse.</summary>
+    private static async Task<Reponse> CommanderAsync(Requete commande, CancellationToken jeton)
+    {
+        var (socket, flux) = await OuvrirAsync(jeton).ConfigureAwait(false);
+        using (socket)
+        await using (flux)
+        {
+            await ConsoleProtocole.EcrireRequeteAsync(flux, commande, jeton).ConfigureAwait(false);
+            return await ConsoleProtocole.LireReponseAsync(flux, jeton).ConfigureAwait(false);
+        }
+    }
+
+    /// <summary>Une requête de connexion au concentrateur des réglages, sa réponse.</summary>
+    private static async Task<Reponse> DemanderAsync(Requete requete, CancellationToken jeton)
+    {
+        var reglages = ReglagesSupport.Lire() ?? throw new InvalidOperationException($"pas de serveur configure ({FichierReglages})");
+        var (hote, port) = Contexte.SeparerHotePort(reglages.Adresse, PortParDefaut);
+        using var socket = await ConsoleClient.ConnecterAsync(hote, port, jeton).ConfigureAwait(false);
+        await using var flux = await Tunnel.ConnecterAsync(socket, hote, true, reglages.Cle, _ => { }, jeton).ConfigureAwait(false);
+        await ConsoleProtocole.EcrireRequeteAsync(flux, requete, jeton).ConfigureAwait(false);
+        return await ConsoleProtocole.LireReponseAsync(flux, jeton).ConfigureAwait(false);
+    }
+
+    /// <summary>Retient la session sur ce poste, et l'e-mail de son compte.</summary>
+    private static void Retenir(Session session)
+    {
+        Ecrire(FichierSession, JsonSerializer.Serialize(session));
+        if (session.Compte is { } email) Ecrire(FichierDernierEmail, email);
+        FinSession = RegleReprise.FinSession.Aucune;
+    }
+
+    private static void Ecrire(string fichier, string contenu)
+    {
+        Directory.CreateDirectory(DossierDonnees);
+        File.WriteAllText(fichier, contenu);
+    }
+
+    /// <summary>La clé publique (SPKI, base64) de la machine du technicien, créée à la première connexion.</summary>
+    private static string ClePubliqueMachine()
+    {
+        if (!File.Exists(FichierCleMachine))
+        {
+            using var nouvelle = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+            Ecrire(FichierCleMachine, nouvelle.ExportPkcs8PrivateKeyPem());
+        }
+        using var cle = CleMachine();
+        return Convert.ToBase64String(cle.ExportSubjectPublicKeyInfo());
     }
 
     /// <summary>Une liaison au concentrateur, la session déjà présentée : prête pour une commande.</summary>

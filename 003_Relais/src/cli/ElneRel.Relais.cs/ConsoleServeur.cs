@@ -28,6 +28,8 @@ public sealed partial class ConsoleServeur(ConsoleOptions options, IAffichage? a
         public string? Avatar { get; } = avatar;
         public bool Voir { get; } = voir;
         public bool Limite { get; } = limite;
+        /// <summary>Le technicien attesté pour une liaison par code : le concentrateur lui compte ses codes faux.</summary>
+        public string? Login { get; init; }
         /// <summary>Le code d'assistance attend d'être donné (chiffrer-code).</summary>
         public bool CodeAttendu { get; set; }
         /// <summary>La garde du code accepté, tenue tant que la session vit.</summary>
@@ -61,12 +63,13 @@ public sealed partial class ConsoleServeur(ConsoleOptions options, IAffichage? a
                     Reponse.Echec("chiffrement de bout en bout exige : mettre a jour ElneRel"), jeton).ConfigureAwait(false);
                 return;
             }
-            var (f, machine, voir, attestation, _) = await ChiffrementBout.AccepterAsync(flux, premiere, jeton)
+            var (f, machine, voir, attestation, codeServe) = await ChiffrementBout.AccepterAsync(flux, premiere, jeton)
                 .ConfigureAwait(false);
             chiffre = f;
             session = new Session(machine, voir, limite, attestation?.Avatar)
             {
                 CodeAttendu = premiere.Op == "chiffrer-code",
+                Login = codeServe?.Login,
             };
         }
         catch (Exception e) when (e is InvalidOperationException or IOException or FormatException
@@ -241,6 +244,8 @@ public sealed partial class ConsoleServeur(ConsoleOptions options, IAffichage? a
         if (refus is not null)
         {
             Noter($"{session.Machine} : code refuse ({refus})");
+            if (refus.StartsWith("code faux", StringComparison.Ordinal) && session.Login is { } login)
+                CodeFaux.Signaler(login);
             await ConsoleProtocole.EcrireReponseAsync(flux, Reponse.Echec(refus), jeton).ConfigureAwait(false);
             return false;
         }
