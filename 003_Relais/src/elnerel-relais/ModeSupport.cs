@@ -11,7 +11,7 @@ public static class ModeSupport
 {
     /// <summary>Dossier des données de ce poste (traces, réglages, préférences).</summary>
     public static string DossierDonnees { get; } =
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ElneRel");
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "ElneRel");
 
     /// <summary>Réglages du support : adresse du relais et empreinte de sa clé.</summary>
     public static string FichierReglages => Path.Combine(DossierDonnees, "support.json");

@@ -36,11 +36,15 @@ public sealed partial class ConsoleServeur(ConsoleOptions options, IAffichage? a
         public IDisposable? Garde { get; set; }
         public bool Accord { get; set; }
         public EcranSession? Ecran { get; set; }
+        /// <summary>La capture du son, ouverte à la première demande « son », et son codeur Opus.</summary>
+        public CaptureSonLinux? Son { get; set; }
+        public SonOpus.Codeur? Opus { get; set; }
 
         public void Dispose()
         {
             Garde?.Dispose();
             Ecran?.Dispose();
+            Son?.Dispose();
         }
     }
 
@@ -151,6 +155,9 @@ public sealed partial class ConsoleServeur(ConsoleOptions options, IAffichage? a
                 session.Ecran?.Dispose();
                 session.Ecran = null;
                 return true;
+            case "son" when OperatingSystem.IsLinux():
+                await SonAsync(flux, session, jeton).ConfigureAwait(false);
+                return true;
         }
         Reponse reponse;
         try
@@ -196,6 +203,35 @@ public sealed partial class ConsoleServeur(ConsoleOptions options, IAffichage? a
         }
         await ConsoleProtocole.EcrireReponseAsync(flux, reponse, jeton).ConfigureAwait(false);
         return true;
+    }
+
+    /// <summary>
+    /// Le son du PC depuis la demande précédente (au moins 100 ms, attendues au plus 1 s) : l'en-tête
+    /// (Codec « opus », Taille), puis les trames de <see cref="SonOpus"/> en blocs et la trame de fin.
+    /// La capture PulseAudio s'ouvre à la première demande et vit avec la session ; finie (serveur
+    /// PulseAudio parti), elle se rouvre.
+    /// </summary>
+    private static async Task SonAsync(Stream flux, Session session, CancellationToken jeton)
+    {
+        if (session.Son is { Finie: true })
+            session.Son = null;
+        if (session.Son is null)
+        {
+            session.Son = CaptureSonLinux.Ouvrir(out var motif);
+            if (session.Son is null)
+            {
+                await ConsoleProtocole.EcrireReponseAsync(flux, Reponse.Echec(motif!), jeton).ConfigureAwait(false);
+                return;
+            }
+        }
+        var capture = session.Son;
+        var pcm = await Task.Run(() => capture.Prendre(SonOpus.Frequence / 10 * 2, TimeSpan.FromSeconds(1), jeton), jeton)
+            .ConfigureAwait(false);
+        var opus = (session.Opus ??= new SonOpus.Codeur()).Coder(pcm);
+        await ConsoleProtocole.EcrireReponseAsync(flux, new Reponse { Ok = true, Codec = "opus", Taille = opus.Length }, jeton)
+            .ConfigureAwait(false);
+        using var source = new MemoryStream(opus);
+        await ConsoleProtocole.EnvoyerFluxAsync(flux, source, jeton).ConfigureAwait(false);
     }
 
     /// <summary>
