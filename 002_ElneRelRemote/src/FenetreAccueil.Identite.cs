@@ -12,7 +12,7 @@ public partial class FenetreAccueil
             _limiteAvertie = false; // nouvelle session : l'avertissement se re-prépare
             AfficherQui();
             ErreurCompte.Text = (ElneRel.Relais.ConnexionTechnicien.FinSession
-                == ElneRel.Relais.RegleReprise.FinSession.InactiviteSupport
+                == ElneRel.Relais.RegleReprise.FinSession.Expiree
                     ? "Session de support terminée (8 h sans activité) : "
                     : "Session fermée par le serveur : ")
                 + "reconnectez-vous.";

@@ -56,7 +56,7 @@ public partial class FenetreAccueil : Window
       }
       SaisieId.Text = AssistancePonctuelle.Lisible(o.Client);
       SaisieCode.Text = code;
-      await ControlerAsync(o.Client, code, o.Titre);
+      await ConnecterCodeAsync(o.Client, o.Titre, code);
       return;
     }
     // Un ordinateur pas encore joint : on se connecte d'abord.
@@ -221,7 +221,7 @@ public partial class FenetreAccueil : Window
         new TextBlock { Text = $"ID {AssistancePonctuelle.Lisible(r.Id)} · encore {(int)encore.TotalHours} h {encore.Minutes:00}", Classes = { "Aide" } },
       } };
       ToolTip.SetTip(ligne, "Rouvrir ce PC sans redemander le code (il a gardé l'autorisation du code donné)");
-      ligne.Click += async (_, _) => await ReconnecterAsync(r);
+      ligne.Click += async (_, _) => await ReprendreRecentAsync(r);
       ListeRecents.Children.Add(ligne);
     }
     PanneauRecents.IsVisible = ListeRecents.Children.Count > 0;
@@ -301,7 +301,7 @@ public partial class FenetreAccueil : Window
       ErreurControle.Text = "C'est ce PC : on ne se contrôle pas soi-même. Entrez l'ID de l'autre ordinateur.";
       return;
     }
-    await ControlerAsync(id, SaisieCode.Text ?? "", "ID " + AssistancePonctuelle.Lisible(id));
+    await ConnecterCodeAsync(id, "ID " + AssistancePonctuelle.Lisible(id), SaisieCode.Text ?? "");
   }
 
   /// <summary>
@@ -417,7 +417,7 @@ public partial class FenetreAccueil : Window
     o.Dossier = dossier;
     o.Notes = notes;
     _vue.Oublier();
-    await SonderAsync();
+    await RafraichirAsync();
   }
 
   void Liste_Menu(object? sender, ContextRequestedEventArgs e)
@@ -427,7 +427,7 @@ public partial class FenetreAccueil : Window
       return;
     }
     Liste.SelectedItem = o;
-    Menu(o).ShowAt(Liste, true);
+    MenuOrdinateur(o).ShowAt(Liste, true);
     e.Handled = true;
   }
 
@@ -436,8 +436,38 @@ public partial class FenetreAccueil : Window
     if (sender is Button b && b.Tag is Ordinateur o)
     {
       Liste.SelectedItem = o;
-      Menu(o).ShowAt(b);
+      MenuOrdinateur(o).ShowAt(b);
     }
+  }
+
+  /// <summary>Menu d'un ordinateur du carnet : se connecter, renommer, propriétés, oublier.</summary>
+  MenuFlyout MenuOrdinateur(Ordinateur o)
+  {
+    var menu = new MenuFlyout();
+    var connecter = new MenuItem { Header = "Se connecter" };
+    connecter.Click += async (_, _) => await OuvrirAsync(o);
+    var renommer = new MenuItem { Header = "Renommer" };
+    renommer.Click += async (_, _) =>
+    {
+      if (await Dialogue.TexteAsync(this, "Renommer", "Nom", o.Titre) is not { Length: > 0 } nom) return;
+      try { await ModifierAsync(o, nom, o.Dossier, o.Notes); Rafraichir(o); }
+      catch (Exception ex) { await Dialogue.MessageAsync(this, "Nom non changé : " + ex.Message, Icone.Info); }
+    };
+    var proprietes = new MenuItem { Header = "Dossier et notes" };
+    proprietes.Click += (_, _) => Proprietes.IsExpanded = true;
+    var oublier = new MenuItem { Header = "Oublier" };
+    oublier.Click += async (_, _) =>
+    {
+      if (!await Dialogue.ConfirmerAsync(this, "Retirer " + o.Titre + " du carnet ?", "Oublier", "Annuler", Icone.Avertissement, "Oublier")) return;
+      try { await ModifierAsync(o, o.Nom, o.Dossier, o.Notes, oublier: true); }
+      catch (Exception ex) { await Dialogue.MessageAsync(this, "Non retiré : " + ex.Message, Icone.Info); }
+    };
+    menu.Items.Add(connecter);
+    menu.Items.Add(renommer);
+    menu.Items.Add(proprietes);
+    menu.Items.Add(new Separator());
+    menu.Items.Add(oublier);
+    return menu;
   }
 
   // Les dossiers existants, à choisir plutôt qu'à retaper.

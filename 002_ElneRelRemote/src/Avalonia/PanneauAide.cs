@@ -393,6 +393,69 @@ public partial class PanneauAide : UserControl
         });
     }
 
+    /// <summary>Chaque seconde, sans le service : le code (nouveau toutes les 15 minutes), le compte à
+    /// rebours, le blocage, le refus d'assistance, les codes gardés et le bouton d'envoi.</summary>
+    private void Seconde()
+    {
+        if (_vue.Tourner()) Aide.NouveauCode();
+        var code = AssistancePonctuelle.Code is null ? null : Aide.Code;
+        TexteCode.Text = Aide.Code;
+        TexteRotation.Text = AideVue.TexteRotation(_vue.Reste, AssistancePonctuelle.InterventionEnCours);
+        LigneRotation.IsVisible = code is not null;
+        TexteAppartenance.Text = ModeAppel.Appartenance ?? "";
+        var bloque = PoserBlocages(TechniciensConnectes.BloqueJusque, RegleAccord.Pc.RefusJusqua);
+        LibelleEnvoi(TexteAppartenance.Text, code, bloque);
+        AfficherCodesGardes();
+    }
+
+    /// <summary>Le dernier état lu du service : son code, son compte à rebours, ses blocages, ses
+    /// techniciens, ses codes gardés et son réglage d'accord.</summary>
+    private void AfficherService()
+    {
+        BoutonAccesPermanent.IsVisible = _serviceAncien;
+        if (_etat is not { } etat)
+        {
+            TexteCode.Text = "…";
+            LigneRotation.IsVisible = false;
+            BoutonEnvoyerTechnicien.IsVisible = false;
+            return;
+        }
+        var code = etat.Code is { Length: > 0 } chiffres ? AssistancePonctuelle.Lisible(chiffres) : null;
+        TexteCode.Text = code ?? "bloqué";
+        TexteRotation.Text = _vue.TexteRotationService(code, etat.ProchainCode, etat.InterventionEnCours, etat.Raison);
+        LigneRotation.IsVisible = true;
+        TexteAppartenance.Text = etat.Appartenance ?? "";
+        var bloque = PoserBlocages(etat.BloqueJusque, etat.RefusJusqua);
+        LibelleEnvoi(TexteAppartenance.Text, etat.Code, bloque);
+        AfficherGardesService(etat);
+        AfficherTechniciensService(etat);
+        _accordAffiche = true;
+        CaseAccord.IsChecked = etat.AccordActif;
+        ChoixDuree.Remplir(DureeAccord, etat.AccordSecondes);
+        DureeAccord.IsEnabled = etat.AccordActif;
+        ChoixSansReponse.SelectedIndex = etat.RefuserSansReponse ? 1 : 0;
+        _accordAffiche = false;
+    }
+
+    /// <summary>Montre le blocage des connexions et le refus d'assistance en cours (heures UTC) ;
+    /// vrai si l'un des deux empêche d'entrer.</summary>
+    private bool PoserBlocages(DateTime? bloqueJusque, DateTime? refusJusqua)
+    {
+        var maintenant = DateTime.UtcNow;
+        var bloque = bloqueJusque is { } fin && fin > maintenant;
+        CadreBloque.IsVisible = bloque;
+        BoutonBloquer.IsVisible = !bloque;
+        if (bloque) TexteBloque.Text = AideVue.TexteBloque(bloqueJusque!.Value.ToLocalTime());
+        var refus = refusJusqua is { } finRefus && finRefus > maintenant;
+        CadreRefusAccord.IsVisible = refus;
+        if (refus)
+        {
+            TexteRefusAccord.Text = AideVue.TexteRefus(refusJusqua!.Value);
+            ResteRefusAccord.Text = _vue.ResteRefus(refusJusqua.Value);
+        }
+        return bloque || refus;
+    }
+
     private async Task LireVersionServiceAsync()
     {
         try

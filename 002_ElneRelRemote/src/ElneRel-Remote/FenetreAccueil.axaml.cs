@@ -57,10 +57,10 @@ public partial class FenetreAccueil : Window
         Liste.ItemsSource = _lignes;
         _sondage.Tick += async (_, _) =>
         {
-            await SonderAsync();
+            await RafraichirAsync();
             await AfficherRecentsAsync(false);
         };
-        Activated += async (_, _) => await SonderAsync();
+        Activated += async (_, _) => await RafraichirAsync();
         Activated += (_, _) => ProposerSiPrete();
         SaisieEmail.LostFocus += (_, _) => AjusterCode();
         CaseMaMachine.IsCheckedChanged += async (_, _) => await ConfirmerMaMachineAsync();
@@ -69,68 +69,25 @@ public partial class FenetreAccueil : Window
         PoserPoigneeCarnet();
         Infobulles.Suivre(TexteQui);
         Infobulles.Suivre(TexteEtat);
-        CaseAccordPc.IsCheckedChanged += async (_, _) => await ChangerAccordPcAsync();
-        DureeAccordPc.SelectionChanged += async (_, _) => await ChangerAccordPcAsync();
-        SansReponsePc.SelectionChanged += async (_, _) => await ChangerAccordPcAsync();
+        CaseAccordPc.IsCheckedChanged += async (_, _) => await EnregistrerAccordPcAsync();
+        DureeAccordPc.SelectionChanged += async (_, _) => await EnregistrerAccordPcAsync();
+        SansReponsePc.SelectionChanged += async (_, _) => await EnregistrerAccordPcAsync();
         _minuterieCarte.Tick += (_, _) => AvancerCarteAccord();
-        ConnexionTechnicien.SessionLimiteeFinie += SessionLimiteeFinie;
-        FenetreFichiers.ReconnexionDemandee += ReconnecterDepuisTransfert;
-        Closed += (_, _) =>
-        {
-            ConnexionTechnicien.SessionLimiteeFinie -= SessionLimiteeFinie;
-            FenetreFichiers.ReconnexionDemandee -= ReconnecterDepuisTransfert;
-        };
-        _minuteurLimite.Tick += (_, _) => SuivreLimite();
+        ConnexionTechnicien.SessionLimiteeFinie += SurSessionLimiteeFinie;
+        FenetreFichiers.ReconnexionDemandee += SurReconnexionDemandee;
+        Closed += Desabonner;
+        _minuteurLimite.Tick += SurEtatChange;
         // Ctrl+Maj+K : fiche technicien.
-        AddHandler(KeyDownEvent, (_, e) =>
-        {
-            if (e.Key == Key.K && e.KeyModifiers == (KeyModifiers.Control | KeyModifiers.Shift)
-                && ConnexionTechnicien.Technicien != null && !ConnexionTechnicien.SessionLimiteeActive)
-            {
-                e.Handled = true;
-                FenetreExpert.Ouvrir(this, () => _ordinateurs);
-            }
-        }, RoutingStrategies.Tunnel, handledEventsToo: false);
+        AddHandler(KeyDownEvent, SurToucheExpert, RoutingStrategies.Tunnel, handledEventsToo: false);
         DixClics(MarqueRail);
         DixClics(MarqueConnexion);
-        PropertyChanged += (_, e) =>
-        {
-            if (e.Property == WindowStateProperty
-                && WindowState == WindowState.Minimized && Preferences.ZoneNotification)
-                Hide();
-        };
-        Closing += async (_, e) =>
-        {
-            if (!_fermetureConfirmee && RegleTransferts.ConfirmationRequise(FenetreFichiers.TransfertsActifs))
-            {
-                e.Cancel = true;
-                var choix = await Dialogue.TransfertEnCoursAsync(
-                    this, FenetreFichiers.Resume(), "Arrêter et fermer", mentionArrierePlan: true);
-                if (choix == Dialogue.ChoixTransfert.Arreter)
-                {
-                    FenetreFichiers.ArreterTout(null);
-                    _fermetureConfirmee = true;
-                    Close();
-                }
-                else if (choix == Dialogue.ChoixTransfert.ArrierePlan)
-                    WindowState = WindowState.Minimized;
-                return;
-            }
-            Fermeture();
-        };
+        PropertyChanged += SurProprieteChangee;
+        Closing += SurFermeture;
         FenetreFichiers.TransfertsChange += SuivreTransferts;
-        Closed += (_, _) =>
-        {
-            _fermee = true;
-            FenetreFichiers.TransfertsChange -= SuivreTransferts;
-        };
+        Closed += SurFermee;
         SaisieId.PastingFromClipboard += CollerDansChamp;
         SaisieCode.PastingFromClipboard += CollerDansChamp;
         // Entrée dans le code valide l'accès, comme le bouton.
-        SaisieCode.KeyDown += (_, e) =>
-        {
-            if (e.Key == Key.Enter)
-                Controler_Click(this, new Avalonia.Interactivity.RoutedEventArgs());
-        };
+        SaisieCode.KeyDown += SurToucheEntree;
     }
 }

@@ -3,7 +3,9 @@ using System.Diagnostics;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
+using System.Threading.Channels;
 using Avalonia;
+using Avalonia.Collections;
 using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Controls.Presenters;
@@ -20,12 +22,376 @@ using Avalonia.VisualTree;
 using ElneRel.Protocole;
 using ElneRel.Relais;
 using ElneRel.Remote.Modeles;
+using ElneRel.Support;
 using Brushes = Avalonia.Media.Brushes;
 
 namespace ElneRel.Remote;
 
 public partial class FenetreControle : Window
 {
+    private const string Hote = "127.0.0.1";
+    /// <summary>Touches virtuelles Windows : Ctrl gauche, Ctrl droit, Alt droit (AltGr).</summary>
+    private const int VkCtrlG = 0xA2, VkCtrlD = 0xA3, VkAltD = 0xA5;
+    /// <summary>Côté des tuiles de la vidéo, comme l'agent les découpe (agent/Video.cs).</summary>
+    private const int CoteTuile = 128;
+    /// <summary>Les flèches du haut passent sous la barre d'outils.</summary>
+    private const double MargeHautBoutons = 56;
+
+    /// <summary>Une session par ID vient de s'ouvrir ou de se fermer.</summary>
+    public static event Action? SessionsParIdChange;
+
+    /// <summary>Vrai tant qu'une fenêtre de contrôle est ouverte.</summary>
+    public static bool SessionOuverte => Ouvertes.Count > 0;
+
+    /// <summary>Les PC ouverts par ID (et code) dans une fenêtre de contrôle.</summary>
+    public static List<Ordinateur> SessionsParId() =>
+        Ouvertes.Values.Select(f => f._ordinateur).Where(o => o.ParId).ToList();
+
+    /// <summary>Ouvre la fenêtre de contrôle du PC, ou ramène devant celle déjà ouverte.</summary>
+    public static void Ouvrir(Ordinateur ordinateur)
+    {
+        if (Ouvertes.TryGetValue(ordinateur.Client, out var ouverte))
+        {
+            ouverte.Activate();
+            return;
+        }
+        var fenetre = new FenetreControle(ordinateur);
+        Ouvertes[ordinateur.Client] = fenetre;
+        fenetre.Show();
+        SessionsParIdChange?.Invoke();
+    }
+
+    private readonly Ordinateur _ordinateur;
+    private readonly ControleVue _vue = new(() => DateTime.Now, () => DateTime.UtcNow);
+    private readonly CancellationTokenSource _fin = new();
+    private CancellationTokenSource? _session;
+    private readonly Channel<Requete> _entrees = Channel.CreateUnbounded<Requete>(new UnboundedChannelOptions { SingleReader = true });
+    private readonly JournalMesures _journalMesures = new(System.IO.Path.Combine(ModeSupport.DossierDonnees, JournalMesures.NomFichier));
+    private readonly SynchroPressePapiers _synchro = new();
+    private readonly AvaloniaList<MessageChat> _messages = new();
+    private readonly SemaphoreSlim _uneLiaisonChat = new(1, 1);
+    private readonly object _verrouCode = new();
+    private readonly DispatcherTimer _minuterieAccord = new() { Interval = TimeSpan.FromMilliseconds(250) };
+    private DispatcherTimer _minuterieCopie = null!;
+    private DispatcherTimer? _minuterieVue;
+
+    // Écran du client et image affichée.
+    private WriteableBitmap? _image;
+    private int _ecran, _ecranLargeur, _ecranHauteur, _moniteurs;
+    private string? _resolution;
+    private ZoneVue? _zoneVue;
+    private bool _vueComprise;
+    private LiaisonFlux? _fluxVue;
+    private bool _fluxCoupe;
+    private int _finClient;
+    private DateTime _finA;
+    private (DateTime, bool?)? _redemarrage;
+    private readonly Queue<ZoneVue?> _vuesDecodeur = new();
+    private HashSet<int>? _tuilesAPoser;
+    private IDecodeurVideo? _decodeur;
+    private bool _attenteCle, _cleConnue;
+    private int _demanderCle;
+    private Codec _codec;
+    private bool _sansVideo;
+    private int _qualite = 1;
+    private bool _avecFond, _sansCurseur;
+    // Réglages de la demande d'image ponctuelle (ecran-image).
+    private bool _clientTexte, _ecranDehors, _virgule444, _postdecodage, _qualiteFixe, _appliquerCurseur, _montrerCurseur;
+    private int _ecrans, _etalonnage, _latence;
+
+    // Vue en taille réelle et pilotage au bord.
+    private bool _tailleReelle, _barresVue;
+    private readonly List<(Button, bool, int)> _boutonsVue = [];
+    private Point? _pointeurVue;
+    private double _vueX, _vueY;
+    private long _dernierPasVue, _dernierDeplacement;
+    private bool _sourisEnRetard;
+    private readonly RampeBord _rampeX = new(), _rampeY = new();
+    private readonly Cadence _cadenceZone = new(100), _cadenceSouris = new(16);
+
+    // Flèche du client.
+    private Reponse? _reponseFleche;
+    private Bitmap? _flecheImage;
+    private PixelPoint _flechePointe;
+    private Cursor? _flecheCurseur;
+    private (double X, double Y) _curseur = (-1, -1);
+    private Border? _cadreUac;
+
+    // Clavier.
+    private bool _scancodes, _clavierTexte;
+    private readonly HashSet<int> _touchesEnvoyees = [];
+    private readonly Dictionary<int, (int, bool)> _scanDe = [];
+    private readonly HashSet<Key> _enTexte = [];
+    private bool _ctrlEnAttente, _ctrlFantome, _vEnAttente, _toucheSansVk;
+    private bool _raccourcisDistants, _raccourcisRendus;
+    private CrochetRaccourcis? _crochet;
+
+    // Presse-papiers et collage.
+    private bool _texteAuto, _synchroEnCours;
+    private uint? _copieClient;
+    private CancellationTokenSource? _collage;
+
+    // Dessin.
+    private bool _dessin, _dessinEnvoye;
+    private Outil _outil = Outil.Main;
+    private readonly List<Point> _trait = [];
+    private Point? _debutForme;
+    private Task _fileDessin = Task.CompletedTask;
+
+    // Enregistrement vidéo.
+    private Enregistreur? _enregistreur;
+    private bool _enregistrementDemande, _enregistrementEnCours, _voix, _halo;
+    private int _hauteurVideo;
+
+    // Session.
+    private bool _voirSeulement, _confidentialite, _installationAdmin, _fermetureConfirmee;
+    private Task<bool>? _demandeCode;
+    private CancellationTokenSource? _son;
+    private LiaisonConsole? _liaisonChat;
+    private int _nonLus;
+
+    // Affichage de la fenêtre et ligne d'état.
+    private bool _pleinEcran, _statistiques, _mesureEnCours;
+    private WindowState _etatAvant;
+    private string? _alerte;
+    private DateTime _alerteJusqua, _messageJusqua;
+
+    public FenetreControle(Ordinateur ordinateur)
+    {
+        _ordinateur = ordinateur;
+        InitializeComponent();
+        Title = "ElneRel Remote - " + ordinateur.Titre;
+        _raccourcisDistants = Preferences.RaccourcisDistants;
+        _clavierTexte = Preferences.ClavierTexte;
+        _voix = Preferences.VideoVoix;
+        _halo = Preferences.VideoHalo;
+        _hauteurVideo = Preferences.VideoHauteur;
+        _texteAuto = Preferences.TexteCopieAuto;
+        _statistiques = Preferences.Statistiques;
+        CaseStatistiques.IsChecked = _statistiques;
+        ListeChat.ItemsSource = _messages;
+        InitialiserVue();
+        Raccourcis();
+        Clavier();
+        InitialiserTexteCopie();
+        TexteEtat.PropertyChanged += Etat_Change;
+        PropertyChanged += Fenetre_Changee;
+        // Bandeau d'accord : la personne devant le PC doit accepter la connexion.
+        ChiffrementBout.AttenteAccord += SurAttenteAccord;
+        ChiffrementBout.FinAccord += SurFinAccord;
+        _minuterieAccord.Tick += Accord_Tick;
+        // Badge de la session limitée, et code gardé tant que le flux vit.
+        var badge = new MinuteurBadge { fenetre = this, minuteBadge = new DispatcherTimer { Interval = TimeSpan.FromSeconds(30) } };
+        badge.minuteBadge.Tick += badge.Tic;
+        ConnexionTechnicien.AdminChange += BadgeAJour;
+        Closed += badge.Fermeture;
+        var code = new MinuteurCode { codeGarde = new DispatcherTimer { Interval = TimeSpan.FromMinutes(1) } };
+        code.codeGarde.Tick += Prolongation_Tick;
+        Opened += code.Demarrer;
+        Closed += code.Arreter;
+        MettreAJourBadge();
+        badge.minuteBadge.Start();
+        Opened += Ouverte;
+        Opened += (_, _) => _ = BoucleChatAsync(_fin.Token);
+        Closing += FermerAvecTransferts;
+        Closed += Desabonner;
+        Closed += Arret_Demande;
+        DragDrop.SetAllowDrop(CadreImage, true);
+        CadreImage.AddHandler(DragDrop.DragOverEvent, Image_Survol);
+        CadreImage.AddHandler(DragDrop.DropEvent, Image_Depot);
+        _ = VerifierVoirSeulementAsync(_fin.Token);
+    }
+
+    /// <summary>Lance les boucles de la session : liaison directe, images et entrées.</summary>
+    private void Demarrer()
+    {
+        _session?.Dispose();
+        _session = CancellationTokenSource.CreateLinkedTokenSource(_fin.Token);
+        _ = new LancementBoucles { fenetre = this, jeton = _session.Token }.Demarrer();
+    }
+
+    /// <summary>Termine la session en cours avant une reconnexion ; faux si la fenêtre se ferme.</summary>
+    private async Task<bool> FinirSessionAsync()
+    {
+        try { _session?.Cancel(); } catch (ObjectDisposedException) { }
+        _decodeur?.Dispose();
+        _decodeur = null;
+        _image = null;
+        await Task.Yield();
+        return !_fin.IsCancellationRequested;
+    }
+
+    /// <summary>Envoie au client, dans l'ordre, les entrées de la souris et du clavier.</summary>
+    private async Task BoucleEntreesAsync(CancellationToken jeton)
+    {
+        int echecs = 0;
+        while (!jeton.IsCancellationRequested)
+        {
+            try
+            {
+                await using var liaison = await OuvrirLiaisonAsync(jeton, 12, "entrees");
+                echecs = 0;
+                while (await _entrees.Reader.WaitToReadAsync(jeton))
+                    while (_entrees.Reader.TryRead(out var requete))
+                    {
+                        var rep = await liaison.EchangerAsync(requete, jeton);
+                        if (!rep.Ok && FinParLeClient(rep.Erreur))
+                            return;
+                    }
+                return;
+            }
+            catch (OperationCanceledException) { return; }
+            catch (ChannelClosedException) { return; }
+            catch (Exception ex)
+            {
+                if (FinParLeClient(ex.Message) || Refus(ex))
+                    return;
+                try { await Task.Delay(DelaiReprise(++echecs), jeton); }
+                catch (OperationCanceledException) { return; }
+            }
+        }
+    }
+
+    /// <summary>Ouvre l'explorateur de fichiers entre ce PC et le client.</summary>
+    private Task OuvrirGestionFichiersAsync()
+    {
+        var fenetre = new FenetreFichiers(_ordinateur.Titre, _ordinateur.Client,
+            jeton => OuvrirLiaisonAsync(jeton, 3, "fichiers"), _ordinateur.ParId);
+        fenetre.Show(this);
+        return Task.CompletedTask;
+    }
+
+    /// <summary>La première image est arrivée : le clavier va à l'image.</summary>
+    private void PremiereImage() => CadreImage.Focus();
+
+    /// <summary>Bandeau de coupure : décompte avant le nouvel essai, puis annonce du retour.</summary>
+    private void MontrerCoupure(int reste, int depuis, bool redemarre, string? raison = null)
+    {
+        var reconnexion = new ic { bek = this, depuisEssai = depuis, raison = raison };
+        if (reste > 0)
+            new AttenteEssai { depuis = depuis, reste = reste, reconnexion = reconnexion }.AfficherAttente();
+        else if (_fluxCoupe)
+            reconnexion.AfficherDepuis();
+        else
+            new AnnonceReconnexion { redemarre = redemarre, duree = depuis,
+                contexte = new ContexteAffichage { reconnexion = reconnexion } }.Annoncer();
+    }
+
+    /// <summary>Le flux est revenu : l'écran noir est remis si la confidentialité était active.</summary>
+    private Task RetablirAsync() => ReactiverConfidentialiteAsync();
+
+    /// <summary>Colle le texte du presse-papiers local chez le client (Ctrl+V par le menu).</summary>
+    private Task CollerAsync() => CollerPuisToucheAsync('V');
+
+    /// <summary>Écrit un texte sur l'image, demandé au technicien.</summary>
+    private async Task EcrireAsync(Point ou)
+    {
+        var texte = await Dialogue.TexteAsync(this, "Texte sur l'écran", "Texte à écrire sur l'écran du client", "");
+        if (string.IsNullOrWhiteSpace(texte)) { CadreImage.Focus(); return; }
+        var (x, y) = Relatif(ou);
+        EnvoyerDessin(new Requete { Op = "dessin", Action = "texte", Texte = texte,
+            X = x, Y = y });
+        CadreImage.Focus();
+    }
+
+    /// <summary>Démarre ou arrête l'enregistrement vidéo.</summary>
+    private async Task AlternerEnregistrementAsync(bool demarrer)
+    {
+        if (demarrer != Enregistrement)
+            BasculerEnregistrement();
+        await Task.CompletedTask;
+    }
+
+    private void Rec_Click(object? sender, RoutedEventArgs e) => BasculerEnregistrement();
+
+    private void EnvoyerChat_Click(object? sender, RoutedEventArgs e)
+    {
+        var texte = SaisieChat.Text;
+        if (string.IsNullOrWhiteSpace(texte)) return;
+        SaisieChat.Text = "";
+        Ajouter(texte, true);
+        _ = EnvoyerChatAsync(texte);
+    }
+
+    private async Task EnvoyerChatAsync(string texte)
+    {
+        try
+        {
+            var r = await ChatAsync(texte, _fin.Token);
+            if (!r.Ok) Alerter("message non remis : " + r.Erreur);
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException) { Alerter("message non remis : " + ex.Message); }
+    }
+
+    private void CopierMessages() => _ = Copie.VersAsync(this, _vue.TexteMessages(_ordinateur.Titre));
+
+    /// <summary>Envoie un fichier du collage dans le dossier d'attente du client, en annonçant
+    /// l'avancée ; rend le refus du client, ou null.</summary>
+    private async Task<string?> EnvoyerPourCollerAsync(CollageFichiers.Fichier fichier, long dejaEnvoyes, long total,
+        Stopwatch chrono, CancellationToken jeton)
+    {
+        var progres = new ProgresCollage
+        {
+            contexte = new ContexteCollage { dejaEnvoyes = dejaEnvoyes, chrono = chrono, total = total, fenetre = this,
+                nom = System.IO.Path.GetFileName(fichier.Ici) },
+        };
+        await using var liaison = await OuvrirLiaisonAsync(jeton, 3, "fichiers");
+        await using var source = new FluxCompte(System.IO.File.OpenRead(fichier.Ici), progres.Avancer);
+        var r = await liaison.EnvoyerAsync(new Requete { Op = "put", Chemin = fichier.Labas, Taille = fichier.Taille }, source, jeton);
+        return r.Ok ? null : r.Erreur ?? "refusé";
+    }
+
+    /// <summary>Envoie des fichiers de ce PC sur le Bureau du client.</summary>
+    private async Task EnvoyerFichiersAsync(List<string> fichiers)
+    {
+        if (fichiers.Count == 0 || _voirSeulement) return;
+        NoterDossier(System.IO.Path.GetDirectoryName(fichiers[0])!);
+        foreach (var fichier in fichiers.Where(System.IO.File.Exists))
+        {
+            var nom = System.IO.Path.GetFileName(fichier);
+            try
+            {
+                Alerter("envoi de " + nom + "...");
+                var taille = new System.IO.FileInfo(fichier).Length;
+                await using var liaison = await OuvrirLiaisonAsync(_fin.Token, 3, "fichiers");
+                await using var source = System.IO.File.OpenRead(fichier);
+                var r = await liaison.EnvoyerAsync(new Requete { Op = "put", Chemin = "%USERPROFILE%\\Desktop\\" + nom, Taille = taille }, source, _fin.Token);
+                Alerter(r.Ok ? nom + " envoyé sur le Bureau de " + _ordinateur.Titre : nom + " : " + r.Erreur);
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException)
+            {
+                Alerter(nom + " : " + ex.Message);
+            }
+        }
+        CadreImage.Focus();
+    }
+
+    [LibraryImport("user32.dll")]
+    private static partial short GetKeyState(int touche);
+
+    [LibraryImport("user32.dll")]
+    private static partial uint GetClipboardSequenceNumber();
+
+    [LibraryImport("user32.dll", StringMarshalling = StringMarshalling.Utf16)]
+    private static partial uint RegisterClipboardFormatW(string format);
+
+    [LibraryImport("user32.dll")]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    private static partial bool IsClipboardFormatAvailable(uint format);
+
+    /// <summary>Une zone de vue est suivie : l'image n'est que la portion cadrée.</summary>
+    private bool ZoneActive => _zoneVue is not null;
+
+    private sealed partial class ic
+    {
+        public FenetreControle bek = null!;
+        public CancellationTokenSource coupure = null!;
+        public CancellationToken lien;
+        public Exception? erreurAffichage;
+        public string? raison;
+        public int depuisEssai;
+    }
+
     void InitialiserVue()
     {
         _tailleReelle = Preferences.TailleReelle;

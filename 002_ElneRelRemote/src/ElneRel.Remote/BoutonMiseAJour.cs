@@ -47,7 +47,7 @@ public sealed class BoutonMiseAJour : StackPanel
             Padding = new Thickness(3),
             MinHeight = 0,
             VerticalAlignment = VerticalAlignment.Center,
-            Content = new Path
+            Content = new Avalonia.Controls.Shapes.Path
             {
                 Data = Geometry.Parse("M20 11 A8 8 0 1 0 17.7 16.7 M20 5 V11 H14"),
                 Width = 12,

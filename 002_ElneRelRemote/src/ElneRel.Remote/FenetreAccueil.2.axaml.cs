@@ -64,6 +64,26 @@ public partial class FenetreAccueil : Window
         await LiaisonExperteAsync(action, delai, fin, stocker);
     }
 
+    /// <summary>Ouvrir une liaison experte en suivant l'accord de la personne ; le jeton d'annulation est confié à l'appelant le temps de l'essai.</summary>
+    async Task LiaisonExperteAsync(Func<CancellationToken, Task<LiaisonConsole>> ouvrir, Action<string, TimeSpan> delai,
+        Action<string, bool, string?> fin, Action<CancellationTokenSource?> stocker)
+    {
+        using var annuler = new CancellationTokenSource();
+        stocker(annuler);
+        ChiffrementBout.AttenteAccord += delai;
+        ChiffrementBout.FinAccord += fin;
+        try
+        {
+            await using var liaison = await ouvrir(annuler.Token);
+        }
+        finally
+        {
+            ChiffrementBout.AttenteAccord -= delai;
+            ChiffrementBout.FinAccord -= fin;
+            stocker(null);
+        }
+    }
+
     /// <summary>Enregistrer l'avertissement et l'accord du poste choisi ; appliqué à la prochaine connexion.</summary>
     async Task EnregistrerAccordPcAsync()
     {

@@ -75,9 +75,7 @@ namespace ElneRel.Remote
         private void Ouvrir()
         {
             Aide.Demarrer(null);
-            Action service = () => Dispatcher.UIThread.Post(SuivreService);
-            Aide.ServiceChange += service;
-            Closed += (_, _) => Aide.ServiceChange -= service;
+            DemarrerAide();
             Aide.Surveiller();
             if (!ConnexionTechnicien.Configuree)
                 ErreurCompte.Text = "Aucun serveur configuré (support.json).";
@@ -89,12 +87,10 @@ namespace ElneRel.Remote
             AfficherQui();
             if (ConnexionTechnicien.Technicien != null)
             {
-                _ = SonderAsync();
+                _ = RafraichirAsync();
                 _ = AfficherAdministrationAsync();
             }
             _sondage.Start();
-            Photos.MaPhotoChangee += _agirMaPhoto;
-            Closed += (_, _) => Photos.MaPhotoChangee -= _agirMaPhoto;
             MiseAJourFond.Change += ProposerSiPrete;
             _versions.Tick += async (_, _) => await MiseAJourFond.VerifierAsync();
             _versions.Start();
@@ -103,7 +99,7 @@ namespace ElneRel.Remote
 
             // Juste après une mise à jour : l'utilisateur sait que ça a fonctionné.
             if (Environment.GetCommandLineArgs().Contains("--apres-mise-a-jour"))
-                Toast("Mise à jour terminée", $"ElneRel Remote {Identite.Libelle}");
+                Toast("Mise à jour terminée", $"ElneRel Remote {ElneRel.Relais.Identite.Libelle}");
         }
 
         /// <summary>Montre les fichiers en cours, présent sur toutes les pages.</summary>
@@ -400,7 +396,7 @@ namespace ElneRel.Remote
             if (PageConnexion is null) return;
             AfficherQui();
             if (sender == OngletConnexion && OngletConnexion.IsChecked == true)
-                _ = AfficherRecentsAsync(vider: true);
+                _ = AfficherRecentsAsync(forcer: true);
             if (sender == OngletLicence && OngletLicence.IsChecked == true)
                 _ = AfficherLicenceAsync();
         }
@@ -430,7 +426,7 @@ namespace ElneRel.Remote
         private async Task AfficherMaPhotoAsync()
         {
             byte[]? octets = ConnexionTechnicien.Technicien is null
-                ? null : await Photos.LireAsync();
+                ? null : await Photos.LireAsync(ConnexionTechnicien.Compte ?? "");
             try
             {
                 PhotoMoi.Source = octets is null ? null : new Bitmap(new MemoryStream(octets));

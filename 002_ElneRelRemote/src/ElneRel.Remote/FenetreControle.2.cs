@@ -12,7 +12,7 @@ namespace ElneRel.Remote
         /// <summary>
         /// Installe l'accès permanent sur le PC avec un compte administrateur saisi ici.
         /// </summary>
-        private async Task InstallerAccesPermanentAsync()
+        private async Task InstallerAvecMotDePasseAsync()
         {
             if (_voirSeulement || _installationAdmin) return;
             var identifiants = await Dialogue.IdentifiantsAdminAsync(this, _ordinateur.Titre);
@@ -39,7 +39,7 @@ namespace ElneRel.Remote
                 if (!reponse.Ok)
                 {
                     Alerter("accès permanent : " + reponse.Erreur);
-                    await Dialogue.MessageAsync(this, reponse.Erreur ?? "refusé", Icone.Avertissement, "Accès permanent non installé");
+                    await Dialogue.MessageAsync(this, reponse.Erreur ?? "refusé", ElneRel.Remote.Icone.Avertissement, "Accès permanent non installé");
                     return;
                 }
                 if (sortie.Contains("installé avec le compte", StringComparison.Ordinal)
@@ -50,7 +50,7 @@ namespace ElneRel.Remote
                 }
                 await Dialogue.MessageAsync(this,
                     "Le ElneRel-Client de ce PC est trop ancien pour l'installation avec un mot de passe. Il se met à jour tout seul (au plus une heure) ; sinon, Installer le service.",
-                    Icone.Info, "Accès permanent");
+                    ElneRel.Remote.Icone.Info, "Accès permanent");
             }
             catch (OperationCanceledException) when (!_fin.IsCancellationRequested)
             {
@@ -77,7 +77,7 @@ namespace ElneRel.Remote
             CadreImage.Focus();
         }
 
-        private async Task RedemarrerPcAsync()
+        private async Task RedemarrerAsync()
         {
             if (_voirSeulement) return;
             string? etat = null;
@@ -94,7 +94,7 @@ namespace ElneRel.Remote
             var retour = Redemarrage.RetourDe(etat);
             if (!await Dialogue.ConfirmerAsync(this,
                 "Tout ce qui est ouvert sur " + _ordinateur.Titre + " sera fermé, sans enregistrer. " + Redemarrage.Avertissement(retour),
-                "Redémarrer", "Annuler", Icone.Avertissement, $"Redémarrer {_ordinateur.Titre} ?"))
+                "Redémarrer", "Annuler", ElneRel.Remote.Icone.Avertissement, $"Redémarrer {_ordinateur.Titre} ?"))
             { CadreImage.Focus(); return; }
             try
             {
@@ -106,7 +106,7 @@ namespace ElneRel.Remote
                         : Redemarrage.Refus(reponse.Code, string.IsNullOrWhiteSpace(reponse.SortieErreur)
                             ? reponse.SortieStandard : reponse.SortieErreur);
                     Alerter("redémarrage : " + motif);
-                    await Dialogue.MessageAsync(this, motif, Icone.Avertissement, $"{_ordinateur.Titre} n'a pas redémarré");
+                    await Dialogue.MessageAsync(this, motif, ElneRel.Remote.Icone.Avertissement, $"{_ordinateur.Titre} n'a pas redémarré");
                     return;
                 }
                 _redemarrage = (DateTime.UtcNow, retour);
@@ -128,7 +128,7 @@ namespace ElneRel.Remote
                 TexteEtat.Text = "reconnexion arrêtée : " + raison;
                 await Dialogue.MessageAsync(this,
                     $"La liaison avec {_ordinateur.Titre} est perdue et le PC refuse la reconnexion : {raison}.",
-                    Icone.Avertissement, "Reconnexion impossible");
+                    ElneRel.Remote.Icone.Avertissement, "Reconnexion impossible");
             });
         }
 

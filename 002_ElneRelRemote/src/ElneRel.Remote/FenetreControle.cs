@@ -12,7 +12,7 @@ namespace ElneRel.Remote;
 
 public partial class FenetreControle : Window
 {
-    private async Task TerminerEnregistrementAsync()
+    private async Task ArreterEnregistrementAsync()
     {
         _enregistrementDemande = false;
         var rec = _enregistreur;
@@ -166,7 +166,7 @@ public partial class FenetreControle : Window
         internal void Fermeture(object? a, EventArgs b)
         {
             minuteBadge.Stop();
-            ConnexionTechnicien.AdminChange -= fenetre.axk;
+            ConnexionTechnicien.AdminChange -= fenetre.BadgeAJour;
         }
     }
 
@@ -188,7 +188,7 @@ public partial class FenetreControle : Window
             await Task.WhenAll(taches);
         }
         internal Task BoucleImages()
-            => fenetre.BoucleImagesAsync(jeton);
+            => fenetre.BouclerAsync(jeton);
         internal Task BoucleEntrees()
             => fenetre.BoucleEntreesAsync(jeton);
         internal Task BoucleChat()

@@ -90,7 +90,7 @@ public static class CarteMiseAJour
     private static bool EstPrete(MiseAJour.Publiee publiee)
     {
         var etat = MiseAJourFond.Etat;
-        return etat.Etape == TelechargementFond.Etape.Prete
+        return etat.Etape == TelechargementFond.Etape.Pret
             && publiee.Sha256.Equals(etat.Sha256, StringComparison.OrdinalIgnoreCase);
     }
 
@@ -183,7 +183,7 @@ public static class CarteMiseAJour
                 barre.IsIndeterminate = false;
                 barre.Value = 100;
             }
-            else if (etat.Etape == TelechargementFond.Etape.Reprise)
+            else if (etat.Etape == TelechargementFond.Etape.Attente)
             {
                 detail.Text = "nouvel essai dans un instant : " + etat.Raison;
             }

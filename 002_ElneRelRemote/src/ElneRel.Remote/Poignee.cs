@@ -21,6 +21,32 @@ public sealed partial class Poignee : Border
 
     public Poignee() : this(true, null, null) { }
 
+    /// <summary>Un filet entre colonnes (ou rangées) ; <paramref name="fin"/> reçoit les deux tailles
+    /// retenues au relâché, <paramref name="defaut"/> rétablit le partage au double clic.</summary>
+    public Poignee(bool colonnes, Action<double, double>? fin, Action? defaut)
+    {
+        _colonnes = colonnes;
+        Fin = fin;
+        Defaut = defaut;
+        Background = Brushes.Transparent;
+        Cursor = new Cursor(colonnes ? StandardCursorType.SizeWestEast : StandardCursorType.SizeNorthSouth);
+        _trait = new Border
+        {
+            Background = Ressource("Trait"),
+            Width = colonnes ? 1 : double.NaN,
+            Height = colonnes ? double.NaN : 1,
+            HorizontalAlignment = colonnes ? Avalonia.Layout.HorizontalAlignment.Center : Avalonia.Layout.HorizontalAlignment.Stretch,
+            VerticalAlignment = colonnes ? Avalonia.Layout.VerticalAlignment.Stretch : Avalonia.Layout.VerticalAlignment.Center,
+        };
+        Child = _trait;
+        PointerEntered += SurEntree;
+        PointerExited += SurSortie;
+        PointerPressed += SurAppui;
+        PointerMoved += SurDeplacement;
+        PointerReleased += SurRelache;
+        DoubleTapped += SurDoubleClic;
+    }
+
     /// <summary>Accès non typé pour les ressources objet.</summary>
     private static IBrush Ressource(string cle)
     {

@@ -27,7 +27,7 @@ public partial class FenetreControle : Window
         {
             using var delai = CancellationTokenSource.CreateLinkedTokenSource(_fin.Token);
             delai.CancelAfter(TimeSpan.FromSeconds(3));
-            var liaison = await OuvrirLiaisonAsync(delai.Token, tentatives: 2);
+            var liaison = await OuvrirLiaisonAsync(delai.Token, essais: 2);
             try
             {
                 var reponse = await liaison.EchangerAsync(
@@ -54,7 +54,7 @@ public partial class FenetreControle : Window
         }
 
         var item = new MenuItem { Header = "Capture d'écran (PNG)" };
-        item.Click += async (_, _) => await CaptureAsync();
+        item.Click += async (_, _) => await DemanderEcranAsync();
         menu.Items.Add(item);
         menu.Items.Add(new Separator());
 
@@ -65,7 +65,7 @@ public partial class FenetreControle : Window
             () => ChoisirTailleReelle(true), _tailleReelle);
         sous.Items.Add(new Separator());
         AjouterOption(sous.Items, "Barres de défilement en taille réelle",
-            () => ChoisirBarresVue(!_barresVue), _barresVue, _tailleReelle, fermer: false);
+            () => ChoisirBarresVue(!_barresVue), _barresVue, _tailleReelle, choix: false);
 
         // Codec du flux
         MenuCodec(Sous("Codec"), (parent, titre, action, coche, actif) =>
@@ -82,9 +82,9 @@ public partial class FenetreControle : Window
 
         menu.Items.Add(new Separator());
         AjouterOption(menu.Items, "Montrer le fond d'écran",
-            () => _avecFond = !_avecFond, _avecFond, fermer: false);
+            () => _avecFond = !_avecFond, _avecFond, choix: false);
         AjouterOption(menu.Items, "Afficher la ligne d'état",
-            () => CadreEtat.IsVisible = !CadreEtat.IsVisible, CadreEtat.IsVisible, fermer: false);
+            () => CadreEtat.IsVisible = !CadreEtat.IsVisible, CadreEtat.IsVisible, choix: false);
 
         if (_moniteurs > 1)
         {
@@ -143,9 +143,9 @@ public partial class FenetreControle : Window
             "M9 4 H15 V7 H9 Z M7 5 H5 V21 H19 V5 H17 M8 12 H16 M8 16 H13", controle, null);
         clavier.Items.Add(new Separator());
         AjouterAction(clavier.Items, "Touches par position (comme sur votre clavier)",
-            () => _parPosition = true, null, _scancodes, ParPosition);
+            () => ModeClavier(false), null, _scancodes, ParPosition);
         AjouterAction(clavier.Items, "Touches par caractère (le texte tel quel)",
-            () => _parPosition = false, null, _scancodes, !ParPosition);
+            () => ModeClavier(true), null, _scancodes, !ParPosition);
 
         // Sous-menu Outils
         var outils = Sous("Outils de Windows", "M14 6 A4 4 0 0 0 9 11 L4 16 L8 20 L13 15 A4 4 0 0 0 18 10 L15 13 L11 9 Z");

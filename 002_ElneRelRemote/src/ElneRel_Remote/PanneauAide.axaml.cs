@@ -3,10 +3,10 @@ using System.Collections.Generic;
 using System.Linq;
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Input.Platform;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
-using Conversations;
 using ElneRel.Relais;
 
 namespace ElneRel.Remote;
@@ -81,7 +81,7 @@ public partial class PanneauAide : UserControl
 		}
 		TexteCode.Text = Aide.Code;
 		Copie.Rendre(TexteEtat, TexteActivite);
-		Poser(Aide.Dernier.Texte, Aide.Dernier.Etat);
+		Poser(Aide.Dernier.Texte, Aide.Dernier.État);
 		_surEtat = (texte, etat) => Dispatcher.UIThread.Post(() => Poser(texte, etat));
 		_surAction = t => Dispatcher.UIThread.Post(() => NoterAction(t));
 		SuivreTransferts();

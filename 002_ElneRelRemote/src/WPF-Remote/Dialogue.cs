@@ -5,6 +5,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Shapes;
 using Avalonia.Input;
+using Avalonia.Input.Platform;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Transformation;
@@ -316,7 +317,7 @@ public static class Dialogue
         {
             Width = 56, Height = 56, CornerRadius = new CornerRadius(18), Background = new SolidColorBrush(fond),
             HorizontalAlignment = HorizontalAlignment.Left,
-            Child = new Path
+            Child = new Avalonia.Controls.Shapes.Path
             {
                 Data = Geometry.Parse(chemin), Width = 26, Height = 26, Stretch = Stretch.Uniform, StrokeThickness = 2,
                 Stroke = new SolidColorBrush(couleur), StrokeLineCap = PenLineCap.Round, StrokeJoin = PenLineJoin.Round,

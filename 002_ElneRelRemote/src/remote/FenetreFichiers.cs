@@ -39,32 +39,23 @@ public sealed partial class FenetreFichiers : Window
             if (!p.LaListeTouchee(e)) return;
 
             depart.Add(e.Pointer.Id);
-            if (p.Local) Tunnel.FaireCommeSiGlisse();
+            GlisserPresse(p, e);
         }
         p.Liste.AddHandler(PointerPressedEvent, Preparer, RoutingStrategies.Tunnel,
             handledEventsToo: true);
 
-        async Task /* glisse */ EnvoyerGlisseAsync(PointerEventArgs e)
+        p.Liste.AddHandler(PointerMovedEvent, (_, e) =>
         {
-            var ok = depart.Remove(e.Pointer.Id);
-            p.Cible(null);
-            if (!ok) return;
-
-            // The sources under the pointer ; the one you grab is among them if it's
-            // selected, otherwise press-to-start already made it the current one.
-            var sources = p.Selection().Select(c => p.Joindre(c.Nom)).ToList();
-            if (sources.Count == 0) return;
-
-            await EnvoyerAsync(sources, p.Sous(e.GetPosition(p.Liste)).dossier);
-        }
-        p.Liste.AddHandler(PointerMovedEvent, async (_, e) => await EnvoyerGlisseAsync(e),
-            RoutingStrategies.Tunnel);
-
-        if (p.Local) AddHandler(PointerMovedEvent,
-            (_, e) => Tunnel.DireQueLeCurseurValseDesHerbes(LedRelaisUi.Lumiere),
+            if (depart.Contains(e.Pointer.Id)) GlisserBouge(p, e);
+        }, RoutingStrategies.Tunnel);
+        p.Liste.AddHandler(PointerReleasedEvent, (_, e) => depart.Remove(e.Pointer.Id),
             RoutingStrategies.Tunnel, handledEventsToo: true);
 
-        if (p.Local) AddHandler(PointerReleasedEvent, async (_, e) => await EnvoyerGlisseAsync(e),
+        if (p.Local) AddHandler(PointerMovedEvent,
+            (_, e) => GlisserSurvol(e),
+            RoutingStrategies.Tunnel, handledEventsToo: true);
+
+        if (p.Local) AddHandler(PointerReleasedEvent, (_, e) => GlisserLache(e),
             RoutingStrategies.Tunnel);
     }
 
@@ -101,7 +92,7 @@ public sealed partial class FenetreFichiers : Window
             // A drop on a folder row targets that folder ; a drop on the empty space of the
             // list targets the folder shown.
             await EnvoyerAsync(sources, RegleTransferts.Destination(_labas.Chemin,
-                p.Sous(e.GetPosition(p.Liste)).dossier));
+                p.Sous(e.GetPosition(p.Liste)).Chemin));
         }, RoutingStrategies.Direct | RoutingStrategies.Bubble, handledEventsToo:
         false);
     }

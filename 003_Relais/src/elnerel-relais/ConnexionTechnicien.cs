@@ -67,6 +67,21 @@ public static class ConnexionTechnicien
     /// <summary>Pourquoi la dernière session a pris fin (refusée par le serveur : expirée).</summary>
     public static RegleReprise.FinSession FinSession { get; private set; }
 
+    /// <summary>Une session vient d'être ouverte sur ce poste (connexion avec ou sans code).</summary>
+    public static event Action? SessionOuverte;
+
+    /// <summary>Le serveur a refusé la session limitée retenue (terminée ou fermée) : se reconnecter.</summary>
+    public static event Action? SessionLimiteeFinie;
+
+    /// <summary>Les outils d'administration d'un PC viennent de s'ouvrir (voir <see cref="AdminReste"/>).</summary>
+    public static event Action? AdminChange;
+
+    /// <summary>La fin annoncée de la session limitée ouverte sur ce poste (UTC) ; null sans elle.</summary>
+    public static DateTime? FinSessionLimitee { get; private set; }
+
+    /// <summary>L'octroi des outils d'administration rendu par le serveur, par ID de PC.</summary>
+    private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, DateTime> OctroisAdmin = new(StringComparer.Ordinal);
+
     private static Session? LireSession()
     {
         try { return JsonSerializer.Deserialize<Session>(File.ReadAllText(FichierSession)); }
@@ -227,6 +242,9 @@ public static class ConnexionTechnicien
         Ecrire(FichierSession, JsonSerializer.Serialize(session));
         if (session.Compte is { } email) Ecrire(FichierDernierEmail, email);
         FinSession = RegleReprise.FinSession.Aucune;
+        FinSessionLimitee = session.Limitee ? DateTime.UtcNow + SessionLimitee.Duree : null;
+        OctroisAdmin.Clear();
+        SessionOuverte?.Invoke();
     }
 
     private static void Ecrire(string fichier, string contenu)
@@ -263,6 +281,7 @@ public static class ConnexionTechnicien
             if (!reponse.Ok)
             {
                 FinSession = RegleReprise.FinSession.Expiree;
+                if (session.Limitee) SessionLimiteeFinie?.Invoke();
                 throw new SessionAbsenteException(reponse.Erreur ?? "session expiree ou inconnue : se reconnecter", FinSession);
             }
             return (socket, flux);
@@ -321,6 +340,67 @@ public static class ConnexionTechnicien
             await ConsoleProtocole.EcrireRequeteAsync(flux, new Requete { Op = "liaison-bilan", Texte = mode }, jeton).ConfigureAwait(false);
             await ConsoleProtocole.LireReponseAsync(flux, jeton).ConfigureAwait(false);
         }
+    }
+
+    /// <summary>Ouvre les outils d'administration du PC <paramref name="pc"/> pour la session limitée,
+    /// avec le code de l'application d'authentification ; un refus donne une exception avec le message du serveur.</summary>
+    public static async Task EleverAsync(string pc, string code, CancellationToken jeton)
+    {
+        var reponse = await CommanderAsync(new Requete { Op = "elever", Texte = pc, Commande = code }, jeton).ConfigureAwait(false);
+        if (!reponse.Ok) throw new InvalidOperationException(reponse.Erreur ?? "outils d'administration refuses par le serveur");
+        OctroisAdmin[AssistancePonctuelle.Normaliser(pc) ?? pc] = DateTime.Parse(reponse.SortieStandard!,
+            System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.RoundtripKind);
+        AdminChange?.Invoke();
+    }
+
+    /// <summary>Le temps qu'il reste aux outils d'administration du PC <paramref name="pc"/>, d'après
+    /// leur octroi sur ce poste (<see cref="SessionLimitee.AdminMax"/> au plus) ; null quand ils sont fermés.</summary>
+    public static TimeSpan? AdminReste(string pc)
+    {
+        if (!OctroisAdmin.TryGetValue(AssistancePonctuelle.Normaliser(pc) ?? pc, out var octroi)) return null;
+        var reste = octroi + SessionLimitee.AdminMax - DateTime.UtcNow;
+        return reste > TimeSpan.Zero ? reste : null;
+    }
+
+    /// <summary>Vrai quand ce compte n'a sur <paramref name="client"/> qu'un accès « voir seulement »
+    /// (l'attestation du serveur le porte) ; faux sans attestation.</summary>
+    public static async Task<bool> VoirSeulementAsync(string client, CancellationToken jeton)
+    {
+        if (await AttestationAsync(client, jeton).ConfigureAwait(false) is not var (attestation, _)) return false;
+        return JsonSerializer.Deserialize<Attestation>(Convert.FromBase64String(attestation))?.Voir == true;
+    }
+
+    /// <summary>Envoie l'ID et le code de ce PC au technicien par le Telegram du serveur, avec
+    /// <paramref name="message"/> ; sans <paramref name="code"/>, le service le signe. Rend le destinataire,
+    /// l'heure de l'envoi (UTC) et si ce code avait déjà été envoyé ; un refus donne une exception avec le message du serveur.</summary>
+    public static async Task<(string Destinataire, DateTime A, bool Deja)> EnvoyerAuTechnicienAsync(string message, string? code,
+        DateTime expire, CancellationToken jeton)
+    {
+        var (_, demande, signature) = ChiffrementBout.SignerDemandeTelegram(DemandeTelegram.Normaliser(message) ?? "", code, expire);
+        var reponse = await DemanderAsync(new Requete
+        {
+            Op = "aide-telegram", Texte = DemandeTelegram.Ecrire(demande), Arguments = signature,
+        }, jeton).ConfigureAwait(false);
+        if (!reponse.Ok) throw new InvalidOperationException(reponse.Erreur ?? "demande refusee par le serveur");
+        var champs = (reponse.SortieStandard ?? "").Split('\t');
+        var a = champs.Length > 1 && long.TryParse(champs[1], System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out var unix)
+            ? DateTimeOffset.FromUnixTimeSeconds(unix).UtcDateTime : DateTime.UtcNow;
+        return (champs[0], a, champs.Length > 2 && champs[2] == "deja");
+    }
+
+    /// <summary>Met à jour le logo de l'entreprise du compte dans <paramref name="cache"/> (op
+    /// <c>logo-entreprise</c>) : rien ne transite quand le serveur a le même ; le cache reste tel quel
+    /// sans session ou quand le serveur ne répond pas.</summary>
+    public static async Task MettreAJourLogoAsync(CacheLogo cache, CancellationToken jeton)
+    {
+        if (Compte is not { } compte || !Configuree) return;
+        try
+        {
+            var reponse = await CommanderAsync(new Requete { Op = "logo-entreprise", Texte = cache.EmpreintePour(compte) }, jeton).ConfigureAwait(false);
+            if (reponse.Ok) cache.Mettre(compte, reponse.Executable, reponse.Contenu);
+        }
+        catch (Exception e) when (e is IOException or SocketException or InvalidOperationException
+            or OperationCanceledException or System.Security.Authentication.AuthenticationException) { }
     }
 
     /// <summary>La clé de la machine du technicien, qui signe ses liaisons chiffrées.</summary>

@@ -22,6 +22,10 @@ public sealed class LiaisonConsole : ILiaisonFichiers
         _silencieux = silencieux;
     }
 
+    /// <summary>Vrai quand l'autre bout a refermé la liaison entre deux échanges : rien à lire et
+    /// la fin du flux est arrivée. Elle est alors à rouvrir.</summary>
+    public bool Cassee => _socket.Poll(0, SelectMode.SelectRead) && _socket.Available == 0;
+
     /// <summary>Tait la trace pour l'échange en cours (le silence ne dépasse pas la méthode asynchrone qui l'appelle).</summary>
     private void Taire()
     {

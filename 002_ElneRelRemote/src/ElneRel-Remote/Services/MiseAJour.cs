@@ -140,14 +140,7 @@ public static class MiseAJour
 
     /// <summary>La source du téléchargement en arrière-plan, avec reprise à partir d'une position.</summary>
     public static TelechargementFond.Source Source() => new TelechargementFond.Source(
-        async (debut, jeton) =>
-        {
-            var demande = new HttpRequestMessage(HttpMethod.Get, new Uri(AdresseManuelle, UriKind.Absolute));
-            if (debut > 0) demande.Headers.Range = new System.Net.Http.Headers.RangeHeaderValue(debut, null);
-            var reponse = await Http.SendAsync(demande, HttpCompletionOption.ResponseHeadersRead, jeton);
-            return new TelechargementFond.Lecture((int)reponse.StatusCode, reponse.Content.Headers.ContentRange?.Length,
-                await reponse.Content.ReadAsStreamAsync(jeton));
-        });
+        (debut, jeton) => TelechargementFond.LireHttpAsync(Http, AdresseManuelle, debut, jeton));
 
     public static async Task LancerAsync(string fichier, string? cible = null, string? compilation = null)
     {

@@ -20,7 +20,7 @@ public static class MiseAJourFond
     public static bool SessionEnCours => FenetreControle.SessionOuverte || TechniciensConnectes.Liste().Count > 0;
     /// <summary>La version prête se propose hors session, fenêtre visible et sans saisie en cours.</summary>
     public static bool PeutSeProposer(Avalonia.Controls.Window fenetre) =>
-        Etat.Etape == TelechargementFond.Etape.Prete
+        Etat.Etape == TelechargementFond.Etape.Pret
         && Visee is not null && !SessionEnCours
         && fenetre.IsVisible && fenetre.WindowState != Avalonia.Controls.WindowState.Minimized
         && !CarteMiseAJour.Ouverte

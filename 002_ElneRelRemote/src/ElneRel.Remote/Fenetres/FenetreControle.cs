@@ -9,6 +9,7 @@ using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Input;
+using Avalonia.Input.Platform;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
@@ -356,7 +357,7 @@ public partial class FenetreControle : Window
             Op = "ecran-image",
             Largeur = LargeurAffichee(),
             ModeImage = _clientTexte ? RegleCapture.Commande(_ecrans, dehors: _ecranDehors) : "tuiles-h264",
-            Qualite = _qualite == 0 ? "rapide" : _qualite == 2 ? "nette" : null,
+            Qualite = _qualite switch { 0 => 50, 2 => 90, _ => 70 },
             Etalonnage = _qualite is 0 or 2 ? _etalonnage : 0,
             Virgule444 = _virgule444, Postdecodage = _postdecodage && !_qualiteFixe,
             EnvoyerCurseur = _appliquerCurseur && (Controle || _montrerCurseur),

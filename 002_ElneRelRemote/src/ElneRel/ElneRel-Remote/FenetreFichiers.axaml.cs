@@ -224,7 +224,7 @@ public sealed partial class FenetreFichiers : Window
             _ici.AccesRapides(AccesIci());
             string? dernierIci = _ici.DernierOuvert();
             await _ici.AllerAsync(dernierIci != null && Directory.Exists(dernierIci) ? dernierIci : Environment.GetFolderPath(Environment.SpecialFolder.UserProfile));
-            List<RegleTransferts.AccesDistant> acces = await AccesLabasAsync();
+            List<RegleTransferts.AccesDistant> acces = await RacinesDistantesAsync();
             _labas.AccesRapides(acces);
             string? dernierLabas = _labas.DernierOuvert();
             await _labas.AllerAsync((dernierLabas != null ? RegleTransferts.CheminNatif(dernierLabas, _separateurLabas, _disqueLabas) : null)

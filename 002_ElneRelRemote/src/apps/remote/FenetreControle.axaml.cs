@@ -61,14 +61,7 @@ public partial class FenetreControle : Window
                     {
                         try
                         {
-                            while (await file.Reader.WaitToReadAsync(CancellationToken.None))
-                            {
-                                while (file.Reader.TryRead(out var image))
-                                {
-                                    try { await AfficherAsync(image); }
-                                    finally { image.Donnees.Dispose(); }
-                                }
-                            }
+                            await AfficherAsync(file.Reader, fluxVue, CancellationToken.None);
                         }
                         catch (Exception ex)
                         {
@@ -77,22 +70,7 @@ public partial class FenetreControle : Window
                         }
                     }, CancellationToken.None);
 
-                    lecture = Task.Run(async () =>
-                    {
-                        try
-                        {
-                            while (!lien.IsCancellationRequested)
-                            {
-                                await Task.Delay(1000, lien);
-                                if (fluxVue.Muette(TimeSpan.FromSeconds(10)))
-                                {
-                                    coupure.Cancel();
-                                    break;
-                                }
-                            }
-                        }
-                        catch (OperationCanceledException) { }
-                    }, CancellationToken.None);
+                    lecture = TenirEnVieAsync(fluxVue, coupure);
 
                     while (!lien.IsCancellationRequested)
                     {
@@ -177,7 +155,7 @@ public partial class FenetreControle : Window
                     break;
                 if (Refus(ex))
                 {
-                    await RepriseRefuseeAsync(ex.Message);
+                    await ReconnexionRefuseeAsync(ex.Message);
                     break;
                 }
                 raison = ex.Message;

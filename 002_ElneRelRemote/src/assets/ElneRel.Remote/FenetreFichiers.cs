@@ -213,7 +213,7 @@ public sealed partial class FenetreFichiers : Window
             var b = new Button
             {
                 Classes = { "Fantome" },
-                Content = IconeTrait(icone, Gris),
+                Content = IconeTrait(icone, Gris, 16),
                 Padding = new Thickness(7)
             };
             ToolTip.SetTip(b, aide);

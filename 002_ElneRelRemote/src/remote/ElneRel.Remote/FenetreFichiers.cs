@@ -92,7 +92,7 @@ public sealed partial class FenetreFichiers : Window
         }
     }
 
-    private void SurConnexion()
+    private void SurSessionOuverte()
     {
         Dispatcher.UIThread.Post(ReprendreApresConnexion);
     }
@@ -471,7 +471,7 @@ public sealed partial class FenetreFichiers : Window
         /// <summary>Une marque de transfert par dossier affiché.</summary>
         private readonly Dictionary<string, MarqueTransfert> _marques = new();
 
-        public string Chemin;
+        public string Chemin = "";
 
         private List<Element> _tout = new();
 
@@ -481,14 +481,15 @@ public sealed partial class FenetreFichiers : Window
 
         // ------------------------------------------------------- la liste et ses commandes
 
-        public readonly ListBox Liste;
-        private readonly StackPanel _fil;
-        private readonly ScrollViewer _defil;
-        private readonly TextBox _saisie, _filtre;
-        private readonly StackPanel _favoris, _recents, _acces;
-        private readonly TextBlock _etat;
+        public readonly ListBox Liste = new() { SelectionMode = SelectionMode.Multiple, Background = Brushes.Transparent };
+        private readonly StackPanel _fil = new() { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
+        private readonly ScrollViewer _defil = new() { HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Hidden, VerticalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled };
+        private readonly TextBox _saisie = new() { IsVisible = false, BorderThickness = new Thickness(0), VerticalAlignment = VerticalAlignment.Center },
+            _filtre = new() { PlaceholderText = "Filtrer ce dossier", MinWidth = 120 };
+        private readonly StackPanel _favoris = new(), _recents = new(), _acces = new();
+        private readonly TextBlock _etat = new() { Foreground = Gris, FontSize = 11.5, TextTrimming = TextTrimming.CharacterEllipsis };
         private readonly Button _etoile;
-        private readonly TextBlock _texteTransfert;
+        private readonly TextBlock _texteTransfert = new() { TextTrimming = TextTrimming.CharacterEllipsis };
 
         private string _tri = "";
         private bool _descendant;

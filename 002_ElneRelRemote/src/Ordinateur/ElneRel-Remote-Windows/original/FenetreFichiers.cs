@@ -153,8 +153,9 @@ public sealed partial class FenetreFichiers : Window
 
     /// <summary>La conduite à tenir envers les fichiers existants : imposée, mémorisée, ou
     /// demandée quand il y a des conflits ou que le transfert est gros. Refuser annule le transfert.</summary>
-    private async Task<RegleConflits.Politique> PolitiqueAsync(ISuiviTransfert t, int conflits, long octets, int fichiers)
+    private async Task<RegleConflits.Politique> DepartAsync(ISuiviTransfert suivi, long octets, int fichiers, int conflits)
     {
+        var t = (Transfert)suivi;
         if(t.PolitiqueImposee is { } imposee) return imposee;
         var politique = RegleConflits.Lire(Preferences.PolitiqueConflits);
         var gros = RegleTransferts.Gros(octets, fichiers);

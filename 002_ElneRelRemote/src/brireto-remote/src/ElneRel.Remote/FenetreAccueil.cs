@@ -41,7 +41,7 @@ public partial class FenetreAccueil : Window
         BoutonConnexion.IsEnabled = false;
         try
         {
-            if (RegleConnexion.Decider(totp, sansCode) == RegleConnexion.Action.ConnexionSansCode)
+            if (RegleConnexion.Decider(totp, sansCode) == RegleConnexion.Action.ProposerLimitee)
             {
                 await ConnexionSansCodeAsync(email, mdp);
                 return;
@@ -52,13 +52,13 @@ public partial class FenetreAccueil : Window
                 SaisieMotDePasse.Text = ""; SaisieTotp.Text = "";
                 TexteEtat.Text = $"connecté : {qui}";
                 AfficherQui(); _ = MettreAJourLogoAsync();
-                await SonderAsync(); await AfficherAdministrationAsync();
+                await RafraichirAsync(); await AfficherAdministrationAsync();
             }
             catch (CodeDemandeException demande)
             {
                 // un code est demandé : on montre la zone du code, ou on passe à la connexion sans code.
                 PanneauCodeTotp.IsVisible = true; SaisieTotp.Text = "";
-                if (RegleConnexion.ApresCodeDemande(totp) == RegleConnexion.Action.ConnexionSansCode)
+                if (RegleConnexion.ApresCodeDemande(totp) == RegleConnexion.Action.ProposerLimitee)
                     await ConnexionSansCodeAsync(email, mdp);
                 else
                 { ErreurCompte.Text = demande.Message; SaisieTotp.Focus(); }
@@ -97,7 +97,7 @@ public partial class FenetreAccueil : Window
         ErreurProprietes.Text = "";
         try
         {
-            await ModifierAsync(o, Nettoyer(ProprieteNom.Text), Nettoyer(ProprieteDossier.Text), Nettoyer(ProprieteNotes.Text), false);
+            await ModifierAsync(o, IdentifiantNormalise(ProprieteNom.Text), IdentifiantNormalise(ProprieteDossier.Text), IdentifiantNormalise(ProprieteNotes.Text), false);
             TitreChoix.Text = o.Titre;
             Proprietes.IsExpanded = false;
         }

@@ -32,7 +32,7 @@ public partial class FenetreControle : Window
     /// l'annonce de fin passe au thread UI (une seule fois).</summary>
     private bool FinParLeClient(string? message)
     {
-        if (ControleVue.LireFin(message) == ControleVue.Fin.Non)
+        if (ControleVue.LireFin(message) == ControleVue.Fin.Aucune)
         {
             return false;
         }
@@ -54,19 +54,19 @@ public partial class FenetreControle : Window
     private async Task AnnoncerFinAsync(string? message)
     {
         ControleVue.Annonce n = ControleVue.Annoncer(message, _ordinateur.ParId);
-        if (n.Fin == ControleVue.Fin.TropAncien)
+        if (n.Fin == ControleVue.Fin.Bloquee)
         {
             TexteEtat.Text = n.Etat;
-            await Dialogue.MessageAsync(this, n.Message, Icone.Bouclier, n.Titre);
+            await Dialogue.MessageAsync(this, n.Message, ElneRel.Remote.Icone.Bouclier, n.Titre);
             Close();
             return;
         }
-        if (n.Fin == ControleVue.Fin.Refusee)
+        if (n.Fin == ControleVue.Fin.Refus)
         {
             // Le pointage par mac revient à l'instant.
             FenetreAccueil.NoterRefus(_ordinateur.Client);
             TexteEtat.Text = n.Etat;
-            await Dialogue.MessageAsync(this, n.Message, Icone.Info, n.Titre);
+            await Dialogue.MessageAsync(this, n.Message, ElneRel.Remote.Icone.Info, n.Titre);
             Close();
             return;
         }
@@ -75,11 +75,11 @@ public partial class FenetreControle : Window
         {
             // Un ID demande son code à chaque fois : on reproposerait quatre mots sans voix qui le donne.
             ElneRel.Relais.AssistancePonctuelle.OublierCode(_ordinateur.Client);
-            await Dialogue.MessageAsync(this, n.Message, Icone.Info, n.Titre);
+            await Dialogue.MessageAsync(this, n.Message, ElneRel.Remote.Icone.Info, n.Titre);
             Close();
             return;
         }
-        if (!await Dialogue.ConfirmerAsync(this, n.Message, "Se reconnecter", "Fermer", Icone.Info, n.Titre))
+        if (!await Dialogue.ConfirmerAsync(this, n.Message, "Se reconnecter", "Fermer", ElneRel.Remote.Icone.Info, n.Titre))
         {
             Close();
             return;
@@ -195,7 +195,7 @@ public partial class FenetreControle : Window
                     || ex.Message.Contains("bloqués", StringComparison.Ordinal))
                 {
                     await Dialogue.MessageAsync(fenetre, ex.Message,
-                        Icone.Avertissement, "Outils d'administration");
+                        ElneRel.Remote.Icone.Avertissement, "Outils d'administration");
                     return false;
                 }
                 libelle = $"Refusé : {ex.Message}.\nCode de l'application d'authentification pour l'ID {Relais.AssistancePonctuelle.Lisible(pc)}.";
@@ -605,7 +605,7 @@ public partial class FenetreControle : Window
             return; // rien de décodé : l'exemplaire suivant posera l'image
         }
         ZoneVue? vueImage = _vuesDecodeur.Dequeue();
-        if (PreparerImage(r, seulement: false))
+        if (PreparerImage(r, nouvelle: false))
         {
             // Nouvelle image sous-jacente : le cadre entier est posé.
             _tuilesAPoser = null;

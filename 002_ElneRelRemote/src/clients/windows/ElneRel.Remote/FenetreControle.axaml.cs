@@ -38,8 +38,6 @@ public partial class FenetreControle : Window
 
     private static readonly TimeSpan DureeRedemarrage = TimeSpan.FromMinutes(10);
 
-    private static readonly Dictionary<string, Task<bool>> DemandesAdmin =
-        new(StringComparer.Ordinal);
     private static readonly HashSet<string> CodecsRefuses = new();
     private static readonly IBrush FondBoutonVue = new SolidColorBrush(Palette.Encre80, 1);
 
@@ -90,8 +88,8 @@ public partial class FenetreControle : Window
             AssistancePonctuelle.ProlongerCode(_ordinateur.Client);
     }
 
-    private void Touche_Relachee(object? _, KeyEventArgs e) => Touche(e, pressee: false);
-    private void Touche_Pressee(object? _, KeyEventArgs e) => Touche(e, pressee: true);
+    private void Touche_Relachee(object? _, KeyEventArgs e) => Touche(e, haut: true);
+    private void Touche_Pressee(object? _, KeyEventArgs e) => Touche(e, haut: false);
 
     /// <summary>Entrée dans le chat envoie le message.</summary>
     private void Saisie_Touche(object? _, KeyEventArgs e)
@@ -162,7 +160,7 @@ public partial class FenetreControle : Window
 
     /// <summary>Entrée de menu prête à l'emploi : titre, action, coche ; `choix` en fait une
     /// entrée à choix unique, sinon une case à cocher.</summary>
-    private MenuItem AjouterItem(ItemCollection parent, string titre, Action action,
+    private MenuItem AjouterOption(ItemCollection parent, string titre, Action action,
         bool coche = false, bool actif = true, bool choix = true)
     {
         var item = new MenuItem { Header = titre, IsEnabled = actif, IsChecked = coche,
@@ -182,7 +180,7 @@ public partial class FenetreControle : Window
 
     /// <summary>Entrée avec icône quand elle n'a pas de coche ; avec `coche`, une case à
     /// cocher.</summary>
-    internal static void AjouterItemIcone(ItemCollection liste, string titre, Action action,
+    internal static void AjouterAction(ItemCollection liste, string titre, Action action,
         string? icone = null, bool actif = true, bool? coche = null)
     {
         var item = new MenuItem { Header = titre, IsEnabled = actif,
@@ -221,7 +219,7 @@ public partial class FenetreControle : Window
         => InstallerAvecMotDePasseAsync();
 
     /// <summary>Change de codec et l'annonce dans le bandeau.</summary>
-    private void ChoisirCodec(Codec choix)
+    private void AppliquerCodec(Codec choix)
     {
         _codec = choix;
         _sansVideo = false;

@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
+using Avalonia.Platform;
 using Avalonia.Threading;
 using System;
 using System.IO;
@@ -30,6 +31,9 @@ public partial class App : Avalonia.Application
     public override void Initialize()
     {
         AvaloniaXamlLoader.Load(this);
+        // Les couleurs de la charte sous leur nom nu (« Gris », « Fond »…), en brosses.
+        foreach (var (nom, couleur) in Palette.Toutes)
+            Resources[nom] = new SolidColorBrush(couleur);
         Resources["SystemAccentColor"] = Palette.Terracotta;
         Resources["SystemAccentColorDark1"] = Palette.TerracottaSombre;
         Resources["SystemAccentColorDark2"] = Palette.AccentFonce2;
@@ -99,7 +103,7 @@ public partial class App : Avalonia.Application
         else if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime raccordement)
         {
             Accueil(raccordement);
-            raccordement.Exit += (_, _) => JournalSessions.Fermer(arretVoulu: true);
+            raccordement.Exit += (_, _) => JournalSessions.Fermer(toutes: true);
             Zone(raccordement);
             _commande = c =>
             {
@@ -115,6 +119,25 @@ public partial class App : Avalonia.Application
         }
         base.OnFrameworkInitializationCompleted();
     }
+
+    /// <summary>
+    /// L'icône de la zone de notification : l'accueil s'y rouvre, et « Quitter » ferme l'application.
+    /// </summary>
+    private static void Zone(IClassicDesktopStyleApplicationLifetime bureau) => Sans(() =>
+    {
+        var ouvrir = new NativeMenuItem("Ouvrir ElneRel Remote");
+        ouvrir.Click += (_, _) => MontrerAccueil(bureau);
+        var quitter = new NativeMenuItem("Quitter");
+        quitter.Click += (_, _) => bureau.Shutdown(0);
+        var icone = new TrayIcon
+        {
+            Icon = new WindowIcon(AssetLoader.Open(new Uri("avares://ElneRel-Remote/elnerel-remote.ico"))),
+            ToolTipText = "ElneRel Remote",
+            Menu = new NativeMenu { Items = { ouvrir, quitter } },
+        };
+        icone.Clicked += (_, _) => MontrerAccueil(bureau);
+        TrayIcon.SetIcons(Current!, [icone]);
+    });
 
     private static void Sans(Action action)
     {
