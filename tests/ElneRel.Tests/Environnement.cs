@@ -5,7 +5,7 @@ using System.Runtime.CompilerServices;
 
 namespace ElneRel.Tests;
 
-/// <summary>Dossier de données propre aux essais, hors du dossier de l'utilisateur.</summary>
+/// <summary>Dossier de données propre aux essais, hors du dossier de l'utilisateur, et serveur local.</summary>
 internal static class Environnement
 {
     [ModuleInitializer]
@@ -14,5 +14,7 @@ internal static class Environnement
         var dossier = Path.Combine(Path.GetTempPath(), "elnerel-essais-" + Environment.ProcessId);
         Directory.CreateDirectory(dossier);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", dossier);
+        // L'agent d'aide que l'accueil lance de lui-même vise ce poste, jamais le serveur intégré.
+        Environment.SetEnvironmentVariable("ELNEREL_VERS", "127.0.0.1:47999");
     }
 }

@@ -33,7 +33,12 @@ public static class ValeursIntegrees
         if (args.Length == 0 && ModeSupport.ReglagesAcoteDeLExecutable() != null)
             return ["etat"];  // binaire lance depuis un poste technicien : fiche, pas une aide
         string site = SiteDuNomDeFichier(Environment.ProcessPath) ?? Site;
-        string[] args2 = Completer(args, Vers, Empreinte, Cle, site, VersIp);
+        // Réglage du poste (et des essais) : ELNEREL_VERS (hôte:port) et ELNEREL_EMPREINTE remplacent le
+        // serveur intégré ; l'adresse de secours devient alors cet hôte.
+        string vers = Environment.GetEnvironmentVariable("ELNEREL_VERS") is { Length: > 0 } autre ? autre : Vers;
+        string versIp = vers == Vers ? VersIp : Contexte.SeparerHotePort(vers, 7010).Hote;
+        string empreinte = Environment.GetEnvironmentVariable("ELNEREL_EMPREINTE") is { Length: > 0 } cle ? cle : Empreinte;
+        string[] args2 = Completer(args, vers, empreinte, Cle, site, versIp);
         if (args2.Length == 0 && Site.Length > 0)
             return ["etat"];  // rien passe en argument : plutot que d'afficher l'aide, il se presente
         return args2;
