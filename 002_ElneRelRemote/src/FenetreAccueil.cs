@@ -440,7 +440,7 @@ public partial class FenetreAccueil : Window
     }
   }
 
-  /// <summary>Menu d'un ordinateur du carnet : se connecter, renommer, propriétés, oublier.</summary>
+  /// <summary>Menu d'un ordinateur du carnet : se connecter, renommer, propriétés, qui a accès, oublier.</summary>
   MenuFlyout MenuOrdinateur(Ordinateur o)
   {
     var menu = new MenuFlyout();
@@ -465,6 +465,13 @@ public partial class FenetreAccueil : Window
     menu.Items.Add(connecter);
     menu.Items.Add(renommer);
     menu.Items.Add(proprietes);
+    // Qui a accès : réservé par le serveur aux administrateurs de l'entreprise du PC (pc-acces).
+    if (!o.ParId)
+    {
+      var acces = new MenuItem { Header = "Qui a accès…" };
+      acces.Click += (_, _) => new FenetreAcces(o).Show(this);
+      menu.Items.Add(acces);
+    }
     menu.Items.Add(new Separator());
     menu.Items.Add(oublier);
     return menu;
