@@ -91,20 +91,72 @@ public sealed class MiseAJourTests : IDisposable
     private static DateTime Compilee => DateTime.ParseExact(MiseAJour.Actuelle.compilation, "dd/MM/yy HH:mm",
         CultureInfo.InvariantCulture);
 
+    /// <summary>Attend l'étape donnée du téléchargement en arrière-plan, 20 s au plus.</summary>
+    private static async Task<TelechargementFond.Etat> EtapeAsync(Func<TelechargementFond.Etat, bool> vue)
+    {
+        var fin = DateTime.UtcNow.AddSeconds(20);
+        while (!vue(MiseAJourFond.Etat) && DateTime.UtcNow < fin) await Task.Delay(50);
+        Assert.True(vue(MiseAJourFond.Etat), $"{MiseAJourFond.Etat}");
+        return MiseAJourFond.Etat;
+    }
+
+    /// <summary>Le téléchargement en arrière-plan n'a plus de visée : le manifeste relu ne propose plus rien.</summary>
+    private async Task OublierFondAsync()
+    {
+        Publier(Compilee.AddDays(-1), [1, 2, 3], _cle);
+        await MiseAJourFond.VerifierAsync();
+        Assert.Null(MiseAJourFond.Visee);
+    }
+
     [Fact]
-    public async Task Une_version_plus_recente_et_signee_se_trouve_et_se_telecharge_avec_son_empreinte()
+    public async Task Une_version_plus_recente_et_signee_se_trouve_et_se_telecharge_en_arriere_plan_verifiee()
     {
         var executable = RandomNumberGenerator.GetBytes(200_000);
         Publier(Compilee.AddMinutes(5), executable, _cle);
+        try
+        {
+            // Le bouton « Rechercher une mise à jour » la trouve…
+            var publiee = await MiseAJour.ChercherAsync();
+            Assert.NotNull(publiee);
+            Assert.Equal("9.9", publiee.Version);
 
-        var publiee = await MiseAJour.ChercherAsync();
-        Assert.NotNull(publiee);
-        Assert.Equal("9.9", publiee.Version);
+            // … et la vérification du démarrage la vise et la télécharge en arrière-plan, empreinte vérifiée.
+            await Interface.SurLeFilAsync(() => Task.FromResult(0)); // le frein en session lit l'état des fenêtres
+            await MiseAJourFond.VerifierAsync();
+            Assert.Equal(publiee, MiseAJourFond.Visee);
+            await EtapeAsync(e => e.Etape == TelechargementFond.Etape.Pret);
+            Assert.Equal(publiee.Sha256, MiseAJourFond.Etat.Sha256, ignoreCase: true);
+            using var jeton = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+            var fichier = await MiseAJourFond.AttendreAsync(publiee, null, jeton.Token);
+            Assert.StartsWith(Path.Combine(MiseAJour.DossierPersonnel, "mise-a-jour"), fichier);
+            Assert.Equal(executable, await File.ReadAllBytesAsync(fichier));
+        }
+        finally { await OublierFondAsync(); }
+    }
 
-        await using var lecture = await MiseAJour.Source()(0, CancellationToken.None);
-        using var copie = new MemoryStream();
-        await lecture.Contenu.CopyToAsync(copie);
-        Assert.Equal(publiee.Sha256, Convert.ToHexStringLower(SHA256.HashData(copie.ToArray())));
+    [Fact]
+    public async Task Un_telechargement_corrompu_est_refuse_et_rien_n_est_pret_a_installer()
+    {
+        var executable = RandomNumberGenerator.GetBytes(200_000);
+        Publier(Compilee.AddMinutes(5), executable, _cle);
+        try
+        {
+            // Le manifeste est signé et annonce l'empreinte du bon fichier ; le serveur en sert un autre.
+            var corrompu = (byte[])executable.Clone();
+            corrompu[100_000] ^= 0xFF;
+            _fichiers[new Uri(MiseAJour.AdresseManuelle).AbsolutePath.TrimStart('/')] = corrompu;
+
+            await Interface.SurLeFilAsync(() => Task.FromResult(0)); // le frein en session lit l'état des fenêtres
+            await MiseAJourFond.VerifierAsync();
+            Assert.NotNull(MiseAJourFond.Visee);
+            var refus = await EtapeAsync(e => e.Etape is TelechargementFond.Etape.Attente or TelechargementFond.Etape.Echec
+                                              or TelechargementFond.Etape.Pret);
+            Assert.Equal(TelechargementFond.Etape.Attente, refus.Etape);
+            Assert.Contains("empreinte différente", refus.Raison);
+            // Le fichier refusé est effacé : rien dans le dossier de la mise à jour.
+            Assert.Empty(Directory.GetFiles(Path.Combine(MiseAJour.DossierPersonnel, "mise-a-jour")));
+        }
+        finally { await OublierFondAsync(); }
     }
 
     [Fact]

@@ -35,6 +35,8 @@ public static class Essai
             {
                 Op = "ecran-suite",
                 Format = "flux-tuiles",
+                // Sans mode d'image, le PC rend une capture PNG sans tuiles : l'essai échouait toujours.
+                ModeImage = RegleCapture.Commande(1),
                 Qualite = 70,
                 LargeurMax = 1280,
                 SansFond = true,
