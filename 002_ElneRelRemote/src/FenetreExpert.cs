@@ -140,6 +140,8 @@ public sealed class FenetreExpert : Window
         MinWidth = 820;
         MinHeight = 520;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
+        // Sans son thème, l'éditeur (AvaloniaEdit) n'a pas de modèle : ni texte affiché, ni saisie.
+        Styles.Add(new Avalonia.Markup.Xaml.Styling.StyleInclude((Uri?)null) { Source = new Uri("avares://AvaloniaEdit/Themes/Fluent/AvaloniaEdit.xaml") });
 
         Button Bouton(string texte, string infobulle, Action action, bool principal = false)
         {
