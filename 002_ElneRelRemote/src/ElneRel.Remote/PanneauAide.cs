@@ -31,7 +31,7 @@ public partial class PanneauAide : UserControl
             using var delai = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(30));
             var (destinataire, a, nouveauCode) = await System.Threading.Tasks.Task.Run(() =>
                 ConnexionTechnicien.EnvoyerAuTechnicienAsync(message,
-                    Aide.ParLeService ? null : code, expire, delai.Token));
+                    Aide.ParLeService ? null : AssistancePonctuelle.Code, expire, delai.Token));
             _vue.EnvoiReussi(destinataire, a, nouveauCode, code);
             Noter($"{DateTime.Now:HH:mm}  ID et code envoyés au technicien {destinataire} (Telegram)");
         }

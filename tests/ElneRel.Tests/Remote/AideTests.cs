@@ -14,7 +14,7 @@ public sealed class AideTests
     private static void Cliquer(Button bouton) => bouton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
     /// <summary>Les brosses et icônes que le panneau demande, posées avant de le construire.</summary>
-    private static void Ressources()
+    internal static void Ressources()
     {
         var ressources = Application.Current!.Resources;
         foreach (var cle in new[] { "Vert", "VertPale", "Rouge", "RougePale", "RougeFonce", "RougeTrait", "Encre", "EncreLogo",

@@ -298,6 +298,12 @@ public sealed partial class ConsoleServeur(ConsoleOptions options, IAffichage? a
     private async Task<bool> AccordAsync(Stream flux, Session session, CancellationToken jeton)
     {
         var reglage = RegleAccord.Pc.Courant;
+        if (TechniciensConnectes.BloqueJusque is { } bloque)
+        {
+            await ConsoleProtocole.EcrireReponseAsync(flux,
+                Reponse.Echec($"la personne a bloque les connexions jusqu'a {bloque.ToLocalTime():HH:mm}"), jeton).ConfigureAwait(false);
+            return false;
+        }
         if (RegleAccord.Pc.RefusJusqua is { } jusqua && jusqua > DateTime.UtcNow)
         {
             await ConsoleProtocole.EcrireReponseAsync(flux,

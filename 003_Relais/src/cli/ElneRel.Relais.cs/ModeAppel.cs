@@ -350,6 +350,9 @@ public sealed partial class ModeAppel
             }
             catch (OperationCanceledException) when (jeton.IsCancellationRequested)
             {
+                // L'agent s'arrête (« Fermer l'accès ») : la session en réserve au concentrateur se ferme avec lui.
+                if (flux != null) await flux.DisposeAsync();
+                PompeTcp.Fermer(canal);
                 break;
             }
             catch (Exception e)
