@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 
 namespace ElneRel.Tests.Remote;
@@ -9,10 +10,16 @@ namespace ElneRel.Tests.Remote;
 /// </summary>
 public sealed class ClientInstanceTests
 {
+    /// <summary>L'écran X de l'essai (celui de xvfb-run), retenu au chargement : d'autres essais changent DISPLAY.</summary>
+    static string? _affichage;
+
+    [ModuleInitializer]
+    internal static void RetenirAffichage() => _affichage = Environment.GetEnvironmentVariable("DISPLAY");
+
     /// <summary>Les fenêtres de premier niveau de l'écran X dont le titre commence ainsi, et si elles sont affichées.</summary>
     static List<bool> Fenetres(string debut)
     {
-        var ecran = X11.XOpenDisplay(IntPtr.Zero);
+        var ecran = X11.XOpenDisplay(_affichage);
         Assert.NotEqual(IntPtr.Zero, ecran);
         try
         {
@@ -41,7 +48,10 @@ public sealed class ClientInstanceTests
         finally { X11.XCloseDisplay(ecran); }
     }
 
-    static Process Lancer(string runtime, string donnees, params string[] arguments)
+    /// <summary>Ce que les copies lancées ont écrit, pour le message d'un échec.</summary>
+    readonly System.Collections.Concurrent.ConcurrentQueue<string> _sorties = new();
+
+    Process Lancer(string runtime, string donnees, params string[] arguments)
     {
         var info = new ProcessStartInfo("dotnet")
         {
@@ -51,11 +61,12 @@ public sealed class ClientInstanceTests
         };
         info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "ElneRel-Remote.dll"));
         foreach (var argument in arguments) info.ArgumentList.Add(argument);
+        info.Environment["DISPLAY"] = _affichage;
         info.Environment["XDG_RUNTIME_DIR"] = runtime;
         info.Environment["XDG_DATA_HOME"] = donnees;
         var processus = Process.Start(info)!;
-        processus.OutputDataReceived += (_, _) => { };
-        processus.ErrorDataReceived += (_, _) => { };
+        processus.OutputDataReceived += (_, e) => { if (e.Data is { } l) _sorties.Enqueue(l); };
+        processus.ErrorDataReceived += (_, e) => { if (e.Data is { } l) _sorties.Enqueue(l); };
         processus.BeginOutputReadLine();
         processus.BeginErrorReadLine();
         return processus;
@@ -81,7 +92,7 @@ public sealed class ClientInstanceTests
         {
             await JusquaAsync(() => premier.HasExited || Fenetres(Titre).Count == 1 && File.Exists(Path.Combine(runtime, $"elnerel-client-{Environment.UserName}.prise")),
                 "le premier mode client n'a pas sa fenêtre ni sa prise");
-            Assert.False(premier.HasExited);
+            Assert.False(premier.HasExited, string.Join('\n', _sorties));
             Assert.Equal([false], Fenetres(Titre));
 
             // La personne relance l'appli : la seconde copie s'efface et la première se montre.
@@ -102,7 +113,7 @@ public sealed class ClientInstanceTests
 
     static class X11
     {
-        [DllImport("libX11.so.6")] public static extern IntPtr XOpenDisplay(IntPtr nom);
+        [DllImport("libX11.so.6")] public static extern IntPtr XOpenDisplay(string? nom);
         [DllImport("libX11.so.6")] public static extern int XCloseDisplay(IntPtr ecran);
         [DllImport("libX11.so.6")] public static extern IntPtr XDefaultRootWindow(IntPtr ecran);
         [DllImport("libX11.so.6")] public static extern IntPtr XInternAtom(IntPtr ecran, string nom, bool siExiste);
