@@ -226,9 +226,9 @@ public static class ConnexionTechnicien
     }
 
     /// <summary>Une requête de connexion au concentrateur des réglages, sa réponse.</summary>
-    private static async Task<Reponse> DemanderAsync(Requete requete, CancellationToken jeton)
+    private static async Task<Reponse> DemanderAsync(Requete requete, CancellationToken jeton, ReglagesSupport? serveur = null)
     {
-        var reglages = ReglagesSupport.Lire() ?? throw new InvalidOperationException($"pas de serveur configure ({FichierReglages})");
+        var reglages = ReglagesSupport.Lire() ?? serveur ?? throw new InvalidOperationException($"pas de serveur configure ({FichierReglages})");
         var (hote, port) = Contexte.SeparerHotePort(reglages.Adresse, PortParDefaut);
         using var socket = await ConsoleClient.ConnecterAsync(hote, port, jeton).ConfigureAwait(false);
         await using var flux = await Tunnel.ConnecterAsync(socket, hote, true, reglages.Cle, _ => { }, jeton).ConfigureAwait(false);
@@ -380,7 +380,7 @@ public static class ConnexionTechnicien
         var reponse = await DemanderAsync(new Requete
         {
             Op = "aide-telegram", Texte = DemandeTelegram.Ecrire(demande), Arguments = signature,
-        }, jeton).ConfigureAwait(false);
+        }, jeton, ValeursIntegrees.Serveur()).ConfigureAwait(false); // le PC aidé n'a pas de réglages de poste : le serveur de son agent
         if (!reponse.Ok) throw new InvalidOperationException(reponse.Erreur ?? "demande refusee par le serveur");
         var champs = (reponse.SortieStandard ?? "").Split('\t');
         var a = champs.Length > 1 && long.TryParse(champs[1], System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out var unix)

@@ -35,14 +35,18 @@ public static class ValeursIntegrees
         string site = SiteDuNomDeFichier(Environment.ProcessPath) ?? Site;
         // Réglage du poste (et des essais) : ELNEREL_VERS (hôte:port) et ELNEREL_EMPREINTE remplacent le
         // serveur intégré ; l'adresse de secours devient alors cet hôte.
-        string vers = Environment.GetEnvironmentVariable("ELNEREL_VERS") is { Length: > 0 } autre ? autre : Vers;
+        var (vers, empreinte, _) = Serveur();
         string versIp = vers == Vers ? VersIp : Contexte.SeparerHotePort(vers, 7010).Hote;
-        string empreinte = Environment.GetEnvironmentVariable("ELNEREL_EMPREINTE") is { Length: > 0 } cle ? cle : Empreinte;
         string[] args2 = Completer(args, vers, empreinte, Cle, site, versIp);
         if (args2.Length == 0 && Site.Length > 0)
             return ["etat"];  // rien passe en argument : plutot que d'afficher l'aide, il se presente
         return args2;
     }
+
+    /// <summary>Le serveur que vise l'agent de ce PC : ELNEREL_VERS / ELNEREL_EMPREINTE, sinon les valeurs integrees.</summary>
+    public static ModeSupport.ReglagesSupport Serveur() => new(
+        Environment.GetEnvironmentVariable("ELNEREL_VERS") is { Length: > 0 } autre ? autre : Vers,
+        Environment.GetEnvironmentVariable("ELNEREL_EMPREINTE") is { Length: > 0 } cle ? cle : Empreinte);
 
     /// <summary>Ajoute a une commande appel les options integrees absentes de la ligne, puis --tls
     /// si une empreinte est donnee et --console sauf --sans-console. Aide et version restent

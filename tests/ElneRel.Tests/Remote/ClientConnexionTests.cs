@@ -335,23 +335,31 @@ public sealed class ClientConnexionTests : IClassFixture<HubAide>
     [Fact]
     public async Task Envoyer_l_ID_et_le_code_au_technicien_les_fait_partir_par_le_Telegram_du_hub()
     {
-        await Interface.SurLeFilAsync(async () =>
+        // Le PC aidé n'a pas les réglages d'un poste technicien : l'envoi passe par le serveur de son agent.
+        var reglages = File.ReadAllText(ModeSupport.FichierReglages);
+        File.Delete(ModeSupport.FichierReglages);
+        try
         {
-            var (fenetre, panneau) = await OuvrirAsync();
-            try
+            await Interface.SurLeFilAsync(async () =>
             {
-                var id = Texte(panneau, "TexteId");
-                var code = Texte(panneau, "TexteCode");
-                Cliquer(panneau.FindControl<Button>("BoutonEnvoyerTechnicien")!);
-                await Interface.Attendre();
-                Cliquer(BoutonDeLaBoite(fenetre, "Envoyer"));
-                await JusquaAsync(() => _hub.Telegram.Any(m => m.Contains($"ID {id}", StringComparison.Ordinal) && m.Contains($"code {code}", StringComparison.Ordinal)),
-                    "l'ID et le code ne sont pas partis par Telegram : " + Texte(panneau, "TexteEnvoyerTechnicien"));
-                await JusquaAsync(() => panneau.FindControl<StackPanel>("Activite")!.GetLogicalDescendants().OfType<TextBlock>()
-                    .Any(t => t.Text?.Contains("ID et code envoyés au technicien") == true), "l'envoi ne s'inscrit pas dans l'activité");
-            }
-            finally { await FermerAsync(fenetre); }
-            return 0;
-        });
+                var (fenetre, panneau) = await OuvrirAsync();
+                try
+                {
+                    var id = Texte(panneau, "TexteId");
+                    var code = Texte(panneau, "TexteCode");
+                    Cliquer(panneau.FindControl<Button>("BoutonEnvoyerTechnicien")!);
+                    await Interface.Attendre();
+                    Cliquer(BoutonDeLaBoite(fenetre, "Envoyer"));
+                    await JusquaAsync(() => _hub.Telegram.Any(m => m.Contains($"ID {id}", StringComparison.Ordinal) && m.Contains($"code {code}", StringComparison.Ordinal)),
+                        "l'ID et le code ne sont pas partis par Telegram : " + Texte(panneau, "TexteEnvoyerTechnicien"));
+                    await JusquaAsync(() => panneau.FindControl<StackPanel>("Activite")!.GetLogicalDescendants().OfType<TextBlock>()
+                        .Any(t => t.Text?.Contains("ID et code envoyés au technicien") == true), "l'envoi ne s'inscrit pas dans l'activité");
+                }
+                finally { await FermerAsync(fenetre); }
+                return 0;
+            });
+        }
+        finally { File.WriteAllText(ModeSupport.FichierReglages, reglages); }
     }
 }
+
