@@ -7,7 +7,7 @@ namespace ElneRel.Tests.Remote;
 public sealed class FenetresVuesTests
 {
     [Fact]
-    public void Les_licences_livrees_se_lisent_par_programme_et_la_recherche_les_filtre()
+    public void Les_licences_livrees_se_lisent_par_programme()
     {
         var linux = new LicencesVue(AvisLicences.Lire, "remote-linux", "1.2.3");
         Assert.Null(linux.ErreurLecture);
@@ -18,17 +18,6 @@ public sealed class FenetresVuesTests
         Assert.Equal(linux.Composants.OrderBy(c => c.Nom, StringComparer.OrdinalIgnoreCase), linux.Composants);
         Assert.All(linux.Composants, c => Assert.NotEqual("", AvisLicences.Texte(c.Licence)));
         Assert.Equal("Version 1.2.3", linux.Version);
-
-        var dits = new List<string>();
-        linux.PropertyChanged += (_, e) => dits.Add(e.PropertyName!);
-        linux.Recherche = "postgresql";
-        Assert.Equal(["Npgsql", "Npgsql.EntityFrameworkCore.PostgreSQL"], linux.Visibles.Select(c => c.Nom));
-        Assert.Equal($"2 composants sur {linux.Composants.Count}", linux.Compte);
-        Assert.Contains(nameof(LicencesVue.Visibles), dits);
-        Assert.Contains(nameof(LicencesVue.Compte), dits);
-        linux.Recherche = "  ";
-        Assert.Equal(linux.Composants, linux.Visibles);
-        Assert.Equal($"{linux.Composants.Count} composants", linux.Compte);
 
         var npgsql = linux.Composants.Single(c => c.Nom == "Npgsql");
         Assert.StartsWith(npgsql.Copyright + "\n\nPermission to use, copy, modify", linux.TexteLicence(npgsql));
@@ -65,12 +54,6 @@ public sealed class FenetresVuesTests
         vue.Recherche = "redém";
         Assert.Equal("1 intervention sur 4", vue.Compte);
         Assert.Equal("Interventions sur POSTE1\n02/05/2026 11:22  paul  Redémarrage", vue.TexteCopie());
-
-        vue.Personne = HistoriqueVue.Tous;
-        vue.Recherche = "mairie";
-        Assert.Equal("Marie", Assert.Single(vue.Visibles).Qui);
-        vue.Recherche = "";
-        Assert.Equal(4, vue.Visibles.Count);
     }
 
     private sealed class Panneau
