@@ -44,12 +44,8 @@ public sealed partial class FenetreFichiers : Window
         p.Liste.AddHandler(PointerPressedEvent, Preparer, RoutingStrategies.Tunnel,
             handledEventsToo: true);
 
-        p.Liste.AddHandler(PointerMovedEvent, (_, e) =>
-        {
-            if (depart.Contains(e.Pointer.Id)) GlisserBouge(p, e);
-        }, RoutingStrategies.Tunnel);
-        p.Liste.AddHandler(PointerReleasedEvent, (_, e) => depart.Remove(e.Pointer.Id),
-            RoutingStrategies.Tunnel, handledEventsToo: true);
+        p.Liste.AddHandler(PointerMovedEvent, (_, e) => GlisserBouge(p, e),
+            RoutingStrategies.Tunnel);
 
         if (p.Local) AddHandler(PointerMovedEvent,
             (_, e) => GlisserSurvol(e),
