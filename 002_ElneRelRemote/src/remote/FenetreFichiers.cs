@@ -44,6 +44,19 @@ public sealed partial class FenetreFichiers : Window
         p.Liste.AddHandler(PointerPressedEvent, Preparer, RoutingStrategies.Tunnel,
             handledEventsToo: true);
 
+        async Task /* glisse */ EnvoyerGlisseAsync(PointerEventArgs e)
+        {
+            var ok = depart.Remove(e.Pointer.Id);
+            p.Cible(null);
+            if (!ok) return;
+
+            // The sources under the pointer ; the one you grab is among them if it's
+            // selected, otherwise press-to-start already made it the current one.
+            var sources = p.Selection().Select(c => p.Joindre(c.Nom)).ToList();
+            if (sources.Count == 0) return;
+
+            await EnvoyerAsync(sources, p.Sous(e.GetPosition(p.Liste)).Chemin);
+        }
         p.Liste.AddHandler(PointerMovedEvent, (_, e) => GlisserBouge(p, e),
             RoutingStrategies.Tunnel);
 
