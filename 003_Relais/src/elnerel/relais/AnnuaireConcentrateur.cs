@@ -140,11 +140,11 @@ public sealed partial class AnnuaireConcentrateur
         using var _ = _verrou.EnterScope();
         var liste = _vus
             .Where(v => qui == null || Visible(v.Key, v.Value, qui))
-            .Select(v => new FicheClient(v.Key, null, v.Value.Dossier, null, // carnet : jamais de nom du PC
+            .Select(v => new FicheClient(v.Key, null, v.Value.Dossier, v.Value.Notes, // carnet : jamais de nom du PC
                 _cle.TryGetValue(v.Key, out var cle) && _reserve.Nombre(cle) > 0,
                 v.Value.Dernier.ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture),
                 EntrepriseDe(v.Value), v.Value.Id, v.Value.Machine, null, null,
-                EstBloquee: false, v.Value.Demande is not {} dp ? null : Comptes.Json(new { demande_formulee = dp.Par }), null, null,
+                EstBloquee: false, AccordDe(v.Value).Ecrire(), null, null,
                 v.Value.Demande is not {} d0 ? null : Comptes.Json(new { demande_formulee = d0.Par }))
                 { Occupe = OccupeDe(v.Value), Libere = v.Value.Libere })
             .OrderBy(f => f.Entreprise)
