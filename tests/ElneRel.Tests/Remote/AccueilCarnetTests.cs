@@ -27,7 +27,7 @@ public sealed class AccueilCarnetTests : IClassFixture<Montage>
     public async Task Le_carnet_range_en_dossier_note_cherche_montre_l_historique_et_regle_l_accord_du_pc()
     {
         await _m.SessionAsync();
-        var (range, replie, trouve, pasTrouve, lignesHistorique, historique, accordVisible) = await Interface.SurLeFilAsync(async () =>
+        var (range, replie, trouve, pasTrouve, lignesHistorique, historique, accordVisible, accord) = await Interface.SurLeFilAsync(async () =>
         {
             var fenetre = new FenetreAccueil();
             fenetre.Show();
@@ -60,7 +60,6 @@ public sealed class AccueilCarnetTests : IClassFixture<Montage>
             recherche.Text = "IMPRIMANTE";
             await Interface.Attendre();
             var trouve = Pc() is not null;
-
             recherche.Text = "rien-de-tel";
             await Interface.Attendre();
             var pasTrouve = Pc() is null;
@@ -75,10 +74,13 @@ public sealed class AccueilCarnetTests : IClassFixture<Montage>
             var lignesHistorique = historiqueChoix.Children.Select(c => (c as TextBlock)?.Text).ToList();
             var historique = Interventions.Lire(await LiaisonConsole.HistoriqueAsync("127.0.0.1", ConnexionTechnicien.Port, _m.Arret.Token), Montage.Pc);
             var accordVisible = await JusquaAsync(() => fenetre.FindControl<Control>("LigneAccord")!.IsVisible);
-            fenetre.FindControl<CheckBox>("CaseAccordPc")!.IsChecked = true;
-            await JusquaAsync(() => Pc()?.Accord?.StartsWith("1:") == true);
+            // La case change d'état : le concentrateur le retient pour la prochaine connexion du PC.
+            var caseAccord = fenetre.FindControl<CheckBox>("CaseAccordPc")!;
+            var accord = caseAccord.IsChecked == true ? "0:" : "1:";
+            caseAccord.IsChecked = !caseAccord.IsChecked;
+            await JusquaAsync(() => Pc()?.Accord?.StartsWith(accord) == true);
             fenetre.Close();
-            return (range, replie, trouve, pasTrouve, lignesHistorique, historique, accordVisible);
+            return (range, replie, trouve, pasTrouve, lignesHistorique, historique, accordVisible, accord);
         });
 
         Assert.True(range);
@@ -88,11 +90,11 @@ public sealed class AccueilCarnetTests : IClassFixture<Montage>
         if (historique.Count == 0) Assert.Equal(["Aucune intervention récente."], lignesHistorique);
         else Assert.Equal(Math.Min(30, historique.Count), lignesHistorique.Count);
         Assert.True(accordVisible);
-        // Le concentrateur a retenu le dossier, les notes et l'accord demandé avant chaque connexion.
+        // Le concentrateur a retenu le dossier, les notes et le réglage de l'accord.
         var fiche = await FicheAsync();
         Assert.Equal("Atelier essai", fiche.Dossier);
         Assert.Equal("imprimante du fond", fiche.Notes);
-        Assert.StartsWith("1:", fiche.Accord);
+        Assert.StartsWith(accord, fiche.Accord);
     }
 
     [Fact]

@@ -268,4 +268,46 @@ public sealed class AccueilConcentrateurTests : IClassFixture<Montage>
         Assert.True(demandes.Ok, demandes.Erreur);
         Assert.Contains(email, demandes.SortieStandard);
     }
+
+    [Fact]
+    public async Task Par_id_et_code_le_refus_du_pc_s_affiche_et_le_bon_code_ouvre_la_fenetre_de_controle()
+    {
+        await _m.SessionAsync();
+        var faux = AssistancePonctuelle.Code == "000000" ? "111111" : "000000";
+        try
+        {
+            var (refus, ouvertes, fermee) = await Interface.SurLeFilAsync(async () =>
+            {
+                var fenetre = new FenetreAccueil();
+                fenetre.Show();
+                await JusquaAsync(() => fenetre.FindControl<Control>("EnTete")!.IsVisible);
+                var erreur = fenetre.FindControl<TextBlock>("ErreurControle")!;
+                fenetre.FindControl<TextBox>("SaisieId")!.Text = AssistancePonctuelle.Lisible(_m.IdPc);
+                fenetre.FindControl<TextBox>("SaisieCode")!.Text = faux;
+                Cliquer(fenetre.FindControl<Button>("BoutonControler")!);
+                await JusquaAsync(() => erreur.Text is { Length: > 0 });
+                var refus = erreur.Text;
+
+                // Le code que ce PC affiche : la fenêtre de contrôle s'ouvre sur lui, par son ID.
+                fenetre.FindControl<TextBox>("SaisieCode")!.Text = AssistancePonctuelle.Lisible(AssistancePonctuelle.Code);
+                Cliquer(fenetre.FindControl<Button>("BoutonControler")!);
+                await JusquaAsync(() => FenetreControle.SessionsParId().Count > 0);
+                var ouvertes = FenetreControle.SessionsParId().Select(o => o.Client).ToList();
+                var controle = ((System.Collections.IDictionary)typeof(FenetreControle)
+                    .GetField("Ouvertes", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.GetValue(null)!)
+                    .Values.OfType<Window>().ToList();
+                foreach (var f in controle) f.Close();
+                var fermee = await JusquaAsync(() => !FenetreControle.SessionOuverte);
+                fenetre.Close();
+                return (refus, ouvertes, fermee);
+            });
+            Assert.Contains("code faux", refus);
+            Assert.Equal([_m.IdPc], ouvertes);
+            Assert.True(fermee);
+        }
+        finally
+        {
+            AssistancePonctuelle.OublierCode(_m.IdPc);
+        }
+    }
 }
