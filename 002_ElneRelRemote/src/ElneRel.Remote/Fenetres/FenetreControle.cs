@@ -356,7 +356,7 @@ public partial class FenetreControle : Window
         {
             Op = "ecran-image",
             Largeur = LargeurAffichee(),
-            ModeImage = _clientTexte ? RegleCapture.Commande(_ecrans, dehors: _ecranDehors) : "tuiles-h264",
+            ModeImage = _clientTexte || !EnVideo ? RegleCapture.Commande(_ecrans, dehors: _ecranDehors) : "tuiles-h264",
             Qualite = _qualite switch { 0 => 50, 2 => 90, _ => 70 },
             Etalonnage = _qualite is 0 or 2 ? _etalonnage : 0,
             Virgule444 = _virgule444, Postdecodage = _postdecodage && !_qualiteFixe,

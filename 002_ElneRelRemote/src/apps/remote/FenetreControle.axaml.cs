@@ -78,7 +78,7 @@ public partial class FenetreControle : Window
                         var rep = await liaison.RecevoirSeulAsync(flux, lien);
                         fluxVue.Recu();
                         if (rep.Pong) { flux.Dispose(); continue; }
-                        if (!rep.Ok || rep.Tuiles == null)
+                        if (!rep.Ok || rep.Tuiles == null && !VideoH264.EstVideo(rep.Codec))
                         {
                             flux.Dispose();
                             if (FinParLeClient(rep.Erreur))

@@ -229,7 +229,7 @@ public partial class FenetreControle : Avalonia.Controls.Window
 
   private string DossierPc()
   {
-    var dossier = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
+    var dossier = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.Create),
       "ElneRel Remote", string.Concat(_ordinateur.Titre.Split(Path.GetInvalidFileNameChars())));
     Directory.CreateDirectory(dossier);
     return dossier;
