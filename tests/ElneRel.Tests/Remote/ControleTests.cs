@@ -3,6 +3,7 @@ using System.Runtime.InteropServices;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Media.Imaging;
@@ -153,6 +154,131 @@ public sealed class ControleTests : IClassFixture<Montage>
             Environment.SetEnvironmentVariable("HOME", maison);
             Directory.Delete(documents, true);
         }
+    }
+
+    /// <summary>La fenêtre ouverte par l'accueil, sa première image arrivée.</summary>
+    private async Task<FenetreControle> OuvrirAsync()
+    {
+        var (fenetre, erreur) = await ConnecterAsync(() => AssistancePonctuelle.Code!);
+        Assert.True(fenetre is not null, erreur);
+        Assert.NotNull(await ImageAsync(fenetre));
+        await Interface.Attendre();
+        return fenetre;
+    }
+
+    /// <summary>Une touche comme Avalonia la donne : appui, texte s'il y en a, relâche.</summary>
+    private static void Taper(Control cible, Key touche, PhysicalKey place, string? texte, KeyModifiers modificateurs = KeyModifiers.None)
+    {
+        cible.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = touche, PhysicalKey = place, KeySymbol = texte, KeyModifiers = modificateurs });
+        if (texte is not null && modificateurs == KeyModifiers.None)
+            cible.RaiseEvent(new TextInputEventArgs { RoutedEvent = InputElement.TextInputEvent, Text = texte });
+        cible.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyUpEvent, Key = touche, PhysicalKey = place, KeySymbol = texte, KeyModifiers = modificateurs });
+    }
+
+    [AvecX]
+    public async Task Un_clic_et_du_texte_tapes_dans_la_fenetre_arrivent_sur_l_ecran_du_PC()
+    {
+        using var temoin = new TemoinX(_x.Affichage!, ServeurXvfb.Largeur, ServeurXvfb.Hauteur);
+        var etat = await Interface.SurLeFilAsync(async () =>
+        {
+            var fenetre = await OuvrirAsync();
+            try
+            {
+                // Un clic gauche au quart de la largeur, à mi-hauteur de l'image.
+                var image = Controle<Image>(fenetre, "ImageEcran");
+                var point = image.TranslatePoint(new Point(image.Bounds.Width / 4, image.Bounds.Height / 2), fenetre)!.Value;
+                var souris = new Pointer(4242, PointerType.Mouse, true);
+                image.RaiseEvent(new PointerPressedEventArgs(image, souris, fenetre, point, 0,
+                    new PointerPointProperties(RawInputModifiers.LeftMouseButton, PointerUpdateKind.LeftButtonPressed), KeyModifiers.None, 1));
+                image.RaiseEvent(new PointerReleasedEventArgs(image, souris, fenetre, point, 0,
+                    new PointerPointProperties(RawInputModifiers.None, PointerUpdateKind.LeftButtonReleased), KeyModifiers.None, MouseButton.Left));
+
+                // « ok » tapé au clavier, l'image ayant le clavier.
+                var cadre = Controle<Border>(fenetre, "CadreImage");
+                Taper(cadre, Key.O, PhysicalKey.O, "o");
+                Taper(cadre, Key.K, PhysicalKey.K, "k");
+                await JusquaAsync(() => { temoin.Lire(); return temoin.Clics.Count > 0 && temoin.Texte.ToString() == "ok"; });
+                return Controle<TextBlock>(fenetre, "TexteEtat").Text;
+            }
+            finally { await FermerAsync(fenetre); }
+        });
+
+        var (x, y, bouton) = Assert.Single(temoin.Clics);
+        Assert.Equal(1, bouton);
+        Assert.InRange(x, ServeurXvfb.Largeur / 4 - 2, ServeurXvfb.Largeur / 4 + 2);
+        Assert.InRange(y, ServeurXvfb.Hauteur / 2 - 2, ServeurXvfb.Hauteur / 2 + 2);
+        Assert.True(temoin.Texte.ToString() == "ok", $"texte reçu « {temoin.Texte} », état : {etat}");
+    }
+
+    /// <summary>Le presse-papiers de l'écran X du PC, par xclip (l'outil même du PC sous Linux).</summary>
+    private string? PressePapiersPc(string? ecrire = null)
+    {
+        var info = new ProcessStartInfo("xclip") { RedirectStandardOutput = true, RedirectStandardInput = ecrire is not null };
+        foreach (var a in new[] { "-display", _x.Affichage!, "-selection", "clipboard", ecrire is null ? "-o" : "-i" }) info.ArgumentList.Add(a);
+        using var p = Process.Start(info)!;
+        if (ecrire is not null) { p.StandardInput.Write(ecrire); p.StandardInput.Close(); }
+        var sortie = ecrire is null ? p.StandardOutput.ReadToEnd() : null;
+        p.WaitForExit(5000);
+        return p.ExitCode == 0 ? sortie : null;
+    }
+
+    [AvecXclip]
+    public async Task Le_texte_copie_d_un_cote_se_colle_de_l_autre()
+    {
+        PressePapiersPc("copie sur le PC");
+        var (ici, etat) = await Interface.SurLeFilAsync(async () =>
+        {
+            var fenetre = await OuvrirAsync();
+            try
+            {
+                var cadre = Controle<Border>(fenetre, "CadreImage");
+                var presse = fenetre.Clipboard!;
+                // Ctrl+C dans l'image : ce que le PC a copié arrive ici.
+                Taper(cadre, Key.C, PhysicalKey.C, "c", KeyModifiers.Control);
+                string? ici = null;
+                for (var fin = DateTime.UtcNow.AddSeconds(20); (ici = await presse.TryGetTextAsync()) != "copie sur le PC" && DateTime.UtcNow < fin;)
+                    await Task.Delay(100);
+
+                // Copié ici puis Ctrl+V dans l'image : le texte part dans le presse-papiers du PC.
+                await presse.SetTextAsync("copie du technicien");
+                Taper(cadre, Key.V, PhysicalKey.V, "v", KeyModifiers.Control);
+                await JusquaAsync(() => PressePapiersPc() == "copie du technicien");
+                return (ici, Controle<TextBlock>(fenetre, "TexteEtat").Text);
+            }
+            finally { await FermerAsync(fenetre); }
+        });
+        Assert.True(ici == "copie sur le PC", $"ici « {ici} », état : {etat}");
+        Assert.True(PressePapiersPc() == "copie du technicien", etat);
+    }
+
+    [AvecX]
+    public async Task Un_message_de_conversation_arrive_au_PC()
+    {
+        var recus = new System.Collections.Concurrent.ConcurrentQueue<string>();
+        var (montres, journal) = await Interface.SurLeFilAsync(async () =>
+        {
+            var fenetre = await OuvrirAsync();
+            // Ce que l'interface du PC montrerait ; posé après l'accueil, qui pose les siens dans ce processus.
+            var (avant, avantDe) = (InterfaceClient.MessageTechnicien, InterfaceClient.MessageTechnicienDe);
+            InterfaceClient.MessageTechnicien = recus.Enqueue;
+            InterfaceClient.MessageTechnicienDe = (_, texte) => recus.Enqueue(texte);
+            try
+            {
+                Controle<TextBox>(fenetre, "SaisieChat").Text = "bonjour du technicien";
+                Cliquer(Controle<Border>(fenetre, "PanneauChat").GetLogicalDescendants().OfType<Button>().Single());
+                await JusquaAsync(() => recus.Contains("bonjour du technicien"));
+                return (Controle<ItemsControl>(fenetre, "ListeChat").Items.OfType<MessageChat>().Select(m => m.Texte).ToList(),
+                    File.ReadAllText(_m.JournalConsole));
+            }
+            finally
+            {
+                (InterfaceClient.MessageTechnicien, InterfaceClient.MessageTechnicienDe) = (avant, avantDe);
+                await FermerAsync(fenetre);
+            }
+        });
+        Assert.True(recus.Contains("bonjour du technicien"), journal);
+        Assert.Contains("Tech Chaine (VALTAVIO) : message : bonjour du technicien", journal);
+        Assert.Equal(["bonjour du technicien"], montres);
     }
 
     [AvecX]
