@@ -281,6 +281,63 @@ public sealed class ControleTests : IClassFixture<Montage>
         Assert.Equal(["bonjour du technicien"], montres);
     }
 
+    /// <summary>Clique le bouton qui construit un menu, puis l'entrée de ce titre, prise à sa création.</summary>
+    private static async Task MenuAsync(Control bouton, string titre)
+    {
+        MenuItem? item = null;
+        using (MenuItem.HeaderProperty.Changed.AddClassHandler<MenuItem>((m, _) => { if (m.Header as string == titre) item = m; }))
+        {
+            bouton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            await JusquaAsync(() => item is not null);
+        }
+        Assert.True(item is not null, titre);
+        item.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+    }
+
+    [AvecX]
+    public async Task Le_dessin_et_l_ecran_noir_arrivent_au_PC_et_la_fin_de_session_les_retire()
+    {
+        var recus = new System.Collections.Concurrent.ConcurrentQueue<string>();
+        var (tableau, ecranNoir) = (InterfaceClient.TableauDistant, InterfaceClient.EcranNoirDistant);
+        // Ce que l'interface du PC ferait du tableau et de l'écran noir.
+        InterfaceClient.TableauDistant = (action, _, _, _, texte) => { recus.Enqueue(action + " " + texte); return true; };
+        InterfaceClient.EcranNoirDistant = actif => { recus.Enqueue(actif ? "ecran noir" : "ecran rendu"); return true; };
+        try
+        {
+            await Interface.SurLeFilAsync(async () =>
+            {
+                var fenetre = await OuvrirAsync();
+                try
+                {
+                    // Dessin à main levée : appui en haut à gauche, glissé, relâché en bas à droite.
+                    await MenuAsync(Controle<Control>(fenetre, "CaseDessin"), "À main levée");
+                    var image = Controle<Image>(fenetre, "ImageEcran");
+                    Point Dans(double fx, double fy) => image.TranslatePoint(new Point(image.Bounds.Width * fx, image.Bounds.Height * fy), fenetre)!.Value;
+                    var souris = new Pointer(4243, PointerType.Mouse, true);
+                    var appuye = new PointerPointProperties(RawInputModifiers.LeftMouseButton, PointerUpdateKind.LeftButtonPressed);
+                    image.RaiseEvent(new PointerPressedEventArgs(image, souris, fenetre, Dans(0.25, 0.25), 0, appuye, KeyModifiers.None, 1));
+                    image.RaiseEvent(new PointerEventArgs(InputElement.PointerMovedEvent, image, souris, fenetre, Dans(0.5, 0.5), 0,
+                        new PointerPointProperties(RawInputModifiers.LeftMouseButton, PointerUpdateKind.Other), KeyModifiers.None));
+                    image.RaiseEvent(new PointerReleasedEventArgs(image, souris, fenetre, Dans(0.75, 0.75), 0,
+                        new PointerPointProperties(RawInputModifiers.None, PointerUpdateKind.LeftButtonReleased), KeyModifiers.None, MouseButton.Left));
+                    await JusquaAsync(() => recus.Any(r => r.StartsWith("trait ", StringComparison.Ordinal)));
+
+                    await MenuAsync(Controle<Button>(fenetre, "BoutonPlus"), "Écran noir chez le client");
+                    await JusquaAsync(() => recus.Contains("ecran noir"));
+                }
+                finally { await FermerAsync(fenetre); }
+                // La fenêtre fermée retire le dessin et rend l'écran.
+                await JusquaAsync(() => recus.Contains("effacer ") && recus.Contains("ecran rendu"));
+                return 0;
+            });
+        }
+        finally { (InterfaceClient.TableauDistant, InterfaceClient.EcranNoirDistant) = (tableau, ecranNoir); }
+
+        Assert.Equal(["trait 0.2500,0.2500;0.5000,0.5000;0.7500,0.7500", "ecran noir"], recus.Take(2));
+        Assert.Contains("effacer ", recus);
+        Assert.Contains("ecran rendu", recus);
+    }
+
     [AvecX]
     public async Task Un_code_faux_montre_le_refus_du_code_et_n_ouvre_pas_de_fenetre()
     {
