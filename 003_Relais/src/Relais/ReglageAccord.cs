@@ -3,19 +3,19 @@ using System.Globalization;
 namespace ElneRel.Relais;
 
 /// <summary>
-/// Avertissement avant connexion d'un PC : actif ou non, secondes laissées à la personne pour répondre (0 à 60),
+/// Avertissement avant connexion d'un PC : actif ou non, secondes laissées à la personne pour répondre (0 à 300, les durées que RegleAccord propose),
 /// heure du réglage (secondes Unix, le plus récent l'emporte) et refus quand la personne ne répond pas.
 /// Écrit « actif:secondes:heure[:r] », par exemple « 1:30:1767225600:r ».
 /// </summary>
 public sealed record ReglageAccord(bool Actif, int Secondes, long Heure, bool RefuserSansReponse = false)
 {
     /// <summary>Secondes au plus laissées à la personne.</summary>
-    const int SecondesMax = 60;
+    static readonly int SecondesMax = (int)RegleAccord.DureeMax.TotalSeconds;
 
     /// <summary>Réglage d'un PC qui n'en a reçu aucun : avertissement actif, 30 s, connexion admise sans réponse.</summary>
     public static ReglageAccord Defaut { get; } = new(true, 30, 0);
 
-    /// <summary>Le réglage écrit, ou null si le texte n'en est pas un (actif 0 ou 1, secondes 0 à 60, heure, r ou a).</summary>
+    /// <summary>Le réglage écrit, ou null si le texte n'en est pas un (actif 0 ou 1, secondes 0 à 300, heure, r ou a).</summary>
     public static ReglageAccord? Lire(string? texte)
     {
         string[] d = texte?.Split(':') ?? [];

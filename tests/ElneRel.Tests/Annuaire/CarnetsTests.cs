@@ -110,7 +110,9 @@ public sealed class CarnetsTests : IDisposable
         Assert.Equal("1:30:1767225600:r", r.Ecrire());
         Assert.Equal(r, ReglageAccord.Lire(r.Ecrire()));
         Assert.Equal(new ReglageAccord(false, 0, 5), ReglageAccord.Lire("0:0:5:a"));
-        foreach (string faux in new[] { "", "1:5", "2:5:1", "1:61:1", "1:-1:1", "1:5:x", "1:5:1:z", "1:5:1:r:r" })
+        // Chaque durée proposée se relit ; au-delà de la plus longue, non.
+        Assert.All(RegleAccord.Durees(30), d => Assert.NotNull(ReglageAccord.Lire($"1:{d}:1")));
+        foreach (string faux in new[] { "", "1:5", "2:5:1", "1:301:1", "1:-1:1", "1:5:x", "1:5:1:z", "1:5:1:r:r" })
             Assert.Null(ReglageAccord.Lire(faux));
         Assert.Equal(ReglageAccord.Defaut, ReglageAccord.Recent(null, null));
 

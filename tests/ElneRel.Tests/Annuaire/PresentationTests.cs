@@ -86,7 +86,7 @@ public sealed class PresentationTests : IDisposable
         var admin = new Comptes.Identite("admin@acme.example", "Admin", "acme", true, false);
         var simple = new Comptes.Identite("t@acme.example", "Tech", "acme", false, false, [new Comptes.Acces("acme")]);
 
-        Assert.StartsWith("reglage attendu", _annuaire.ReglerAccord("pc-r", "1:61", admin));
+        Assert.StartsWith("reglage attendu", _annuaire.ReglerAccord("pc-r", "1:301", admin));
         Assert.StartsWith("reglage attendu", _annuaire.ReglerAccord("pc-r", "1:5:x", admin));
         Assert.Equal("client inconnu : pc-x", _annuaire.ReglerAccord("pc-x", "1:5", admin));
         Assert.Equal("regler l'avertissement des PC : reserve aux administrateurs de l'entreprise", _annuaire.ReglerAccord("pc-r", "1:5", simple));
