@@ -32,16 +32,16 @@ public sealed class ControleTests : IClassFixture<Montage>
         _m.Preparer();
     }
 
-    private static void Cliquer(Button bouton) => bouton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+    internal static void Cliquer(Button bouton) => bouton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
-    private static async Task<bool> JusquaAsync(Func<bool> condition)
+    internal static async Task<bool> JusquaAsync(Func<bool> condition)
     {
         for (var fin = DateTime.UtcNow.AddSeconds(20); DateTime.UtcNow < fin; await Task.Delay(100))
             if (condition()) return true;
         return condition();
     }
 
-    private static T Controle<T>(Window fenetre, string nom) where T : Control => fenetre.FindControl<T>(nom)!;
+    internal static T Controle<T>(Window fenetre, string nom) where T : Control => fenetre.FindControl<T>(nom)!;
 
     /// <summary>Les fenêtres de contrôle ouvertes, par PC (le champ privé de la fenêtre).</summary>
     private static Dictionary<string, FenetreControle> Ouvertes => (Dictionary<string, FenetreControle>)typeof(FenetreControle)
@@ -50,7 +50,7 @@ public sealed class ControleTests : IClassFixture<Montage>
     /// <summary>L'accueil : ID et code saisis, « Se connecter » ; rend la fenêtre de contrôle ouverte (ou null) et
     /// l'erreur affichée par l'accueil. Le code se lit une fois l'accueil créé : l'agent d'aide qu'il lance dans
     /// ce processus tire un nouveau code au PC du montage (le même <see cref="AssistancePonctuelle"/>).</summary>
-    private async Task<(FenetreControle? Fenetre, string? Erreur)> ConnecterAsync(Func<string> code)
+    internal async Task<(FenetreControle? Fenetre, string? Erreur)> ConnecterAsync(Func<string> code)
     {
         await _m.SessionAsync();
         var accueil = new FenetreAccueil();
@@ -91,7 +91,7 @@ public sealed class ControleTests : IClassFixture<Montage>
         return true;
     }
 
-    private static async Task FermerAsync(FenetreControle? fenetre)
+    internal static async Task FermerAsync(FenetreControle? fenetre)
     {
         if (fenetre is null) return;
         fenetre.Close();
@@ -157,7 +157,7 @@ public sealed class ControleTests : IClassFixture<Montage>
     }
 
     /// <summary>La fenêtre ouverte par l'accueil, sa première image arrivée.</summary>
-    private async Task<FenetreControle> OuvrirAsync()
+    internal async Task<FenetreControle> OuvrirAsync()
     {
         var (fenetre, erreur) = await ConnecterAsync(() => AssistancePonctuelle.Code!);
         Assert.True(fenetre is not null, erreur);
@@ -282,7 +282,7 @@ public sealed class ControleTests : IClassFixture<Montage>
     }
 
     /// <summary>Clique le bouton qui construit un menu, puis l'entrée de ce titre, prise à sa création.</summary>
-    private static async Task MenuAsync(Control bouton, string titre)
+    internal static async Task MenuAsync(Control bouton, string titre)
     {
         MenuItem? item = null;
         using (MenuItem.HeaderProperty.Changed.AddClassHandler<MenuItem>((m, _) => { if (m.Header as string == titre) item = m; }))

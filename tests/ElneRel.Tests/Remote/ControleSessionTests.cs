@@ -1,0 +1,192 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.LogicalTree;
+using Avalonia.Media;
+using ElneRel.Relais;
+using ElneRel.Remote;
+using ElneRel.Tests.Chaine;
+using ElneRel.Tests.Ecran;
+using static ElneRel.Tests.Remote.ControleTests;
+
+namespace ElneRel.Tests.Remote;
+
+/// <summary>
+/// La session de la fenêtre de contrôle ouverte par ID et code (le montage de <see cref="ControleTests"/>) :
+/// le code redemandé quand le PC en change, le redémarrage du PC (jusqu'à la confirmation, jamais exécuté)
+/// et le code des outils d'administration d'une session limitée.
+/// </summary>
+[Collection(AffichageX.Nom)]
+public sealed class ControleSessionTests : IClassFixture<Montage>
+{
+    private readonly Montage _m;
+    private readonly ControleTests _controle;
+
+    public ControleSessionTests(ServeurXvfb x, Montage montage)
+    {
+        _m = montage;
+        _controle = new ControleTests(x, montage);
+    }
+
+    /// <summary>La boîte posée sur la fenêtre (couche du dessus) dont le titre est <paramref name="titre"/>.</summary>
+    private static async Task<Panel> BoiteAsync(Window fenetre, string titre)
+    {
+        var couche = OverlayLayer.GetOverlayLayer(fenetre)!;
+        Panel? boite = null;
+        await JusquaAsync(() => (boite = couche.Children.OfType<Panel>()
+            .FirstOrDefault(p => Textes(p).Contains(titre))) is not null);
+        Assert.True(boite is not null, $"boîte « {titre} » absente ; état : {Controle<TextBlock>(fenetre, "TexteEtat").Text}");
+        return boite;
+    }
+
+    private static List<string> Textes(Control racine) =>
+        racine.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text ?? "").ToList();
+
+    private static Button Bouton(Control racine, string texte) =>
+        racine.GetLogicalDescendants().OfType<Button>().First(b => b.Content as string == texte);
+
+    [AvecX]
+    public async Task Le_PC_qui_change_de_code_fait_redemander_le_code_et_la_liaison_suivante_passe_avec_le_nouveau()
+    {
+        var documents = Directory.CreateTempSubdirectory("elnerel-session-").FullName;
+        var maison = Environment.GetEnvironmentVariable("HOME");
+        try
+        {
+            var (question, retenu, nouveau, capture) = await Interface.SurLeFilAsync(async () =>
+            {
+                var fenetre = await _controle.OuvrirAsync();
+                try
+                {
+                    // « Nouveau code » sur le PC : l'ancien ne rouvre plus de liaison.
+                    var nouveau = AssistancePonctuelle.NouveauCode();
+                    Environment.SetEnvironmentVariable("HOME", documents);
+                    // La capture d'écran ouvre une liaison de plus : le PC refuse l'ancien code.
+                    await MenuAsync(Controle<Button>(fenetre, "BoutonAffichage"), "Capture d'écran (PNG)");
+                    var boite = await BoiteAsync(fenetre, "Code pour ID " + AssistancePonctuelle.Lisible(_m.IdPc));
+                    var question = string.Join("\n", Textes(boite));
+                    boite.GetLogicalDescendants().OfType<TextBox>().Single().Text = AssistancePonctuelle.Lisible(nouveau);
+                    Cliquer(Bouton(boite, "OK"));
+                    string? capture = null;
+                    await JusquaAsync(() => (capture = Directory.EnumerateFiles(documents, "ecran-*.png", SearchOption.AllDirectories)
+                        .FirstOrDefault(f => new FileInfo(f).Length > 0)) is not null);
+                    return (question, AssistancePonctuelle.CodePour(_m.IdPc), nouveau, capture ?? Controle<TextBlock>(fenetre, "TexteEtat").Text);
+                }
+                finally { await FermerAsync(fenetre); }
+            });
+
+            Assert.Contains(AssistancePonctuelle.CodeChange, question);
+            Assert.Equal(nouveau, retenu);
+            Assert.True(File.Exists(capture), capture);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("HOME", maison);
+            Directory.Delete(documents, true);
+        }
+    }
+
+    [AvecX]
+    public async Task Redemarrer_confirme_d_abord_selon_l_acces_permanent_du_PC_et_Annuler_n_execute_rien()
+    {
+        // NE REDÉMARRE PAS : la commande du PC Linux est un vrai « systemctl reboot ». L'essai s'arrête à la
+        // confirmation et répond « Annuler ».
+        var (textes, execs) = await Interface.SurLeFilAsync(async () =>
+        {
+            var fenetre = await _controle.OuvrirAsync();
+            int Execs() => File.ReadAllLines(_m.JournalConsole).Count(l => l.Contains(" : exec ", StringComparison.Ordinal));
+            var avant = Execs();
+            try
+            {
+                await MenuAsync(Controle<Button>(fenetre, "BoutonPlus"), "Redémarrer le PC distant");
+                var titre = $"Redémarrer ID {AssistancePonctuelle.Lisible(_m.IdPc)} ?";
+                var boite = await BoiteAsync(fenetre, titre);
+                var textes = Textes(boite);
+                var annuler = Bouton(boite, "Annuler");
+                Assert.DoesNotContain("Principal", annuler.Classes);
+                Cliquer(annuler);
+                await JusquaAsync(() => !OverlayLayer.GetOverlayLayer(fenetre)!.Children.Contains(boite));
+                await Task.Delay(500);
+                return (textes, Execs() - avant);
+            }
+            finally { await FermerAsync(fenetre); }
+        });
+
+        // L'état lu au PC (op « permanent ») fait l'avertissement : ici l'accès permanent systemd du PC Linux.
+        var retour = Redemarrage.RetourDe(ConsoleServeur.PermanentLinux("etat"));
+        Assert.Contains(textes, t => t.Contains(Redemarrage.Avertissement(retour), StringComparison.Ordinal));
+        Assert.Equal(0, execs);
+    }
+
+    /// <summary>Un code jamais servi que le serveur accepte (une période d'écart au plus) : le montage a déjà
+    /// servi les périodes de sa connexion, le suivant peut être en avance de deux ; on attend alors la période d'après.</summary>
+    private async Task<string> TotpAcceptableAsync()
+    {
+        var code = _m.Totp();
+        var secret = Comptes.DeBase32(_m.SecretTotp);
+        for (var fin = DateTime.UtcNow.AddSeconds(31); DateTime.UtcNow < fin; await Task.Delay(250))
+        {
+            var maintenant = DateTimeOffset.UtcNow.ToUnixTimeSeconds() / 30;
+            if (Comptes.Code(secret, maintenant) == code || Comptes.Code(secret, maintenant + 1) == code) break;
+        }
+        return code;
+    }
+
+    [AvecX]
+    public async Task En_session_limitee_les_outils_d_administration_redemandent_un_code_refuse_puis_s_ouvrent_pour_ce_PC()
+    {
+        // Une session sans code d'authentification (support par ID et code), rendue complète à la fin.
+        ConnexionTechnicien.Deconnecter();
+        await ConnexionTechnicien.ConnecterSansCodeAsync(Montage.Email, Montage.MotDePasse, _m.Arret.Token);
+        // Le badge de la session prend la brosse « Encre » que l'application pose (App : Palette.Toutes) et
+        // que l'application d'essai n'a pas.
+        await Interface.SurLeFilAsync(() => { Application.Current!.Resources["Encre"] = new SolidColorBrush(Palette.Encre); return Task.FromResult(0); });
+        try
+        {
+            var (premiere, seconde, ouvert, reste, badge) = await Interface.SurLeFilAsync(async () =>
+            {
+                var (ouverte, erreur) = await _controle.ConnecterAsync(() => AssistancePonctuelle.Code!);
+                Assert.True(ouverte is not null, erreur);
+                var fenetre = ouverte;
+                // L'accueil fermé (la fenêtre principale, qui ferme l'application) oublie la session courte : ici
+                // la fenêtre de contrôle reste, la session limitée se rouvre.
+                await ConnexionTechnicien.ConnecterSansCodeAsync(Montage.Email, Montage.MotDePasse, _m.Arret.Token);
+                try
+                {
+                    // Ce que la liaison demande quand le PC réclame les outils d'administration.
+                    var demande = FenetreControle.DemanderOutilsAdminAsync(_m.IdPc, SessionLimitee.RefusAdminExpire);
+                    var boite = await BoiteAsync(fenetre, "Outils d'administration");
+                    var premiere = string.Join("\n", Textes(boite));
+                    var juste = await TotpAcceptableAsync();
+                    boite.GetLogicalDescendants().OfType<TextBox>().Single().Text = juste == "000000" ? "111111" : "000000";
+                    Cliquer(Bouton(boite, "OK"));
+                    // Refusé par le serveur : la question revient avec le motif.
+                    await JusquaAsync(() => OverlayLayer.GetOverlayLayer(fenetre)!.Children.OfType<Panel>()
+                        .Any(p => p != boite && Textes(p).Any(t => t.StartsWith("Refusé", StringComparison.Ordinal))));
+                    var autre = OverlayLayer.GetOverlayLayer(fenetre)!.Children.OfType<Panel>().First(p => p != boite && Textes(p).Contains("Outils d'administration"));
+                    var seconde = string.Join("\n", Textes(autre));
+                    autre.GetLogicalDescendants().OfType<TextBox>().Single().Text = juste;
+                    Cliquer(Bouton(autre, "OK"));
+                    await JusquaAsync(() => demande.IsCompleted);
+                    Assert.True(demande.IsCompleted, string.Join("\n", OverlayLayer.GetOverlayLayer(fenetre)!.Children.OfType<Panel>().SelectMany(Textes)));
+                    var ouvert = await demande;
+                    var badge = Controle<TextBlock>(fenetre, "BadgeSession");
+                    await JusquaAsync(() => badge.IsVisible);
+                    return (premiere, seconde, ouvert, ConnexionTechnicien.AdminReste(_m.IdPc), badge.IsVisible ? badge.Text : null);
+                }
+                finally { await FermerAsync(fenetre); }
+            });
+
+            Assert.Contains("Les outils d'administration se sont fermés (30 min sans usage).", premiere);
+            Assert.Contains("code de l'application d'authentification incorrect", seconde);
+            Assert.True(ouvert);
+            Assert.NotNull(reste);
+            Assert.False(string.IsNullOrEmpty(badge));
+        }
+        finally
+        {
+            await Interface.SurLeFilAsync(() => Task.FromResult(Application.Current!.Resources.Remove("Encre")));
+            ConnexionTechnicien.Deconnecter();
+            await _m.SessionAsync();
+        }
+    }
+}
