@@ -312,7 +312,7 @@ public sealed class ClientConnexionTests : IClassFixture<HubAide>
                 Assert.Null(await DemandeAsync(bloque));
                 var (codeSortie, _, erreur) = await FinAsync(bloque);
                 Assert.NotEqual(0, codeSortie);
-                Assert.Contains("bloqu", erreur);
+                Assert.Equal(ControleVue.Fin.Bloquee, ControleVue.LireFin(erreur)); // ce que la fenêtre de contrôle lit
 
                 // « Débloquer » : la connexion suivante demande l'accord et passe.
                 Cliquer(Bouton(panneau.FindControl<Border>("CadreBloque")!, "Débloquer"));

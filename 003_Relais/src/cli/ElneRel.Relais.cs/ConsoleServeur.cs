@@ -301,7 +301,7 @@ public sealed partial class ConsoleServeur(ConsoleOptions options, IAffichage? a
         if (TechniciensConnectes.BloqueJusque is { } bloque)
         {
             await ConsoleProtocole.EcrireReponseAsync(flux,
-                Reponse.Echec($"la personne a bloque les connexions jusqu'a {bloque.ToLocalTime():HH:mm}"), jeton).ConfigureAwait(false);
+                Reponse.Echec($"connexions bloquees par la personne devant le PC jusqu'a {bloque.ToLocalTime():HH:mm}"), jeton).ConfigureAwait(false);
             return false;
         }
         if (RegleAccord.Pc.RefusJusqua is { } jusqua && jusqua > DateTime.UtcNow)
