@@ -355,7 +355,10 @@ public partial class FenetreControle : Window
                 var taille = new System.IO.FileInfo(fichier).Length;
                 await using var liaison = await OuvrirLiaisonAsync(_fin.Token, 3, "fichiers");
                 await using var source = System.IO.File.OpenRead(fichier);
-                var r = await liaison.EnvoyerAsync(new Requete { Op = "put", Chemin = "%USERPROFILE%\\Desktop\\" + nom, Taille = taille }, source, _fin.Token);
+                // Le Bureau : %USERPROFILE%\Desktop sous Windows, ~/Desktop ailleurs (le PC développe les variables).
+                var info = await liaison.EchangerAsync(new Requete { Op = "info" }, _fin.Token);
+                var bureau = RegleTransferts.AccesDistants(info.Ok ? info.Systeme : null)?.Separateur == "/" ? "%HOME%/Desktop/" : "%USERPROFILE%\\Desktop\\";
+                var r = await liaison.EnvoyerAsync(new Requete { Op = "put", Chemin = bureau + nom, Taille = taille }, source, _fin.Token);
                 Alerter(r.Ok ? nom + " envoyé sur le Bureau de " + _ordinateur.Titre : nom + " : " + r.Erreur);
             }
             catch (Exception ex) when (ex is not OperationCanceledException)

@@ -92,7 +92,7 @@ public sealed class ServeurPulse : IDisposable
 /// </summary>
 public sealed class SonConsoleTests(ServeurPulse pulse) : IClassFixture<ServeurPulse>
 {
-    private const int Hz = 440;
+    internal const int Hz = 440;
 
     /// <summary>Une demande « son » : l'en-tête et les trames Opus qui le suivent.</summary>
     private static async Task<(Reponse Entete, byte[] Opus)> SonAsync(TechnicienEssai t)
@@ -105,10 +105,10 @@ public sealed class SonConsoleTests(ServeurPulse pulse) : IClassFixture<ServeurP
         return (entete, recu.ToArray());
     }
 
-    private static short[] Echantillons(byte[] pcm) =>
+    internal static short[] Echantillons(byte[] pcm) =>
         Enumerable.Range(0, pcm.Length / 2).Select(i => BitConverter.ToInt16(pcm, 2 * i)).ToArray();
 
-    private static double Force(ReadOnlySpan<short> s)
+    internal static double Force(ReadOnlySpan<short> s)
     {
         double somme = 0;
         foreach (var e in s) somme += (double)e * e;
@@ -116,7 +116,7 @@ public sealed class SonConsoleTests(ServeurPulse pulse) : IClassFixture<ServeurP
     }
 
     /// <summary>L'énergie de <paramref name="s"/> à la fréquence <paramref name="f"/> (Goertzel).</summary>
-    private static double Energie(ReadOnlySpan<short> s, double f)
+    internal static double Energie(ReadOnlySpan<short> s, double f)
     {
         var c = 2 * Math.Cos(2 * Math.PI * f / SonOpus.Frequence);
         double a = 0, b = 0;
@@ -125,7 +125,7 @@ public sealed class SonConsoleTests(ServeurPulse pulse) : IClassFixture<ServeurP
     }
 
     /// <summary>Un WAV de <paramref name="secondes"/> s de sinus à 440 Hz, 16 kHz mono 16 bits.</summary>
-    private static string Sinus(int secondes)
+    internal static string Sinus(int secondes)
     {
         var chemin = Path.Combine(Path.GetTempPath(), $"elnerel-sinus-{Guid.NewGuid():N}.wav");
         var n = SonOpus.Frequence * secondes;

@@ -32,42 +32,42 @@ public sealed class ControleTests : IClassFixture<Montage>
         _m.Preparer();
     }
 
-    private static void Cliquer(Button bouton) => bouton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+    internal static void Cliquer(Button bouton) => bouton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
-    private static async Task<bool> JusquaAsync(Func<bool> condition)
+    internal static async Task<bool> JusquaAsync(Func<bool> condition)
     {
         for (var fin = DateTime.UtcNow.AddSeconds(20); DateTime.UtcNow < fin; await Task.Delay(100))
             if (condition()) return true;
         return condition();
     }
 
-    private static T Controle<T>(Window fenetre, string nom) where T : Control => fenetre.FindControl<T>(nom)!;
+    internal static T Controle<T>(Window fenetre, string nom) where T : Control => fenetre.FindControl<T>(nom)!;
 
     /// <summary>Les fenêtres de contrôle ouvertes, par PC (le champ privé de la fenêtre).</summary>
-    private static Dictionary<string, FenetreControle> Ouvertes => (Dictionary<string, FenetreControle>)typeof(FenetreControle)
+    internal static Dictionary<string, FenetreControle> Ouvertes => (Dictionary<string, FenetreControle>)typeof(FenetreControle)
         .GetField("Ouvertes", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.GetValue(null)!;
 
     /// <summary>L'accueil : ID et code saisis, « Se connecter » ; rend la fenêtre de contrôle ouverte (ou null) et
     /// l'erreur affichée par l'accueil. Le code se lit une fois l'accueil créé : l'agent d'aide qu'il lance dans
     /// ce processus tire un nouveau code au PC du montage (le même <see cref="AssistancePonctuelle"/>).</summary>
-    private async Task<(FenetreControle? Fenetre, string? Erreur)> ConnecterAsync(Func<string> code)
+    internal static async Task<(FenetreControle? Fenetre, string? Erreur)> ConnecterAsync(Montage m, Func<string> code)
     {
-        await _m.SessionAsync();
+        await m.SessionAsync();
         var accueil = new FenetreAccueil();
         accueil.Show();
         await Interface.Attendre();
         var erreur = Controle<TextBlock>(accueil, "ErreurControle");
-        Controle<TextBox>(accueil, "SaisieId").Text = AssistancePonctuelle.Lisible(_m.IdPc);
+        Controle<TextBox>(accueil, "SaisieId").Text = AssistancePonctuelle.Lisible(m.IdPc);
         Controle<TextBox>(accueil, "SaisieCode").Text = code();
         Cliquer(Controle<Button>(accueil, "BoutonControler"));
-        await JusquaAsync(() => Ouvertes.ContainsKey(_m.IdPc) || erreur.Text is { Length: > 0 });
+        await JusquaAsync(() => Ouvertes.ContainsKey(m.IdPc) || erreur.Text is { Length: > 0 });
         var texte = erreur.Text;
         accueil.Close();
-        return (Ouvertes.GetValueOrDefault(_m.IdPc), texte);
+        return (Ouvertes.GetValueOrDefault(m.IdPc), texte);
     }
 
     /// <summary>Attend la première image du PC dans la vue ; rend ses pixels (BGRA).</summary>
-    private static async Task<(int L, int H, byte[] Bgra)?> ImageAsync(FenetreControle fenetre, Func<byte[], int, bool>? voulue = null)
+    internal static async Task<(int L, int H, byte[] Bgra)?> ImageAsync(FenetreControle fenetre, Func<byte[], int, bool>? voulue = null)
     {
         var image = Controle<Image>(fenetre, "ImageEcran");
         (int, int, byte[])? lue = null;
@@ -91,7 +91,7 @@ public sealed class ControleTests : IClassFixture<Montage>
         return true;
     }
 
-    private static async Task FermerAsync(FenetreControle? fenetre)
+    internal static async Task FermerAsync(FenetreControle? fenetre)
     {
         if (fenetre is null) return;
         fenetre.Close();
@@ -109,7 +109,7 @@ public sealed class ControleTests : IClassFixture<Montage>
         {
             var (image, capture, etat) = await Interface.SurLeFilAsync(async () =>
             {
-                var (fenetre, erreur) = await ConnecterAsync(() => AssistancePonctuelle.Code!);
+                var (fenetre, erreur) = await ConnecterAsync(_m, () => AssistancePonctuelle.Code!);
                 Assert.True(fenetre is not null, erreur + "\n" + AssistancePonctuelle.Code + "\n" + string.Join('\n', _m.JournalPc) + "\n--\n" + File.ReadAllText(_m.JournalConsole));
                 try
                 {
@@ -157,9 +157,9 @@ public sealed class ControleTests : IClassFixture<Montage>
     }
 
     /// <summary>La fenêtre ouverte par l'accueil, sa première image arrivée.</summary>
-    private async Task<FenetreControle> OuvrirAsync()
+    internal static async Task<FenetreControle> OuvrirAsync(Montage m)
     {
-        var (fenetre, erreur) = await ConnecterAsync(() => AssistancePonctuelle.Code!);
+        var (fenetre, erreur) = await ConnecterAsync(m, () => AssistancePonctuelle.Code!);
         Assert.True(fenetre is not null, erreur);
         Assert.NotNull(await ImageAsync(fenetre));
         await Interface.Attendre();
@@ -167,7 +167,7 @@ public sealed class ControleTests : IClassFixture<Montage>
     }
 
     /// <summary>Une touche comme Avalonia la donne : appui, texte s'il y en a, relâche.</summary>
-    private static void Taper(Control cible, Key touche, PhysicalKey place, string? texte, KeyModifiers modificateurs = KeyModifiers.None)
+    internal static void Taper(Control cible, Key touche, PhysicalKey place, string? texte, KeyModifiers modificateurs = KeyModifiers.None)
     {
         cible.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = touche, PhysicalKey = place, KeySymbol = texte, KeyModifiers = modificateurs });
         if (texte is not null && modificateurs == KeyModifiers.None)
@@ -181,7 +181,7 @@ public sealed class ControleTests : IClassFixture<Montage>
         using var temoin = new TemoinX(_x.Affichage!, ServeurXvfb.Largeur, ServeurXvfb.Hauteur);
         var etat = await Interface.SurLeFilAsync(async () =>
         {
-            var fenetre = await OuvrirAsync();
+            var fenetre = await OuvrirAsync(_m);
             try
             {
                 // Un clic gauche au quart de la largeur, à mi-hauteur de l'image.
@@ -228,7 +228,7 @@ public sealed class ControleTests : IClassFixture<Montage>
         PressePapiersPc("copie sur le PC");
         var (ici, etat) = await Interface.SurLeFilAsync(async () =>
         {
-            var fenetre = await OuvrirAsync();
+            var fenetre = await OuvrirAsync(_m);
             try
             {
                 var cadre = Controle<Border>(fenetre, "CadreImage");
@@ -257,7 +257,7 @@ public sealed class ControleTests : IClassFixture<Montage>
         var recus = new System.Collections.Concurrent.ConcurrentQueue<string>();
         var (montres, journal) = await Interface.SurLeFilAsync(async () =>
         {
-            var fenetre = await OuvrirAsync();
+            var fenetre = await OuvrirAsync(_m);
             // Ce que l'interface du PC montrerait ; posé après l'accueil, qui pose les siens dans ce processus.
             var (avant, avantDe) = (InterfaceClient.MessageTechnicien, InterfaceClient.MessageTechnicienDe);
             InterfaceClient.MessageTechnicien = recus.Enqueue;
@@ -282,7 +282,7 @@ public sealed class ControleTests : IClassFixture<Montage>
     }
 
     /// <summary>Clique le bouton qui construit un menu, puis l'entrée de ce titre, prise à sa création.</summary>
-    private static async Task MenuAsync(Control bouton, string titre)
+    internal static async Task MenuAsync(Control bouton, string titre)
     {
         MenuItem? item = null;
         using (MenuItem.HeaderProperty.Changed.AddClassHandler<MenuItem>((m, _) => { if (m.Header as string == titre) item = m; }))
@@ -306,7 +306,7 @@ public sealed class ControleTests : IClassFixture<Montage>
         {
             await Interface.SurLeFilAsync(async () =>
             {
-                var fenetre = await OuvrirAsync();
+                var fenetre = await OuvrirAsync(_m);
                 try
                 {
                     // Dessin à main levée : appui en haut à gauche, glissé, relâché en bas à droite.
@@ -341,7 +341,7 @@ public sealed class ControleTests : IClassFixture<Montage>
     [AvecX]
     public async Task Un_code_faux_montre_le_refus_du_code_et_n_ouvre_pas_de_fenetre()
     {
-        var (fenetre, erreur) = await Interface.SurLeFilAsync(() => ConnecterAsync(() => AssistancePonctuelle.Code == "000000" ? "111111" : "000000"));
+        var (fenetre, erreur) = await Interface.SurLeFilAsync(() => ConnecterAsync(_m, () => AssistancePonctuelle.Code == "000000" ? "111111" : "000000"));
         await Interface.SurLeFilAsync(async () => { await FermerAsync(fenetre); return 0; });
         Assert.Null(fenetre);
         Assert.Contains("code faux", erreur);
