@@ -143,7 +143,7 @@ public sealed partial class AnnuaireConcentrateur
             long derniereNote = 0;
             await PompeTcp.RelayerAsync(flux, session.Tunnel, _tracer, arret.Token,
                 p => Interlocked.Add(ref recus, p),
-                p => Interlocked.Exchange(ref derniereNote, Environment.TickCount64));
+                p => { Interlocked.Add(ref recus, p); Interlocked.Exchange(ref derniereNote, Environment.TickCount64); });
             // Assistance par ID et code réussie : elle ouvre les demandes par code et les PC récents du compte.
             if (cleCode != null && Interlocked.Read(ref recus) >= OctetsAssistanceReussie)
             {

@@ -224,4 +224,49 @@ public sealed class ControleAffichageTests : IClassFixture<Montage>
         Assert.True(SonConsoleTests.Force(fort) > 1000, $"force du son entendu {SonConsoleTests.Force(fort)}");
         Assert.True(SonConsoleTests.Energie(fort, SonConsoleTests.Hz) > 50 * SonConsoleTests.Energie(fort, 1000), "le son entendu n'est pas le sinus à 440 Hz");
     }
+
+    [AvecX]
+    public async Task Apres_une_session_d_ecran_le_PC_parait_dans_les_recents_de_l_accueil_qui_le_rouvrent()
+    {
+        var (textes, rouverte, erreur) = await Interface.SurLeFilAsync(async () =>
+        {
+            var fenetre = await OuvrirAsync(_m);
+            try
+            {
+                // Un écran qui change sans cesse (des pavés de couleurs au hasard) : des images qui pèsent,
+                // comme une vraie assistance, au-delà du seuil du hub (OctetsAssistanceReussie).
+                var hasard = new Random(7);
+                var fin = DateTime.UtcNow.AddSeconds(8);
+                await Task.Run(() =>
+                {
+                    while (DateTime.UtcNow < fin)
+                        _x.Remplir(hasard.Next(ServeurXvfb.Largeur), hasard.Next(ServeurXvfb.Hauteur), 8, 8, (uint)hasard.Next(0x1000000));
+                });
+            }
+            finally { await FermerAsync(fenetre); }
+
+            await Task.Delay(1000);
+            // L'accueil relit les PC récents du hub ; la ligne du PC rouvre sa fenêtre sans code.
+            var accueil = new FenetreAccueil();
+            accueil.Show();
+            try
+            {
+                var liste = Controle<StackPanel>(accueil, "ListeRecents");
+                await JusquaAsync(() => liste.Children.OfType<Button>().Any());
+                var ligne = liste.Children.OfType<Button>().FirstOrDefault();
+                if (ligne is null) return (new List<string>(), false, Controle<TextBlock>(accueil, "ErreurControle").Text);
+                var textes = ligne.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text ?? "").ToList();
+                Cliquer(ligne);
+                await JusquaAsync(() => Ouvertes.ContainsKey(_m.IdPc) || Controle<TextBlock>(accueil, "ErreurControle").Text is { Length: > 0 });
+                var rouverte = Ouvertes.GetValueOrDefault(_m.IdPc);
+                var image = rouverte is null ? null : await ImageAsync(rouverte);
+                await FermerAsync(rouverte);
+                return (textes, image is not null, Controle<TextBlock>(accueil, "ErreurControle").Text);
+            }
+            finally { accueil.Close(); }
+        });
+        Assert.True(textes.Count == 2, "aucun PC récent ; " + erreur);
+        Assert.StartsWith("ID " + AssistancePonctuelle.Lisible(_m.IdPc) + " · encore ", textes[1]);
+        Assert.True(rouverte, erreur);
+    }
 }

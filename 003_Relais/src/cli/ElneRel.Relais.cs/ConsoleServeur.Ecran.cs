@@ -21,12 +21,14 @@ public sealed partial class ConsoleServeur
         }
 
         /// <summary>Une image : vidéo quand le mode demandé en porte une (tuiles-h264…), sinon des tuiles.</summary>
-        public Task<EcranTuiles.Resultat> CapturerAsync(Requete r)
+        public async Task<EcranTuiles.Resultat> CapturerAsync(Requete r)
         {
             var ecran = _linux ??= new EcranLinux();
             if (r.ImageCle) ecran.DemanderCle();
-            return ecran.CapturerAsync(_vueDonnee ? r with { Vue = _vue } : r,
-                r.ModeImage is { } mode && mode.StartsWith("tuiles-h264", StringComparison.Ordinal));
+            var demande = _vueDonnee ? r with { Vue = _vue } : r;
+            // Le codeur n'a rien rendu cette fois (image retenue, codeur rayé) : des tuiles pour cette image.
+            return await ecran.CapturerAsync(demande, r.ModeImage is { } mode && mode.StartsWith("tuiles-h264", StringComparison.Ordinal))
+                ?? await ecran.CapturerAsync(demande, false);
         }
 
         public void Dispose()
