@@ -20,12 +20,11 @@ namespace ElneRel.Tests.Remote;
 public sealed class ControleSessionTests : IClassFixture<Montage>
 {
     private readonly Montage _m;
-    private readonly ControleTests _controle;
 
     public ControleSessionTests(ServeurXvfb x, Montage montage)
     {
         _m = montage;
-        _controle = new ControleTests(x, montage);
+        _m.Preparer();
     }
 
     /// <summary>La boîte posée sur la fenêtre (couche du dessus) dont le titre est <paramref name="titre"/>.</summary>
@@ -54,7 +53,7 @@ public sealed class ControleSessionTests : IClassFixture<Montage>
         {
             var (question, retenu, nouveau, capture) = await Interface.SurLeFilAsync(async () =>
             {
-                var fenetre = await _controle.OuvrirAsync();
+                var fenetre = await ControleTests.OuvrirAsync(_m);
                 try
                 {
                     // « Nouveau code » sur le PC : l'ancien ne rouvre plus de liaison.
@@ -92,7 +91,7 @@ public sealed class ControleSessionTests : IClassFixture<Montage>
         // confirmation et répond « Annuler ».
         var (textes, execs) = await Interface.SurLeFilAsync(async () =>
         {
-            var fenetre = await _controle.OuvrirAsync();
+            var fenetre = await ControleTests.OuvrirAsync(_m);
             int Execs() => File.ReadAllLines(_m.JournalConsole).Count(l => l.Contains(" : exec ", StringComparison.Ordinal));
             var avant = Execs();
             try
@@ -144,7 +143,7 @@ public sealed class ControleSessionTests : IClassFixture<Montage>
         {
             var (premiere, seconde, ouvert, reste, badge) = await Interface.SurLeFilAsync(async () =>
             {
-                var (ouverte, erreur) = await _controle.ConnecterAsync(() => AssistancePonctuelle.Code!);
+                var (ouverte, erreur) = await ControleTests.ConnecterAsync(_m, () => AssistancePonctuelle.Code!);
                 Assert.True(ouverte is not null, erreur);
                 var fenetre = ouverte;
                 // L'accueil fermé (la fenêtre principale, qui ferme l'application) oublie la session courte : ici
