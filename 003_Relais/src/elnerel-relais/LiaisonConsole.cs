@@ -9,8 +9,12 @@ namespace ElneRel.Relais;
 /// Les demandes au serveur seul (annuaire, historique, administration) ont leurs méthodes statiques.</summary>
 public sealed class LiaisonConsole : ILiaisonFichiers
 {
-    private readonly Socket _socket;
-    private readonly Stream _flux;
+    private Socket _socket;
+    private Stream _flux;
+
+    /// <summary>De quoi rouvrir la liaison (hôte, port, PC, usage) quand le PC demande les outils
+    /// d'administration ; null pour une liaison qui ne se rouvre pas.</summary>
+    private (string Hote, int Port, string Client, string? Usage)? _ouverture;
 
     /// <summary>Les échanges de cette liaison ne vont pas dans la trace.</summary>
     private readonly bool _silencieux;
@@ -50,7 +54,10 @@ public sealed class LiaisonConsole : ILiaisonFichiers
             if (client is not null)
                 await RelierAsync(brut, client, jeton).ConfigureAwait(false);
             var flux = await ChiffrementBout.NegocierAsync(brut, jeton, client).ConfigureAwait(false);
-            return new LiaisonConsole(socket, usage is null ? flux : ActiviteTechnicien.Compter(flux, usage), silencieux);
+            return new LiaisonConsole(socket, usage is null ? flux : ActiviteTechnicien.Compter(flux, usage), silencieux)
+            {
+                _ouverture = client is null ? null : (hote, port, client, usage),
+            };
         }
         catch
         {
@@ -132,9 +139,21 @@ public sealed class LiaisonConsole : ILiaisonFichiers
         return (socket, new NetworkStream(socket, ownsSocket: false));
     }
 
-    /// <summary>Une requête, sa réponse.</summary>
+    /// <summary>Une requête, sa réponse. En session limitée, le refus qui demande le code
+    /// d'authentification fait demander les outils d'administration (<see cref="DemanderElevation"/>) ;
+    /// ouverts, la liaison est rouverte (le relais y atteste l'octroi) et la requête rejouée une fois.</summary>
     public async Task<Reponse> EchangerAsync(Requete requete, CancellationToken jeton)
     {
+        Taire();
+        await ConsoleProtocole.EcrireRequeteAsync(_flux, requete, jeton).ConfigureAwait(false);
+        var reponse = await ConsoleProtocole.LireReponseAsync(_flux, jeton).ConfigureAwait(false);
+        if (reponse.Ok || !SessionLimitee.DemandeCode(reponse.Erreur) || _ouverture is not { } o
+            || DemanderElevation is not { } demander || !await demander(o.Client, reponse.Erreur!).ConfigureAwait(false))
+            return reponse;
+        var neuve = await OuvrirAsync(o.Hote, o.Port, jeton, 3, _silencieux, o.Client, o.Usage).ConfigureAwait(false);
+        await _flux.DisposeAsync().ConfigureAwait(false);
+        _socket.Dispose();
+        (_socket, _flux) = (neuve._socket, neuve._flux);
         Taire();
         await ConsoleProtocole.EcrireRequeteAsync(_flux, requete, jeton).ConfigureAwait(false);
         return await ConsoleProtocole.LireReponseAsync(_flux, jeton).ConfigureAwait(false);

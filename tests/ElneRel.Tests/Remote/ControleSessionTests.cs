@@ -139,9 +139,12 @@ public sealed class ControleSessionTests : IClassFixture<Montage>
         // Le badge de la session prend la brosse « Encre » que l'application pose (App : Palette.Toutes) et
         // que l'application d'essai n'a pas.
         await Interface.SurLeFilAsync(() => { Application.Current!.Resources["Encre"] = new SolidColorBrush(Palette.Encre); return Task.FromResult(0); });
+        // Ce que la liaison demande quand le PC réclame les outils d'administration, posé comme App le pose.
+        var elevation = LiaisonConsole.DemanderElevation;
+        LiaisonConsole.DemanderElevation = FenetreControle.DemanderOutilsAdminAsync;
         try
         {
-            var (premiere, seconde, ouvert, reste, badge) = await Interface.SurLeFilAsync(async () =>
+            var (premiere, sansCode, seconde, avecCode, reste, badge) = await Interface.SurLeFilAsync(async () =>
             {
                 var (ouverte, erreur) = await ControleTests.ConnecterAsync(_m, () => AssistancePonctuelle.Code!);
                 Assert.True(ouverte is not null, erreur);
@@ -149,12 +152,24 @@ public sealed class ControleSessionTests : IClassFixture<Montage>
                 // L'accueil fermé (la fenêtre principale, qui ferme l'application) oublie la session courte : ici
                 // la fenêtre de contrôle reste, la session limitée se rouvre.
                 await ConnexionTechnicien.ConnecterSansCodeAsync(Montage.Email, Montage.MotDePasse, _m.Arret.Token);
+                // Une liaison de la fenêtre vers le PC (OuvrirLiaisonAsync), avec le code du PC que la session
+                // rouverte a oublié ; « ps » est un outil d'administration.
+                AssistancePonctuelle.Retenir(_m.IdPc, AssistancePonctuelle.Code!);
+                await using var liaison = await LiaisonConsole.OuvrirAsync("127.0.0.1", ConnexionTechnicien.Port,
+                    _m.Arret.Token, 3, true, _m.IdPc, "fichiers");
                 try
                 {
-                    // Ce que la liaison demande quand le PC réclame les outils d'administration.
-                    var demande = FenetreControle.DemanderOutilsAdminAsync(_m.IdPc, SessionLimitee.RefusAdminExpire);
+                    // Refusé par le PC : la fenêtre demande le code ; sans code (Annuler), le refus reste.
+                    var refusee = liaison.EchangerAsync(new Requete { Op = "ps" }, _m.Arret.Token);
+                    var annulee = await BoiteAsync(fenetre, "Outils d'administration");
+                    var premiere = string.Join("\n", Textes(annulee));
+                    Cliquer(Bouton(annulee, "Annuler"));
+                    await JusquaAsync(() => refusee.IsCompleted);
+                    var sansCode = await refusee.WaitAsync(TimeSpan.FromSeconds(1));
+                    await JusquaAsync(() => !OverlayLayer.GetOverlayLayer(fenetre)!.Children.OfType<Panel>().Any(p => Textes(p).Contains("Outils d'administration")));
+                    // La même opération : un code faux, puis le bon ; elle passe alors au PC.
+                    var demande = liaison.EchangerAsync(new Requete { Op = "ps" }, _m.Arret.Token);
                     var boite = await BoiteAsync(fenetre, "Outils d'administration");
-                    var premiere = string.Join("\n", Textes(boite));
                     var juste = await TotpAcceptableAsync();
                     boite.GetLogicalDescendants().OfType<TextBox>().Single().Text = juste == "000000" ? "111111" : "000000";
                     Cliquer(Bouton(boite, "OK"));
@@ -167,22 +182,25 @@ public sealed class ControleSessionTests : IClassFixture<Montage>
                     Cliquer(Bouton(autre, "OK"));
                     await JusquaAsync(() => demande.IsCompleted);
                     Assert.True(demande.IsCompleted, string.Join("\n", OverlayLayer.GetOverlayLayer(fenetre)!.Children.OfType<Panel>().SelectMany(Textes)));
-                    var ouvert = await demande;
+                    var avecCode = await demande;
                     var badge = Controle<TextBlock>(fenetre, "BadgeSession");
                     await JusquaAsync(() => badge.IsVisible);
-                    return (premiere, seconde, ouvert, ConnexionTechnicien.AdminReste(_m.IdPc), badge.IsVisible ? badge.Text : null);
+                    return (premiere, sansCode, seconde, avecCode, ConnexionTechnicien.AdminReste(_m.IdPc), badge.IsVisible ? badge.Text : null);
                 }
                 finally { await FermerAsync(fenetre); }
             });
 
-            Assert.Contains("Les outils d'administration se sont fermés (30 min sans usage).", premiere);
+            Assert.Contains("Code de l'application d'authentification pour les outils d'administration de l'ID", premiere);
+            Assert.Equal((false, SessionLimitee.Refus), (sansCode.Ok, sansCode.Erreur));
             Assert.Contains("code de l'application d'authentification incorrect", seconde);
-            Assert.True(ouvert);
+            Assert.True(avecCode.Ok, avecCode.Erreur);
+            Assert.NotEmpty(avecCode.Processus ?? []);
             Assert.NotNull(reste);
             Assert.False(string.IsNullOrEmpty(badge));
         }
         finally
         {
+            LiaisonConsole.DemanderElevation = elevation;
             await Interface.SurLeFilAsync(() => Task.FromResult(Application.Current!.Resources.Remove("Encre")));
             ConnexionTechnicien.Deconnecter();
             await _m.SessionAsync();

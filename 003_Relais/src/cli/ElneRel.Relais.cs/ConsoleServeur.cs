@@ -28,6 +28,10 @@ public sealed partial class ConsoleServeur(ConsoleOptions options, IAffichage? a
         public string? Avatar { get; } = avatar;
         public bool Voir { get; } = voir;
         public bool Limite { get; } = limite;
+        /// <summary>Support limité : l'identifiant de la session (billets, octroi d'administration) et
+        /// si le relais a attesté l'octroi d'administration dans l'en-tête de cette liaison.</summary>
+        public string? LimiteId { get; init; }
+        public bool LiaisonAdmin { get; init; }
         /// <summary>Le technicien attesté pour une liaison par code : le concentrateur lui compte ses codes faux.</summary>
         public string? Login { get; init; }
         /// <summary>Le code d'assistance attend d'être donné (chiffrer-code).</summary>
@@ -50,9 +54,12 @@ public sealed partial class ConsoleServeur(ConsoleOptions options, IAffichage? a
 
     /// <summary>
     /// Sert une session : poignée de main chiffrée, puis les requêtes jusqu'à la coupure.
-    /// <paramref name="limite"/> : session du support limité (ID + code, sans code d'authentification).
+    /// <paramref name="limite"/> : session du support limité (ID + code, sans code d'authentification) ;
+    /// <paramref name="limiteId"/> son identifiant et <paramref name="liaisonAdmin"/> l'octroi d'administration
+    /// attesté par le relais dans l'en-tête de la liaison (« LIMITE … ADMIN … »).
     /// </summary>
-    public async Task ServirAsync(Stream flux, CancellationToken jeton, bool limite = false)
+    public async Task ServirAsync(Stream flux, CancellationToken jeton, bool limite = false,
+        string? limiteId = null, bool liaisonAdmin = false)
     {
         Stream chiffre;
         Session session;
@@ -74,6 +81,8 @@ public sealed partial class ConsoleServeur(ConsoleOptions options, IAffichage? a
             {
                 CodeAttendu = premiere.Op == "chiffrer-code",
                 Login = codeServe?.Login,
+                LimiteId = limiteId,
+                LiaisonAdmin = liaisonAdmin,
             };
         }
         catch (Exception e) when (e is InvalidOperationException or IOException or FormatException
@@ -184,7 +193,7 @@ public sealed partial class ConsoleServeur(ConsoleOptions options, IAffichage? a
                 "mise-a-jour" => MiseAJour(r),
                 // Chaque canal de la liaison directe est une session de console à part entière.
                 "p2p" => await EtablissementP2P.AccepterAsync(r,
-                    canal => ServirAsync(canal, CancellationToken.None, session.Limite), Noter).ConfigureAwait(false),
+                    canal => ServirAsync(canal, CancellationToken.None, session.Limite, session.LimiteId, session.LiaisonAdmin), Noter).ConfigureAwait(false),
                 "fenetres" or "onglets" or "controles" =>
                     Reponse.Echec($"{r.Op} : lecture des fenetres sous Windows seulement"),
                 "entree" => Entree(session, r),
@@ -243,8 +252,16 @@ public sealed partial class ConsoleServeur(ConsoleOptions options, IAffichage? a
         if (r.Op is "code" or "accord" or "ping" or "avatar") return null;
         if (!session.Accord) return "accord de la personne pas encore demande";
         // La suite d'un flux d'images (ecran-image, ecran-vue…) suit la règle de « ecran ».
-        if (session.Limite && !SessionLimitee.PermiseAuPc(r.Op.StartsWith("ecran-", StringComparison.Ordinal) ? "ecran" : r.Op))
-            return SessionLimitee.Refus;
+        // Hors du support, seuls les outils d'administration ouverts pour cette session (octroi du relais,
+        // 2 h au plus, 30 min sans usage) laissent passer ; leur usage est noté.
+        string op = r.Op.StartsWith("ecran-", StringComparison.Ordinal) ? "ecran" : r.Op;
+        if (session.Limite && !SessionLimitee.PermiseAuPc(op))
+        {
+            if (SessionLimitee.RefusPc(op, session.LiaisonAdmin,
+                    session.LimiteId is { } id && GardienLimite.Courant?.AdminOuvert(id) == true) is { } refusAdmin)
+                return refusAdmin;
+            GardienLimite.Courant?.NoterAdmin(session.LimiteId!);
+        }
         if (session.Limite && HorsPerimetre(r)) return PerimetreSupport.Refus;
         if ((session.Voir || options.LectureSeule) && Modifiantes.Contains(r.Op))
             return "lecture seule : cette operation modifierait le PC";

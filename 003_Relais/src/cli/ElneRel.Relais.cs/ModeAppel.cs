@@ -441,7 +441,7 @@ public sealed partial class ModeAppel
                 var (coupure, liaison) = gardien.Entrer(l.Id, l.FinBillet);
                 using (liaison)
                 using (var fin = CancellationTokenSource.CreateLinkedTokenSource(jeton, coupure))
-                    await new ConsoleServeur(_console, _contexte.Affichage).ServirAsync(flux, fin.Token, limite: true);
+                    await new ConsoleServeur(_console, _contexte.Affichage).ServirAsync(flux, fin.Token, limite: true, l.Id, admin is not null);
             }
             else if (service.EstConsole && _console is not null)
                 await new ConsoleServeur(_console, _contexte.Affichage).ServirAsync(flux, jeton, limite is not null);
