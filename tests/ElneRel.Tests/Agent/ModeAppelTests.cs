@@ -5,6 +5,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading.Channels;
 using ElneRel.Relais;
+using ElneRel.Tests.Chaine;
 
 namespace ElneRel.Tests.Agent;
 
@@ -334,20 +335,11 @@ public sealed class ModeAppelTests : IDisposable
         Assert.Contains("chiffrement", (await ConsoleProtocole.LireReponseAsync(limitee, jeton)).Erreur);
     }
 
-    static int PortLibre()
-    {
-        var ecoute = new TcpListener(IPAddress.Loopback, 0);
-        ecoute.Start();
-        var port = ((IPEndPoint)ecoute.LocalEndpoint).Port;
-        ecoute.Stop();
-        return port;
-    }
-
     [Fact]
     public async Task LeVraiConcentrateurEtLAgentPortentUnEchangeTcpDeLOutilALEquipement()
     {
         var jeton = _arret.Token;
-        var (agents, plc) = (PortLibre(), PortLibre());
+        var (agents, plc) = (Montage.PortLibre(), Montage.PortLibre());
         var journalPoste = new ConcurrentQueue<string>();
         var config = Configuration.Analyser(["concentrateur", "--certificat", Path.Combine(_dossier, "relais.pfx"),
             "--ecoute-agents", $"{agents}", "--cle", "secret-du-site", "--service", $"plc={plc}"]);

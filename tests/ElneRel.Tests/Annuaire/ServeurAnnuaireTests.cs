@@ -3,6 +3,7 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using ElneRel.Relais;
+using ElneRel.Tests.Chaine;
 
 namespace ElneRel.Tests.Annuaire;
 
@@ -35,15 +36,6 @@ public sealed class ServeurAnnuaireTests : IDisposable
     internal static Inscriptions.Inscription Inscription(string entreprise, string? dossier = null)
         => new("condense", "ABCD", entreprise, dossier!, DateTime.UtcNow.AddDays(1), "admin");
 
-    static int PortLibre()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
-
     static async Task<Reponse> DemanderAsync(int port, Requete r)
     {
         using var client = new TcpClient();
@@ -74,7 +66,7 @@ public sealed class ServeurAnnuaireTests : IDisposable
         Assert.Equal("pc-atelier", presentation.Fiche);
         Assert.True(presentation.Inscrit);
 
-        int port = PortLibre();
+        int port = Montage.PortLibre();
         using var arret = new CancellationTokenSource();
         var serveur = _annuaire.ServirAsync(IPAddress.Loopback, port, arret.Token);
 

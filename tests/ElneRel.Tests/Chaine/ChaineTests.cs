@@ -34,7 +34,7 @@ public sealed class Montage : IAsyncLifetime
     public string FichierComptes => Path.Combine(Dossier, "comptes.json");
     public string JournalConsole => Path.Combine(Dossier, "console.log");
 
-    static int PortLibre()
+    internal static int PortLibre()
     {
         var ecoute = new TcpListener(IPAddress.Loopback, 0);
         ecoute.Start();

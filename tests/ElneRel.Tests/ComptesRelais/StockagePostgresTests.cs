@@ -7,6 +7,7 @@ using System.Text.RegularExpressions;
 using ElneRel.Relais;
 using Npgsql;
 using Xunit.Abstractions;
+using ElneRel.Tests.Chaine;
 
 namespace ElneRel.Tests.ComptesRelais;
 
@@ -110,22 +111,13 @@ public sealed class StockagePostgresTests(ITestOutputHelper sortie) : IDisposabl
         return (p.ExitCode, texte + erreur.Result);
     }
 
-    private static int PortLibre()
-    {
-        var ecoute = new TcpListener(IPAddress.Loopback, 0);
-        ecoute.Start();
-        var port = ((IPEndPoint)ecoute.LocalEndpoint).Port;
-        ecoute.Stop();
-        return port;
-    }
-
     /// <summary>Un concentrateur dans son processus : le port des consoles, ce qu'il écrit.</summary>
     private sealed record Hub(int Port, ConcurrentQueue<string> Journal, Process Processus);
 
     /// <summary>Un concentrateur avec les comptes, en TLS.</summary>
     private Hub Concentrateur(string chaine)
     {
-        int agents = PortLibre(), annuaire = PortLibre();
+        int agents = Montage.PortLibre(), annuaire = Montage.PortLibre();
         var p = Lancer(chaine, "concentrateur", "--ecoute-agents", $"{agents}", "--annuaire", $"{annuaire}", "--tls",
             "--comptes", _dossier.Fichier, "--certificat", Path.Combine(_dossier.Chemin, "relais.pfx"));
         p.StandardInput.Close();

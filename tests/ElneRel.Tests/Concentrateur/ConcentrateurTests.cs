@@ -4,6 +4,7 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using ElneRel.Relais;
+using ElneRel.Tests.Chaine;
 
 namespace ElneRel.Tests.Concentrateur;
 
@@ -46,15 +47,6 @@ public sealed class ConcentrateurTests : IDisposable
         var mode = new ModeConcentrateur(new Contexte(config, new AffichageJournal(hub.Journal.Enqueue)));
         hub.Execution = Task.Run(() => mode.ExecuterAsync(_arret.Token));
         return hub;
-    }
-
-    static int PortLibre()
-    {
-        var ecoute = new TcpListener(IPAddress.Loopback, 0);
-        ecoute.Start();
-        var port = ((IPEndPoint)ecoute.LocalEndpoint).Port;
-        ecoute.Stop();
-        return port;
     }
 
     static int PortUdpLibre()
@@ -135,7 +127,7 @@ public sealed class ConcentrateurTests : IDisposable
     {
         var jeton = _arret.Token;
         var (portEquipement, _) = Equipement(jeton);
-        int agents = PortLibre(), annuaire = PortLibre(), plc = PortLibre();
+        int agents = Montage.PortLibre(), annuaire = Montage.PortLibre(), plc = Montage.PortLibre();
         var hub = Lancer("--ecoute-agents", $"{agents}", "--annuaire", $"{annuaire}", "--cle", "secret-du-site", "--service", $"plc={plc}");
 
         using var agent = await ConnecterAsync(agents);
@@ -165,7 +157,7 @@ public sealed class ConcentrateurTests : IDisposable
     public async Task SansAgentLePortRelayeFermeEtUneAnnonceMalScelleeNEstPasGardee()
     {
         var jeton = _arret.Token;
-        int agents = PortLibre(), plc = PortLibre();
+        int agents = Montage.PortLibre(), plc = Montage.PortLibre();
         var hub = Lancer("--ecoute-agents", $"{agents}", "--cle", "bon-secret", "--service", $"plc={plc}");
 
         // Aucun agent : la connexion locale est acceptée puis fermée, et le problème est dit une fois.
@@ -186,7 +178,7 @@ public sealed class ConcentrateurTests : IDisposable
     public async Task UneAnnonceSigneeEstVerifieeEtReserveeAuxConsoles()
     {
         var jeton = _arret.Token;
-        int agents = PortLibre(), plc = PortLibre();
+        int agents = Montage.PortLibre(), plc = Montage.PortLibre();
         Lancer("--ecoute-agents", $"{agents}", "--service", $"plc={plc}");
         using var cle = ECDsa.Create(ECCurve.NamedCurves.nistP256);
 
@@ -216,7 +208,7 @@ public sealed class ConcentrateurTests : IDisposable
     public async Task UnPcQuiSAnnonceSigneEstGardePourLAnnuaire()
     {
         var jeton = _arret.Token;
-        int agents = PortLibre(), annuaire = PortLibre();
+        int agents = Montage.PortLibre(), annuaire = Montage.PortLibre();
         var hub = Lancer("--ecoute-agents", $"{agents}", "--annuaire", $"{annuaire}");
         using var cle = ECDsa.Create(ECCurve.NamedCurves.nistP256);
 
@@ -231,7 +223,7 @@ public sealed class ConcentrateurTests : IDisposable
     public async Task LesDatagrammesDuServiceUdpFontLAllerRetourParLAgent()
     {
         var jeton = _arret.Token;
-        int agents = PortLibre(), capteur = PortUdpLibre();
+        int agents = Montage.PortLibre(), capteur = PortUdpLibre();
         var hub = Lancer("--ecoute-agents", $"{agents}", "--service-udp", $"capteur={capteur}");
 
         using var agent = await ConnecterAsync(agents);
@@ -327,7 +319,7 @@ public sealed class ConcentrateurTests : IDisposable
         var (portEquipement, _) = Equipement(jeton);
         var pfx = Path.Combine(_dossier, "relais.pfx");
         using var certificat = Tunnel.ObtenirCertificat(pfx, "elnerel", _ => { })!;
-        int agents = PortLibre(), websocket = PortLibre(), plc = PortLibre();
+        int agents = Montage.PortLibre(), websocket = Montage.PortLibre(), plc = Montage.PortLibre();
         var hub = Lancer("--ecoute-agents", $"{agents}", "--tls", "--ecoute-websocket", $"{websocket}", "--service", $"plc={plc}");
         (await ConnecterAsync(websocket)).Dispose();
         var https = FrontalHttps(websocket, certificat, jeton);
@@ -356,7 +348,7 @@ public sealed class ConcentrateurTests : IDisposable
     public async Task LePremierOctetConfieLaLiaisonASonTraitement()
     {
         var jeton = _arret.Token;
-        int agents = PortLibre(), annuaire = PortLibre();
+        int agents = Montage.PortLibre(), annuaire = Montage.PortLibre();
         Lancer("--ecoute-agents", $"{agents}", "--annuaire", $"{annuaire}");
 
         async Task<string?> EnvoyerAsync(string ligne)
@@ -379,7 +371,7 @@ public sealed class ConcentrateurTests : IDisposable
     public async Task UneConsoleDeTechnicienSansSessionValideEstRenvoyee()
     {
         var jeton = _arret.Token;
-        int agents = PortLibre(), annuaire = PortLibre();
+        int agents = Montage.PortLibre(), annuaire = Montage.PortLibre();
         Lancer("--ecoute-agents", $"{agents}", "--annuaire", $"{annuaire}", "--tls", "--comptes", Path.Combine(_dossier, "comptes.json"));
 
         using var client = await ConnecterAsync(agents);
@@ -399,7 +391,7 @@ public sealed class ConcentrateurTests : IDisposable
         var contenu = RandomNumberGenerator.GetBytes(300_000);
         File.WriteAllBytes(Path.Combine(dossier, "ElneRel-Client"), contenu);
         File.WriteAllText(Path.Combine(_dossier, "secret.txt"), "non");
-        int agents = PortLibre(), plc = PortLibre();
+        int agents = Montage.PortLibre(), plc = Montage.PortLibre();
         Lancer("--ecoute-agents", $"{agents}", "--telechargements", dossier, "--service", $"plc={plc}");
 
         async Task<(string? Entete, byte[] Reste)> DemanderAsync(string demande)
@@ -427,7 +419,7 @@ public sealed class ConcentrateurTests : IDisposable
     public async Task LEntretienJetteLesSessionsDUnSiteTombe()
     {
         var jeton = _arret.Token;
-        int agents = PortLibre(), plc = PortLibre();
+        int agents = Montage.PortLibre(), plc = Montage.PortLibre();
         var hub = Lancer("--ecoute-agents", $"{agents}", "--service", $"plc={plc}");
         using (var agent = await ConnecterAsync(agents))
         {

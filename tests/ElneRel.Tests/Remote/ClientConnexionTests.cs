@@ -38,15 +38,6 @@ public sealed class HubAide : IAsyncLifetime
     Task _hub = Task.CompletedTask;
     readonly HttpListener _bot = new();
 
-    static int PortLibre()
-    {
-        var ecoute = new TcpListener(IPAddress.Loopback, 0);
-        ecoute.Start();
-        var port = ((IPEndPoint)ecoute.LocalEndpoint).Port;
-        ecoute.Stop();
-        return port;
-    }
-
     string Totp()
     {
         var periode = Math.Max(DateTimeOffset.UtcNow.ToUnixTimeSeconds() / 30, _periode + 1);
@@ -62,7 +53,7 @@ public sealed class HubAide : IAsyncLifetime
         _secret = Regex.Match(sortie, @"cle ([A-Z2-7]{32}), basee sur l'heure").Groups[1].Value;
 
         // L'API Bot de Telegram, remplacée sur 127.0.0.1 : chaque sendMessage est retenu.
-        var portBot = PortLibre();
+        var portBot = Montage.PortLibre();
         _bot.Prefixes.Add($"http://127.0.0.1:{portBot}/");
         _bot.Start();
         _ = Task.Run(async () =>
@@ -86,9 +77,9 @@ public sealed class HubAide : IAsyncLifetime
 
         var pfx = Path.Combine(Dossier, "relais.pfx");
         _certificat = Tunnel.ObtenirCertificat(pfx, "elnerel", _ => { })!;
-        var port = PortLibre();
+        var port = Montage.PortLibre();
         var config = Configuration.Analyser(["concentrateur", "--certificat", pfx, "--ecoute-agents", $"{port}", "--tls",
-            "--comptes", Path.Combine(Dossier, "comptes.json"), "--annuaire", $"{PortLibre()}", "--ecoute-locale", "127.0.0.1"]);
+            "--comptes", Path.Combine(Dossier, "comptes.json"), "--annuaire", $"{Montage.PortLibre()}", "--ecoute-locale", "127.0.0.1"]);
         var mode = new ModeConcentrateur(new Contexte(config, new AffichageJournal(JournalHub.Enqueue)));
         _hub = Task.Run(() => mode.ExecuterAsync(Arret.Token));
 
