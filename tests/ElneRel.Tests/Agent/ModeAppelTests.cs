@@ -252,8 +252,17 @@ public sealed class ModeAppelTests : IDisposable
         await flux.WriteAsync(new byte[] { 3 }, jeton);
         await flux.WriteAsync(Encoding.ASCII.GetBytes(EtatPc.EnTeteReglages(new ReglageAccord(true, 45, heure, false))), jeton);
         await flux.WriteAsync(new byte[1], jeton);
-        Assert.Equal("ok:apres", await EchangerAsync(flux, "apres", 8, jeton));
-        Assert.Equal(45, RegleAccord.Pc.Courant.Secondes);
+        try
+        {
+            Assert.Equal("ok:apres", await EchangerAsync(flux, "apres", 8, jeton));
+            Assert.Equal(45, RegleAccord.Pc.Courant.Secondes);
+        }
+        finally
+        {
+            // Le réglage imposé (daté dans le futur) ne doit pas suivre les PC des autres essais de ce processus.
+            File.Delete(Path.Combine(ModeSupport.DossierDonnees, "accord.txt"));
+            RegleAccord.ChargerPc();
+        }
     }
 
     [Fact]

@@ -11,6 +11,7 @@ public sealed class ServeurXvfb : IDisposable
 {
     public const int Largeur = 320, Hauteur = 200;
     private readonly Process? _xvfb;
+    private readonly string? _avant = Environment.GetEnvironmentVariable("DISPLAY");
     public string? Affichage { get; }
 
     public ServeurXvfb()
@@ -78,6 +79,8 @@ public sealed class ServeurXvfb : IDisposable
     public void Dispose()
     {
         if (_xvfb is not null) Arreter(_xvfb);
+        // L'écran des essais suivants redevient celui de xvfb-run (les copies lancées de l'appli le prennent).
+        if (Affichage is not null) Environment.SetEnvironmentVariable("DISPLAY", _avant);
     }
 
     [DllImport("libc")] private static extern int kill(int pid, int signal);
