@@ -147,7 +147,7 @@ public sealed class Enregistreur {
         var ligne = Largeur * 4;
         var image = new byte[pixels.Length];
         for (var y = 0; y < Hauteur; y++)
-            Buffer.BlockCopy(pixels, y * ligne, image, (Hauteur - 1 - y) * ligne, ligne);
+            System.Buffer.BlockCopy(pixels, y * ligne, image, (Hauteur - 1 - y) * ligne, ligne);
         return image;
     }
 
