@@ -1,5 +1,7 @@
+using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Text;
+using System.Text.Json;
 using ElneRel.Relais;
 using ElneRel.Tests.ConsolePc;
 
@@ -151,6 +153,63 @@ public sealed class EcranConsoleTests(ServeurXvfb x)
             Assert.Contains("Windows", fenetre.Erreur);
             // La liaison reste utilisable après un refus.
             Assert.True((await ImageAsync(t, new Requete { Op = "ecran" })).Entete.Ok);
+        }
+    }
+
+    [AvecX]
+    public async Task Fenetres_liste_xterm_et_xclock_et_un_clic_vise_une_fenetre_par_son_titre()
+    {
+        x.Peindre(0x000000);
+        var lances = new List<Process>();
+        Process Lancer(params string[] arguments)
+        {
+            var info = new ProcessStartInfo(arguments[0]) { Environment = { ["DISPLAY"] = x.Affichage } };
+            foreach (var a in arguments[1..]) info.ArgumentList.Add(a);
+            lances.Add(Process.Start(info)!);
+            return lances[^1];
+        }
+        await using var t = await TechnicienEssai.SessionAsync();
+        async Task<List<FenetresBureau.Fenetre>> FenetresAsync(int nombre, string? processus = null)
+        {
+            for (var essai = 0; ; essai++, await Task.Delay(100))
+            {
+                var r = await t.EchangerAsync(new Requete { Op = "fenetres", Texte = processus });
+                Assert.True(r.Ok, r.Erreur);
+                Assert.Equal((L, H), (r.Largeur, r.Hauteur));
+                var liste = JsonSerializer.Deserialize(r.SortieStandard!, JsonFenetres.Default.ListFenetre)!;
+                if (liste.Count >= nombre || essai == 100) return liste;
+            }
+        }
+        try
+        {
+            var terminal = Lancer("xterm", "-geometry", "20x4+10+20", "-T", "Terminal essai");
+            await FenetresAsync(1);
+            var horloge = Lancer("xclock", "-geometry", "100x80+200+10");
+            var liste = await FenetresAsync(2);
+
+            // La plus haute d'abord : l'horloge, ouverte après le terminal ; leur place est celle du contenu,
+            // dans leur bordure X d'un pixel.
+            Assert.Equal(2, liste.Count);
+            var (h, f) = (liste[0], liste[1]);
+            Assert.Equal(("xclock", "XClock", horloge.Id, "xclock", 201, 11, 100, 80, true, false),
+                (h.Titre, h.Classe, h.Pid, h.Processus, h.X, h.Y, h.Largeur, h.Hauteur, h.Visible, h.Reduite));
+            Assert.Equal(("Terminal essai", "XTerm", terminal.Id, "xterm", 11, 21, true),
+                (f.Titre, f.Classe, f.Pid, f.Processus, f.X, f.Y, f.Visible));
+            Assert.Equal("xclock", Assert.Single(await FenetresAsync(1, "xclock")).Processus);
+
+            // Un titre partiel place les coordonnées dans la fenêtre : le pointeur va en (11 + 30, 21 + 25).
+            var repere = await ConsoleClient.ReferentielFenetreAsync(t.EchangerAsync, "essai", null);
+            var (fx, fy) = repere!.VersBureau(30, 25);
+            Assert.True((await t.EchangerAsync(new Requete { Op = "entree", Action = "deplace", X = fx, Y = fy, Fenetre = repere.Fenetre })).Ok);
+            var (vue, _) = await ImageAsync(t, new Requete { Op = "ecran" });
+            Assert.Equal((41, 46), ((int)Math.Round(vue.CurseurX * L), (int)Math.Round(vue.CurseurY * H)));
+
+            var inconnue = await Assert.ThrowsAsync<InvalidOperationException>(() => ConsoleClient.ReferentielFenetreAsync(t.EchangerAsync, "Bloc-notes", null));
+            Assert.Equal("aucune fenetre visible dont le titre contient « Bloc-notes » (voir fenetres)", inconnue.Message);
+        }
+        finally
+        {
+            foreach (var p in lances) { p.Kill(); p.WaitForExit(5000); p.Dispose(); }
         }
     }
 

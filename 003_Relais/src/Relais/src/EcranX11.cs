@@ -1,5 +1,7 @@
+using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
+using System.Text;
 
 namespace ElneRel.Relais;
 
@@ -395,6 +397,83 @@ internal sealed partial class EcranX11 : IDisposable
         }
     }
 
+    /// Les fenêtres de premier niveau, la plus haute d'abord : la pile du gestionnaire de fenêtres
+    /// (_NET_CLIENT_LIST_STACKING), ou sans lui les enfants de la racine. Sans `toutes`, seules les
+    /// fenêtres affichées ou réduites, hors menus et bulles (override-redirect).
+    public unsafe List<FenetresBureau.Fenetre> Fenetres(bool toutes)
+    {
+        lock (_verrou)
+        {
+            var pile = Longs(_racine, "_NET_CLIENT_LIST_STACKING") is { Length: > 0 } clients
+                ? clients.Select(c => (nint)c).ToArray() : Enfants(_racine);
+            var active = Longs(_racine, "_NET_ACTIVE_WINDOW") is [var a, ..] ? (nint)a : 0;
+            if (active == 0) XGetInputFocus(_affichage, out active, out _);
+            var cachee = (long)Atome("_NET_WM_STATE_HIDDEN");
+            var liste = new List<FenetresBureau.Fenetre>();
+            foreach (var haut in pile.Reverse())
+            {
+                // Sous un gestionnaire qui encadre les fenêtres, celle de l'application porte WM_STATE.
+                var w = Client(haut) is var c && c != 0 ? c : haut;
+                AttributsFenetre attributs;
+                if (XGetWindowAttributes(_affichage, w, &attributs) == 0) continue;
+                var visible = attributs.EtatCarte == 2;   // IsViewable
+                var reduite = Longs(w, "WM_STATE") is [3, ..] || Longs(w, "_NET_WM_STATE")?.Contains(cachee) == true;
+                if (!toutes && (!visible && !reduite || attributs.SansGestionnaire != 0)) continue;
+                XTranslateCoordinates(_affichage, w, _racine, 0, 0, out var x, out var y, out _);
+                var pid = Longs(w, "_NET_WM_PID") is [var p, ..] ? (int)p : 0;
+                liste.Add(new FenetresBureau.Fenetre(Texte(w, "_NET_WM_NAME") ?? Texte(w, "WM_NAME") ?? "",
+                    Texte(w, "WM_CLASS")?.Split('\0') is [_, var classe, ..] ? classe : "", pid, NomProcessus(pid),
+                    x, y, attributs.Largeur, attributs.Hauteur, visible, reduite, active != 0 && (active == w || active == haut)));
+            }
+            return liste;
+        }
+    }
+
+    /// La fenêtre de l'application sous `fenetre` (elle-même ou un descendant) : celle qui porte WM_STATE ; 0 sinon.
+    private nint Client(nint fenetre)
+        => Longs(fenetre, "WM_STATE") is not null ? fenetre : Enfants(fenetre).Select(Client).FirstOrDefault(c => c != 0);
+
+    private unsafe nint[] Enfants(nint fenetre)
+    {
+        if (XQueryTree(_affichage, fenetre, out _, out _, out var enfants, out var nombre) == 0) return [];
+        var liste = new ReadOnlySpan<nint>((void*)enfants, (int)nombre).ToArray();
+        if (enfants != 0) XFree(enfants);
+        return liste;
+    }
+
+    /// Le nom du processus, lu dans /proc comme pour « ps » ; vide sans pid ou s'il a fini.
+    private static string NomProcessus(int pid)
+    {
+        if (pid <= 0) return "";
+        try { using var p = Process.GetProcessById(pid); return p.ProcessName; }
+        catch (Exception e) when (e is ArgumentException or InvalidOperationException) { return ""; }
+    }
+
+    private nint Atome(string nom) => XInternAtom(_affichage, nom, 0);
+
+    /// Une propriété de la fenêtre (jusqu'à 4 Ko) : ses octets et son type ; null si elle n'y est pas.
+    private (byte[] Octets, nint Type)? Propriete(nint fenetre, string nom)
+    {
+        if (XGetWindowProperty(_affichage, fenetre, Atome(nom), 0, 1024, 0, 0, out var type, out var format,
+                out var nombre, out _, out var donnees) != 0 || type == 0)
+            return null;
+        try
+        {
+            // Format 32 : des long C, 8 octets en 64 bits.
+            var octets = new byte[(int)nombre * (format == 8 ? 1 : format == 16 ? 2 : 8)];
+            Marshal.Copy(donnees, octets, 0, octets.Length);
+            return (octets, type);
+        }
+        finally { XFree(donnees); }
+    }
+
+    private long[]? Longs(nint fenetre, string nom)
+        => Propriete(fenetre, nom) is { } p ? MemoryMarshal.Cast<byte, long>(p.Octets).ToArray() : null;
+
+    /// Une propriété texte : UTF8_STRING, ou STRING en Latin-1.
+    private string? Texte(nint fenetre, string nom)
+        => Propriete(fenetre, nom) is { } p ? (p.Type == 31 ? Encoding.Latin1 : Encoding.UTF8).GetString(p.Octets).TrimEnd('\0') : null;
+
     public unsafe void Dispose()
     {
         lock (_verrou)
@@ -443,6 +522,27 @@ internal sealed partial class EcranX11 : IDisposable
 
     [LibraryImport(X11)]
     private static partial nint XGetImage(nint affichage, nint dessin, int x, int y, uint l, uint h, ulong plans, int format);
+
+    [LibraryImport(X11)]
+    private static partial int XQueryTree(nint affichage, nint fenetre, out nint racine, out nint parent, out nint enfants, out uint nombre);
+
+    [LibraryImport(X11)]
+    private static unsafe partial int XGetWindowAttributes(nint affichage, nint fenetre, AttributsFenetre* attributs);
+
+    [LibraryImport(X11)]
+    private static partial int XTranslateCoordinates(nint affichage, nint source, nint destination, int x, int y,
+                                                     out int xDestination, out int yDestination, out nint enfant);
+
+    [LibraryImport(X11)]
+    private static partial int XGetInputFocus(nint affichage, out nint fenetre, out int retour);
+
+    [LibraryImport(X11, StringMarshalling = StringMarshalling.Utf8)]
+    private static partial nint XInternAtom(nint affichage, string nom, int seulementSiExiste);
+
+    [LibraryImport(X11)]
+    private static partial int XGetWindowProperty(nint affichage, nint fenetre, nint propriete, nint decalage, nint longueur,
+                                                  int supprimer, nint type, out nint typeRendu, out int format,
+                                                  out nuint nombre, out nuint restant, out nint donnees);
 
     [LibraryImport(X11)]
     private static partial int XQueryPointer(nint affichage, nint fenetre, out nint racine, out nint enfant,
@@ -527,6 +627,16 @@ internal sealed partial class EcranX11 : IDisposable
         public nint Pixels;
         public nuint Atome;
         public nint Nom;
+    }
+
+    /// XWindowAttributes (64 bits Linux), les seuls champs lus.
+    [StructLayout(LayoutKind.Explicit, Size = 136)]
+    private struct AttributsFenetre
+    {
+        [FieldOffset(8)] public int Largeur;
+        [FieldOffset(12)] public int Hauteur;
+        [FieldOffset(92)] public int EtatCarte;           // map_state
+        [FieldOffset(120)] public int SansGestionnaire;   // override_redirect
     }
 
     [StructLayout(LayoutKind.Explicit)]

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Text.Json;
 
 namespace ElneRel.Relais;
 
@@ -91,6 +92,22 @@ public sealed partial class ConsoleServeur
         if (!OperatingSystem.IsLinux()) return Reponse.Echec("saisie : pas de saisie a distance sur ce systeme");
         var x11 = EcranX11.Instance ?? throw new InvalidOperationException("saisie impossible : " + EcranX11.Raison);
         return x11.Saisir(admise) is { } erreur ? Reponse.Echec(erreur) : new Reponse { Ok = true };
+    }
+
+    /// <summary>Les fenêtres du bureau X11, la plus haute d'abord ; celles du seul processus nommé par
+    /// <see cref="Requete.Texte"/> (--processus) s'il y en a un, toutes avec <see cref="Requete.Recursif"/> (--tout).
+    /// Largeur et Hauteur : le bureau entier, auquel se rapportent les places des fenêtres.</summary>
+    private static Reponse Fenetres(Requete r)
+    {
+        var x11 = EcranX11.Instance ?? throw new InvalidOperationException("fenetres : " + EcranX11.Raison);
+        var liste = x11.Fenetres(r.Recursif)
+            .Where(f => r.Texte is not { Length: > 0 } nom || f.Processus.Equals(nom, StringComparison.OrdinalIgnoreCase)).ToList();
+        var bureau = x11.Zone(0);
+        return new Reponse
+        {
+            Ok = true, SortieStandard = JsonSerializer.Serialize(liste, JsonFenetres.Default.ListFenetre),
+            Largeur = bureau.Largeur, Hauteur = bureau.Hauteur,
+        };
     }
 
     /// <summary>

@@ -194,6 +194,7 @@ public sealed partial class ConsoleServeur(ConsoleOptions options, IAffichage? a
                 // Chaque canal de la liaison directe est une session de console à part entière.
                 "p2p" => await EtablissementP2P.AccepterAsync(r,
                     canal => ServirAsync(canal, CancellationToken.None, session.Limite, session.LimiteId, session.LiaisonAdmin), Noter).ConfigureAwait(false),
+                "fenetres" when OperatingSystem.IsLinux() => Fenetres(r),
                 "fenetres" or "onglets" or "controles" =>
                     Reponse.Echec($"{r.Op} : lecture des fenetres sous Windows seulement"),
                 "entree" => Entree(session, r),
