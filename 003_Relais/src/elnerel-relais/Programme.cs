@@ -81,7 +81,7 @@ public static class Programme
         {
             return 0;
         }
-        catch (ArgumentException e)
+        catch (Exception e) when (e is ArgumentException or InvalidOperationException or FormatException)
         {
             Console.Error.WriteLine("ERREUR : " + e.Message);
             return 2;
