@@ -236,7 +236,7 @@ public sealed partial class FenetreFichiers : Window
                 annuler.Click += async (_, _) => await AnnulerAsync(t);
 
                 var actions = new StackPanel { Orientation = Orientation.Horizontal,
-                    VerticalAlignment = VerticalAlignment.Center };
+                    VerticalAlignment = VerticalAlignment.Center, Spacing = 12, MinWidth = 170, Margin = new Thickness(0, 0, 16, 0) };
                 actions.Children.Add(pause);
                 actions.Children.Add(reprendre);
                 actions.Children.Add(reconnecter);
