@@ -149,6 +149,7 @@ namespace ElneRel.Remote
 
         private void Ranger()
         {
+            TexteVide.IsVisible = _ordinateurs.Count == 0;
             IReadOnlyList<object>? lignes = _vue.Ranger(_ordinateurs, Recherche.Text);
             if (lignes is null) return;
 

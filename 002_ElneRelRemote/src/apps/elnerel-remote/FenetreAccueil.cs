@@ -78,7 +78,6 @@ public partial class FenetreAccueil : Window
 
             SuivreContactsId();
 
-            TexteVide.IsVisible = _ordinateurs.Count == 0;
             SousTitreOrdinateurs.Text = AccueilVue.SousTitre(_ordinateurs);
             TexteEtat.Text = "";
 
