@@ -159,7 +159,8 @@ public sealed class LiaisonConsole : ILiaisonFichiers
         return await ConsoleProtocole.LireReponseAsync(_flux, jeton).ConfigureAwait(false);
     }
 
-    /// <summary>Un envoi (<c>put</c>) : la requête, l'accord du PC, les données, puis le bilan du PC.</summary>
+    /// <summary>Un envoi (<c>put</c>) : la requête, l'accord du PC, les données, puis le bilan du PC.
+    /// En reprise, l'accord dit ce que le PC tient déjà du fichier : les données partent de là.</summary>
     public async Task<Reponse> EnvoyerAsync(Requete requete, Stream source, CancellationToken jeton)
     {
         Taire();
@@ -167,6 +168,7 @@ public sealed class LiaisonConsole : ILiaisonFichiers
         await ConsoleProtocole.EcrireRequeteAsync(_flux, requete, jeton).ConfigureAwait(false);
         var pret = await ConsoleProtocole.LireReponseAsync(_flux, jeton).ConfigureAwait(false);
         if (!pret.Ok || !pret.Pret) return pret.Ok ? Reponse.Echec("la console a refuse l'envoi") : pret;
+        if (pret.Taille > 0) source.Seek(pret.Taille, SeekOrigin.Begin);
         await ConsoleProtocole.EnvoyerFluxAsync(_flux, source, jeton).ConfigureAwait(false);
         return await ConsoleProtocole.LireReponseAsync(_flux, jeton).ConfigureAwait(false);
     }

@@ -211,6 +211,36 @@ public sealed class ConsoleServeurTests : IDisposable
     }
 
     [Fact]
+    public async Task Put_en_reprise_garde_le_partiel_coupe_et_l_envoi_repart_de_sa_taille()
+    {
+        var chemin = Path.Combine(_dossier, "gros.bin");
+        byte[] contenu = [.. Enumerable.Range(0, 200_000).Select(i => (byte)(i * 7 + 1))];
+        var put = new Requete { Op = "put", Chemin = chemin, Taille = contenu.Length, Reprise = true };
+        await using (var t = await TechnicienEssai.SessionAsync())
+        {
+            // Sans partiel, l'envoi part de 0 ; la liaison tombe (pause) après un bloc.
+            var pret = await t.EchangerAsync(put);
+            Assert.True(pret.Pret, pret.Erreur);
+            Assert.Equal(0, pret.Taille);
+            await ConsoleProtocole.EcrireAsync(t.Flux, ConsoleProtocole.TypeDonnees, contenu.AsMemory(0, 70_000), default);
+        }
+        Assert.Equal(70_000, new FileInfo(chemin + ConsoleServeur.SuffixePartiel).Length);
+
+        // La reprise par la liaison du technicien : le début de la source n'est pas renvoyé (des zéros ici),
+        // le PC garde le sien ; taille et empreinte portent sur le fichier entier.
+        await using (var t = await TechnicienEssai.SessionAsync())
+        {
+            using var source = new MemoryStream([.. new byte[70_000], .. contenu[70_000..]]);
+            var r = await t.Liaison().EnvoyerAsync(put, source, default);
+            Assert.True(r.Ok, r.Erreur);
+            Assert.Equal(contenu.Length, r.Taille);
+            Assert.Equal(Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(contenu)), r.Sha256);
+        }
+        Assert.Equal(contenu, await File.ReadAllBytesAsync(chemin));
+        Assert.False(File.Exists(chemin + ConsoleServeur.SuffixePartiel));
+    }
+
+    [Fact]
     public async Task Ps_et_info_decrivent_ce_PC()
     {
         await using var t = await TechnicienEssai.SessionAsync();

@@ -153,6 +153,10 @@ internal sealed class TechnicienEssai : IAsyncDisposable
         return await ConsoleProtocole.LireReponseAsync(Flux, _fin.Token);
     }
 
+    /// <summary>La liaison du technicien (<see cref="LiaisonConsole"/>) sur cette session, déjà chiffrée.</summary>
+    public LiaisonConsole Liaison() => (LiaisonConsole)Activator.CreateInstance(typeof(LiaisonConsole),
+        BindingFlags.Instance | BindingFlags.NonPublic, null, [_client.Client, Flux, true], null)!;
+
     /// <summary>Vrai quand la console a fermé la liaison.</summary>
     public async Task<bool> FermeeAsync()
     {

@@ -101,17 +101,21 @@ public sealed partial class ConsoleServeur
     /// <summary>
     /// Reçoit un fichier : « prêt », les blocs jusqu'à la fin, puis la taille et l'empreinte reçues.
     /// Le fichier s'écrit à côté (<see cref="SuffixePartiel"/>) et ne remplace la cible qu'entier.
+    /// Avec <see cref="Requete.Reprise"/>, le partiel d'un envoi coupé est gardé et continué : « prêt »
+    /// dit dans sa Taille ce que le PC en tient déjà (<see cref="Depuis"/>), l'envoi reprend de là.
     /// </summary>
     private static async Task PutAsync(Stream flux, Requete r, CancellationToken jeton)
     {
         var chemin = Chemin(r);
         var partiel = chemin + SuffixePartiel;
+        long depuis = 0;
         FileStream ecriture;
         try
         {
             if (Directory.Exists(chemin)) throw new IOException($"un dossier porte deja ce nom : {chemin}");
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(chemin))!);
-            ecriture = new FileStream(partiel, FileMode.Create, FileAccess.Write, FileShare.None,
+            depuis = r.Reprise && File.Exists(partiel) ? Depuis(new FileInfo(partiel).Length, r.Taille) : 0;
+            ecriture = new FileStream(partiel, depuis > 0 ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.None,
                 ConsoleProtocole.TailleBloc, FileOptions.Asynchronous);
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or ArgumentException)
@@ -123,7 +127,7 @@ public sealed partial class ConsoleServeur
         string sha;
         await using (ecriture.ConfigureAwait(false))
         {
-            await ConsoleProtocole.EcrireReponseAsync(flux, new Reponse { Ok = true, Pret = true }, jeton).ConfigureAwait(false);
+            await ConsoleProtocole.EcrireReponseAsync(flux, new Reponse { Ok = true, Pret = true, Taille = depuis }, jeton).ConfigureAwait(false);
             try
             {
                 (taille, sha) = await ConsoleProtocole.RecevoirFluxAsync(flux, ecriture, jeton).ConfigureAwait(false);
@@ -131,9 +135,16 @@ public sealed partial class ConsoleServeur
             catch
             {
                 await ecriture.DisposeAsync().ConfigureAwait(false);
-                File.Delete(partiel);
+                if (!r.Reprise) File.Delete(partiel);
                 throw;
             }
+        }
+        if (depuis > 0)
+        {
+            // Taille et empreinte du fichier entier, octets d'avant la coupure compris.
+            var entier = File.OpenRead(partiel);
+            await using (entier.ConfigureAwait(false))
+                (taille, sha) = (entier.Length, Convert.ToHexString(await SHA256.HashDataAsync(entier, jeton).ConfigureAwait(false)));
         }
         if (r.Taille > 0 && taille != r.Taille)
         {
