@@ -357,6 +357,34 @@ public partial class PanneauAide : UserControl
     public void MontrerAjoutCarnet(bool montrer)
         => BoutonAjouterCarnet.IsVisible = montrer && Aide.Disponible;
 
+    /// <summary>La demande d'ajout de ce PC au carnet : le message pour l'administrateur, puis la
+    /// réponse du serveur (ou son refus) dans l'activité.</summary>
+    private async void AjouterCarnet_Click(object sender, RoutedEventArgs e)
+    {
+        if (_demandeEnvoyee || TopLevel.GetTopLevel(this) is not Window fenetre) return;
+        var message = await Dialogue.DemandeCarnetAsync(fenetre);
+        if (message is null) return;
+        _demandeEnvoyee = true;
+        BoutonAjouterCarnet.IsEnabled = false;
+        try
+        {
+            using var delai = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(30));
+            var reponse = await Task.Run(() => ConnexionTechnicien.DemanderPcAsync(message, delai.Token));
+            Noter($"{DateTime.Now:HH:mm}  Ajout au carnet : {reponse}");
+        }
+        catch (Exception ex) when (ex is InvalidOperationException or System.IO.IOException or System.Net.Sockets.SocketException
+            or OperationCanceledException or System.Security.Authentication.AuthenticationException
+            or UnauthorizedAccessException)
+        {
+            Noter($"{DateTime.Now:HH:mm}  Ajout au carnet impossible : {ex.Message}");
+        }
+        finally
+        {
+            _demandeEnvoyee = false;
+            BoutonAjouterCarnet.IsEnabled = true;
+        }
+    }
+
     // ===== Service ElneRel (accès permanent) =====
     //
     // L'état du service est la source de vérité : les boutons passent par

@@ -388,6 +388,20 @@ public static class ConnexionTechnicien
         return (champs[0], a, champs.Length > 2 && champs[2] == "deja");
     }
 
+    /// <summary>Demande aux administrateurs de l'entreprise d'ajouter ce PC au carnet, avec <paramref name="message"/> :
+    /// la demande est signée par la clé de ce PC (par le service quand il la tient). Rend la réponse du serveur ;
+    /// un refus donne une exception avec son message.</summary>
+    public static async Task<string> DemanderPcAsync(string message, CancellationToken jeton)
+    {
+        var (cle, date, signature) = ChiffrementBout.SignerDemandePc(message);
+        var reponse = await CommanderAsync(new Requete
+        {
+            Op = "pc-demander", Commande = date.ToString(System.Globalization.CultureInfo.InvariantCulture), Session = cle,
+            Texte = message, Arguments = signature,
+        }, jeton).ConfigureAwait(false);
+        return reponse.Ok ? reponse.SortieStandard ?? "" : throw new InvalidOperationException(reponse.Erreur ?? "demande refusee par le serveur");
+    }
+
     /// <summary>Met à jour le logo de l'entreprise du compte dans <paramref name="cache"/> (op
     /// <c>logo-entreprise</c>) : rien ne transite quand le serveur a le même ; le cache reste tel quel
     /// sans session ou quand le serveur ne répond pas.</summary>

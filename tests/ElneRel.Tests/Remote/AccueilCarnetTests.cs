@@ -8,7 +8,7 @@ using static ElneRel.Tests.Remote.AccueilOutils;
 namespace ElneRel.Tests.Remote;
 
 /// <summary>Le carnet d'adresses de l'accueil face au concentrateur du montage : dossiers, recherche, notes,
-/// historique, accord par PC, ajout par ID et oubli. Un montage à lui : ce qu'il range et règle reste ici.</summary>
+/// historique, accord par PC, ajout par ID et oubli, demande d'ajout de ce PC. Un montage à lui : ce qu'il range et règle reste ici.</summary>
 public sealed class AccueilCarnetTests : IClassFixture<Montage>
 {
     private readonly Montage _m;
@@ -95,6 +95,42 @@ public sealed class AccueilCarnetTests : IClassFixture<Montage>
         Assert.Equal("Atelier essai", fiche.Dossier);
         Assert.Equal("imprimante du fond", fiche.Notes);
         Assert.StartsWith(accord, fiche.Accord);
+    }
+
+    [Fact]
+    public async Task Ajouter_ce_pc_au_carnet_signe_la_demande_et_montre_la_reponse_du_concentrateur()
+    {
+        await _m.SessionAsync();
+        var (apresAnnuler, activite) = await Interface.SurLeFilAsync(async () =>
+        {
+            var fenetre = new FenetreAccueil();
+            fenetre.Show();
+            var hote = fenetre.FindControl<ContentControl>("HoteAide")!;
+            await JusquaAsync(() => fenetre.FindControl<Control>("EnTete")!.IsVisible);
+            fenetre.FindControl<RadioButton>("OngletAide")!.IsChecked = true;
+            await JusquaAsync(() => hote.Content is PanneauAide p && TopLevel.GetTopLevel(p) == fenetre);
+            var panneau = (PanneauAide)hote.Content!;
+            var fil = panneau.FindControl<StackPanel>("Activite")!;
+            var bouton = panneau.FindControl<Button>("BoutonAjouterCarnet")!;
+
+            // Annuler n'envoie rien ; « Envoyer la demande » part, signée par ce PC, au concentrateur.
+            Cliquer(bouton);
+            Cliquer(await BoutonBoiteAsync(fenetre, "Annuler"));
+            await Task.Delay(500);
+            var apresAnnuler = Copie.Texte(fil);
+            Cliquer(bouton);
+            var envoyer = await BoutonBoiteAsync(fenetre, "Envoyer la demande");
+            envoyer.GetVisualAncestors().OfType<StackPanel>().First().GetVisualDescendants().OfType<TextBox>().Single().Text = "PC de l'atelier";
+            Cliquer(envoyer);
+            await JusquaAsync(() => Copie.Texte(fil).Contains("Ajout au carnet"));
+            var activite = Copie.Texte(fil);
+            fenetre.Close();
+            return (apresAnnuler, activite);
+        });
+        Assert.DoesNotContain("Ajout au carnet", apresAnnuler);
+        // Le PC du montage est ce PC, déjà rangé : le concentrateur a vérifié la signature et le dit.
+        Assert.Single(activite.Split('\n'), l => l.Contains("Ajout au carnet"));
+        Assert.Contains("Ajout au carnet impossible : ce PC est deja dans le carnet de votre entreprise", activite);
     }
 
     [Fact]
