@@ -452,12 +452,12 @@ public static class AssistancePonctuelle
 
     /// <summary>
     /// Une réponse vers le technicien : par l'interface distante active s'il y en a une,
-    /// sinon par le dialogue sous Windows.
+    /// sinon par le dialogue, que la console du PC rend au prochain « chat lire ».
     /// </summary>
     public static void RepondreAuTechnicien(string texte, string? cle = null)
     {
         if (InterfaceDistante.Active is { } h) { h.Repondre(cle, texte); return; }
-        if (OperatingSystem.IsWindows()) Dialogue.Repondre(texte, cle);
+        Dialogue.Repondre(texte, cle);
     }
 
     // Chez le technicien : les codes des postes qu'il a retenus, par identifiant, avec la

@@ -281,6 +281,29 @@ public sealed class ControleTests : IClassFixture<Montage>
         Assert.Equal(["bonjour du technicien"], montres);
     }
 
+    [AvecX]
+    public async Task Les_reponses_du_PC_arrivent_dans_l_ordre_au_technicien_avec_la_pastille()
+    {
+        var (montres, pastille, nombre) = await Interface.SurLeFilAsync(async () =>
+        {
+            var fenetre = await OuvrirAsync(_m);
+            try
+            {
+                // Ce que fait « Répondre » dans le panneau du PC aidé ; la conversation reste fermée ici.
+                Aide.Repondre("première réponse");
+                Aide.Repondre("seconde réponse");
+                List<string> Recues() => [.. Controle<ItemsControl>(fenetre, "ListeChat").Items.OfType<MessageChat>()
+                    .Where(m => !m.DeMoi).Select(m => m.Texte)];
+                await JusquaAsync(() => Recues().Count >= 2);
+                return (Recues(), Controle<Border>(fenetre, "PastilleChat").IsVisible, Controle<TextBlock>(fenetre, "NombreChat").Text);
+            }
+            finally { await FermerAsync(fenetre); }
+        });
+        Assert.Equal(["première réponse", "seconde réponse"], montres);
+        Assert.True(pastille);
+        Assert.Equal("2", nombre);
+    }
+
     /// <summary>Clique le bouton qui construit un menu, puis l'entrée de ce titre, prise à sa création.</summary>
     internal static async Task MenuAsync(Control bouton, string titre)
     {

@@ -46,11 +46,25 @@ public sealed partial class ConsoleServeur(ConsoleOptions options, IAffichage? a
 
         public void Dispose()
         {
+            lock (Ouvertes)
+                if (Ouvertes.Remove(this) && !Ouvertes.Any(s => s.Machine == Machine)) ReponsesPersonne.Remove(Machine);
             Garde?.Dispose();
             Ecran?.Dispose();
             Son?.Dispose();
         }
     }
+
+    /// <summary>Les sessions ouvertes sur ce PC, et les réponses de la personne (<see cref="Dialogue.Reponse"/>) par
+    /// clé de session du technicien (<see cref="Session.Machine"/>), à toutes sans clé, jusqu'au prochain « chat lire ».</summary>
+    private static readonly HashSet<Session> Ouvertes = [];
+    private static readonly Dictionary<string, List<string>> ReponsesPersonne = [];
+
+    static ConsoleServeur() => Dialogue.Reponse += (texte, cle) =>
+    {
+        lock (Ouvertes)
+            foreach (var c in Ouvertes.Select(s => s.Machine).Distinct().Where(c => cle is null || c == cle))
+                (ReponsesPersonne.TryGetValue(c, out var l) ? l : ReponsesPersonne[c] = []).Add(texte);
+    };
 
     /// <summary>
     /// Sert une session : poignée de main chiffrée, puis les requêtes jusqu'à la coupure.
@@ -93,6 +107,7 @@ public sealed partial class ConsoleServeur(ConsoleOptions options, IAffichage? a
         }
 
         Noter($"{session.Machine} se connecte{(session.Voir ? " (consultation seule)" : "")}");
+        lock (Ouvertes) Ouvertes.Add(session);
         await using (chiffre.ConfigureAwait(false))
         using (session)
         {
@@ -378,7 +393,7 @@ public sealed partial class ConsoleServeur(ConsoleOptions options, IAffichage? a
         return new Reponse { Ok = true, SortieStandard = System.Text.Encoding.UTF8.GetString(octets), Taille = depart + longueur };
     }
 
-    /// <summary>Un message du technicien pour la personne devant le PC.</summary>
+    /// <summary>Un message du technicien pour la personne devant le PC ; « lire » rend ses réponses, une par ligne.</summary>
     private static Reponse Chat(Session session, Requete r)
     {
         if (r.Action == "ecrire" && r.Texte is { Length: > 0 } texte)
@@ -386,7 +401,9 @@ public sealed partial class ConsoleServeur(ConsoleOptions options, IAffichage? a
             if (InterfaceClient.MessageTechnicienDe is { } de) de(session.Machine, texte);
             else InterfaceClient.MessageTechnicien?.Invoke(texte);
         }
-        return new Reponse { Ok = true };
+        lock (Ouvertes)
+            return new Reponse { Ok = true, SortieStandard = r.Action == "lire" && ReponsesPersonne.Remove(session.Machine, out var lues)
+                ? string.Join('\n', lues) : null };
     }
 
     /// <summary>Le tableau de dessin sur l'écran de la personne.</summary>
