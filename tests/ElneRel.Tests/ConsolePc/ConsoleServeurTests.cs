@@ -29,6 +29,20 @@ public sealed class ConsoleServeurTests : IDisposable
     }
 
     [Fact]
+    public async Task Le_panneau_du_PC_aide_lit_en_phrases_ce_que_la_console_affiche()
+    {
+        var affiche = new System.Collections.Concurrent.ConcurrentQueue<string>();
+        await using var t = await TechnicienEssai.SessionAsync(affichage: new AffichageJournal(affiche.Enqueue));
+        Assert.True((await t.EchangerAsync(new Requete { Op = "chat", Action = "lire" })).Ok);
+        Assert.True((await t.EchangerAsync(new Requete { Op = "ls", Chemin = _dossier })).Ok);
+        Assert.True((await t.EchangerAsync(new Requete { Op = "exec", Commande = "true" })).Ok);
+        // Le bandeau du PC aidé (Aide) lit « est connecte a ce PC » ; son fil d'activité, Activites.Phrase.
+        Assert.Contains("Tech Essai (ESSAI) est connecte a ce PC", affiche);
+        Assert.Equal(["Tech Essai est connecté à ce PC", "Tech Essai : accord", $"Tech Essai parcourt les fichiers : {_dossier}",
+            "Tech Essai lance une commande"], affiche.Select(ElneRel.Remote.Activites.Phrase).OfType<string>());
+    }
+
+    [Fact]
     public async Task Attestation_d_un_autre_PC_ou_signature_fausse_refusees_et_liaison_fermee()
     {
         await using (var t = await TechnicienEssai.OuvrirAsync())

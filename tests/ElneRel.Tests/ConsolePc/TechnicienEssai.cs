@@ -48,11 +48,11 @@ internal sealed class TechnicienEssai : IAsyncDisposable
     public Reponse Poignee { get; private set; } = new();
     public string Journal { get; }
 
-    private TechnicienEssai(bool lectureSeule, bool limite)
+    private TechnicienEssai(bool lectureSeule, bool limite, IAffichage? affichage)
     {
         NoterCertificat();
         Journal = Path.Combine(DossierPoste, $"journal-{Guid.NewGuid():N}.log");
-        var console = new ConsoleServeur(new ConsoleOptions("essai", lectureSeule, new JournalConsole(Journal)));
+        var console = new ConsoleServeur(new ConsoleOptions("essai", lectureSeule, new JournalConsole(Journal)), affichage);
         _ecoute = new TcpListener(IPAddress.Loopback, 0);
         _ecoute.Start();
         Serveur = Task.Run(async () =>
@@ -63,10 +63,11 @@ internal sealed class TechnicienEssai : IAsyncDisposable
         });
     }
 
-    /// <summary>Une console servie sur 127.0.0.1 et la liaison brute vers elle, sans poignée de main.</summary>
-    public static async Task<TechnicienEssai> OuvrirAsync(bool lectureSeule = false, bool limite = false)
+    /// <summary>Une console servie sur 127.0.0.1 (avec l'affichage de ce PC s'il est donné) et la liaison brute
+    /// vers elle, sans poignée de main.</summary>
+    public static async Task<TechnicienEssai> OuvrirAsync(bool lectureSeule = false, bool limite = false, IAffichage? affichage = null)
     {
-        var t = new TechnicienEssai(lectureSeule, limite);
+        var t = new TechnicienEssai(lectureSeule, limite, affichage);
         await t._client.ConnectAsync(IPAddress.Loopback, ((IPEndPoint)t._ecoute.LocalEndpoint).Port);
         t.Flux = t._client.GetStream();
         return t;
@@ -119,9 +120,9 @@ internal sealed class TechnicienEssai : IAsyncDisposable
     }
 
     /// <summary>La poignée de main puis l'accord : la session est prête pour les opérations.</summary>
-    public static async Task<TechnicienEssai> SessionAsync(bool lectureSeule = false, bool limite = false)
+    public static async Task<TechnicienEssai> SessionAsync(bool lectureSeule = false, bool limite = false, IAffichage? affichage = null)
     {
-        var t = await OuvrirAsync(lectureSeule, limite);
+        var t = await OuvrirAsync(lectureSeule, limite, affichage);
         Assert.True((await t.ChiffrerAsync()).Ok);
         Assert.True((await t.EchangerAsync(new Requete { Op = "accord" })).Ok);
         return t;

@@ -243,7 +243,7 @@ public sealed class ClientConnexionTests : IClassFixture<HubAide>
                     Assert.Contains("present.txt", sortie);
                     // Le fil d'activité du panneau montre la venue du technicien.
                     await JusquaAsync(() => panneau.FindControl<StackPanel>("Activite")!.GetLogicalDescendants().OfType<TextBlock>()
-                        .Any(t => t.Text?.Contains("Tech Client (VALTAVIO) se connecte") == true), "l'activité ne montre pas la connexion");
+                        .Any(t => t.Text?.Contains("Tech Client est connecté à ce PC") == true), "l'activité ne montre pas la connexion");
 
                     // Refuser : le technicien reçoit le refus de la personne.
                     _accord = null;

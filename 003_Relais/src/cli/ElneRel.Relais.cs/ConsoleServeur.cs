@@ -24,6 +24,8 @@ public sealed partial class ConsoleServeur(ConsoleOptions options, IAffichage? a
     private sealed class Session(string machine, bool voir, bool limite, string? avatar) : IDisposable
     {
         public string Machine { get; } = machine;
+        /// <summary>Le nom du technicien, sans son entreprise, selon l'attestation du serveur.</summary>
+        public string? Nom { get; init; }
         /// <summary>L'empreinte de la photo du technicien, selon l'attestation du serveur.</summary>
         public string? Avatar { get; } = avatar;
         public bool Voir { get; } = voir;
@@ -95,6 +97,7 @@ public sealed partial class ConsoleServeur(ConsoleOptions options, IAffichage? a
             {
                 CodeAttendu = premiere.Op == "chiffrer-code",
                 Login = codeServe?.Login,
+                Nom = (attestation ?? codeServe)?.Nom,
                 LimiteId = limiteId,
                 LiaisonAdmin = liaisonAdmin,
             };
@@ -106,7 +109,8 @@ public sealed partial class ConsoleServeur(ConsoleOptions options, IAffichage? a
             return;
         }
 
-        Noter($"{session.Machine} se connecte{(session.Voir ? " (consultation seule)" : "")}");
+        var consultation = session.Voir ? " (consultation seule)" : "";
+        Noter($"{session.Machine} se connecte{consultation}", $"{session.Machine}{consultation} est connecte a ce PC");
         lock (Ouvertes) Ouvertes.Add(session);
         await using (chiffre.ConfigureAwait(false))
         using (session)
@@ -153,7 +157,7 @@ public sealed partial class ConsoleServeur(ConsoleOptions options, IAffichage? a
             return true;
         }
         if (r.Op is not ("ecran-image" or "ecran-suite" or "ecran-ping" or "ecran-vue" or "entree" or "ping"))
-            Noter($"{session.Machine} : {Resume(r)}");
+            Noter($"{session.Machine} : {Resume(r)}", $"console [{options.Site}] {session.Nom ?? session.Machine} : {Resume(r)}");
         switch (r.Op)
         {
             case "code":
@@ -602,9 +606,13 @@ public sealed partial class ConsoleServeur(ConsoleOptions options, IAffichage? a
     };
 
     /// <summary>Note au journal de la console et à l'affichage de ce PC.</summary>
-    private void Noter(string message)
+    private void Noter(string message) => Noter(message, message);
+
+    /// <summary>Note au journal de la console, et à l'affichage de ce PC sous la forme que lit son panneau
+    /// (<paramref name="affiche"/> : « … est connecte a ce PC », « console [poste] qui : op … »).</summary>
+    private void Noter(string message, string affiche)
     {
         options.Journal.Ecrire(message);
-        affichage?.Info(message);
+        affichage?.Info(affiche);
     }
 }
