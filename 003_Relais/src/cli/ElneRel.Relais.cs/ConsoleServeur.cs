@@ -24,6 +24,8 @@ public sealed partial class ConsoleServeur(ConsoleOptions options, IAffichage? a
     private sealed class Session(string machine, bool voir, bool limite, string? avatar) : IDisposable
     {
         public string Machine { get; } = machine;
+        /// <summary>Le nom du technicien, sans son entreprise, selon l'attestation du serveur.</summary>
+        public string? Nom { get; init; }
         /// <summary>L'empreinte de la photo du technicien, selon l'attestation du serveur.</summary>
         public string? Avatar { get; } = avatar;
         public bool Voir { get; } = voir;
@@ -46,11 +48,25 @@ public sealed partial class ConsoleServeur(ConsoleOptions options, IAffichage? a
 
         public void Dispose()
         {
+            lock (Ouvertes)
+                if (Ouvertes.Remove(this) && !Ouvertes.Any(s => s.Machine == Machine)) ReponsesPersonne.Remove(Machine);
             Garde?.Dispose();
             Ecran?.Dispose();
             Son?.Dispose();
         }
     }
+
+    /// <summary>Les sessions ouvertes sur ce PC, et les réponses de la personne (<see cref="Dialogue.Reponse"/>) par
+    /// clé de session du technicien (<see cref="Session.Machine"/>), à toutes sans clé, jusqu'au prochain « chat lire ».</summary>
+    private static readonly HashSet<Session> Ouvertes = [];
+    private static readonly Dictionary<string, List<string>> ReponsesPersonne = [];
+
+    static ConsoleServeur() => Dialogue.Reponse += (texte, cle) =>
+    {
+        lock (Ouvertes)
+            foreach (var c in Ouvertes.Select(s => s.Machine).Distinct().Where(c => cle is null || c == cle))
+                (ReponsesPersonne.TryGetValue(c, out var l) ? l : ReponsesPersonne[c] = []).Add(texte);
+    };
 
     /// <summary>
     /// Sert une session : poignée de main chiffrée, puis les requêtes jusqu'à la coupure.
@@ -81,6 +97,7 @@ public sealed partial class ConsoleServeur(ConsoleOptions options, IAffichage? a
             {
                 CodeAttendu = premiere.Op == "chiffrer-code",
                 Login = codeServe?.Login,
+                Nom = (attestation ?? codeServe)?.Nom,
                 LimiteId = limiteId,
                 LiaisonAdmin = liaisonAdmin,
             };
@@ -92,7 +109,9 @@ public sealed partial class ConsoleServeur(ConsoleOptions options, IAffichage? a
             return;
         }
 
-        Noter($"{session.Machine} se connecte{(session.Voir ? " (consultation seule)" : "")}");
+        var consultation = session.Voir ? " (consultation seule)" : "";
+        Noter($"{session.Machine} se connecte{consultation}", $"{session.Machine}{consultation} est connecte a ce PC");
+        lock (Ouvertes) Ouvertes.Add(session);
         await using (chiffre.ConfigureAwait(false))
         using (session)
         {
@@ -138,7 +157,7 @@ public sealed partial class ConsoleServeur(ConsoleOptions options, IAffichage? a
             return true;
         }
         if (r.Op is not ("ecran-image" or "ecran-suite" or "ecran-ping" or "ecran-vue" or "entree" or "ping"))
-            Noter($"{session.Machine} : {Resume(r)}");
+            Noter($"{session.Machine} : {Resume(r)}", $"console [{options.Site}] {session.Nom ?? session.Machine} : {Resume(r)}");
         switch (r.Op)
         {
             case "code":
@@ -379,7 +398,7 @@ public sealed partial class ConsoleServeur(ConsoleOptions options, IAffichage? a
         return new Reponse { Ok = true, SortieStandard = System.Text.Encoding.UTF8.GetString(octets), Taille = depart + longueur };
     }
 
-    /// <summary>Un message du technicien pour la personne devant le PC.</summary>
+    /// <summary>Un message du technicien pour la personne devant le PC ; « lire » rend ses réponses, une par ligne.</summary>
     private static Reponse Chat(Session session, Requete r)
     {
         if (r.Action == "ecrire" && r.Texte is { Length: > 0 } texte)
@@ -387,7 +406,9 @@ public sealed partial class ConsoleServeur(ConsoleOptions options, IAffichage? a
             if (InterfaceClient.MessageTechnicienDe is { } de) de(session.Machine, texte);
             else InterfaceClient.MessageTechnicien?.Invoke(texte);
         }
-        return new Reponse { Ok = true };
+        lock (Ouvertes)
+            return new Reponse { Ok = true, SortieStandard = r.Action == "lire" && ReponsesPersonne.Remove(session.Machine, out var lues)
+                ? string.Join('\n', lues) : null };
     }
 
     /// <summary>Le tableau de dessin sur l'écran de la personne.</summary>
@@ -586,9 +607,13 @@ public sealed partial class ConsoleServeur(ConsoleOptions options, IAffichage? a
     };
 
     /// <summary>Note au journal de la console et à l'affichage de ce PC.</summary>
-    private void Noter(string message)
+    private void Noter(string message) => Noter(message, message);
+
+    /// <summary>Note au journal de la console, et à l'affichage de ce PC sous la forme que lit son panneau
+    /// (<paramref name="affiche"/> : « … est connecte a ce PC », « console [poste] qui : op … »).</summary>
+    private void Noter(string message, string affiche)
     {
         options.Journal.Ecrire(message);
-        affichage?.Info(message);
+        affichage?.Info(affiche);
     }
 }
