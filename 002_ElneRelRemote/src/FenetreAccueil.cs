@@ -101,9 +101,12 @@ public partial class FenetreAccueil : Window
         TexteEtat.Text = $"connexion à {titre} (essai {essai} sur 3)...";
         try
         {
-          await using var liaison = await AttenteConnexion.OuvrirAsync(client, TimeSpan.FromSeconds(secondes), MargeAccord,
+          var liaison = await AttenteConnexion.OuvrirAsync(client, TimeSpan.FromSeconds(secondes), MargeAccord,
               jeton => LiaisonConsole.ConnecterPourMoiAttendantAccordAsync(Hote, Serveur.Port, client, jeton),
               annuler.Token, () => accord = true);
+          // La liaison tient l'accord de la personne le temps que la fenêtre de contrôle ouvre les siennes :
+          // le PC ne le redemande pas à un technicien encore connecté.
+          _ = Task.Delay(TimeSpan.FromSeconds(10)).ContinueWith(_ => liaison.DisposeAsync().AsTask(), TaskScheduler.Default);
           return;
         }
         catch (Exception ex) when (ex is OperationCanceledException or System.IO.IOException or SocketException

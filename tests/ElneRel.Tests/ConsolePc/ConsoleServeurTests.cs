@@ -78,6 +78,47 @@ public sealed class ConsoleServeurTests : IDisposable
     }
 
     [Fact]
+    public async Task L_accord_vaut_pour_les_liaisons_du_technicien_connecte_puis_se_redemande()
+    {
+        var demandes = 0;
+        var reponse = new ReponseAccord(ChoixAccord.Accepter);
+        var avant = InterfaceClient.Accord;
+        InterfaceClient.Accord = (_, _, _) => { demandes++; return Task.FromResult(reponse); };
+        // La poignée de main puis l'accord, attente de la personne comprise.
+        static async Task<Reponse> AccordAsync(TechnicienEssai t)
+        {
+            Assert.True((await t.ChiffrerAsync()).Ok);
+            var r = await t.EchangerAsync(new Requete { Op = "accord" });
+            while (r.Code == 2) r = await ConsoleProtocole.LireReponseAsync(t.Flux, CancellationToken.None);
+            return r;
+        }
+        try
+        {
+            // Accepté une fois : ses autres liaisons passent sans demande tant qu'il est connecté.
+            await using (var premiere = await TechnicienEssai.OuvrirAsync())
+            await using (var seconde = await TechnicienEssai.OuvrirAsync())
+            {
+                Assert.True((await AccordAsync(premiere)).Ok);
+                Assert.True((await AccordAsync(seconde)).Ok);
+                Assert.Equal(1, demandes);
+                Assert.Contains(TechniciensConnectes.Liste(), t => t.Nom == "Tech Essai");
+            }
+            // Parti, il est redemandé, et le refus tient.
+            reponse = new ReponseAccord(ChoixAccord.Refuser);
+            await using (var t = await TechnicienEssai.OuvrirAsync())
+                Assert.Equal("Connexion refusée par la personne", (await AccordAsync(t)).Erreur);
+            Assert.Equal(2, demandes);
+            // Un accord temporaire tient ses minutes, même entre deux connexions.
+            reponse = new ReponseAccord(ChoixAccord.AccordTemporaire, TimeSpan.FromMinutes(1));
+            for (var i = 0; i < 2; i++)
+                await using (var t = await TechnicienEssai.OuvrirAsync())
+                    Assert.True((await AccordAsync(t)).Ok);
+            Assert.Equal(3, demandes);
+        }
+        finally { InterfaceClient.Accord = avant; }
+    }
+
+    [Fact]
     public async Task Requete_en_clair_refusee_avant_la_poignee_de_main()
     {
         await using var t = await TechnicienEssai.OuvrirAsync();

@@ -33,6 +33,9 @@ internal sealed class TechnicienEssai : IAsyncDisposable
     private static void NoterCertificat() =>
         typeof(Tunnel).GetProperty(nameof(Tunnel.CertificatServeur))!.SetValue(null, Certificat);
 
+    /// <summary>La clé de la machine du technicien d'essai : la même d'une liaison à l'autre, comme dans l'application.</summary>
+    private static readonly ECDsa Machine = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+
     private static X509Certificate2 CreerCertificat()
     {
         using var rsa = RSA.Create(2048);
@@ -80,10 +83,9 @@ internal sealed class TechnicienEssai : IAsyncDisposable
     public async Task<Reponse> ChiffrerAsync(string? pc = null, bool signatureFausse = false, bool parCode = false)
     {
         using var ecdh = ECDiffieHellman.Create(ECCurve.NamedCurves.nistP256);
-        using var machine = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         var cleTech = ecdh.PublicKey.ExportSubjectPublicKeyInfo();
         const string login = "tech@essai";
-        var attestation = new Attestation(login, "Tech Essai", "essai", Convert.ToBase64String(machine.ExportSubjectPublicKeyInfo()),
+        var attestation = new Attestation(login, "Tech Essai", "essai", Convert.ToBase64String(Machine.ExportSubjectPublicKeyInfo()),
             pc ?? ChiffrementBout.IdClient(), DateTimeOffset.UtcNow.AddMinutes(5).ToUnixTimeSeconds());
         var (donnees, signature) = attestation.Signer(Certificat);
         byte[] signee = [.. Etiquette, .. cleTech, .. Encoding.UTF8.GetBytes(signatureFausse ? "autre" : login)];
@@ -93,7 +95,7 @@ internal sealed class TechnicienEssai : IAsyncDisposable
             {
                 Op = "chiffrer", Texte = Convert.ToBase64String(cleTech), Commande = login,
                 Chemin = donnees, Vers = signature,
-                Dossier = Convert.ToBase64String(machine.SignData(signee, HashAlgorithmName.SHA256)),
+                Dossier = Convert.ToBase64String(Machine.SignData(signee, HashAlgorithmName.SHA256)),
             }, _fin.Token);
         Poignee = await ConsoleProtocole.LireReponseAsync(Flux, _fin.Token);
         if (!Poignee.Ok) return Poignee;

@@ -39,6 +39,8 @@ public sealed partial class ConsoleServeur(ConsoleOptions options, IAffichage? a
         /// <summary>La garde du code accepté, tenue tant que la session vit.</summary>
         public IDisposable? Garde { get; set; }
         public bool Accord { get; set; }
+        /// <summary>Le technicien attesté (par le serveur ou son code) sous sa clé de session, ce qu'en retient l'accord.</summary>
+        public TechnicienConnecte? Technicien { get; init; }
         public EcranSession? Ecran { get; set; }
         /// <summary>La capture du son, ouverte à la première demande « son », et son codeur Opus.</summary>
         public CaptureSonLinux? Son { get; set; }
@@ -46,6 +48,7 @@ public sealed partial class ConsoleServeur(ConsoleOptions options, IAffichage? a
 
         public void Dispose()
         {
+            if (Accord) Quitter(this);
             Garde?.Dispose();
             Ecran?.Dispose();
             Son?.Dispose();
@@ -83,6 +86,10 @@ public sealed partial class ConsoleServeur(ConsoleOptions options, IAffichage? a
                 Login = codeServe?.Login,
                 LimiteId = limiteId,
                 LiaisonAdmin = liaisonAdmin,
+                Technicien = (attestation ?? codeServe) is { } a
+                    ? new TechnicienConnecte($"{a.Login}|{ChiffrementBout.MachineDe(a)}", a.Nom, a.Entreprise, DateTime.Now, voir,
+                        codeServe is not null, attestation?.Avatar)
+                    : null,
             };
         }
         catch (Exception e) when (e is InvalidOperationException or IOException or FormatException
@@ -327,7 +334,7 @@ public sealed partial class ConsoleServeur(ConsoleOptions options, IAffichage? a
                 Reponse.Echec($"la personne a refuse les connexions jusqu'a {jusqua.ToLocalTime():HH:mm}"), jeton).ConfigureAwait(false);
             return false;
         }
-        if (reglage.Actif && InterfaceClient.Accord is { } demander)
+        if (reglage.Actif && InterfaceClient.Accord is { } demander && !Retenu(session))
         {
             var delai = TimeSpan.FromSeconds(reglage.Secondes);
             await ConsoleProtocole.EcrireReponseAsync(flux,
@@ -345,14 +352,70 @@ public sealed partial class ConsoleServeur(ConsoleOptions options, IAffichage? a
                     jeton).ConfigureAwait(false);
                 return false;
             }
-            session.Accord = true;
+            Retenir(session, choix.Choix == ChoixAccord.AccordTemporaire ? choix.Duree : TimeSpan.Zero);
             await ConsoleProtocole.EcrireReponseAsync(flux, new Reponse { Ok = true, SortieStandard = choix.Message }, jeton)
                 .ConfigureAwait(false);
             return true;
         }
-        session.Accord = true;
+        Retenir(session, TimeSpan.Zero);
         await ConsoleProtocole.EcrireReponseAsync(flux, new Reponse { Ok = true }, jeton).ConfigureAwait(false);
         return true;
+    }
+
+    /// <summary>Les techniciens acceptés, par clé de session : leurs liaisons ouvertes et la fin d'un accord
+    /// temporaire. Ceux qui ont une liaison font <see cref="TechniciensConnectes"/>.</summary>
+    private static readonly Dictionary<string, (TechnicienConnecte Technicien, HashSet<Session> Liaisons, DateTime Fin)> Acceptes = [];
+
+    /// <summary>La personne a déjà accepté ce technicien : il est connecté, ou son accord court encore.</summary>
+    private static bool Retenu(Session session)
+    {
+        lock (Acceptes)
+            return session.Technicien is { } t && Acceptes.TryGetValue(t.Cle, out var a)
+                   && (a.Liaisons.Count > 0 || a.Fin > DateTime.UtcNow);
+    }
+
+    /// <summary>L'accord est donné à cette liaison et retenu pour son technicien, <paramref name="temporaire"/>
+    /// au moins (les minutes d'un <see cref="ChoixAccord.AccordTemporaire"/>).</summary>
+    private static void Retenir(Session session, TimeSpan temporaire)
+    {
+        session.Accord = true;
+        if (session.Technicien is not { } t) return;
+        lock (Acceptes)
+        {
+            var a = Acceptes.GetValueOrDefault(t.Cle, (t, [], DateTime.MinValue));
+            a.Liaisons.Add(session);
+            var fin = DateTime.UtcNow + temporaire;
+            Acceptes[t.Cle] = a with { Fin = a.Fin > fin ? a.Fin : fin };
+        }
+        Refleter();
+    }
+
+    /// <summary>La liaison acceptée se ferme : sa dernière fermée, le technicien n'est plus connecté.</summary>
+    private static void Quitter(Session session)
+    {
+        lock (Acceptes)
+            if (session.Technicien is not { } t || !Acceptes.TryGetValue(t.Cle, out var a) || !a.Liaisons.Remove(session)) return;
+        Refleter();
+    }
+
+    /// <summary>La liste des techniciens connectés ; la personne qui en termine un ou bloque les connexions
+    /// lui retire l'accord.</summary>
+    private static void Refleter()
+    {
+        List<TechnicienConnecte> liste;
+        lock (Acceptes)
+        {
+            foreach (var cle in Acceptes.Where(a => a.Value.Liaisons.Count == 0 && a.Value.Fin <= DateTime.UtcNow).Select(a => a.Key).ToList())
+                Acceptes.Remove(cle);
+            liste = [.. Acceptes.Values.Where(a => a.Liaisons.Count > 0).Select(a => a.Technicien)];
+        }
+        TechniciensConnectes.Refleter(liste, (cle, bloquer) =>
+        {
+            lock (Acceptes)
+                foreach (var c in Acceptes.Keys.Where(c => bloquer || c == cle).ToList())
+                    Acceptes.Remove(c);
+            Refleter();
+        });
     }
 
     /// <summary>La photo du technicien, envoyée quand ce PC ne la connaît pas encore : gardée sous
