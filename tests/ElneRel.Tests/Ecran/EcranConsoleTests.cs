@@ -127,6 +127,23 @@ public sealed class EcranConsoleTests(ServeurXvfb x)
     }
 
     [AvecX]
+    public async Task Entree_texte_arrive_tel_quel_sous_Maj_tenue_et_hors_du_clavier()
+    {
+        using var temoin = new TemoinX(x.Affichage!);
+        await using var t = await TechnicienEssai.SessionAsync();
+        const string Texte = "x<y été ça, 5 €";
+        // Le témoin lit pendant la frappe : une touche liée le temps d'un caractère se lit tant qu'elle l'est.
+        var lecture = Task.Run(() => temoin.Attendre(Texte.Length + 1));
+        // Maj tenue par le technicien, comme la fenêtre de contrôle l'envoie devant « < » ou « A ».
+        var reponses = new List<Reponse>();
+        foreach (var (action, texte) in new[] { ("touche-bas", ""), ("texte", Texte), ("texte", "A"), ("touche-haut", "") })
+            reponses.Add(await t.EchangerAsync(new Requete { Op = "entree", Action = action, Touche = 0x10, Texte = texte }));
+        var vus = await lecture;   // avant tout Assert : le témoin se ferme à la sortie
+        Assert.All(reponses, r => Assert.True(r.Ok, r.Erreur));
+        Assert.Equal(Texte + "A", string.Concat(vus.Select(e => e.Texte)));
+    }
+
+    [AvecX]
     public async Task Entree_refusee_en_lecture_seule_ou_inconnue_et_capture_de_fenetre_refusee_hors_Windows()
     {
         x.Peindre(0x000000);
@@ -226,8 +243,9 @@ public sealed class EcranConsoleTests(ServeurXvfb x)
                 var (ex, ey, detail) = (BitConverter.ToInt32(evenement, 64), BitConverter.ToInt32(evenement, 68), BitConverter.ToInt32(evenement, 84));
                 if (type == 2)
                 {
-                    var n = XLookupString(evenement, texte, 8, 0, 0);
-                    if (n > 0) vus.Add(("touche", 0, ex, ey, Encoding.ASCII.GetString(texte, 0, n)));
+                    // Le caractère par son symbole (Latin-1 tel quel, Unicode au-delà) : la chaîne rendue suit la locale.
+                    XLookupString(evenement, texte, 8, out var symbole, 0);
+                    if (symbole is >= 0x20 and <= 0xFF or > 0x1000000) vus.Add(("touche", 0, ex, ey, char.ConvertFromUtf32((int)(symbole & 0xFFFFFF))));
                 }
                 else if (type is 4 or 5) vus.Add((type == 4 ? "bas" : "haut", detail, ex, ey, ""));
             }
@@ -242,7 +260,7 @@ public sealed class EcranConsoleTests(ServeurXvfb x)
         [DllImport("libX11.so.6")] private static extern int XSync(nint d, int jeter);
         [DllImport("libX11.so.6")] private static extern int XPending(nint d);
         [DllImport("libX11.so.6")] private static extern int XNextEvent(nint d, byte[] evenement);
-        [DllImport("libX11.so.6")] private static extern int XLookupString(byte[] evenement, byte[] texte, int taille, nint symbole, nint etat);
+        [DllImport("libX11.so.6")] private static extern int XLookupString(byte[] evenement, byte[] texte, int taille, out nint symbole, nint etat);
         [DllImport("libX11.so.6")] private static extern int XCloseDisplay(nint d);
     }
 }

@@ -75,28 +75,81 @@ internal sealed partial class EcranX11
         return XTestFakeKeyEvent(_affichage, code, bas ? 1 : 0, 0) != 0 ? null : "saisie : touche refusee";
     }
 
-    /// Le texte caractère par caractère : la touche du symbole, avec Maj quand il est au second niveau.
+    /// Le texte caractère par caractère, tel quel quels que soient les modificateurs que le technicien
+    /// tient (relâchés le temps du texte, puis remis) : la touche du symbole, avec Maj quand il est au
+    /// second niveau ; sans touche qui l'écrive ainsi, une touche libre liée au symbole le temps de la frappe.
     private string? Taper(string texte)
     {
         const ulong Maj = 0xFFE1;
+        var tenus = ModificateursTenus();
+        foreach (var tenu in tenus)
+            XTestFakeKeyEvent(_affichage, tenu, 0, 0);
+        string? erreur = null;
         foreach (var rune in texte.EnumerateRunes())
         {
             var symbole = SymboleDeCaractere(rune.Value);
             var code = XKeysymToKeycode(_affichage, (nuint)symbole);
-            if (code == 0)
-                return $"saisie : caractere {rune} absent du clavier X11";
             var avecMaj = (ulong)XkbKeycodeToKeysym(_affichage, code, 0, 0) != symbole
                           && (ulong)XkbKeycodeToKeysym(_affichage, code, 0, 1) == symbole;
+            var lier = code == 0 || !avecMaj && (ulong)XkbKeycodeToKeysym(_affichage, code, 0, 0) != symbole;
+            if (lier && (code = ToucheLibre()) == 0)
+            {
+                erreur = $"saisie : caractere {rune} absent du clavier X11 (aucune touche libre)";
+                break;
+            }
+            if (lier)
+                XChangeKeyboardMapping(_affichage, code, 1, (nuint)symbole, 1);
             if (avecMaj && Touche(Maj, true) is { } erreurMaj)
-                return erreurMaj;
-            var erreur = XTestFakeKeyEvent(_affichage, code, 1, 0) != 0 && XTestFakeKeyEvent(_affichage, code, 0, 0) != 0
+            {
+                erreur = erreurMaj;
+                break;
+            }
+            erreur = XTestFakeKeyEvent(_affichage, code, 1, 0) != 0 && XTestFakeKeyEvent(_affichage, code, 0, 0) != 0
                 ? null : "saisie : touche refusee";
             if (avecMaj)
                 Touche(Maj, false);
+            if (lier)
+            {
+                // Les applications relisent la table des touches à la frappe : elle reste liée le temps qu'elles la lisent.
+                XSync(_affichage, 0);
+                Thread.Sleep(50);
+                XChangeKeyboardMapping(_affichage, code, 1, 0, 1);
+            }
             if (erreur is not null)
-                return erreur;
+                break;
         }
-        return null;
+        foreach (var tenu in tenus)
+            XTestFakeKeyEvent(_affichage, tenu, 1, 0);
+        return erreur;
+    }
+
+    /// Les touches de modificateur enfoncées (Maj, Ctrl, Alt, AltGr…), hors verrouillages.
+    private unsafe List<byte> ModificateursTenus()
+    {
+        var enfoncees = new byte[32];
+        XQueryKeymap(_affichage, enfoncees);
+        var table = XGetModifierMapping(_affichage);
+        var parModificateur = *(int*)table;
+        var codes = new ReadOnlySpan<byte>(*(byte**)(table + 8), 8 * parModificateur);
+        var tenus = new List<byte>();
+        for (var i = 0; i < codes.Length; i++)
+            if (i / parModificateur != 1 && codes[i] != 0 && (enfoncees[codes[i] / 8] & (1 << (codes[i] % 8))) != 0)
+                tenus.Add(codes[i]);
+        XFreeModifiermap(table);
+        return tenus;
+    }
+
+    /// Une touche sans aucun symbole dans la table du clavier (la plus haute), 0 s'il n'y en a pas.
+    private unsafe byte ToucheLibre()
+    {
+        XDisplayKeycodes(_affichage, out var premiere, out var derniere);
+        var table = (nuint*)XGetKeyboardMapping(_affichage, (byte)premiere, derniere - premiere + 1, out var parTouche);
+        var libre = 0;
+        for (var code = derniere; code >= premiere && libre == 0; code--)
+            if (new ReadOnlySpan<nuint>(table + (code - premiere) * parTouche, parTouche).IndexOfAnyExcept((nuint)0) < 0)
+                libre = code;
+        XFree((nint)table);
+        return (byte)libre;
     }
 
     /// Le symbole X11 d'un caractère : Latin-1 tel quel, le reste en Unicode (0x01000000 + point de code).
@@ -146,6 +199,24 @@ internal sealed partial class EcranX11
 
     [LibraryImport(X11)]
     private static partial nuint XkbKeycodeToKeysym(nint affichage, byte code, int groupe, int niveau);
+
+    [LibraryImport(X11)]
+    private static partial int XQueryKeymap(nint affichage, [Out] byte[] touches);
+
+    [LibraryImport(X11)]
+    private static partial nint XGetModifierMapping(nint affichage);
+
+    [LibraryImport(X11)]
+    private static partial int XFreeModifiermap(nint table);
+
+    [LibraryImport(X11)]
+    private static partial int XDisplayKeycodes(nint affichage, out int premiere, out int derniere);
+
+    [LibraryImport(X11)]
+    private static partial nint XGetKeyboardMapping(nint affichage, byte premiere, int nombre, out int parTouche);
+
+    [LibraryImport(X11)]
+    private static partial int XChangeKeyboardMapping(nint affichage, int premiere, int parTouche, in nuint symboles, int nombre);
 
     [LibraryImport(Xtst)]
     private static partial int XTestQueryExtension(nint affichage, out int evenement, out int erreur, out int majeure, out int mineure);
