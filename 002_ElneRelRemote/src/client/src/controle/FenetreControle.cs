@@ -266,13 +266,14 @@ public partial class FenetreControle : Window
                         new Requete { Op = "son", SonOpus = true }, donnees, jeton);
                     if (!son.Ok)
                     {
-                        Alerter("son : " + son.Erreur);
+                        Alerter(son.Erreur);
                         fini = true;
                         break;
                     }
                     echecs = 0;
                     byte[] pcm = son.Codec == "opus" ? opus.Decoder(donnees.ToArray()) : MuLawVersPcm(donnees.ToArray());
-                    jouer(pcm);
+                    // L'écriture de PulseAudio attend la place dans son tampon : hors du fil de la fenêtre.
+                    await Task.Run(() => jouer(pcm));
                     await Task.Delay(150, jeton);
                 }
                 if (fini)
