@@ -301,6 +301,33 @@ public sealed class ModeAppelTests : IDisposable
     }
 
     [Fact]
+    public async Task UnPortFermeDesLePremierAppelFaitPasserALaVoieSuivanteApresTroisEchecs()
+    {
+        var ecoute = new TcpListener(IPAddress.Loopback, 0);
+        ecoute.Start();
+        var port = ((IPEndPoint)ecoute.LocalEndpoint).Port;
+        ecoute.Stop();
+        var (_, journal) = Agent("--vers", $"127.0.0.1:{port}", "--vers-ip", "127.0.0.1", "--tls", "--empreinte", new string('A', 64),
+            "--service", "plc=127.0.0.1:1", "--sessions", "1");
+        try
+        {
+            Assert.True(await AttendreAsync(() => journal.Any(l => l.Contains("voie suivante : Ip", StringComparison.Ordinal)), 15),
+                string.Join('\n', journal));
+            // Le troisième refus fait passer à la voie suivante : deux sont déjà dits avant.
+            var lignes = journal.ToList();
+            Assert.Equal(2, lignes.Take(lignes.FindIndex(l => l.Contains("voie suivante", StringComparison.Ordinal)))
+                .Count(l => l.StartsWith("[plc] ", StringComparison.Ordinal) && l.Contains($"refuse le port {port}", StringComparison.Ordinal)));
+        }
+        finally
+        {
+            // La voie et l'adresse du serveur sont celles du processus : les autres essais repartent du domaine.
+            _arret.Cancel();
+            await Task.Delay(200);
+            (Tunnel.Voie, Tunnel.IpServeur) = (default, null);
+        }
+    }
+
+    [Fact]
     public async Task AvecUneConsoleLAnnonceEstSigneeEtUnCodeFauxEstSignaleAuPoste()
     {
         var jeton = _arret.Token;

@@ -326,6 +326,8 @@ public sealed partial class ModeAppel
     private async Task TenirUneSessionAsync(Service service, CancellationToken jeton)
     {
         var pause = 0;
+        // Tant que la voie n'a pas encore mene au poste, tout echec de l'appel compte pour passer a la suivante.
+        var voieMontee = false;
         while (!jeton.IsCancellationRequested)
         {
             var debut = Environment.TickCount64;
@@ -338,6 +340,7 @@ public sealed partial class ModeAppel
                     m => _contexte.TracerService(service.Nom, m), jeton);
                 await AnnoncerSessionAsync(service, flux, jeton);
                 Tunnel.VoieReussie();
+                voieMontee = true;
                 if (voie != default(Tunnel.Voies)) MemoireVoie.Noter(voie);
                 AnnoncerPret();
                 var (limite, admin) = await AttendreSignalAsync(flux, jeton);
@@ -362,7 +365,7 @@ public sealed partial class ModeAppel
                 var attente = TimeSpan.Zero;
                 if (e is Tunnel.EmpreinteRefuseeException refus)
                     (attente, _) = Tunnel.PauseApresRefus(refus.Empreinte, Environment.TickCount64);
-                else if (!PompeTcp.EstFinNormale(e) && Tunnel.VoieEchouee())
+                else if ((!voieMontee || !PompeTcp.EstFinNormale(e)) && Tunnel.VoieEchouee())
                     _contexte.TracerService(service.Nom, $"voie suivante : {Tunnel.Voie}");
                 AnnoncerEchec(service, e);
                 pause = PauseApresFermeture(pause, Environment.TickCount64 - debut);
