@@ -260,7 +260,7 @@ public sealed class ModeAppelTests : IDisposable
         finally
         {
             // Le réglage imposé (daté dans le futur) ne doit pas suivre les PC des autres essais de ce processus.
-            File.Delete(Path.Combine(ModeSupport.DossierDonnees, "accord.txt"));
+            if (Directory.Exists(ModeSupport.DossierDonnees)) File.Delete(Path.Combine(ModeSupport.DossierDonnees, "accord.txt"));
             RegleAccord.ChargerPc();
         }
     }
