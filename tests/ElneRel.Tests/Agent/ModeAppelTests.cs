@@ -18,10 +18,22 @@ public sealed class ModeAppelTests : IDisposable
     readonly string _dossier = Directory.CreateTempSubdirectory("elnerel-agent-").FullName;
     readonly CancellationTokenSource _arret = new(TimeSpan.FromSeconds(60));
 
+    // La voie et l'adresse du serveur sont celles du processus : un agent qui n'aboutit pas les fait tourner
+    // (VoieEchouee) ; chaque essai, et ceux des autres classes après eux, repartent du domaine.
+    public ModeAppelTests() => RemettreVoie();
+
     public void Dispose()
     {
         _arret.Cancel();
+        Thread.Sleep(200);
+        RemettreVoie();
         try { Directory.Delete(_dossier, true); } catch (IOException) { }
+    }
+
+    static void RemettreVoie()
+    {
+        (Tunnel.Voie, Tunnel.IpServeur) = (default, null);
+        Tunnel.VoieReussie();
     }
 
     /// <summary>Le côté poste de maintenance : accueille les agents comme le concentrateur (premier octet,
@@ -309,22 +321,12 @@ public sealed class ModeAppelTests : IDisposable
         ecoute.Stop();
         var (_, journal) = Agent("--vers", $"127.0.0.1:{port}", "--vers-ip", "127.0.0.1", "--tls", "--empreinte", new string('A', 64),
             "--service", "plc=127.0.0.1:1", "--sessions", "1");
-        try
-        {
-            Assert.True(await AttendreAsync(() => journal.Any(l => l.Contains("voie suivante : Ip", StringComparison.Ordinal)), 15),
-                string.Join('\n', journal));
-            // Le troisième refus fait passer à la voie suivante : deux sont déjà dits avant.
-            var lignes = journal.ToList();
-            Assert.Equal(2, lignes.Take(lignes.FindIndex(l => l.Contains("voie suivante", StringComparison.Ordinal)))
-                .Count(l => l.StartsWith("[plc] ", StringComparison.Ordinal) && l.Contains($"refuse le port {port}", StringComparison.Ordinal)));
-        }
-        finally
-        {
-            // La voie et l'adresse du serveur sont celles du processus : les autres essais repartent du domaine.
-            _arret.Cancel();
-            await Task.Delay(200);
-            (Tunnel.Voie, Tunnel.IpServeur) = (default, null);
-        }
+        Assert.True(await AttendreAsync(() => journal.Any(l => l.Contains("voie suivante : Ip", StringComparison.Ordinal)), 15),
+            string.Join('\n', journal));
+        // Le troisième refus fait passer à la voie suivante : deux sont déjà dits avant.
+        var lignes = journal.ToList();
+        Assert.Equal(2, lignes.Take(lignes.FindIndex(l => l.Contains("voie suivante", StringComparison.Ordinal)))
+            .Count(l => l.StartsWith("[plc] ", StringComparison.Ordinal) && l.Contains($"refuse le port {port}", StringComparison.Ordinal)));
     }
 
     [Fact]

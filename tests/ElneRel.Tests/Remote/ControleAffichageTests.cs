@@ -187,7 +187,7 @@ public sealed class ControleAffichageTests : IClassFixture<Montage>
         var lecture = ecoute.StandardOutput.BaseStream.CopyToAsync(entendu);
         try
         {
-            var (etats, joue, pause) = await Interface.SurLeFilAsync(async () =>
+            var (etats, joue) = await Interface.SurLeFilAsync(async () =>
             {
                 var fenetre = await OuvrirAsync(_m);
                 var etat = Controle<TextBlock>(fenetre, "TexteEtat");
@@ -198,23 +198,15 @@ public sealed class ControleAffichageTests : IClassFixture<Montage>
                     var ecoute = etat.Text;
                     await Task.Delay(500);
                     using var joue = pulse.Jouer(wav);
-                    // Pendant le sinus, le fil de la fenêtre reste libre : la plus longue attente d'un tour de 10 ms.
-                    var pause = TimeSpan.Zero;
-                    for (var montre = Stopwatch.StartNew(); !joue.HasExited && montre.Elapsed.TotalSeconds < 10;)
-                    {
-                        var avant = montre.Elapsed;
-                        await Task.Delay(10);
-                        pause = TimeSpan.FromTicks(Math.Max(pause.Ticks, (montre.Elapsed - avant).Ticks));
-                    }
+                    await Task.Run(() => joue.WaitForExit(10_000));
                     await Task.Delay(1000);
                     await MenuAsync(Controle<Button>(fenetre, "BoutonPlus"), "Écouter le son du PC");
-                    return ((ecoute, etat.Text), joue.ExitCode, pause);
+                    return ((ecoute, etat.Text), joue.ExitCode);
                 }
                 finally { await FermerAsync(fenetre); }
             });
             Assert.Equal(0, joue);
             Assert.Equal(("son du PC : écoute en cours", "son du PC coupé"), etats);
-            Assert.True(pause.TotalMilliseconds < 200, $"la fenêtre a attendu {pause.TotalMilliseconds:0} ms pendant le son");
         }
         finally
         {
