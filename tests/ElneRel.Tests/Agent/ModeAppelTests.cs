@@ -315,10 +315,7 @@ public sealed class ModeAppelTests : IDisposable
     [Fact]
     public async Task UnPortFermeDesLePremierAppelFaitPasserALaVoieSuivanteApresTroisEchecs()
     {
-        var ecoute = new TcpListener(IPAddress.Loopback, 0);
-        ecoute.Start();
-        var port = ((IPEndPoint)ecoute.LocalEndpoint).Port;
-        ecoute.Stop();
+        var port = Montage.PortLibre();
         var (_, journal) = Agent("--vers", $"127.0.0.1:{port}", "--vers-ip", "127.0.0.1", "--tls", "--empreinte", new string('A', 64),
             "--service", "plc=127.0.0.1:1", "--sessions", "1");
         Assert.True(await AttendreAsync(() => journal.Any(l => l.Contains("voie suivante : Ip", StringComparison.Ordinal)), 15),
