@@ -270,15 +270,17 @@ public sealed class ConsoleServeurTests : IDisposable
     {
         var chemin = Path.Combine(_dossier, "gros.bin");
         byte[] contenu = [.. Enumerable.Range(0, 200_000).Select(i => (byte)(i * 7 + 1))];
-        var put = new Requete { Op = "put", Chemin = chemin, Taille = contenu.Length, Reprise = true };
-        await using (var t = await TechnicienEssai.SessionAsync())
-        {
-            // Sans partiel, l'envoi part de 0 ; la liaison tombe (pause) après un bloc.
-            var pret = await t.EchangerAsync(put);
-            Assert.True(pret.Pret, pret.Erreur);
-            Assert.Equal(0, pret.Taille);
-            await ConsoleProtocole.EcrireAsync(t.Flux, ConsoleProtocole.TypeDonnees, contenu.AsMemory(0, 70_000), default);
-        }
+        var put = new Requete { Op = "put", Chemin = chemin, Taille = contenu.Length, Reprise = true, ModifieUtc = "2026-03-01T10:00:00.0000000Z" };
+        // Sans partiel de cette source (le premier vient d'une autre, plus ancienne), l'envoi part de 0 ;
+        // la liaison tombe (pause) après un bloc.
+        foreach (var (envoi, octets) in new[] { (put with { ModifieUtc = "2026-02-01T10:00:00.0000000Z" }, new byte[70_000]), (put, contenu) })
+            await using (var t = await TechnicienEssai.SessionAsync())
+            {
+                var pret = await t.EchangerAsync(envoi);
+                Assert.True(pret.Pret, pret.Erreur);
+                Assert.Equal(0, pret.Taille);
+                await ConsoleProtocole.EcrireAsync(t.Flux, ConsoleProtocole.TypeDonnees, octets.AsMemory(0, 70_000), default);
+            }
         Assert.Equal(70_000, new FileInfo(chemin + ConsoleServeur.SuffixePartiel).Length);
 
         // La reprise par la liaison du technicien : le début de la source n'est pas renvoyé (des zéros ici),

@@ -103,18 +103,21 @@ public sealed partial class ConsoleServeur
     /// Le fichier s'écrit à côté (<see cref="SuffixePartiel"/>) et ne remplace la cible qu'entier.
     /// Avec <see cref="Requete.Reprise"/>, le partiel d'un envoi coupé est gardé et continué : « prêt »
     /// dit dans sa Taille ce que le PC en tient déjà (<see cref="Depuis"/>), l'envoi reprend de là.
+    /// Le partiel coupé prend la date de sa source : celui d'une autre source (autre date) repart de 0.
     /// </summary>
     private static async Task PutAsync(Stream flux, Requete r, CancellationToken jeton)
     {
         var chemin = Chemin(r);
         var partiel = chemin + SuffixePartiel;
         long depuis = 0;
+        var date = DateTime.TryParse(r.ModifieUtc, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var d)
+            ? d.ToUniversalTime() : (DateTime?)null;
         FileStream ecriture;
         try
         {
             if (Directory.Exists(chemin)) throw new IOException($"un dossier porte deja ce nom : {chemin}");
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(chemin))!);
-            depuis = r.Reprise && File.Exists(partiel) ? Depuis(new FileInfo(partiel).Length, r.Taille) : 0;
+            depuis = r.Reprise && File.Exists(partiel) && File.GetLastWriteTimeUtc(partiel) == date ? Depuis(new FileInfo(partiel).Length, r.Taille) : 0;
             ecriture = new FileStream(partiel, depuis > 0 ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.None,
                 ConsoleProtocole.TailleBloc, FileOptions.Asynchronous);
         }
@@ -136,6 +139,7 @@ public sealed partial class ConsoleServeur
             {
                 await ecriture.DisposeAsync().ConfigureAwait(false);
                 if (!r.Reprise) File.Delete(partiel);
+                else if (date is { } source) File.SetLastWriteTimeUtc(partiel, source);
                 throw;
             }
         }
@@ -156,8 +160,7 @@ public sealed partial class ConsoleServeur
         try
         {
             File.Move(partiel, chemin, overwrite: true);
-            if (DateTime.TryParse(r.ModifieUtc, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var date))
-                File.SetLastWriteTimeUtc(chemin, date.ToUniversalTime());
+            if (date is { } source) File.SetLastWriteTimeUtc(chemin, source);
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
