@@ -425,7 +425,7 @@ public partial class PanneauAide : UserControl
     /// rebours, le blocage, le refus d'assistance, les codes gardés et le bouton d'envoi.</summary>
     private void Seconde()
     {
-        if (_vue.Tourner()) Aide.NouveauCode();
+        if (_vue.Tourner()) Aide.NouveauCode(revoquer: false);
         var code = AssistancePonctuelle.Code is null ? null : Aide.Code;
         TexteCode.Text = Aide.Code;
         TexteRotation.Text = AideVue.TexteRotation(_vue.Reste, AssistancePonctuelle.InterventionEnCours);

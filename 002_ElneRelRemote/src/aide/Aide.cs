@@ -148,7 +148,7 @@ public static class Aide
 
     public static string Code => AssistancePonctuelle.Code is { } code ? AssistancePonctuelle.Lisible(code) : "bloqué";
 
-    public static void NouveauCode() => AssistancePonctuelle.NouveauCode();
+    public static void NouveauCode(bool revoquer = true) => AssistancePonctuelle.NouveauCode(revoquer);
 
     public static void Repondre(string texte) => AssistancePonctuelle.RepondreAuTechnicien(texte);
 

@@ -134,9 +134,17 @@ public static class AssistancePonctuelle
             Enregistrer();
     }
 
+    /// <summary>La garde d'une connexion (<see cref="Ouvrir"/>) a été révoquée.</summary>
+    public static bool Revoquee(IDisposable garde)
+    {
+        using var _ = Verrou.EnterScope();
+        return garde is Fermeture f && f.Revoquee;
+    }
+
     private sealed class Fermeture : IDisposable
     {
         private readonly Entree _e;
+        public bool Revoquee => _e.Revoque;
         private int _fermee;
         // Chaque minute, les gardes tenues par une connexion repoussent leur fin.
         private readonly Timer _rafraichir;

@@ -62,7 +62,7 @@ public sealed class ConsoleServeurTests : IDisposable
     [Fact]
     public async Task Par_code_le_code_faux_coupe_et_le_bon_rend_un_recu_signe()
     {
-        var code = AssistancePonctuelle.NouveauCode();
+        var code = AssistancePonctuelle.NouveauCode(revoquer: false);
         var faux = code == "000001" ? "000002" : "000001";
         await using (var t = await TechnicienEssai.OuvrirAsync())
         {
@@ -130,6 +130,32 @@ public sealed class ConsoleServeurTests : IDisposable
             Assert.Equal(3, demandes);
         }
         finally { InterfaceClient.Accord = avant; }
+    }
+
+    [Fact]
+    public async Task La_personne_coupe_les_liaisons_du_technicien_termine_et_celles_du_code_retire_mais_pas_la_rotation()
+    {
+        // « Fin » sur le technicien : sa liaison ouverte rend la fin de la personne à sa requête suivante.
+        await using (var t = await TechnicienEssai.SessionAsync())
+        {
+            TechniciensConnectes.Couper(Assert.Single(TechniciensConnectes.Liste(), c => c.Nom == "Tech Essai").Cle);
+            var fin = await t.EchangerAsync(new Requete { Op = "ping" });
+            Assert.Equal(ElneRel.Remote.ControleVue.Fin.Terminee, ElneRel.Remote.ControleVue.LireFin(fin.Erreur));
+        }
+        // Par code : la rotation du code garde la liaison, le code retiré la coupe.
+        var code = AssistancePonctuelle.NouveauCode(revoquer: false);
+        await using (var t = await TechnicienEssai.OuvrirAsync())
+        {
+            Assert.True((await t.ChiffrerAsync(parCode: true)).Ok);
+            Assert.True((await t.EchangerAsync(new Requete { Op = "code", Texte = code })).Ok);
+            Assert.True((await t.EchangerAsync(new Requete { Op = "accord" })).Ok);
+            AssistancePonctuelle.NouveauCode(revoquer: false);
+            Assert.True((await t.EchangerAsync(new Requete { Op = "ping" })).Ok);
+            AssistancePonctuelle.Revoquer(code);
+            Reponse fin;
+            do fin = await t.EchangerAsync(new Requete { Op = "ping" }); while (fin.Ok);
+            Assert.Equal(ElneRel.Remote.ControleVue.Fin.Terminee, ElneRel.Remote.ControleVue.LireFin(fin.Erreur));
+        }
     }
 
     [Fact]

@@ -13,7 +13,7 @@ namespace ElneRel.Tests.Remote;
 
 /// <summary>
 /// La session de la fenêtre de contrôle ouverte par ID et code (le montage de <see cref="ControleTests"/>) :
-/// le code redemandé quand le PC en change, le redémarrage du PC (jusqu'à la confirmation, jamais exécuté)
+/// la session finie quand le PC change de code, le redémarrage du PC (jusqu'à la confirmation, jamais exécuté)
 /// et le code des outils d'administration d'une session limitée.
 /// </summary>
 [Collection(AffichageX.Nom)]
@@ -45,43 +45,26 @@ public sealed class ControleSessionTests : IClassFixture<Montage>
         racine.GetLogicalDescendants().OfType<Button>().First(b => b.Content as string == texte);
 
     [AvecX]
-    public async Task Le_PC_qui_change_de_code_fait_redemander_le_code_et_la_liaison_suivante_passe_avec_le_nouveau()
+    public async Task Le_nouveau_code_du_PC_termine_la_session_et_la_fenetre_dit_pourquoi()
     {
-        var documents = Directory.CreateTempSubdirectory("elnerel-session-").FullName;
-        var maison = Environment.GetEnvironmentVariable("HOME");
-        try
+        var (message, fermee) = await Interface.SurLeFilAsync(async () =>
         {
-            var (question, retenu, nouveau, capture) = await Interface.SurLeFilAsync(async () =>
+            var fenetre = await ControleTests.OuvrirAsync(_m);
+            try
             {
-                var fenetre = await ControleTests.OuvrirAsync(_m);
-                try
-                {
-                    // « Nouveau code » sur le PC : l'ancien ne rouvre plus de liaison.
-                    var nouveau = AssistancePonctuelle.NouveauCode();
-                    Environment.SetEnvironmentVariable("HOME", documents);
-                    // La capture d'écran ouvre une liaison de plus : le PC refuse l'ancien code.
-                    await MenuAsync(Controle<Button>(fenetre, "BoutonAffichage"), "Capture d'écran (PNG)");
-                    var boite = await BoiteAsync(fenetre, "Code pour ID " + AssistancePonctuelle.Lisible(_m.IdPc));
-                    var question = string.Join("\n", Textes(boite));
-                    boite.GetLogicalDescendants().OfType<TextBox>().Single().Text = AssistancePonctuelle.Lisible(nouveau);
-                    Cliquer(Bouton(boite, "OK"));
-                    string? capture = null;
-                    await JusquaAsync(() => (capture = Directory.EnumerateFiles(documents, "ecran-*.png", SearchOption.AllDirectories)
-                        .FirstOrDefault(f => new FileInfo(f).Length > 0)) is not null);
-                    return (question, AssistancePonctuelle.CodePour(_m.IdPc), nouveau, capture ?? Controle<TextBlock>(fenetre, "TexteEtat").Text);
-                }
-                finally { await FermerAsync(fenetre); }
-            });
+                // « Nouveau code » sur le PC : les liaisons ouvertes avec l'ancien sont coupées.
+                AssistancePonctuelle.NouveauCode();
+                var boite = await BoiteAsync(fenetre, "Session terminée");
+                var message = string.Join("\n", Textes(boite));
+                Cliquer(Bouton(boite, "OK"));
+                await JusquaAsync(() => !fenetre.IsVisible);
+                return (message, !fenetre.IsVisible);
+            }
+            finally { await FermerAsync(fenetre); }
+        });
 
-            Assert.Contains(AssistancePonctuelle.CodeChange, question);
-            Assert.Equal(nouveau, retenu);
-            Assert.True(File.Exists(capture), capture);
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("HOME", maison);
-            Directory.Delete(documents, true);
-        }
+        Assert.Contains("demandez-lui l'ID et le nouveau code", message);
+        Assert.True(fermee);
     }
 
     [AvecX]

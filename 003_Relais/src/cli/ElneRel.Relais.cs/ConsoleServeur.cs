@@ -47,6 +47,15 @@ public sealed partial class ConsoleServeur(ConsoleOptions options, IAffichage? a
         /// <summary>La capture du son, ouverte à la première demande « son », et son codeur Opus.</summary>
         public CaptureSonLinux? Son { get; set; }
         public SonOpus.Codeur? Opus { get; set; }
+        /// <summary>La personne a coupé cette liaison (<see cref="Couper"/>) : le motif rendu au technicien.</summary>
+        public string? Fin { get; private set; }
+        public CancellationTokenSource Coupure { get; } = new();
+
+        public void Couper(string raison)
+        {
+            Fin ??= raison;
+            Coupure.Cancel();
+        }
 
         public void Dispose()
         {
@@ -64,12 +73,26 @@ public sealed partial class ConsoleServeur(ConsoleOptions options, IAffichage? a
     private static readonly HashSet<Session> Ouvertes = [];
     private static readonly Dictionary<string, List<string>> ReponsesPersonne = [];
 
-    static ConsoleServeur() => Dialogue.Reponse += (texte, cle) =>
+    static ConsoleServeur()
     {
-        lock (Ouvertes)
-            foreach (var c in Ouvertes.Select(s => s.Machine).Distinct().Where(c => cle is null || c == cle))
-                (ReponsesPersonne.TryGetValue(c, out var l) ? l : ReponsesPersonne[c] = []).Add(texte);
-    };
+        Dialogue.Reponse += (texte, cle) =>
+        {
+            lock (Ouvertes)
+                foreach (var c in Ouvertes.Select(s => s.Machine).Distinct().Where(c => cle is null || c == cle))
+                    (ReponsesPersonne.TryGetValue(c, out var l) ? l : ReponsesPersonne[c] = []).Add(texte);
+        };
+        // Un code retiré coupe aussi les liaisons déjà ouvertes avec lui.
+        AssistancePonctuelle.AccesRetire += () => Couper(s => s.Garde is { } g && AssistancePonctuelle.Revoquee(g),
+            "session terminee par la personne devant le PC : code retire");
+    }
+
+    /// <summary>La personne coupe ces liaisons : chacune rend <paramref name="raison"/> au technicien et se ferme.</summary>
+    private static void Couper(Func<Session, bool> quelles, string raison)
+    {
+        List<Session> coupees;
+        lock (Ouvertes) coupees = [.. Ouvertes.Where(quelles)];
+        foreach (var s in coupees) s.Couper(raison);
+    }
 
     /// <summary>
     /// Sert une session : poignée de main chiffrée, puis les requêtes jusqu'à la coupure.
@@ -140,9 +163,21 @@ public sealed partial class ConsoleServeur(ConsoleOptions options, IAffichage? a
     /// <summary>Les requêtes d'une session déjà chiffrée, une à une, jusqu'à la coupure.</summary>
     private async Task ServirRequetesAsync(Stream flux, Session session, CancellationToken jeton)
     {
+        using var lecture = CancellationTokenSource.CreateLinkedTokenSource(jeton, session.Coupure.Token);
         while (!jeton.IsCancellationRequested)
         {
-            var r = await ConsoleProtocole.LireRequeteAsync(flux, jeton).ConfigureAwait(false);
+            Requete? r;
+            try { r = await ConsoleProtocole.LireRequeteAsync(flux, lecture.Token).ConfigureAwait(false); }
+            catch (OperationCanceledException) when (session.Fin is { } fin)
+            {
+                // Coupée par la personne : le technicien lit la fin avant la fermeture, ce qu'il a déjà
+                // envoyé est lu sans réponse (5 s au plus).
+                await ConsoleProtocole.EcrireReponseAsync(flux, Reponse.Echec(fin), jeton).ConfigureAwait(false);
+                using var attente = CancellationTokenSource.CreateLinkedTokenSource(jeton);
+                attente.CancelAfter(TimeSpan.FromSeconds(5));
+                while (await ConsoleProtocole.LireRequeteAsync(flux, attente.Token).ConfigureAwait(false) is not null) { }
+                return;
+            }
             if (r is null) return;
             if (session.CodeAttendu && r.Op != "code")
             {
@@ -344,8 +379,7 @@ public sealed partial class ConsoleServeur(ConsoleOptions options, IAffichage? a
         var reglage = RegleAccord.Pc.Courant;
         if (TechniciensConnectes.BloqueJusque is { } bloque)
         {
-            await ConsoleProtocole.EcrireReponseAsync(flux,
-                Reponse.Echec($"connexions bloquees par la personne devant le PC jusqu'a {bloque.ToLocalTime():HH:mm}"), jeton).ConfigureAwait(false);
+            await ConsoleProtocole.EcrireReponseAsync(flux, Reponse.Echec(Bloquees(bloque)), jeton).ConfigureAwait(false);
             return false;
         }
         if (RegleAccord.Pc.RefusJusqua is { } jusqua && jusqua > DateTime.UtcNow)
@@ -381,6 +415,8 @@ public sealed partial class ConsoleServeur(ConsoleOptions options, IAffichage? a
         await ConsoleProtocole.EcrireReponseAsync(flux, new Reponse { Ok = true }, jeton).ConfigureAwait(false);
         return true;
     }
+
+    private static string Bloquees(DateTime jusqua) => $"connexions bloquees par la personne devant le PC jusqu'a {jusqua.ToLocalTime():HH:mm}";
 
     /// <summary>Les techniciens acceptés, par clé de session : leurs liaisons ouvertes et la fin d'un accord
     /// temporaire. Ceux qui ont une liaison font <see cref="TechniciensConnectes"/>.</summary>
@@ -419,7 +455,7 @@ public sealed partial class ConsoleServeur(ConsoleOptions options, IAffichage? a
     }
 
     /// <summary>La liste des techniciens connectés ; la personne qui en termine un ou bloque les connexions
-    /// lui retire l'accord.</summary>
+    /// lui retire l'accord et coupe ses liaisons (toutes en bloquant).</summary>
     private static void Refleter()
     {
         List<TechnicienConnecte> liste;
@@ -434,6 +470,8 @@ public sealed partial class ConsoleServeur(ConsoleOptions options, IAffichage? a
             lock (Acceptes)
                 foreach (var c in Acceptes.Keys.Where(c => bloquer || c == cle).ToList())
                     Acceptes.Remove(c);
+            Couper(s => bloquer || s.Technicien?.Cle == cle, bloquer && TechniciensConnectes.BloqueJusque is { } b
+                ? Bloquees(b) : "session terminee par la personne devant le PC");
             Refleter();
         });
     }
