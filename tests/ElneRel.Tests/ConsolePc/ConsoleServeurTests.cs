@@ -31,14 +31,34 @@ public sealed class ConsoleServeurTests : IDisposable
     [Fact]
     public async Task Le_panneau_du_PC_aide_lit_en_phrases_ce_que_la_console_affiche()
     {
+        // Refusé par la personne, le technicien n'est jamais dit connecté. Un blocage nul oublie les accords retenus avant.
+        TechniciensConnectes.Bloquer(TimeSpan.Zero);
+        var refus = new System.Collections.Concurrent.ConcurrentQueue<string>();
+        var avant = InterfaceClient.Accord;
+        InterfaceClient.Accord = (_, _, _) => Task.FromResult(new ReponseAccord(ChoixAccord.Refuser));
+        try
+        {
+            await using var refuse = await TechnicienEssai.OuvrirAsync(affichage: new AffichageJournal(refus.Enqueue));
+            Assert.True((await refuse.ChiffrerAsync()).Ok);
+            var r = await refuse.EchangerAsync(new Requete { Op = "accord" });
+            while (r.Code == 2) r = await ConsoleProtocole.LireReponseAsync(refuse.Flux, CancellationToken.None);
+            Assert.False(r.Ok);
+        }
+        finally { InterfaceClient.Accord = avant; }
+        Assert.DoesNotContain(refus, l => l.Contains("est connecte", StringComparison.Ordinal));
+
         var affiche = new System.Collections.Concurrent.ConcurrentQueue<string>();
         await using var t = await TechnicienEssai.SessionAsync(affichage: new AffichageJournal(affiche.Enqueue));
         Assert.True((await t.EchangerAsync(new Requete { Op = "chat", Action = "lire" })).Ok);
+        // Le presse-papiers lu puis remis tel quel.
+        var lu = await t.EchangerAsync(new Requete { Op = "presse-papiers", Action = "lire" });
+        await t.EchangerAsync(new Requete { Op = "presse-papiers", Action = "ecrire", Texte = lu.SortieStandard ?? "" });
         Assert.True((await t.EchangerAsync(new Requete { Op = "ls", Chemin = _dossier })).Ok);
         Assert.True((await t.EchangerAsync(new Requete { Op = "exec", Commande = "true" })).Ok);
-        // Le bandeau du PC aidé (Aide) lit « est connecte a ce PC » ; son fil d'activité, Activites.Phrase.
+        // Le bandeau du PC aidé (Aide) lit « est connecte a ce PC », une fois l'accord donné ; son fil d'activité, Activites.Phrase.
         Assert.Contains("Tech Essai (ESSAI) est connecte a ce PC", affiche);
-        Assert.Equal(["Tech Essai est connecté à ce PC", "Tech Essai : accord", $"Tech Essai parcourt les fichiers : {_dossier}",
+        Assert.Equal(["Tech Essai : accord", "Tech Essai est connecté à ce PC", "Tech Essai lit votre presse-papiers",
+            "Tech Essai copie du texte dans votre presse-papiers", $"Tech Essai parcourt les fichiers : {_dossier}",
             "Tech Essai lance une commande"], affiche.Select(ElneRel.Remote.Activites.Phrase).OfType<string>());
     }
 

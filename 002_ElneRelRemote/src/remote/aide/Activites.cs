@@ -40,7 +40,7 @@ public static partial class Activites
             "dessin" => qui + " dessine sur l'écran",
             "p2p" => null,
             "avatar" or "journal" or "ping" or "chat" => null,
-            "presse-papiers" => detail.Contains("remplit", StringComparison.Ordinal) ? qui + " copie du texte dans votre presse-papiers" : qui + " lit votre presse-papiers",
+            "presse-papiers" => detail.Contains("ecrire", StringComparison.Ordinal) ? qui + " copie du texte dans votre presse-papiers" : qui + " lit votre presse-papiers",
             "exec" or "session-exec" => qui + " lance une commande",
             "stat" or "ls" => qui + " parcourt les fichiers" + Chemin(detail),
             "get" or "put" => null,

@@ -139,8 +139,7 @@ public sealed partial class ConsoleServeur(ConsoleOptions options, IAffichage? a
             return;
         }
 
-        var consultation = session.Voir ? " (consultation seule)" : "";
-        Noter($"{session.Machine} se connecte{consultation}", $"{session.Machine}{consultation} est connecte a ce PC");
+        options.Journal.Ecrire($"{session.Machine} se connecte{(session.Voir ? " (consultation seule)" : "")}");
         lock (Ouvertes) Ouvertes.Add(session);
         await using (chiffre.ConfigureAwait(false))
         using (session)
@@ -431,10 +430,11 @@ public sealed partial class ConsoleServeur(ConsoleOptions options, IAffichage? a
     }
 
     /// <summary>L'accord est donné à cette liaison et retenu pour son technicien, <paramref name="temporaire"/>
-    /// au moins (les minutes d'un <see cref="ChoixAccord.AccordTemporaire"/>).</summary>
-    private static void Retenir(Session session, TimeSpan temporaire)
+    /// au moins (les minutes d'un <see cref="ChoixAccord.AccordTemporaire"/>) ; l'affichage du PC le dit connecté.</summary>
+    private void Retenir(Session session, TimeSpan temporaire)
     {
         session.Accord = true;
+        affichage?.Info($"{session.Machine}{(session.Voir ? " (consultation seule)" : "")} est connecte a ce PC");
         if (session.Technicien is not { } t) return;
         lock (Acceptes)
         {
