@@ -318,16 +318,17 @@ public sealed class ControleTests : IClassFixture<Montage>
     }
 
     [AvecX]
-    public async Task Le_dessin_et_l_ecran_noir_arrivent_au_PC_et_la_fin_de_session_les_retire()
+    public async Task Le_dessin_et_l_ecran_noir_arrivent_au_PC_et_la_fin_de_session_les_retire_et_ferme_ses_liaisons()
     {
         var recus = new System.Collections.Concurrent.ConcurrentQueue<string>();
         var (tableau, ecranNoir) = (InterfaceClient.TableauDistant, InterfaceClient.EcranNoirDistant);
         // Ce que l'interface du PC ferait du tableau et de l'écran noir.
         InterfaceClient.TableauDistant = (action, _, _, _, texte) => { recus.Enqueue(action + " " + texte); return true; };
         InterfaceClient.EcranNoirDistant = actif => { recus.Enqueue(actif ? "ecran noir" : "ecran rendu"); return true; };
+        bool fermees;
         try
         {
-            await Interface.SurLeFilAsync(async () =>
+            fermees = await Interface.SurLeFilAsync(async () =>
             {
                 var fenetre = await OuvrirAsync(_m);
                 try
@@ -351,7 +352,12 @@ public sealed class ControleTests : IClassFixture<Montage>
                 finally { await FermerAsync(fenetre); }
                 // La fenêtre fermée retire le dessin et rend l'écran.
                 await JusquaAsync(() => recus.Contains("effacer ") && recus.Contains("ecran rendu"));
-                return 0;
+                // Elle ne laisse au PC aucune liaison ouverte, celle de la conversation comprise, même encore tenue
+                // (une liaison oubliée ne se fermerait qu'au ramasse-miettes).
+                var toutes = await JusquaAsync(() => File.ReadAllLines(_m.JournalConsole) is var l
+                    && l.Count(x => x.Contains(" se connecte", StringComparison.Ordinal)) == l.Count(x => x.Contains(" se deconnecte", StringComparison.Ordinal)));
+                GC.KeepAlive(fenetre);
+                return toutes;
             });
         }
         finally { (InterfaceClient.TableauDistant, InterfaceClient.EcranNoirDistant) = (tableau, ecranNoir); }
@@ -359,6 +365,7 @@ public sealed class ControleTests : IClassFixture<Montage>
         Assert.Equal(["trait 0.2500,0.2500;0.5000,0.5000;0.7500,0.7500", "ecran noir"], recus.Take(2));
         Assert.Contains("effacer ", recus);
         Assert.Contains("ecran rendu", recus);
+        Assert.True(fermees, File.ReadAllText(_m.JournalConsole));
     }
 
     [AvecX]

@@ -225,7 +225,7 @@ public partial class FenetreControle : Window
 			}
 			catch (OperationCanceledException)
 			{
-				return;
+				break;
 			}
 			catch (Exception e)
 			{
@@ -240,7 +240,7 @@ public partial class FenetreControle : Window
 				}
 				catch (OperationCanceledException)
 				{
-					return;
+					break;
 				}
 			}
 		}
