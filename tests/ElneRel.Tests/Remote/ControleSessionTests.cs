@@ -56,6 +56,10 @@ public sealed class ControleSessionTests : IClassFixture<Montage>
                 AssistancePonctuelle.NouveauCode();
                 var boite = await BoiteAsync(fenetre, "Session terminée");
                 var message = string.Join("\n", Textes(boite));
+                // Aucune liaison (celle de la conversation comprise) ne revient demander un code, ~10 s après.
+                await Task.Delay(12_000);
+                Assert.DoesNotContain(OverlayLayer.GetOverlayLayer(fenetre)!.Children.OfType<Panel>().SelectMany(Textes),
+                    t => t.StartsWith("Code pour ", StringComparison.Ordinal));
                 Cliquer(Bouton(boite, "OK"));
                 await JusquaAsync(() => !fenetre.IsVisible);
                 return (message, !fenetre.IsVisible);

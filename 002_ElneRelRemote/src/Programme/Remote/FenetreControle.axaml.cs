@@ -220,6 +220,10 @@ public partial class FenetreControle : Window
 			try
 			{
 				Reponse r = await ChatAsync(null, jeton);
+				if (!r.Ok && FinParLeClient(r.Erreur))
+				{
+					break;
+				}
 				Dispatcher.UIThread.Post(() => Reponses(r));
 				await Task.Delay(2000, jeton);
 			}
