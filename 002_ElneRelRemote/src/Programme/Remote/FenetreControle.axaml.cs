@@ -85,8 +85,9 @@ public partial class FenetreControle : Window
 				return await LiaisonConsole.OuvrirAsync(Hote, Serveur.Port, jeton,
 					essais, true, _ordinateur.Client, usage);
 			}
+			// La session terminée par le PC ne redemande plus de code : la liaison échoue.
 			catch (InvalidOperationException e)
-				when (_ordinateur.ParId && AssistancePonctuelle.CodeRefuse(e.Message))
+				when (_ordinateur.ParId && Volatile.Read(in _finClient) == 0 && AssistancePonctuelle.CodeRefuse(e.Message))
 			{
 				if (!await NouveauCodeAsync(essaye, e.Message).WaitAsync(jeton))
 				{
@@ -233,7 +234,7 @@ public partial class FenetreControle : Window
 			}
 			catch (Exception e)
 			{
-				if (FinParLeClient(e.Message))
+				if (FinParLeClient(e.Message) || Volatile.Read(in _finClient) != 0)
 				{
 					// Le client a fermé la session : les réponses ne viendront plus.
 					break;
