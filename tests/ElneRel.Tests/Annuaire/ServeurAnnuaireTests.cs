@@ -116,7 +116,9 @@ public sealed class ServeurAnnuaireTests : IDisposable
         Assert.Equal("annuaire : operation inconnue", (await DemanderAsync(port, new Requete { Op = "inventer" })).Erreur);
 
         arret.Cancel();
-        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => serveur);
+        // Annulé dans l'attente d'une liaison, ou sorti de sa boucle juste avant : le serveur s'arrête sans erreur.
+        await Task.WhenAny(serveur).WaitAsync(TimeSpan.FromSeconds(5));
+        Assert.False(serveur.IsFaulted, serveur.Exception?.Message);
     }
 
     [Fact]
