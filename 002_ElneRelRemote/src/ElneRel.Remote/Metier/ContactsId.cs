@@ -33,7 +33,7 @@ public static class ContactsId
     /// <summary>Remplace dans la liste le contact dont l'id est donné (<paramref name="contact"/> null supprime).</summary>
     public static void Ecrire(string id, Contact? contact)
     {
-        var liste = Lire().Where(c => c.Id != id).ToList();
+        var liste = (FichierAtomique.LireJson<List<Contact>>(Fichier) ?? new List<Contact>()).Where(c => c.Id != id).ToList();
         if (contact is not null)
             liste.Add(contact);
         FichierAtomique.EcrireJson(Fichier, liste, new JsonSerializerOptions { WriteIndented = true });
