@@ -16,6 +16,9 @@ public static class CarteMiseAJour
     // Une seule carte à la fois : sans verrou, plusieurs cartes s'empileraient.
     private static bool _ouverte;
 
+    // Vrai dès que l'installeur est lancé.
+    private static bool _lance;
+
     /// <summary>Vrai tant que la carte est affichée.</summary>
     public static bool Ouverte => _ouverte;
 
@@ -71,6 +74,7 @@ public static class CarteMiseAJour
         modale.Ajouter(detail);
 
         var installe = false;
+        _lance = false;
         modale.Boutons("Plus tard", "Mettre à jour",
             () =>
             {
@@ -83,7 +87,7 @@ public static class CarteMiseAJour
             modale.Fermer(false);
         };
         await modale.AttendreAsync();
-        return installe;
+        return installe && _lance;
     }
 
     // Déjà sur le disque et de même empreinte : rien à télécharger, rien à patienter.
@@ -115,6 +119,7 @@ public static class CarteMiseAJour
         }
         catch (Exception ex)
         {
+            _lance = false;
             Erreurs.Noter(ex);
             Erreur(modale, "La mise à jour n'a pas abouti : " + ex.Message);
         }
@@ -253,6 +258,7 @@ public static class CarteMiseAJour
             await FenetreFichiers.AttendreFinAsync(annulation.Token);
             detail.Text = "Installation de la version " + publiee.Version + "…";
         }
+        _lance = true;
         await MiseAJour.LancerAsync(fichier, cible, publiee.Compilation);
     }
 
