@@ -73,6 +73,10 @@ public sealed class Enregistreur {
             .PrepareMediaStreamSourceTranscodeAsync(source, r._flux, profil);
         if (!transcodage.CanTranscode) {
             r._flux.Dispose(); File.Delete(r.FichierVideo);
+            if (r._micro is not null) {
+                try { await r._micro.StopRecordAsync(); } finally { r._micro.Dispose(); }
+                File.Delete(r._fichierVoix!);
+            }
             throw new InvalidOperationException($"encodage MP4 impossible sur ce PC ({transcodage.FailureReason})");
         }
         r._chrono.Start();
