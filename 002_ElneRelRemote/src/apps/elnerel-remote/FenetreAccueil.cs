@@ -34,7 +34,7 @@ public partial class FenetreAccueil : Window
                 .ToList();
 
             // l'id fait foi : le contact qui le porte ne vise plus
-            foreach (var contact in ContactsId.Lire().Where(c => annuaire.Any(CePc.Est)))
+            foreach (var contact in ContactsId.Lire().Where(c => annuaire.Any(f => f.Id == c.Id)))
                 ContactsId.Ecrire(contact.Id, null);
 
             _panneauAide.MontrerAjoutCarnet(!fiches.Any(CePc.Est));
