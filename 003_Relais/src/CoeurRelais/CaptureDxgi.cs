@@ -160,6 +160,7 @@ internal static unsafe class CaptureDxgi
             if (_recadree == 0 || _tailleRecadree != (largeur, hauteur))
             {
                 Relacher(_recadree);
+                _recadree = 0;
                 _recadree = CreerTexture(largeur, hauteur, Bgra, LienCible | LienLecture, 0);
                 _tailleRecadree = (largeur, hauteur);
             }
