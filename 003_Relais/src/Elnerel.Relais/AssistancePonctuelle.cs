@@ -204,7 +204,7 @@ public static class AssistancePonctuelle
         var recu = Encoding.ASCII.GetBytes(code is null ? "" : Chiffres(code));
         // Une garde valable et non révoquée accepte le code et prend le nom du technicien.
         var garde = Valables().Where(e => !e.Revoque)
-            .FirstOrDefault(e => CryptographicOperations.FixedTimeEquals(Encoding.ASCII.GetBytes(e.Code), recu));
+            .FirstOrDefault(e => recu.Length > 0 && CryptographicOperations.FixedTimeEquals(Encoding.ASCII.GetBytes(e.Code), recu));
         if (garde is not null)
         {
             if (technicien is { Length: > 0 } && garde.Technicien.Length == 0)
