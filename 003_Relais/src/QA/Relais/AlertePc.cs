@@ -98,7 +98,8 @@ public static class AlertePc
         var d = ligne?.Trim().Split(' ');
         if (d is not ["ALERTE", var id, var cat, var enb64, var quand, var signature]) return null;
         if (System.Array.IndexOf(Categories, cat) < 0 || enb64.Length > 1800
-            || !long.TryParse(quand, System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out var epoch))
+            || !long.TryParse(quand, System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out var epoch)
+            || epoch > DateTimeOffset.MaxValue.ToUnixTimeSeconds())
             return null;
         if ((DateTimeOffset.FromUnixTimeSeconds(epoch).UtcDateTime - maintenant).Duration() >
             EtatPc.Fraicheur) return null;
