@@ -150,6 +150,7 @@ public sealed class AgentInterface
         {
             _sortie = null;
             sortie.Writer.TryComplete();
+            foreach (var enCours in _attentes.Values) enCours.TrySetCanceled();
             await fin.CancelAsync().ConfigureAwait(false);
             await ecrire.ConfigureAwait(false);
         }
