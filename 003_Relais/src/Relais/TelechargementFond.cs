@@ -196,7 +196,7 @@ public sealed partial class TelechargementFond
             int echecsAvant;
             lock (_verrou)
             {
-                echecsAvant = _etat.Etape == Etape.Attente ? _etat.Echecs : 0;
+                echecsAvant = _etat.Etape is Etape.Attente or Etape.Telechargement ? _etat.Echecs : 0;
                 _reveil.TrySetResult();
             }
             while (true)
@@ -361,7 +361,8 @@ public sealed partial class TelechargementFond
             System.Diagnostics.Stopwatch horloge = System.Diagnostics.Stopwatch.StartNew();
             FreinDebit frein = new();
             byte[] tampon = new byte[64 * 1024];
-            Poser(new Etat(Etape.Telechargement, sha, pos, total, 0, 0, null), jeton);
+            int echecs = Actuel.Echecs;
+            Poser(new Etat(Etape.Telechargement, sha, pos, total, 0, echecs, null), jeton);
             while (total == 0 || pos < total)
             {
                 // Quelqu'un attend : pas de frein.
@@ -382,7 +383,7 @@ public sealed partial class TelechargementFond
                 if (horloge.ElapsedMilliseconds - dernier >= 250)
                 {
                     dernier = horloge.ElapsedMilliseconds;
-                    Poser(new Etat(Etape.Telechargement, sha, pos, total, lus / Math.Max(0.001, secondes), 0, null), jeton);
+                    Poser(new Etat(Etape.Telechargement, sha, pos, total, lus / Math.Max(0.001, secondes), echecs, null), jeton);
                 }
                 if (Volatile.Read(in _urgents) > 0) limite = null;
                 TimeSpan pause = frein.Apres(n, limite, secondes);

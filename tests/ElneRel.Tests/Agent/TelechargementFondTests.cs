@@ -35,6 +35,30 @@ public sealed class TelechargementFondTests
     }
 
     [Fact]
+    public async Task UnAppelantArriveApresDeuxEchecsLaisseEncoreTroisEssais()
+    {
+        var dossier = Directory.CreateTempSubdirectory("elnerel-fond-").FullName;
+        try
+        {
+            var contenu = RandomNumberGenerator.GetBytes(1_000);
+            int lectures = 0, pauses = 0;
+            // La deuxième pause dure jusqu'au réveil par l'appelant, les autres 200 ms ; les quatre premières lectures restent muettes.
+            var fond = new TelechargementFond(dossier, "ElneRel-Client", ".exe", blocage: TimeSpan.FromMilliseconds(300),
+                attendre: (_, jeton) => Task.Delay(Interlocked.Increment(ref pauses) == 2 ? Timeout.Infinite : 200, jeton));
+            fond.Viser(Convert.ToHexString(SHA256.HashData(contenu)), (debut, _) => Task.FromResult(new TelechargementFond.Lecture(
+                Interlocked.Increment(ref lectures) <= 4 ? new System.IO.Pipelines.Pipe().Reader.AsStream() : new MemoryStream(contenu),
+                0, contenu.Length)));
+
+            var fin = DateTime.UtcNow.AddSeconds(20);
+            while (fond.Actuel is not { Etape: TelechargementFond.Etape.Attente, Echecs: 2 } && DateTime.UtcNow < fin) await Task.Delay(20);
+            var chemin = await fond.AttendreAsync(null, CancellationToken.None).WaitAsync(TimeSpan.FromSeconds(20));
+            Assert.Equal(contenu, await File.ReadAllBytesAsync(chemin));
+            Assert.Equal(5, lectures);
+        }
+        finally { Directory.Delete(dossier, true); }
+    }
+
+    [Fact]
     public void SansLimiteLeMorceauEstLeTamponEtAucunePauseNEstDemandee()
     {
         var frein = new FreinDebit();
