@@ -875,8 +875,18 @@ public sealed class ModeConcentrateur
         }
 
         _contexte.TracerService(service.Nom, $"session UDP confiee au site \"{session.Site}\"");
-        await session.Tunnel.WriteAsync(new byte[1], jeton); // signal d'ouverture de session
-        await session.Tunnel.FlushAsync(jeton); // pousse l'octet de signal tout de suite
+        try
+        {
+            await session.Tunnel.WriteAsync(new byte[1], jeton); // signal d'ouverture de session
+            await session.Tunnel.FlushAsync(jeton); // pousse l'octet de signal tout de suite
+        }
+        catch (Exception exception)
+        {
+            _contexte.TracerService(service.Nom, $"session UDP interrompue, {exception.Message}");
+            await session.Tunnel!.DisposeAsync();
+            PompeTcp.Fermer(session.Socket!);
+            return null;
+        }
         _ = Task.Run(() => RenvoyerDatagrammesAsync(service, session, local, expediteur, jeton), jeton);
         return session;
     }
