@@ -110,6 +110,7 @@ public static class EtatPc
             || !long.TryParse(libere, NumberStyles.None, CultureInfo.InvariantCulture, out var epochLibere)
             || !long.TryParse(adminRetire, NumberStyles.None, CultureInfo.InvariantCulture, out var epochAdmin)
             || !long.TryParse(date, NumberStyles.None, CultureInfo.InvariantCulture, out var epochDate)
+            || epochDate > DateTimeOffset.MaxValue.ToUnixTimeSeconds()
             || (DateTimeOffset.FromUnixTimeSeconds(epochDate).UtcDateTime - maintenant).Duration()
                 > Fraicheur)
             return null;
