@@ -81,6 +81,12 @@ public sealed class CarnetsTests : IDisposable
         Assert.False(inscriptions.Supprimer(code[..4], "beta"));
         Assert.True(inscriptions.Supprimer(code[..4] + "-....", "acme"));
         Assert.Null(inscriptions.Valider(code));
+
+        // Un fichier illisible n'est pas remplacé par la seule inscription créée.
+        var fichier = Path.Combine(_dossier, "inscriptions.json");
+        File.WriteAllText(fichier, "[{");
+        Assert.ThrowsAny<System.Text.Json.JsonException>(() => inscriptions.Creer("acme", "atelier", "Admin"));
+        Assert.Equal("[{", File.ReadAllText(fichier));
     }
 
     [Fact]

@@ -35,6 +35,7 @@ public sealed partial class Inscriptions(string fichierComptes)
         try { return Stockage.Courant.LireListe<Inscription>("inscriptions", Fichier); }
         catch (Exception e) when (e is IOException or JsonException) { return []; }
     }
+    private List<Inscription> LireAvantEcriture() => Stockage.Courant.LireListe<Inscription>("inscriptions", Fichier);
     private void Ecrire(List<Inscription> liste) =>
         Stockage.Courant.EcrireListe("inscriptions", Fichier, [.. liste.Where(i => i.Expire > DateTime.UtcNow)], i => i.Condense);
 
@@ -44,7 +45,7 @@ public sealed partial class Inscriptions(string fichierComptes)
     {
         string brut = new(RandomNumberGenerator.GetBytes(8).Select(o => Alphabet[o % Alphabet.Length]).ToArray());
         string code = brut[..4] + "-" + brut[4..];
-        var liste = Lire();
+        var liste = LireAvantEcriture();
         liste.Add(new Inscription(Condense(code), brut[..4], entreprise, dossier, DateTime.UtcNow + Duree, par));
         Ecrire(liste);
         return code;
@@ -57,7 +58,7 @@ public sealed partial class Inscriptions(string fichierComptes)
 
     public bool Supprimer(string debut, string? entreprise)
     {
-        var liste = Lire();
+        var liste = LireAvantEcriture();
         int n = liste.RemoveAll(i => i.Debut.Equals(debut.Replace("-", "")[..Math.Min(4, debut.Replace("-", "").Length)],
             StringComparison.OrdinalIgnoreCase) && (entreprise is null || i.Entreprise.Equals(entreprise, StringComparison.OrdinalIgnoreCase)));
         Ecrire(liste);
