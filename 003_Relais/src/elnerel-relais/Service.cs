@@ -121,7 +121,8 @@ public static class ServiceWindows
         var config2 = Configuration.Analyser(morceaux);
         var constructeur = Host.CreateApplicationBuilder();
         constructeur.Services.AddWindowsService(options => options.ServiceName = nom);
-        constructeur.Services.AddHostedService(fournisseur => new ServiceRelais(config2, fournisseur.GetRequiredService<ILogger<ServiceRelais>>()));
+        constructeur.Services.AddHostedService(fournisseur => new ServiceRelais(config2, fournisseur.GetRequiredService<ILogger<ServiceRelais>>(),
+            fournisseur.GetRequiredService<IHostApplicationLifetime>()));
         await constructeur.Build().RunAsync();
         return 0;
     }
@@ -234,7 +235,7 @@ public static class ServiceWindows
 
 /// <summary>Le service lui-même : Microsoft.Extensions.Hosting.BackgroundService, qui fait tourner le relais
 /// et le relance en cas d'échec.</summary>
-public sealed class ServiceRelais(Configuration config, ILogger<ServiceRelais> journal) : BackgroundService
+public sealed class ServiceRelais(Configuration config, ILogger<ServiceRelais> journal, IHostApplicationLifetime vie) : BackgroundService
 {
     private readonly Configuration config = config;
     private readonly ILogger<ServiceRelais> journal = journal;
@@ -247,6 +248,7 @@ public sealed class ServiceRelais(Configuration config, ILogger<ServiceRelais> j
             try
             {
                 await modes.ExecuterAsync(jeton);
+                vie.StopApplication();
                 break; // le mode a fini de lui-même : le service s'arrête
             }
             catch (OperationCanceledException)
