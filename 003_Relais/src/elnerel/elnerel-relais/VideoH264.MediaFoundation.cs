@@ -48,6 +48,7 @@ public static unsafe partial class VideoH264
         public static readonly Guid DebitMoyen = new("20332624-fb0d-4d9e-bd0d-cbf6786c102e");
         public static readonly Guid Entrelacement = new("e2724bb8-e676-4806-b4b2-a8d6efb44ccd");
         public static readonly Guid FaibleLatence = new("9c27891a-ed7a-40e1-88e8-b22727a024ee");
+        public static readonly Guid DeverrouillerAsync = new("e5666d6b-3422-4eb6-a421-da7db1f8e207");
         public static readonly Guid ApiCodec = new("901db4c7-31ce-41a2-85dc-8fa0bf41b8da");
         public static readonly Guid DebitCodec = new("f7222374-2144-4815-b550-a37f8e12ee52");
         public static readonly Guid Transformation = new("bf94c121-5b05-4e6f-8000-ba598961414d");
@@ -175,6 +176,7 @@ public static unsafe partial class VideoH264
                 nint attributs;
                 if (((delegate* unmanaged[Stdcall]<nint, nint*, int>)MediaFoundation.F(_mft, 8))(_mft, &attributs) >= 0 && attributs != 0)
                 {
+                    MediaFoundation.Entier32(attributs, MediaFoundation.DeverrouillerAsync, 1);
                     MediaFoundation.Entier32(attributs, MediaFoundation.FaibleLatence, 1);
                     MediaFoundation.Relacher(attributs);
                 }
