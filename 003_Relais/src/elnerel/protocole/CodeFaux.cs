@@ -50,6 +50,7 @@ public static class CodeFaux
 		string? spkiB64;
 		if (t.Length == 5 && t[0] == "FAUX"
 			&& long.TryParse(t[3], NumberStyles.None, CultureInfo.InvariantCulture, out temps)
+			&& temps <= DateTimeOffset.MaxValue.ToUnixTimeSeconds()
 			&& !((DateTimeOffset.FromUnixTimeSeconds(temps).UtcDateTime - maintenant).Duration() > EtatPc.Fraicheur)
 			&& clePc(t[1]) is { } spki)
 		{
