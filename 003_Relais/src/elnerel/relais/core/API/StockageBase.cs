@@ -62,7 +62,6 @@ public sealed class StockageBase : Stockage {
                 reprise = true;
             }
         }
-        _cache[collection] = d;
         if (!reprise) {
             var voulu = new Dictionary<string, string>();
             using JsonDocument doc = JsonDocument.Parse(File.ReadAllText(fichier));
@@ -77,6 +76,7 @@ public sealed class StockageBase : Stockage {
             using ContexteBase ctx = Ouvrir();
             NoterReprise(ctx, collection);
         }
+        _cache[collection] = d;
         return d;
     }
 
@@ -103,7 +103,13 @@ public sealed class StockageBase : Stockage {
             lignes[cle] = (cle, donnees);
             change = true;
         }
-        if (change) ctx.SaveChanges();
+        if (!change) return;
+        try {
+            ctx.SaveChanges();
+        } catch {
+            _cache.Remove(collection);
+            throw;
+        }
     }
 
     public override Dictionary<string, T> LireDictionnaire<T>(string collection, string fichier) {
