@@ -31,7 +31,7 @@ public static Configuration Analyser(IReadOnlyList<string> args)
 {
 var configuration = new Configuration { Mode = args.Count > 0 && !args[0].StartsWith("--", StringComparison.Ordinal) ? args[0] : "" };
 {
-var i = 1;
+var i = configuration.Mode.Length > 0 ? 1 : 0;
 while (i < args.Count)
 {
 if (args[i].StartsWith("--", StringComparison.Ordinal))
