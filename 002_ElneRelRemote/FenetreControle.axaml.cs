@@ -32,7 +32,7 @@ public partial class FenetreControle : Window
     private const string Hote = "127.0.0.1";
     /// <summary>Touches virtuelles Windows : Ctrl gauche, Ctrl droit, Alt droit (AltGr).</summary>
     private const int VkCtrlG = 0xA2, VkCtrlD = 0xA3, VkAltD = 0xA5;
-    /// <summary>Côté des tuiles de la vidéo, comme l'agent les découpe (agent/Video.cs).</summary>
+    /// <summary>Côté des tuiles de la vidéo, comme l'agent les découpe (EcranTuiles.cs).</summary>
     private const int CoteTuile = 128;
     /// <summary>Les flèches du haut passent sous la barre d'outils.</summary>
     private const double MargeHautBoutons = 56;

@@ -1,6 +1,0 @@
-using Avalonia.Controls;
-
-namespace ElneRel.Remote;
-
-public partial class PanneauAide : UserControl {
-}
