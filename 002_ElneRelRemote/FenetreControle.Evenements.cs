@@ -191,7 +191,7 @@ public partial class FenetreControle : Window
         liste.Add(item);
     }
 
-    /// <summary>La fenêtre au premier plan (9.45).</summary>
+    /// <summary>La fenêtre au premier plan.</summary>
     private void Activation_Changee(object? _, AvaloniaPropertyChangedEventArgs e)
     {
         if (e.Property == WindowBase.IsActiveProperty)

@@ -10,7 +10,7 @@ namespace ElneRel.Remote;
 public static class SignatureMiseAJour
 {
     /// <summary>La clé publique de publication (SubjectPublicKeyInfo, base 64), donnée par la variable
-    /// d'environnement comme le dossier de téléchargement. Le premier commit n'en porte aucune : sans elle,
+    /// d'environnement comme le dossier de téléchargement. Le programme n'en porte aucune : sans elle,
     /// aucun manifeste n'est accepté.</summary>
     private static string? Cle => Environment.GetEnvironmentVariable("ELNEREL_CLE_MISE_A_JOUR") is { Length: > 0 } cle ? cle : null;
 

@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 namespace ElneRel.Relais;
 
 /// <summary>
-/// Le décodeur vidéo pour Linux (#448). Windows décode par Media Foundation,
+/// Le décodeur vidéo pour Linux. Windows décode par Media Foundation,
 /// qui est un composant système ; Linux n'en a pas, alors on charge FFmpeg
 /// (libavcodec et libavutil) à l'exécution.
 ///

@@ -1,8 +1,8 @@
 namespace ElneRel.Relais;
 
 /// <summary>
-/// Le décodage du flux vidéo : Media Foundation sous Windows, FFmpeg ailleurs
-/// (#448). Le décodage par Media Foundation est un composant système, et Linux
+/// Le décodage du flux vidéo : Media Foundation sous Windows, FFmpeg ailleurs.
+/// Le décodage par Media Foundation est un composant système, et Linux
 /// n'en a pas : il faut un décodeur à installer.
 /// </summary>
 public static class DecodeurVideo
@@ -12,7 +12,7 @@ public static class DecodeurVideo
         OperatingSystem.IsWindows() ? VideoH264.Decodeur(largeur, hauteur, codec) : DecodeurFfmpeg.Creer(largeur, hauteur, codec);
 
     /// <summary>
-    /// Les codecs que cet appareil sait lire (#535), selon le décodeur de la
+    /// Les codecs que cet appareil sait lire, selon le décodeur de la
     /// plateforme.
     /// </summary>
     public static IReadOnlyList<string> Decodables => OperatingSystem.IsWindows() ? VideoH264.Decodables : DecodeurFfmpeg.Decodables;

@@ -12,7 +12,7 @@ using Windows.Storage.Streams;
 
 namespace ElneRel.Support;
 
-/// Capture vidéo prévisionnelle (lot 22.1) : la fenêtre envoie ses images
+/// Capture vidéo prévisionnelle : la fenêtre envoie ses images
 /// au rythme d'écran ; elles sont encodées en MP4 H.264 par WinRT Windows.Media — donc
 /// aucun binaire externe à embarquer ni à signer.
 public sealed class Enregistreur {
@@ -20,7 +20,7 @@ public sealed class Enregistreur {
     /// minutes et le fichier reste ainsi de l'ordre de quelques Mo.
     private Task? _encodage;
     private IRandomAccessStream? _flux;
-    /// Voix du parcours (lot 22.2) : n'existe que si le micro est accessible ; l'échec
+    /// Voix du parcours : n'existe que si le micro est accessible ; l'échec
     /// d'ouverture est mémorisé dans ErreurVoix pour remonter dans la carte de succès.
     private MediaCapture? _micro;
     private string? _fichierVoix;
@@ -53,7 +53,7 @@ public sealed class Enregistreur {
         return (paire(largeur * echelle), paire(hauteur * echelle));
     }
 
-    /// Avec voix (lot 22.2) : le micro est ouvert sur ce processus et muxé au MP4 à
+    /// Avec voix : le micro est ouvert sur ce processus et muxé au MP4 à
     /// l'arrêt. S'il n'est pas accessible, la capture continue muette : une capture
     /// sans son vaut mieux qu'une capture refusée.
     public static async Task<Enregistreur> DemarrerAsync(string fichier, int largeur, int hauteur, bool voix = false) {
@@ -175,7 +175,7 @@ public sealed class Enregistreur {
         if (_micro is not null && _fichierVoix is not null) await AssemblerAsync();
     }
 
-    /// Voix sous le MP4 vidéo (lot 22.2) : une piste audio de fond sur un MediaComposition
+    /// Voix sous le MP4 vidéo : une piste audio de fond sur un MediaComposition
     /// puis rendu H.264 + AAC. Consomme le brut ET la voix — le fichier
     /// définitif ne reste jamais qu'un seul MP4. En cas d'échec, la vidéo muette
     /// est gardée comme fichier définitif et l'exception remonte.
