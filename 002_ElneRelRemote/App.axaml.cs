@@ -93,12 +93,12 @@ public partial class App : Avalonia.Application
             && ModeClient.Actif)
         {
             poste.ShutdownMode = ShutdownMode.OnExplicitShutdown;
-            var acceuilClient = new FenetreAssistance();
-            ZoneClient.Installer(acceuilClient);
+            var accueilClient = new FenetreAssistance();
+            ZoneClient.Installer(accueilClient);
             if (ModeClient.Interface)
                 InterfacePersonne.Demarrer();
             else if (!ModeClient.Reduite || ModeClient.ServiceDejaActif)
-                poste.MainWindow = acceuilClient;
+                poste.MainWindow = accueilClient;
         }
         else if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime raccordement)
         {

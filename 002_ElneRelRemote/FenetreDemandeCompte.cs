@@ -35,7 +35,7 @@ public sealed class FenetreDemandeCompte : Window
 
         var gauche = new StackPanel { Margin = new Thickness(0, 0, 14, 0) };
         var pile = gauche;
-        void Beloc(string titre, Control champ)
+        void AjouterChamp(string titre, Control champ)
         {
             pile.Children.Add(new TextBlock { Text = titre, TextWrapping = TextWrapping.Wrap });
             pile.Children.Add(champ);
@@ -43,12 +43,12 @@ public sealed class FenetreDemandeCompte : Window
 
         gauche.Children.Add(new TextBlock { Text = "Demander un compte", FontSize = 20, FontWeight = FontWeight.SemiBold, Margin = new Thickness(0, 0, 0, 4) });
         gauche.Children.Add(new TextBlock { Text = "Un administrateur examine la demande. Une fois acceptée, vous vous connectez avec cet e-mail, ce mot de passe et le code de votre application d'authentification.", Classes = { "Aide" }, Margin = new Thickness(0, 0, 0, 16) });
-        Beloc("E-mail", _email);
-        Beloc("Nom et prénom (vu par les clients)", _nom);
-        Beloc("Entreprise : le code donné par votre administrateur, ou le nom de votre société", _entreprise);
-        Beloc("Message pour l'administrateur (facultatif)", _message);
-        Beloc("Mot de passe (10 caractères au moins)", _motDePasse);
-        Beloc("Mot de passe, encore une fois", _confirmation);
+        AjouterChamp("E-mail", _email);
+        AjouterChamp("Nom et prénom (vu par les clients)", _nom);
+        AjouterChamp("Entreprise : le code donné par votre administrateur, ou le nom de votre société", _entreprise);
+        AjouterChamp("Message pour l'administrateur (facultatif)", _message);
+        AjouterChamp("Mot de passe (10 caractères au moins)", _motDePasse);
+        AjouterChamp("Mot de passe, encore une fois", _confirmation);
 
         var droite = new StackPanel { Margin = new Thickness(14, 0, 0, 0) };
         pile = droite;
@@ -56,7 +56,7 @@ public sealed class FenetreDemandeCompte : Window
         droite.Children.Add(new TextBlock { Text = "Dans Microsoft ou Google Authenticator : « + », puis lire ce code QR (ou saisir la clé). Ensuite, le code à 6 chiffres qu'elle affiche.", Classes = { "Aide" } });
         droite.Children.Add(new Border { Background = Brushes.White, CornerRadius = new CornerRadius(8), Padding = new Thickness(8), HorizontalAlignment = HorizontalAlignment.Center, Child = _qr });
         droite.Children.Add(_cle);
-        Beloc("Code de l'application (6 chiffres)", _code);
+        AjouterChamp("Code de l'application (6 chiffres)", _code);
         droite.Children.Add(_bouton);
         droite.Children.Add(_erreur);
 

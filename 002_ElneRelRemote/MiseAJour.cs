@@ -35,8 +35,7 @@ public static class MiseAJour
     {
         try
         {
-            var naviguateur = new ProcessStartInfo(AdresseManuelle) { UseShellExecute = true };
-            Process.Start(naviguateur)?.Dispose();
+            Process.Start(new ProcessStartInfo(AdresseManuelle) { UseShellExecute = true })?.Dispose();
         }
         catch (Exception e) when (e is System.ComponentModel.Win32Exception or InvalidOperationException)
         { Erreurs.Noter(e); }

@@ -38,10 +38,10 @@ public sealed partial class AnnuaireConcentrateur
         using var _ = _verrou.EnterScope();
         string cle;
         Vu vu;
-        if (_vus.TryGetValue(pc, out var proprijus) && Visible(pc, proprijus, qui))
+        if (_vus.TryGetValue(pc, out var direct) && Visible(pc, direct, qui))
         {
             cle = pc;
-            vu = proprijus;
+            vu = direct;
         }
         else
             (cle, vu) = _vus.Where(v => string.Equals(v.Value.Machine, pc, StringComparison.OrdinalIgnoreCase) && Visible(v.Key, v.Value, qui))
@@ -106,7 +106,7 @@ public sealed partial class AnnuaireConcentrateur
         return CleDe(id);
     }
 
-    /// <summary>Le PC visé par un ID mystérage pour l'assistance ponctuelle : clé, nom (repli Machine ou clé) et entreprise (null pour un PC ponctuel).</summary>
+    /// <summary>Le PC visé par l'ID donné pour l'assistance ponctuelle : clé, nom (repli Machine ou clé) et entreprise (null pour un PC ponctuel).</summary>
     public (string cle, string nom, string entreprise)? PcPourAide(string id)
     {
         using var _ = _verrou.EnterScope();

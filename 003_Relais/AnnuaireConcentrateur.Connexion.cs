@@ -120,7 +120,7 @@ public sealed partial class AnnuaireConcentrateur
             ReglageAccord? accord;
             lock (_verrou)
             {
-                accord = _vus.TryGetValue(pc, out var huitieme) && ReglageAccord.Lire(huitieme.AccordAdmin) is { } forcage && forcage.Heure > (ReglageAccord.Lire(huitieme.Accord)?.Heure ?? 0) ? forcage : null;
+                accord = _vus.TryGetValue(pc, out var vu) && ReglageAccord.Lire(vu.AccordAdmin) is { } forcage && forcage.Heure > (ReglageAccord.Lire(vu.Accord)?.Heure ?? 0) ? forcage : null;
             }
             if (accord != null) { await session.Tunnel.WriteAsync(new byte[] { 3 }, jeton); await session.Tunnel.WriteAsync(System.Text.Encoding.ASCII.GetBytes(EtatPc.EnTeteReglages(accord)), jeton); }
             if (qui?.Limite is { } jeton2)

@@ -65,15 +65,15 @@ public sealed partial class AnnuaireConcentrateur
         return f;
     }
 
-    private void ChangerId(string ancien, string neuvel)
+    private void ChangerId(string ancien, string nouvel)
     {
         foreach ((var cle, (string? id, string? nom, DateTime debut)) in _recentsCode)
         {
             if (id == ancien)
-                _recentsCode[cle] = (neuvel, nom, debut);
+                _recentsCode[cle] = (nouvel, nom, debut);
         }
 
-        Personnel?.ChangerId(ancien, neuvel);
+        Personnel?.ChangerId(ancien, nouvel);
     }
 
     /// <summary>Détache la fiche du PC : elle perd son ID et sa clé, garde

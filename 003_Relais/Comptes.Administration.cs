@@ -165,7 +165,7 @@ public sealed partial class Comptes
             return Fait($"agents IA {(r.Action == "oui" ? "autorises" : "coupes")} pour l'entreprise {entreprise.Code}");
         }
 
-        using var lock_ = VerrouillerComptes();
+        using var verrou = VerrouillerComptes();
         var comptes = Lire();
 
         if (r.Op == "agent-creer")
@@ -410,7 +410,7 @@ public sealed partial class Comptes
     /// </summary>
     public (string? Erreur, string Details) Appareils(string login, bool retirer)
     {
-        using var verou = VerrouillerComptes();
+        using var verrou = VerrouillerComptes();
         var comptes = Lire();
         if (!comptes.TryGetValue(login.Trim(), out var c)) return ("compte " + login + " inconnu", "");
         if (retirer) { comptes[c.Login] = c with { Appareils = null, Cles = null }; Ecrire(comptes); return (null, c.Login + " : machines de confiance et cles d'appareil retirees"); }

@@ -94,9 +94,9 @@ public sealed partial class DecodeurFfmpeg : IDecodeurVideo, IDisposable
         {
             _nv12 = new byte[largeur * hauteur * 3 / 2];
         }
-        (var pas, var hauteurPevue) = (largeur, hauteur);
+        (var pas, var hauteurPrevue) = (largeur, hauteur);
         _pasNv12 = pas;
-        _hauteurNv12 = hauteurPevue;
+        _hauteurNv12 = hauteurPrevue;
         fixed (byte* nv12 = _nv12)
         {
             var luma = (byte*)image->Donnees0;

@@ -278,9 +278,9 @@ public static class DemandeTelegram
 				if (_dernier.TryGetValue(id, out var pris) && pris.Code == code
 					&& maintenant - pris.Quand < MemeCode)
 					return Verdict.DejaEnvoye;
-				var pc = Fenetre1(_pc, id, maintenant);
+				var pc = DansLaFenetre(_pc, id, maintenant);
 				if (pc.Count >= _parPc) return Verdict.TropPourCePc;
-				var ent = Fenetre1(_entreprise, entreprise, maintenant);
+				var ent = DansLaFenetre(_entreprise, entreprise, maintenant);
 				if (parEntreprise && ent.Count >= _parEntreprise)
 					return Verdict.TropPourLEntreprise;
 				pc.Add(maintenant);
@@ -304,7 +304,7 @@ public static class DemandeTelegram
 			}
 		}
 
-		private static System.Collections.Generic.List<DateTime> Fenetre1(
+		private static System.Collections.Generic.List<DateTime> DansLaFenetre(
 			System.Collections.Generic.Dictionary<string, System.Collections.Generic.List<DateTime>> table, string cle,
 			DateTime maintenant)
 		{

@@ -42,12 +42,12 @@ public sealed class DetournementTouches
 
         var dejaAppuyee = _appuyees.ContainsKey(vk);
         _appuyees[vk] = (scan, etendue);
-        bool controleGauche = Appuyee(VkCtrlG, VkCtrlD);
-        bool altGauche = Appuyee(VkAltG, VkAltD);
+        bool controle = Appuyee(VkCtrlG, VkCtrlD);
+        bool alt = Appuyee(VkAltG, VkAltD);
 
         if (etat == EtatRaccourcis.Inactif) return DecisionTouche.Laisser;
 
-        if (vk == VkOrigine && controleGauche && altGauche)
+        if (vk == VkOrigine && controle && alt)
             return DecisionTouche.Rendre;
 
         if (etat != EtatRaccourcis.Detourner) return DecisionTouche.Laisser;
@@ -56,9 +56,9 @@ public sealed class DetournementTouches
         if (_detournees.Contains(vk)) return DecisionTouche.Envoyer;
 
         bool systeme = vk == VkImpr || vk is VkWinG or VkWinD;
-        bool windowsDejaConfiscate = _detournees.Contains(VkWinG) || _detournees.Contains(VkWinD);
-        bool altSysteme = altGauche && (vk is VkTab or VkEchap or VkF4);
-        if (!(systeme || windowsDejaConfiscate || altSysteme || (controleGauche && vk == VkEchap)))
+        bool windowsDejaDetournee = _detournees.Contains(VkWinG) || _detournees.Contains(VkWinD);
+        bool altSysteme = alt && (vk is VkTab or VkEchap or VkF4);
+        if (!(systeme || windowsDejaDetournee || altSysteme || (controle && vk == VkEchap)))
             return DecisionTouche.Laisser;
         if (dejaAppuyee) return DecisionTouche.Avaler;
         _detournees.Add(vk);

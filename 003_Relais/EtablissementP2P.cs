@@ -301,10 +301,10 @@ public static class EtablissementP2P
             while (true)
             {
                 UdpReceiveResult recu = await udp.ReceiveAsync(fin.Token);
-                byte[] mesage = recu.Buffer;
+                byte[] message = recu.Buffer;
                 // BON (5) ou ARRIVÉE (6) de la même session : le chemin passe.
-                if (mesage.Length >= 17 && mesage[0] is 5 or 6
-                    && BinaryPrimitives.ReadUInt32BigEndian(mesage.AsSpan(1)) == session)
+                if (message.Length >= 17 && message[0] is 5 or 6
+                    && BinaryPrimitives.ReadUInt32BigEndian(message.AsSpan(1)) == session)
                 {
                     fin.Cancel();
                     await arrosage;

@@ -970,7 +970,7 @@ public sealed class ModeConcentrateur
                 await ConsoleProtocole.EcrireReponseAsync(flux, Reponse.Echec("console d'administration non reconnue par le serveur"), jeton);
                 return;
             }
-            var (jetonconnexion, executable, erreur, _) = _comptes!.Connecter(premiere.Texte ?? "", premiere.Arguments ?? "", premiere.Commande ?? "", null, null, false, null, null, true, false);
+            var (jetonconnexion, nom, erreur, _) = _comptes!.Connecter(premiere.Texte ?? "", premiere.Arguments ?? "", premiere.Commande ?? "", null, null, false, null, null, true, false);
             if (jetonconnexion == null)
             {
                 _annuaire!.Historiser($"connexion a la console d'administration refusee pour \"{premiere.Texte}\" : {erreur} ({premiere.Vers})", "valtavio");
@@ -978,10 +978,10 @@ public sealed class ModeConcentrateur
             }
             else
             {
-                _annuaire!.Historiser($"connexion de {executable} (console d'administration, {premiere.Vers})", _comptes.Session(jetonconnexion)?.Entreprise ?? "valtavio");
-                Telegram.Avertir($"🔑 connexion à la console d'administration : {executable} <{premiere.Texte?.Trim()}>, {premiere.Vers}");
+                _annuaire!.Historiser($"connexion de {nom} (console d'administration, {premiere.Vers})", _comptes.Session(jetonconnexion)?.Entreprise ?? "valtavio");
+                Telegram.Avertir($"🔑 connexion à la console d'administration : {nom} <{premiere.Texte?.Trim()}>, {premiere.Vers}");
             }
-            await ConsoleProtocole.EcrireReponseAsync(flux, jetonconnexion != null ? new Reponse { Ok = true, SortieStandard = jetonconnexion, Executable = executable } : Reponse.Echec(erreur!), jeton);
+            await ConsoleProtocole.EcrireReponseAsync(flux, jetonconnexion != null ? new Reponse { Ok = true, SortieStandard = jetonconnexion, Executable = nom } : Reponse.Echec(erreur!), jeton);
             return;
         }
         if (premiere?.Op is "pc-demandes-a-aviser" or "pc-demandes-avisees")
@@ -1007,7 +1007,7 @@ public sealed class ModeConcentrateur
         if (premiere?.Op == "connexion" && premiere.Action == "limite")
         {
             if (BloqueParAdresse(adresse)) { await ConsoleProtocole.EcrireReponseAsync(flux, Reponse.Echec(RefusAdresse), jeton); return; }
-            var (jetonlimite, executablelimite, erreurlimite, _) = _comptes!.Connecter(premiere.Texte ?? "", premiere.Arguments ?? "", "", null, null, false, premiere.Chemin, null, false, true);
+            var (jetonlimite, nomLimite, erreurlimite, _) = _comptes!.Connecter(premiere.Texte ?? "", premiere.Arguments ?? "", "", null, null, false, premiere.Chemin, null, false, true);
             if (jetonlimite == null)
             {
                 _contexte.Affichage.Probleme($"connexion sans code refusee pour \"{premiere.Texte}\" : {erreurlimite}");
@@ -1017,16 +1017,16 @@ public sealed class ModeConcentrateur
             else
             {
                 var identitelimite = _comptes.Session(jetonlimite);
-                _contexte.Affichage.Info($"technicien connecte sans code : {executablelimite} (support par ID et code)");
-                _annuaire!.Historiser($"connexion de {executablelimite} sans code d'authentification (support par ID et code seulement, depuis {premiere.Vers}, {adresse})", identitelimite?.Entreprise ?? "valtavio");
+                _contexte.Affichage.Info($"technicien connecte sans code : {nomLimite} (support par ID et code)");
+                _annuaire!.Historiser($"connexion de {nomLimite} sans code d'authentification (support par ID et code seulement, depuis {premiere.Vers}, {adresse})", identitelimite?.Entreprise ?? "valtavio");
             }
-            await ConsoleProtocole.EcrireReponseAsync(flux, jetonlimite != null ? new Reponse { Ok = true, SortieStandard = jetonlimite, Executable = executablelimite, Mode = "limite" } : Reponse.Echec(erreurlimite!), jeton);
+            await ConsoleProtocole.EcrireReponseAsync(flux, jetonlimite != null ? new Reponse { Ok = true, SortieStandard = jetonlimite, Executable = nomLimite, Mode = "limite" } : Reponse.Echec(erreurlimite!), jeton);
             return;
         }
         if (premiere?.Op == "connexion")
         {
             if (BloqueParAdresse(adresse)) { await ConsoleProtocole.EcrireReponseAsync(flux, Reponse.Echec(RefusAdresse), jeton); return; }
-            var (jetonSession, executable, erreur, machine) = _comptes!.Connecter(premiere.Texte ?? "", premiere.Arguments ?? "", premiere.Commande ?? "", premiere.Session, premiere.Vers, premiere.Action == "retenir", premiere.Chemin, premiere.Dossier, false, false);
+            var (jetonSession, nom, erreur, machine) = _comptes!.Connecter(premiere.Texte ?? "", premiere.Arguments ?? "", premiere.Commande ?? "", premiere.Session, premiere.Vers, premiere.Action == "retenir", premiere.Chemin, premiere.Dossier, false, false);
             if (jetonSession == null)
             {
                 _contexte.Affichage.Probleme($"connexion refusee pour \"{premiere.Texte}\" : {erreur}");
@@ -1035,11 +1035,11 @@ public sealed class ModeConcentrateur
             }
             else
             {
-                _contexte.Affichage.Info($"technicien connecte : {executable}");
-                _annuaire!.Historiser($"connexion de {executable}", _comptes.Session(jetonSession)?.Entreprise ?? "valtavio");
-                if (machine != null) Telegram.Soupcon("machine:" + premiere.Texte + ":" + premiere.Vers, $"{executable} a enregistre une nouvelle machine de confiance « {premiere.Vers} » depuis {adresse}");
+                _contexte.Affichage.Info($"technicien connecte : {nom}");
+                _annuaire!.Historiser($"connexion de {nom}", _comptes.Session(jetonSession)?.Entreprise ?? "valtavio");
+                if (machine != null) Telegram.Soupcon("machine:" + premiere.Texte + ":" + premiere.Vers, $"{nom} a enregistre une nouvelle machine de confiance « {premiere.Vers} » depuis {adresse}");
             }
-            await ConsoleProtocole.EcrireReponseAsync(flux, jetonSession != null ? new Reponse { Ok = true, SortieStandard = jetonSession, Executable = executable, Contenu = machine } : Reponse.Echec(erreur!), jeton);
+            await ConsoleProtocole.EcrireReponseAsync(flux, jetonSession != null ? new Reponse { Ok = true, SortieStandard = jetonSession, Executable = nom, Contenu = machine } : Reponse.Echec(erreur!), jeton);
             return;
         }
         if (premiere?.Op == "compte-demander")
@@ -1178,8 +1178,8 @@ public sealed class ModeConcentrateur
         if (commande?.Op == "mes-avis")
         {
             // Un agent IA n'a pas d'e-mail.
-            var eavis = identite.Agent ? "un agent IA ne recoit pas d'e-mails" : _comptes.ReglerAvis(identite.Login, commande.Texte ?? "", commande.Action == "oui");
-            await ConsoleProtocole.EcrireReponseAsync(flux, eavis != null ? Reponse.Echec(eavis) : new Reponse { Ok = true, SortieStandard = commande.Action == "oui" ? "e-mails actives" : "e-mails coupes" }, jeton);
+            var erreurAvis = identite.Agent ? "un agent IA ne recoit pas d'e-mails" : _comptes.ReglerAvis(identite.Login, commande.Texte ?? "", commande.Action == "oui");
+            await ConsoleProtocole.EcrireReponseAsync(flux, erreurAvis != null ? Reponse.Echec(erreurAvis) : new Reponse { Ok = true, SortieStandard = commande.Action == "oui" ? "e-mails actives" : "e-mails coupes" }, jeton);
             return;
         }
         if (commande?.Op == "mon-avatar")
@@ -1351,7 +1351,7 @@ public sealed class ModeConcentrateur
         try { requete = await ConsoleProtocole.LireRequeteAsync(flux, delai.Token, 65536); }
         catch (OperationCanceledException) when (!jeton.IsCancellationRequested) { return; }
         if (requete?.Op != "connexion-cle") return;
-        var (jetonSession, executable, erreur) = _comptes!.ConnecterParCle(requete.Texte ?? "", requete.Session ?? "", defi, requete.Arguments ?? "", requete.Chemin);
+        var (jetonSession, nom, erreur) = _comptes!.ConnecterParCle(requete.Texte ?? "", requete.Session ?? "", defi, requete.Arguments ?? "", requete.Chemin);
         if (jetonSession == null)
         {
             _contexte.Affichage.Probleme($"connexion par l'appareil refusee pour \"{requete.Texte}\"");
@@ -1361,10 +1361,10 @@ public sealed class ModeConcentrateur
         }
         else
         {
-            _contexte.Affichage.Info($"technicien connecte par son appareil : {executable}");
-            _annuaire!.Historiser($"connexion de {executable} par son appareil ({requete.Vers})", _comptes.Session(jetonSession)?.Entreprise ?? "valtavio");
+            _contexte.Affichage.Info($"technicien connecte par son appareil : {nom}");
+            _annuaire!.Historiser($"connexion de {nom} par son appareil ({requete.Vers})", _comptes.Session(jetonSession)?.Entreprise ?? "valtavio");
         }
-        await ConsoleProtocole.EcrireReponseAsync(flux, jetonSession != null ? new Reponse { Ok = true, SortieStandard = jetonSession, Executable = executable } : Reponse.Echec(erreur!), jeton);
+        await ConsoleProtocole.EcrireReponseAsync(flux, jetonSession != null ? new Reponse { Ok = true, SortieStandard = jetonSession, Executable = nom } : Reponse.Echec(erreur!), jeton);
     }
 
     public sealed record ListeMigrations(IReadOnlyList<MigrationsCles.Migration> Migrations, IReadOnlyCollection<string> Bloques, DateTime Fin,

@@ -83,11 +83,11 @@ public static class PerimetreSupport
         try
         {
             var plein = Path.IsPathFullyQualified(chemin) ? chemin : Path.Combine(Environment.CurrentDirectory, chemin);
-            var eau = Path.GetPathRoot(plein) ?? "";
-            var reste = new Stack<string>(plein[eau.Length..]
+            var racine = Path.GetPathRoot(plein) ?? "";
+            var reste = new Stack<string>(plein[racine.Length..]
                 .Split(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar,
                     StringSplitOptions.RemoveEmptyEntries).Reverse());
-            var acquis = eau;
+            var acquis = racine;
             // Garde contre les liens circulaires.
             var renvois = 0;
             while (reste.Count > 0)
@@ -101,9 +101,9 @@ public static class PerimetreSupport
                 {
                     acquis = Path.GetDirectoryName(acquis.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)) ?? acquis;
                     // Jamais remonter au-dessus de la racine.
-                    if (acquis.Length < eau.Length)
+                    if (acquis.Length < racine.Length)
                     {
-                        acquis = eau;
+                        acquis = racine;
                     }
                     continue;
                 }
@@ -119,7 +119,7 @@ public static class PerimetreSupport
                     return null;
                 }
                 var brut = Path.IsPathFullyQualified(cible) ? cible : Path.Combine(acquis, cible);
-                var racineCible = Path.GetPathRoot(brut) ?? eau;
+                var racineCible = Path.GetPathRoot(brut) ?? racine;
                 // La cible du lien repasse morceau par morceau.
                 foreach (var elt in brut[racineCible.Length..]
                     .Split(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar,
@@ -182,9 +182,9 @@ public static class PerimetreSupport
             return Acces.Interdit;
         }
         // Le dossier de configuration de l'application, où qu'il soit.
-        var nodal = Path.Combine(".config", "ElneRel");
-        if (plein.EndsWith(Path.DirectorySeparatorChar + nodal, StringComparison.OrdinalIgnoreCase)
-            || plein.Contains(Path.DirectorySeparatorChar + nodal + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+        var dossierConfig = Path.Combine(".config", "ElneRel");
+        if (plein.EndsWith(Path.DirectorySeparatorChar + dossierConfig, StringComparison.OrdinalIgnoreCase)
+            || plein.Contains(Path.DirectorySeparatorChar + dossierConfig + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
         {
             return Acces.Interdit;
         }
