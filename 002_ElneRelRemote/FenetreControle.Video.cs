@@ -229,7 +229,7 @@ public partial class FenetreControle : Window
         IDisposable sortie;
         if (OperatingSystem.IsWindows())
         {
-            var tampon = new NAudio.Wave.BufferedWaveProvider(new NAudio.Wave.WaveFormat(16000, 16, 1))
+            var tampon = new NAudio.Wave.BufferedWaveProvider(new NAudio.Wave.WaveFormat(SonOpus.Frequence, 16, 1))
             {
                 DiscardOnBufferOverflow = true,
             };
@@ -241,7 +241,7 @@ public partial class FenetreControle : Window
         }
         else
         {
-            SortieSonLinux? pulse = SortieSonLinux.Ouvrir(16000);
+            SortieSonLinux? pulse = SortieSonLinux.Ouvrir(SonOpus.Frequence);
             if (pulse is null)
             {
                 Alerter("son du PC : PulseAudio introuvable sur ce PC");

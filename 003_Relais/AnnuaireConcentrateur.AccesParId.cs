@@ -25,7 +25,7 @@ public sealed partial class AnnuaireConcentrateur
         try
         {
             await using var flux = new NetworkStream(technicien, false);
-            var r = await ConsoleProtocole.LireRequeteAsync(flux, jeton, 64 * 1024 * 1024);
+            var r = await ConsoleProtocole.LireRequeteAsync(flux, jeton, ConsoleProtocole.TailleMaxMessage);
             await TraiterAsync(flux, r, jeton);
         }
         catch (Exception e) when (PompeTcp.EstFinNormale(e) || e is OperationCanceledException) { }

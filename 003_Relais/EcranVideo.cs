@@ -306,8 +306,8 @@ internal sealed class EcranVideo : IDisposable
             if (position is { } p) _zones.Add(((int)(p.Item1 * plein.Largeur) - 4, (int)(p.Item2 * plein.Hauteur) - 4, 100, 100));
         _flecheAvant = maintenant;
         if (!agent) return null;
-        var colonnes = (l + 128 - 1) / 128;
-        var lignes = (h + 128 - 1) / 128;
+        var colonnes = (l + EcranTuiles.Cote - 1) / EcranTuiles.Cote;
+        var lignes = (h + EcranTuiles.Cote - 1) / EcranTuiles.Cote;
         var tuiles = new HashSet<int>();
         var decalageX = zone.X - plein.X; var decalageY = zone.Y - plein.Y;
         foreach (var (x, y, largeur, hauteur) in _zones)
@@ -315,10 +315,10 @@ internal sealed class EcranVideo : IDisposable
             var ex = x - decalageX;
             var ey = y - decalageY;
             if (zone != plein && (ex >= zone.Largeur || ey >= zone.Hauteur || ex + largeur <= 0 || ey + hauteur <= 0)) continue;
-            var colonneDebut = Math.Clamp((int)(ex * facteurX) / 128, 0, colonnes - 1);
-            var colonneFin = Math.Clamp((int)Math.Ceiling((ex + largeur) * facteurX - 1) / 128, 0, colonnes - 1);
-            var ligneDebut = Math.Clamp((int)(ey * facteurY) / 128, 0, lignes - 1);
-            var ligneFin = Math.Clamp((int)Math.Ceiling((ey + hauteur) * facteurY - 1) / 128, 0, lignes - 1);
+            var colonneDebut = Math.Clamp((int)(ex * facteurX) / EcranTuiles.Cote, 0, colonnes - 1);
+            var colonneFin = Math.Clamp((int)Math.Ceiling((ex + largeur) * facteurX - 1) / EcranTuiles.Cote, 0, colonnes - 1);
+            var ligneDebut = Math.Clamp((int)(ey * facteurY) / EcranTuiles.Cote, 0, lignes - 1);
+            var ligneFin = Math.Clamp((int)Math.Ceiling((ey + hauteur) * facteurY - 1) / EcranTuiles.Cote, 0, lignes - 1);
             for (int ligneAffichee = ligneDebut; ligneAffichee <= ligneFin; ligneAffichee++)
                 for (int colonneAffichee = colonneDebut; colonneAffichee <= colonneFin; colonneAffichee++)
                     tuiles.Add(ligneAffichee * colonnes + colonneAffichee);
@@ -396,7 +396,7 @@ internal sealed class EcranVideo : IDisposable
     internal static List<int> TuilesDifferentes(byte[] avant, byte[] apres, int l, int h)
     {
         var pas = VideoH264.Aligner(l);
-        const int taille = 128;
+        const int taille = EcranTuiles.Cote;
         var colonnes = (l + taille - 1) / taille;
         var lignes = (h + taille - 1) / taille;
         var tuiles = new List<int>();
@@ -417,7 +417,7 @@ internal sealed class EcranVideo : IDisposable
 
     private void Noter(List<int>? tuiles, int l, int h)
     {
-        var nombre = (l + 128 - 1) / 128 * ((h + 128 - 1) / 128);
+        var nombre = (l + EcranTuiles.Cote - 1) / EcranTuiles.Cote * ((h + EcranTuiles.Cote - 1) / EcranTuiles.Cote);
         if (_aAffiner.Length != nombre)
         {
             _aAffiner = new bool[nombre];
@@ -472,16 +472,16 @@ internal sealed class EcranVideo : IDisposable
                 finally { _imageNette.UnlockBits(vue); }
                 return true;
             })).ConfigureAwait(false);
-            var pieces = (l + 128 - 1) / 128;
+            var pieces = (l + EcranTuiles.Cote - 1) / EcranTuiles.Cote;
             var pinnee = GCHandle.Alloc(_nette, GCHandleType.Pinned);
             try
             {
                 for (int i = 0; i < _aAffiner.Length && donnees.Length < OctetsNettete; i++)
                     if (APrendre(i))
                     {
-                        var x = (i % pieces) * 128;
-                        var y = (i / pieces) * 128;
-                        EcranTuiles.Ajouter(tuiles, donnees, pinnee.AddrOfPinnedObject(), l * 4, x, y, Math.Min(128, l - x), Math.Min(128, h - y), true, 0);
+                        var x = (i % pieces) * EcranTuiles.Cote;
+                        var y = (i / pieces) * EcranTuiles.Cote;
+                        EcranTuiles.Ajouter(tuiles, donnees, pinnee.AddrOfPinnedObject(), l * 4, x, y, Math.Min(EcranTuiles.Cote, l - x), Math.Min(EcranTuiles.Cote, h - y), true, 0);
                         _aAffiner[i] = false; _envoiNet[i] = maintenant;
                     }
             }

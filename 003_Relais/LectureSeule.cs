@@ -25,5 +25,5 @@ public static class LectureSeule
     /// </summary>
     public static bool ToucheRefusee(Requete r) =>
         r.Action is "touche-bas" or "touche-haut"
-        && (r.Touche != 0x1B || r.Mode == "translate" || r.Scan != 0 && (r.Scan != 0x01 || r.Etendue));
+        && (r.Touche != DetournementTouches.VkEchap || r.Mode == "translate" || r.Scan != 0 && (r.Scan != 0x01 || r.Etendue));
 }

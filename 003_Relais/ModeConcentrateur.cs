@@ -948,7 +948,7 @@ public sealed class ModeConcentrateur
         {
             using var delai = CancellationTokenSource.CreateLinkedTokenSource(jeton);
             delai.CancelAfter(DelaiPremiereRequete);
-            premiere = await ConsoleProtocole.LireRequeteAsync(flux, delai.Token, 65536);
+            premiere = await ConsoleProtocole.LireRequeteAsync(flux, delai.Token, ConsoleProtocole.TailleMaxAvantAuthentification);
         }
         catch (OperationCanceledException) when (!jeton.IsCancellationRequested)
         {
@@ -1348,7 +1348,7 @@ public sealed class ModeConcentrateur
         using var delai = CancellationTokenSource.CreateLinkedTokenSource(jeton);
         delai.CancelAfter(TimeSpan.FromSeconds(60));
         Requete? requete;
-        try { requete = await ConsoleProtocole.LireRequeteAsync(flux, delai.Token, 65536); }
+        try { requete = await ConsoleProtocole.LireRequeteAsync(flux, delai.Token, ConsoleProtocole.TailleMaxAvantAuthentification); }
         catch (OperationCanceledException) when (!jeton.IsCancellationRequested) { return; }
         if (requete?.Op != "connexion-cle") return;
         var (jetonSession, nom, erreur) = _comptes!.ConnecterParCle(requete.Texte ?? "", requete.Session ?? "", defi, requete.Arguments ?? "", requete.Chemin);
