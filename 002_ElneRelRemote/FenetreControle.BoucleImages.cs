@@ -35,7 +35,7 @@ public partial class FenetreControle : Window
         var coupureEnCours = DateTime.MinValue;
         while (!jeton.IsCancellationRequested)
         {
-            var raison = (string?)null;
+            string? raison = null;
             var changeMode = false;
             using var coupure = CancellationTokenSource.CreateLinkedTokenSource(jeton);
             var lien = coupure.Token;

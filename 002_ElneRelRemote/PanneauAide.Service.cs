@@ -259,10 +259,9 @@ public partial class PanneauAide : UserControl
     private async void Bloquer_Click(object sender, RoutedEventArgs e)
     {
         if (TopLevel.GetTopLevel(this) is not Window fenetre) return;
-        var blocage = TechniciensConnectes.Blocage;
         if (!await Dialogue.ConfirmerAsync(
                 fenetre,
-                _vue.TexteBlocage(blocage),
+                _vue.TexteBlocage(TechniciensConnectes.Blocage),
                 "Bloquer", "Annuler",
                 Icone.Bouclier,
                 "Bloquer les connexions pendant 15 minutes ?")) return;

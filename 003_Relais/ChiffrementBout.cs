@@ -133,8 +133,7 @@ public static class ChiffrementBout
         }
         else
         {
-            var f = cleObservee;
-            var forme = AssistancePonctuelle.IdDe(f);
+            var forme = AssistancePonctuelle.IdDe(cleObservee);
             // La clé observée doit donner l'ID demandé et, si l'attestation nomme une clé,
             // être exactement celle-ci.
             var nom = attestationOrigine is null ? null : LireAttestation(attestationOrigine)?.ClePc;
@@ -461,8 +460,7 @@ public static class ChiffrementBout
         if (Environment.GetEnvironmentVariable("ELNEREL_DOSSIER_POSTE") is { Length: > 0 })
             return "cle2";
         var m = MigrationCle.Champ(FichierMigration);
-        var marque = m == "cle2" ? TransfertCle.Champ(FichierTransfert) ?? m : m;
-        return marque;
+        return m == "cle2" ? TransfertCle.Champ(FichierTransfert) ?? m : m;
     }
 
     /// <summary>Transfert de la cle de ce PC, vers le service du même PC.</summary>

@@ -1,6 +1,5 @@
 using System.Drawing;
 using System.Drawing.Imaging;
-using IMGNET = System.Drawing.Imaging.Encoder;
 
 namespace ElneRel.Relais;
 
@@ -60,7 +59,7 @@ public static class RetoucheImage
             var encodeur = ImageCodecInfo.GetImageEncoders()
                 .First(c => c.FormatID == ImageFormat.Jpeg.Guid);
             using var parametres = new EncoderParameters(1);
-            parametres.Param[0] = new EncoderParameter(IMGNET.Quality, (long)Math.Clamp(q, 10, 100));
+            parametres.Param[0] = new EncoderParameter(Encoder.Quality, (long)Math.Clamp(q, 10, 100));
             coupee.Save(sortie, encodeur, parametres);
         }
         else

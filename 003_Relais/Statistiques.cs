@@ -158,8 +158,7 @@ public sealed class Statistiques
             tcpHeure = heure.Sum(p => p.OctetsTcp) + OctetsTcp - _dernier.Tcp;
             udpHeure = heure.Sum(p => p.OctetsUdp) + udpOctets - _dernier.Udp;
         }
-        var identite = Identite.Libelle;
-        return new(maintenant, identite, _demarrage,
+        return new(maintenant, Identite.Libelle, _demarrage,
             Environment.ProcessorCount, processus.WorkingSet64 / (1024 * 1024),
             // La m&eacute;moire &quot;libre&quot; de Linux ne baisse jamais: buffers et cache de page sont pris par l'OS
             // et rendables &agrave; la demande, pas une fuite. La m&eacute;moire g&eacute;r&eacute;e est donc relev&eacute;e &agrave; c&ocirc;t&eacute;.

@@ -181,11 +181,9 @@ public sealed class Enregistreur {
     /// est gardée comme fichier définitif et l'exception remonte.
     private async Task AssemblerAsync() {
         var composition = new MediaComposition();
-        var clips = composition.Clips;
-        clips.Add(await MediaClip.CreateFromFileAsync(
+        composition.Clips.Add(await MediaClip.CreateFromFileAsync(
             await StorageFile.GetFileFromPathAsync(FichierVideo)));
-        var pistes = composition.BackgroundAudioTracks;
-        pistes.Add(await BackgroundAudioTrack.CreateFromFileAsync(
+        composition.BackgroundAudioTracks.Add(await BackgroundAudioTrack.CreateFromFileAsync(
             await StorageFile.GetFileFromPathAsync(_fichierVoix!)));
         var profil = Profil(Largeur, Hauteur);
         profil.Audio = AudioEncodingProperties.CreateAac(48000, 2, 128000);
