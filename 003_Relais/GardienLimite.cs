@@ -128,7 +128,7 @@ public sealed partial class GardienLimite
                         }
                     }
                 );
-                Directory.CreateDirectory(Path.GetDirectoryName(_memoire)!);
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_memoire))!);
                 string temporaire = _memoire + ".tmp";
                 File.Delete(temporaire);
                 using (FileStream flux = new(temporaire, FileMode.CreateNew, FileAccess.Write))
@@ -295,6 +295,11 @@ public sealed partial class GardienLimite
         );
         lock (suivi)
         {
+            // Surveillance oubliée entre-temps (tour ou coupure) : on entre dans celle qui tient.
+            if (!_sessions.TryGetValue(identifiant, out Suivie? tenue) || tenue != suivi)
+            {
+                return Entrer(identifiant, finBillet);
+            }
             if (finBillet > suivi.FinBillet)
             {
                 suivi.FinBillet = finBillet;
@@ -381,9 +386,15 @@ public sealed partial class GardienLimite
             {
                 Couper(id);
             }
-            else if (suivi.Liaisons <= 0 && !LienOuvert(id))
+            else
             {
-                _sessions.TryRemove(id, out _);
+                lock (suivi)
+                {
+                    if (suivi.Liaisons <= 0 && !LienOuvert(id))
+                    {
+                        _sessions.TryRemove(KeyValuePair.Create(id, suivi));
+                    }
+                }
             }
         }
     }

@@ -7,8 +7,8 @@ namespace ElneRel.Relais;
 
 /// <summary>Inscription des postes sur le relais par code court (saisi par le technicien ou porté
 /// par le nom de l'exécutable). Alphabet sans ambiguïté (32 caractères, 8 caractères → 40 bits) ;
-/// une inscription vaut trente jours. Le relais ne garde que l'empreinte SHA-256 du code, jamais le
-/// code en clair.</summary>
+/// une inscription vaut trente jours. Le relais garde l'empreinte SHA-256 du code et, en clair, ses
+/// quatre premiers caractères seulement, qui le désignent dans la liste et pour le retrait.</summary>
 public sealed partial class Inscriptions(string fichierComptes)
 {
     public sealed record Inscription(string Condense,

@@ -91,4 +91,21 @@ public sealed class SessionLimiteeTests
         }
         finally { Directory.Delete(racine, true); }
     }
+
+    [Fact]
+    public async Task UneLiaisonQuiEntrePendantUnTourResteSurveillee()
+    {
+        var fin = Maintenant.AddHours(1);
+        var gardien = new GardienLimite((_, _) => Task.FromResult<DateTime?>(fin), () => Maintenant);
+        using var arret = new CancellationTokenSource(TimeSpan.FromSeconds(1));
+        var tours = Task.Run(async () => { while (!arret.IsCancellationRequested) await gardien.TourAsync(CancellationToken.None); });
+        while (!arret.IsCancellationRequested)
+        {
+            var (_, liaison) = gardien.Entrer(Identifiant, fin);
+            // Tant que la liaison vit, ni le tour ni l'entrée ne perdent la surveillance de son billet.
+            Assert.Equal(fin, gardien.FinBillet(Identifiant));
+            liaison.Dispose();
+        }
+        await tours;
+    }
 }

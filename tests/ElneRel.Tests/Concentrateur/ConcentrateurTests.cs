@@ -474,5 +474,16 @@ public sealed class ConcentrateurTests : IDisposable
         relu.PoserAdmin("session-1", octroi);
         Assert.True(relu.AdminOuvert("session-1"));
         Assert.Single(notes);
+
+        // Un simple nom de fichier est gardé dans le dossier courant.
+        var nomSeul = $"consommes-{Guid.NewGuid():N}.json";
+        try
+        {
+            new GardienLimite((_, _) => Task.FromResult<DateTime?>(null), consommes: nomSeul).PoserAdmin("session-1", octroi);
+            var redemarre = new GardienLimite((_, _) => Task.FromResult<DateTime?>(null), consommes: nomSeul);
+            redemarre.PoserAdmin("session-1", octroi);
+            Assert.False(redemarre.AdminOuvert("session-1"));
+        }
+        finally { File.Delete(nomSeul); }
     }
 }
